@@ -1,0 +1,18 @@
+using System.ComponentModel.DataAnnotations;
+using System.ComponentModel.DataAnnotations.Schema;
+
+using Xamarin.Forms;
+
+namespace DrareTor.Database;
+
+public class ReservedCustomFields
+{
+    [DatabaseGenerated(DatabaseGeneratedOption.Identity), System.ComponentModel.DataAnnotations.Key]
+    public long Id { get; set; }
+
+    /// <summary>
+    /// Required makes Name a NOT NULL column in the created table.
+    /// </summary>
+    [Required]
+    public string Name { get; set; }
+}

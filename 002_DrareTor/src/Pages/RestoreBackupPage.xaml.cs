@@ -1,0 +1,258 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using DrareTor.Database;
+using DrareTor.Services;
+using ICSharpCode.SharpZipLib.Core;
+using ICSharpCode.SharpZipLib.Zip;
+using Microsoft.EntityFrameworkCore;
+using Plugin.FilePicker;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace DrareTor.Pages
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class RestoreBackupPage : ContentPage
+    {
+        
+        private double CopyCount = 0;
+        private double FilesCount = 100;
+        bool NeedToShowMenu = true;
+        public RestoreBackupPage()
+        {
+            InitializeComponent();
+            ApplicationSettings.MainPage.IsPresented = false;
+        }
+        protected override void OnAppearing()
+        {
+            // Reset each time the page appears so a normal exit shows the menu again.
+            NeedToShowMenu = true;
+        }
+
+        protected override void OnDisappearing()
+        {
+            if (NeedToShowMenu)
+            {
+                ApplicationSettings.MainPage.IsPresented = true;
+            }
+            base.OnDisappearing();
+        }
+        async void RestoreBackupButton_Clicked(object sender, EventArgs e)
+        {
+            try
+            {
+                string TargetPath;
+                Stream data;
+                using (DoctorDatabaseContext db = new DoctorDatabaseContext())
+                {
+                    TargetPath = db.GetSavingPath();
+                }
+                // Cleared before the picker opens so leaving the page for the picker or after the
+                // restore does not reopen the main menu.
+                NeedToShowMenu = false;
+               var file = await CrossFilePicker.Current.PickFile();
+                if (file != null)
+                {
+                    RestoreBackupProgress.IsVisible = ProgressText.IsVisible= true;
+                    RestoreBackupButton.IsVisible = false;
+                    var x=new System.Net.WebClient();
+                    data = x.OpenRead(file.FilePath);
+
+                    // Progress polling and extraction run as separate tasks; both are awaited
+                    // before success is reported.
+                    Task Check = new Task(CheckProgressbar);
+                    Check.Start();
+                    Task UnZip = new Task(()=> {  UnzipFromStream(data, TargetPath); });
+                    UnZip.Start();
+                    await Check;
+                    await UnZip;
+                    await DisplayAlert("Restoring Backup", "Backup is restored successfully.", "Ok");
+                    
+                    await ApplicationSettings.MainPage.Detail.Navigation.PopToRootAsync();
+                }
+            }
+            catch (Exception)
+            {
+                return;
+            }
+            
+        }
+        async void FastRestoreBackupButton_Clicked(object sender, EventArgs e)
+        {
+            Stream data;
+            string TargetPath;
+            string BackupPath = DependencyService.Get<ISaveAndLoad>().GetSavingPath();
+            await DisplayAlert("Restoring backup",
+                "Please ensure that there is a backup in the following path:\n" + BackupPath, "Ok");
+            DirectoryInfo info = new DirectoryInfo(BackupPath);
+            var files = info.GetFiles();
+            var files2 = info.GetFiles().Where(x => x.Extension == ".zip").ToList();
+            // With no .zip present the user is told and nothing is deleted or extracted.
+            if (files2.Count() == 0)
+            {
+                await DisplayAlert("No backup",
+                    "No backup found in the path:\n" + BackupPath, "Ok");
+                return;
+            }
+            // Takes the most recently written .zip in the backup folder.
+            var last = files2.OrderByDescending(f => f.LastWriteTime).FirstOrDefault();
+            try
+            {
+                using (DoctorDatabaseContext db = new DoctorDatabaseContext())
+                {
+                    TargetPath = db.GetSavingPath();
+                }
+                NeedToShowMenu = false;
+                RestoreBackupProgress.IsVisible = ProgressText.IsVisible = true;
+                RestoreBackupButton.IsVisible = false;
+                var x = new System.Net.WebClient();
+                data = x.OpenRead(Path.Combine(BackupPath,last.Name));
+
+                Task Check = new Task(CheckProgressbar);
+                Check.Start();
+                Task UnZip = new Task(() => { UnzipFromStream(data, TargetPath); });
+                UnZip.Start();
+                await Check;
+                await UnZip;
+                await DisplayAlert("Restoring Backup", "Backup is restored successfully.", "Ok");
+
+                await ApplicationSettings.MainPage.Detail.Navigation.PopToRootAsync();
+            }
+            catch (Exception)
+            {
+                return;
+            }
+
+        }
+
+        async void CheckProgressbar()
+        {
+            // Runs until UnzipFromStream sets CopyCount equal to FilesCount after extracting and
+            // upgrading the database.
+            while (CopyCount != FilesCount)
+            {
+                await Task.Run(() =>
+                {
+                    System.Threading.Thread.Sleep(100);
+                });
+                await RestoreBackupProgress.ProgressTo(CopyCount / FilesCount, 100, Easing.Linear);
+            }
+            await RestoreBackupProgress.ProgressTo(1, 100, Easing.Linear);
+        }
+
+        public void UnzipFromStream(Stream zipStream, string outFolder)
+        {
+            using (DoctorDatabaseContext db = new DoctorDatabaseContext())
+            {
+                // The existing database is removed before extraction so the archive's files take
+                // its place.
+                db.DeleteDatabase();
+            }
+            ZipInputStream zipInputStream = new ZipInputStream(zipStream);
+            ZipEntry zipEntry = zipInputStream.GetNextEntry();
+            while (zipEntry != null)
+            {
+                String entryFileName = zipEntry.Name;
+                byte[] buffer = new byte[4096];          
+                String fullZipToPath = Path.Combine(outFolder, entryFileName);
+                string directoryName = Path.GetDirectoryName(fullZipToPath);
+                try
+                {
+                    // Entries resolving outside the target folder are skipped rather than written.
+                    if (!IsInsideFolder(fullZipToPath, outFolder))
+                    {
+                        zipEntry = zipInputStream.GetNextEntry();
+                        continue;
+                    }
+                    if (directoryName.Length > 0)
+                        Directory.CreateDirectory(directoryName);
+                    
+                    // An entry with an empty file name is a directory; its folder already exists
+                    // from the step above, so nothing is written.
+                    if (Path.GetFileName(fullZipToPath).Length == 0)
+                    {
+
+                        zipEntry = zipInputStream.GetNextEntry();
+                        continue;
+                    }
+                    using (FileStream streamWriter = File.Create(fullZipToPath))
+                    {
+
+                        StreamUtils.Copy(zipInputStream, streamWriter, buffer);
+                    }
+                    // Both counters rise together, so progress is CopyCount / FilesCount = n /
+                    // (100 + n); after 50 entries that is 50 / 150, about 33%. The bar only
+                    // reaches 100% when line 217 makes the two equal.
+                    FilesCount++;
+                    CopyCount++;
+                    zipEntry = zipInputStream.GetNextEntry();
+                }
+                catch 
+                {
+
+                    // A failed entry still advances both counters and the stream, so one bad file
+                    // does not stop the rest from being restored.
+                    FilesCount++;
+                    CopyCount++;
+                    zipEntry = zipInputStream.GetNextEntry();
+                }
+            }
+            using (DoctorDatabaseContext db = new DoctorDatabaseContext())
+            {
+                var version = db.DatabaseInforamtion.FirstOrDefault();
+                // Only a backup from an older version is upgraded; the stored version is then set
+                // to the current one so the upgrade is not repeated.
+                if (version.Version < ApplicatoinProperties.ApplicationVersion())
+                {
+                    db.UpdateDatabase(version.Version);
+                    db.Database.ExecuteSqlCommand("update DatabaseInforamtion set Version={0}", ApplicatoinProperties.ApplicationVersion());
+                }
+            }
+            // Making the counters equal ends the loop in CheckProgressbar, which then fills the
+            // bar to 1.
+            CopyCount= FilesCount;
+        }
+        
+        private static bool IsInsideFolder(string path, string folder)
+        {
+            string root = Path.GetFullPath(string.IsNullOrEmpty(folder) ? "." : folder);
+            // The trailing separator stops a sibling folder that shares the prefix, such as "db2"
+            // beside "db", from counting as inside.
+            if (!root.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                root += Path.DirectorySeparatorChar;
+            // Both sides are fully resolved first, so entry names containing ".." that climb out
+            // of the folder fail this test and are skipped.
+            return Path.GetFullPath(path).StartsWith(root, StringComparison.Ordinal);
+        }
+
+        public  int GetFilesCountInBackUp(Stream zipStream)
+        {
+            int Count=0;
+            ZipInputStream zipInputStream = new ZipInputStream(zipStream);
+            ZipEntry zipEntry = zipInputStream.GetNextEntry();
+            // Returns the number of entries in the archive, directories included.
+            while (zipEntry != null)
+            {
+                try
+                {
+                    zipEntry = zipInputStream.GetNextEntry();
+                    Count++;
+                }
+                catch (Exception)
+                {
+
+                }
+            }
+            return Count;
+        }
+
+        private void RestoreBackupProgress_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+        {
+            // Shown as "percent%(FilesCount from CopyCount)", refreshed whenever a bar property
+            // changes.
+            ProgressText.Text = ((int)(CopyCount / FilesCount * 100)).ToString() + "%(" + FilesCount.ToString() + " from " + CopyCount.ToString() + ")";
+        }
+    }
+}

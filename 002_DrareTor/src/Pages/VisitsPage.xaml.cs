@@ -1,0 +1,220 @@
+using DrareTor.Database;
+using DrareTor.Models;
+using DrareTor.Services;
+using Microsoft.EntityFrameworkCore;
+using System;
+using System.ComponentModel;
+using System.Linq;
+using System.Xml.Linq;
+using Xamarin.Forms;
+
+namespace DrareTor.Pages
+{
+    public partial class VisitsPage : ContentPage
+    {
+        /// <summary>
+        /// Display mode equals one of these values Add, PreviousInfo, Details
+        /// </summary>
+        /// <param name="Id">Patient Id in Add and PreviousInfo modes, but in Details mode it'll be Visit Id</param>
+        public VisitsPage(long Id, DisplayMode DisplayMode)
+        {
+            // Set before InitializeComponent because the label handlers below read
+            // ApplicationColor, and they can fire while XAML assigns the initial label text.
+            ApplicationColor = ApplicatoinProperties.ApplicationColor();
+            InitializeComponent();
+
+            OSystemsFrame.IsVisible = ApplicatoinProperties.IsPropertyChecked("NeedOSystems");
+            BloodPressureFrame.IsVisible = ApplicatoinProperties.IsPropertyChecked("NeedPresure");
+            PulseRateFrame.IsVisible = ApplicatoinProperties.IsPropertyChecked("NeedPulseRate");
+            TemperatureFrame.IsVisible = ApplicatoinProperties.IsPropertyChecked("NeedTemperature");
+            RespiratoryRateFrame.IsVisible = ApplicatoinProperties.IsPropertyChecked("NeedRespiratoryRate");
+            Spo2Frame.IsVisible = ApplicatoinProperties.IsPropertyChecked("NeedSpo2");
+            WeightFrame.IsVisible = ApplicatoinProperties.IsPropertyChecked("NeedWeight");
+            HeightFrame.IsVisible = ApplicatoinProperties.IsPropertyChecked("NeedHeight");
+            BMIFrame.IsVisible = ApplicatoinProperties.IsPropertyChecked("NeedBodyMassIndex");
+            VisitFreeFrame.IsVisible = ApplicatoinProperties.IsPropertyChecked("NeedVisitFree");
+            VisitReviewFrame.IsVisible = ApplicatoinProperties.IsPropertyChecked("NeedVisitReview");
+            ReferredFromFrame.IsVisible = ApplicatoinProperties.IsPropertyChecked("NeedReferredFrom");
+            CostFrame.IsVisible = ApplicatoinProperties.IsPropertyChecked("NeedVisitCost");
+
+            using (DoctorDatabaseContext ddc = new DoctorDatabaseContext())
+            {
+                //Add a toolbar item for each custom field
+                XElement doc = XElement.Parse(ddc.DatabaseInforamtion.First().CutomFields);
+                foreach (var item in doc.Elements())
+                {
+                    // The XML element is kept as BindingContext so ShowHideCustomFieldItem knows
+                    // which custom field was clicked.
+                    ToolbarItem tb = new ToolbarItem()
+                    {
+                        Text = item.Attribute("Name").Value,
+                        BindingContext = item,
+                        Order = ToolbarItemOrder.Secondary
+                    };
+                    tb.Clicked += ShowHideCustomFieldItem;
+
+                    this.ToolbarItems.Add(tb);
+                }
+
+                //New visit
+                if (DisplayMode == DisplayMode.Add)
+                {
+                    // PatientId is set in every mode because the hydration check after the mode
+                    // branches looks up this patient's birth date.
+                    this.PatientId = Id;
+
+                    string PatientName = ddc.PatientInformation.Where(x => x.Id == PatientId).Select(x => x.Name).FirstOrDefault();
+
+                    this.Title = "Add visit for " + PatientName;
+                    // A new visit has no earlier visits to browse, so the visit picker is hidden.
+                    VisitsStackLayout.IsVisible = false;
+
+                    //Add all shown custom fields in xml
+                    string CustomFields = ddc.DatabaseInforamtion.First().CutomFields;
+                    // Custom fields may be empty in Add mode, so the XML is parsed only when text
+                    // is present.
+                    if (!StringServices.IsStringEmpty(CustomFields))
+                    {
+                        XElement Doc = XElement.Parse(CustomFields);
+                        if (Doc.Elements().Count() != 0)
+                        {
+                            // Only the presence of the Shown attribute matters here. Its value is
+                            // not read.
+                            foreach (var item in Doc.Elements().Where(x => x.Attribute("Shown") != null))
+                            {
+                                AddOneCustomFieldInMainTable(item);
+                            }
+                        }
+                    }
+                }
+                //Show previous visits
+                else if (DisplayMode == DisplayMode.PreviousInfo)
+                {
+                    this.PatientId = Id;
+
+                    var all = ddc.Visitors.Where(x => x.PatientId == Id);
+                    var res = all.Select(x => new { x.Id, x.DateOfVisiting }).ToList();
+                    AllVisitsIds = res.Select(x => x.Id).ToList();
+
+                    for (int i = 0; i < res.Count(); i++)
+                    {
+                        // Visit numbers are 1-based and follow the order the query returns the
+                        // rows, not the visit ids.
+                        VisitsCB.Items.Add("Visit " + (i + 1).ToString() + " (" + res[i].DateOfVisiting.Date.ToString(ApplicatoinProperties.DateFormat()) + ")");
+                    }
+                    this.Title = "Previous visits of " + ddc.PatientInformation.Where(x => x.Id == PatientId).Select(x => x.Name).First();
+                    // Setting the index raises VisitsCB_SelectedIndexChanged, which loads the
+                    // first visit into the page.
+                    VisitsCB.SelectedIndex = 0;
+
+                    // Delete is offered only when existing visits are browsed, never while adding.
+                    ToolbarItem tb = new ToolbarItem()
+                    {
+                        Text = "Delete",
+                        Order = ToolbarItemOrder.Primary
+                    };
+                    tb.Clicked += VisitDeleteBtn_Click;
+
+                    this.ToolbarItems.Add(tb);
+                }
+                //Show visit with details
+                else if (DisplayMode == DisplayMode.Details)
+                {
+                    //in this mode, id is visit's id 
+                    this.PatientId = ddc.Visitors.Where(x => x.Id == Id).Select(x => x.PatientId).First();
+                    // First throws if the patient row is missing, unlike the FirstOrDefault used
+                    // for the name in Add mode.
+                    this.Title = "Visit Details of " + ddc.PatientInformation.Where(x => x.Id == PatientId).Select(x => x.Name).First();
+
+                    var all = ddc.Visitors.Where(x => x.PatientId == PatientId);
+                    var res = all.Select(x => new { x.Id, x.DateOfVisiting }).ToList();
+                    AllVisitsIds = res.Select(x => x.Id).ToList();
+                    // Stays 0 if the requested visit id is not among this patient's visits, so the
+                    // first visit is shown.
+                    int selectedindex = 0;
+                    for (int i = 0; i < res.Count(); i++)
+                    {
+                        VisitsCB.Items.Add("Visit " + (i + 1).ToString() + " (" + res[i].DateOfVisiting.Date.ToString(ApplicatoinProperties.DateFormat()) + ")");
+                        // In Details mode Id is the visit id, so the matching entry becomes the
+                        // initial selection.
+                        if (res[i].Id == Id)
+                            selectedindex = i;
+                    }
+
+                    VisitsCB.SelectedIndex = selectedindex;
+
+                    ToolbarItem tb = new ToolbarItem()
+                    {
+                        Text = "Delete",
+                        Order = ToolbarItemOrder.Primary
+                    };
+                    tb.Clicked += VisitDeleteBtn_Click;
+
+                    this.ToolbarItems.Add(tb);
+                }
+                //birth date to check hydration
+                DateTime st = ddc.PatientInformation.Where(x => x.Id == PatientId).Select(x => x.BirthDate).First();
+                //Check if hydration is shown
+                HydrationFrame.IsVisible = ApplicatoinProperties.IsPropertyChecked("NeedHydration") && DateTime.Now.Subtract(st).TotalDays / 365.242199 < 7;
+            }
+        }
+
+        private void VisitsCB_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            using (DoctorDatabaseContext context = new DoctorDatabaseContext())
+            {
+                // SelectedIndex is -1 when the picker has no selection, and indexing AllVisitsIds
+                // with it would throw.
+                if ((sender as Picker).SelectedIndex == -1)
+                    return;
+                // Picker items and AllVisitsIds come from the same list in the same order, so a
+                // picker index is also an index into AllVisitsIds.
+                long ViId = AllVisitsIds[(sender as Picker).SelectedIndex];
+                ShowVisit(context.Visitors.Where(x => x.Id == ViId).Include(x => x.VisitsAttachments).First());
+            }
+        }
+        private void LabelInfo_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName == "Text")
+            {
+                Label lb = sender as Label;
+                // This is the same rule as SetLabelColor, applied whenever Text changes later, so
+                // the colour keeps up with the loaded visit.
+                if (lb.Text != NotSpecified)
+                {
+                    lb.TextColor = ApplicationColor;
+                }
+                else
+                {
+                    // Light grey marks a label that still shows the NotSpecified placeholder.
+                    lb.TextColor = Color.FromRgb(211, 211, 211);
+                }
+            }
+        }
+        /// <summary>
+        /// Use this for labels whose text is set before the PropertyChanged handler is attached.
+        /// </summary>
+        private void SetLabelColor(Label lb)
+        {
+            if (lb.Text != NotSpecified)
+            {
+                lb.TextColor = ApplicationColor;
+            }
+            else
+            {
+                lb.TextColor = Color.FromRgb(211, 211, 211);
+            }
+        }
+        private void Pick_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            Picker pick = sender as Picker;
+            // This assumes the picker sits two levels below a StackLayout whose second child is
+            // the dependent view.
+            View st = (pick.Parent.Parent as StackLayout)?.Children[1];
+            // The picker's BindingContext holds a threshold index as text. The second child of the
+            // enclosing StackLayout is shown only when the selection reaches it. For example, with
+            // "2", indices 2 and above show it and 0 and 1 hide it.
+            st.IsVisible = pick.SelectedIndex >= int.Parse(pick.BindingContext.ToString());
+        }
+    }
+}

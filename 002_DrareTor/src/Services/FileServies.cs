@@ -1,0 +1,35 @@
+using System.IO;
+using System.Linq;
+
+namespace DrareTor.Services
+{
+    public static class FileServies
+    {
+        public static bool IsFileImage(string FilePath)
+        {
+
+            using (var fs = new FileStream(FilePath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
+            {
+                // each img type has these bytes at the starting of it,
+                byte[] imgPatern = new byte[4];
+                // here we read the first 4 bytes to check if the file its img or not 
+                fs.Read(imgPatern, 0, 4);
+                // if one of the declared functions gool then the file is img type
+                bool iffileimage = false;
+
+                // check if the file has the documented header of one of the img formats,
+                byte[] JpgBytePatern1 = { 0xFF, 0xD8, 0xFF, 0xE0 };
+                byte[] JpgBytePatern2 = { 0xFF, 0xD8, 0xFF, 0xE1 };
+                byte[] jpegGif = { 0x47, 0x49, 0x46, 0x38 };
+                byte[] jpegPng = { 0x89, 0x50, 0x4E, 0x47 };
+
+                if (JpgBytePatern1.SequenceEqual(imgPatern) || JpgBytePatern2.SequenceEqual(imgPatern) || jpegGif.SequenceEqual(imgPatern) || jpegPng.SequenceEqual(imgPatern))
+                {
+                    iffileimage = true;
+                }
+
+                return iffileimage;
+            }
+        }
+    }
+}

@@ -1,0 +1,17 @@
+namespace DrareTor.Services
+{
+    public static class StringServices
+    {
+        public static bool IsStringEmpty(string Text)
+        {
+            if (string.IsNullOrEmpty(Text) || string.IsNullOrWhiteSpace(Text))
+            {
+                return true;
+            }
+            else
+            {
+                return false;
+            }
+        }
+    }
+}

@@ -1,0 +1,480 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Xamarin.Forms;
+using System.Net;
+using System.Net.Sockets;
+using E_ClinicCommonFiles;
+
+namespace DrareTor.Services
+{
+    public class TcpConnectionServices : ContentPage
+    {
+        bool Brodcasting;
+        public bool UserWantToClose;
+        public bool IsListening;
+        public bool StopListening;
+        EndPoint epRemote;
+        int ConnectionPortNumber;
+        int BrodcastingPortNumber;
+        int BufferSize;
+        TcpListener myList;
+        TcpClient Client;
+        DateTime LastPaketDate;
+        UdpClient UdpListener;
+        Label ConnectionState;
+        Label FileStatus;
+        Button CameraBtn;
+        ProgressBar SendingProgress;
+        bool FileAck;
+        int RecivedBytes;
+        public int SendingCount;
+
+        public TcpConnectionServices(Label ConnectionState,Label FileStatus, Button CameraBtn, ProgressBar SendingProgress, int ConnectionPortNumber, int BrodcastingPortNumber,int BufferSize)
+        {
+            this.ConnectionState = ConnectionState;
+            this.FileStatus = FileStatus;
+            this.CameraBtn = CameraBtn;
+            this.SendingProgress = SendingProgress;
+            this.ConnectionPortNumber = ConnectionPortNumber;
+            this.BrodcastingPortNumber = BrodcastingPortNumber;
+            this.BufferSize = BufferSize;
+            IsListening = false;
+            FileAck = false;
+        }
+
+        public void SendData(byte[] Data)
+        {
+            try
+            {
+                if (Client != null && Client.Connected)
+                    Client.Client.Send(Data);
+            }
+            catch (Exception)
+            {
+                Device.BeginInvokeOnMainThread(() =>
+                {
+                    ConnectionState.Text = "Connection faild ..";
+                    ConnectionState.TextColor = Color.Red;
+                });
+                if (IsListening)
+                    EndConnection(true);
+                else
+                    EndConnection(false,true);
+            }
+        }
+
+        public async void SendFile(string FilePath)
+        {
+            SendingCount++;
+            try
+            {
+                if (SendingCount <= 3)
+                {
+                    RecivedBytes = 0;
+                    byte[] SentData = System.IO.File.ReadAllBytes(FilePath);
+                    int FilePortion = 2;
+                    if (Client != null && Client.Connected)
+                    {
+                        FileStatus.TextColor = Color.Default;
+                        FileStatus.Text = "Sending photo ..";
+                        SendingProgress.IsVisible = true;
+                        await SendingProgress.ProgressTo(0, 100, Easing.Linear);
+                        while (SentData.Length != RecivedBytes && SentData.Length > RecivedBytes)
+                        {
+                            var SendingTime = DateTime.Now;
+                            Client.Client.SendFile(SaveFileAndGetPath(FilePath, FilePortion.ToString(), new byte[] { 100, byte.Parse(RecivedBytes == 0 ? "100" : "101") }.Concat(SentData.Skip(RecivedBytes).Take(450000)).ToArray()));
+                            while (!FileAck)
+                            {
+                                await Task.Run(() => { Thread.Sleep(5); });
+                                if (DateTime.Now.Subtract(SendingTime).TotalSeconds > 8)
+                                {
+                                    SendFile(FilePath);
+                                    return;
+                                }
+                            }
+                            FileAck = false;
+                            FileStatus.Text = $"{RecivedBytes.ToString()} bytes sent  From {SentData.Length.ToString()} bytes";
+                            await SendingProgress.ProgressTo((double)RecivedBytes / (double)SentData.Length, 100, Easing.CubicIn);
+                        }
+                        Client.Client.Send(new byte[] { 100, 102 });
+                    }
+                    else
+                    {
+                        FileStatus.TextColor = Color.Default;
+                        FileStatus.Text = "Network error duing sending photo, we will try agin.";
+                        SendingProgress.IsVisible = true;
+                        await SendingProgress.ProgressTo(0, 100, Easing.Linear);
+                        await Task.Run(() => { Thread.Sleep(3000); });
+                        SendFile(FilePath);
+                    }
+                }
+                else
+                {
+                    EndConnection(true);
+                    SendingCount = 0;
+                    FileStatus.Text = "Sending photo falid, please check network connection and try again.";
+                    FileStatus.TextColor = Color.Red;
+                    SendingProgress.IsVisible = false;
+                }
+            }
+            catch
+            {
+                FileStatus.TextColor = Color.Default;
+                FileStatus.Text = "Network error duing sending photo, we will try agin.";
+                await Task.Run(() => { Thread.Sleep(3000); });
+                SendFile(FilePath);
+            }
+        }
+
+        public async void SendFileBytes(byte[] SentData)
+        {
+            SendingCount++;
+            try
+            {
+                if (SendingCount <= 3)
+                {
+                    RecivedBytes = 0;
+                    if (Client != null && Client.Connected)
+                    {
+                        FileStatus.TextColor = Color.Default;
+                        FileStatus.Text = "Sending photo ..";
+                        SendingProgress.IsVisible = true;
+                        await SendingProgress.ProgressTo(0, 100, Easing.Linear);
+                        while (SentData.Length != RecivedBytes && SentData.Length > RecivedBytes)
+                        {
+                            var SendingTime = DateTime.Now;
+                            Client.Client.Send(new byte[] { 100, byte.Parse(RecivedBytes == 0 ? "100" : "101") }.Concat(SentData.Skip(RecivedBytes).Take(450000)).ToArray());
+                            while (!FileAck)
+                            {
+                                await Task.Run(() => { Thread.Sleep(5); });
+                                if (DateTime.Now.Subtract(SendingTime).TotalSeconds > 8)
+                                {
+                                    SendFileBytes(SentData);
+                                    return;
+                                }
+                            }
+                            FileAck = false;
+                            FileStatus.Text = $"{RecivedBytes.ToString()} bytes sent  From {SentData.Length.ToString()} bytes";
+                            await SendingProgress.ProgressTo((double)RecivedBytes / (double)SentData.Length, 100, Easing.CubicIn);
+                        }
+                        Client.Client.Send(new byte[] { 100, 102 });
+                    }
+                    else
+                    {
+                        FileStatus.TextColor = Color.Default;
+                        FileStatus.Text = "Network error duing sending photo, we will try agin.";
+                        SendingProgress.IsVisible = true;
+                        await SendingProgress.ProgressTo(0, 100, Easing.Linear);
+                        await Task.Run(() => { Thread.Sleep(3000); });
+                        SendFileBytes(SentData);
+                    }
+                }
+                else
+                {
+                    EndConnection(true);
+                    SendingCount = 0;
+                    FileStatus.Text = "Sending photo falid, please check network connection and try again.";
+                    FileStatus.TextColor = Color.Red;
+                    SendingProgress.IsVisible = false;
+                }
+            }
+            catch
+            {
+                
+                FileStatus.TextColor = Color.Default;
+                FileStatus.Text = "Network error duing sending photo, we will try agin.";
+                await Task.Run(() => { Thread.Sleep(3000); });
+                SendFileBytes(SentData);
+            }
+        }
+
+        private string SaveFileAndGetPath(string FilePath, string FileName,byte[] FileBytes)
+        {
+            string NewFilePath = Path.Combine(Path.GetDirectoryName(FilePath), FileName);
+            BytingServices.ByteArrayToFile(NewFilePath, FileBytes);
+            return NewFilePath;
+        }
+
+        public bool IsConnected()
+        {
+            if (Client  != null && Client.Connected)
+                return true;
+            return false;
+        }
+ 
+        async void CheckIfConnectionIsDone()
+        {
+            while (true)
+            {
+                try
+                {
+                    Client = myList.AcceptTcpClient();
+                    while (!Client.Connected)
+                    {
+                        if (UserWantToClose)
+                            return;
+                        Thread.Sleep(3000);
+                    }
+                    if (UserWantToClose)
+                        break;
+                    epRemote = Client.Client.RemoteEndPoint;
+                    byte[] buffer = new byte[BufferSize];
+                    Client.Client.BeginReceiveFrom(buffer, 0, buffer.Length,
+                                    SocketFlags.None, ref epRemote,
+                                    new AsyncCallback(MessageCallBack), buffer);
+                    LastPaketDate = DateTime.Now;
+                    Brodcasting = false;
+                    Device.BeginInvokeOnMainThread(() =>
+                    {
+                        ConnectionState.Text = $"✓ Connected";
+                        ConnectionState.TextColor = Color.Green;
+                        CameraBtn.IsEnabled = true;
+                    });
+                    try
+                    {
+                        cts = new CancellationTokenSource();
+                        Task task = new Task(() => MonitorConnection(cts.Token));
+                        task.Start();
+                        await task;
+                    }
+                    catch (OperationCanceledException)
+                    {
+                        continue;
+                    }
+                    finally
+                    {
+                        cts = null;
+                    }
+                }
+                catch
+                {
+                }
+            }
+        }
+
+        void MessageCallBack(IAsyncResult aResult)
+        {
+            if (UserWantToClose)
+                return;
+            try
+            {
+                if (Client == null || Client.Connected == false)
+                    return;
+                byte[] ReceivedData = new byte[BufferSize];
+                Client.Client.BeginReceiveFrom(ReceivedData, 0, ReceivedData.Length,
+                            SocketFlags.None, ref epRemote,
+                            new AsyncCallback(MessageCallBack), ReceivedData);
+                var receive_byte_array = (byte[])aResult.AsyncState;
+                byte[] RealData = TrimBytes(receive_byte_array);
+                if (RealData == null)
+                    return;
+                LastPaketDate = DateTime.Now;
+                switch (RealData[0])
+                {
+                    case 10:
+                        //Connected                      
+                        break;
+                    case 101:
+                        Device.BeginInvokeOnMainThread(() =>
+                        {
+                            FileStatus.Text = $"✓ Photo sent successfully";
+                            SendingProgress.IsVisible = false;
+                            FileStatus.TextColor = Color.Green;
+                            CameraBtn.IsEnabled = true;
+                        });
+                        break;
+                    case 200:
+                        RealData = BytingServices.RemoveAt(RealData, 0);
+                        var list = RealData.ToList();
+                        while (list.Count != 4)
+                            list.Add(0);
+                        RecivedBytes = BitConverter.ToInt32(list.ToArray(), 0);
+                        FileAck = true;
+                        break;
+                }
+            }
+            catch (Exception)
+            {
+                if (UserWantToClose)
+                    return;
+                if (IPAddressServices.GetLocalIpAddress().ToString() == "127.0.0.1")
+                {
+                    if (IsListening == true)
+                        EndConnection(false);
+                    else
+                        EndConnection(true,false);
+                }
+                else
+                {
+                    if (IsListening == true)
+                        EndConnection(true);
+                    else
+                        EndConnection(false,true);
+                }
+            }
+        }
+
+        void MonitorConnection(CancellationToken token)
+        {
+            try
+            {
+                do
+                {
+                    token.ThrowIfCancellationRequested();
+                    Thread.Sleep(4000);
+                    if (Client == null || Client.Connected == false)
+                    {
+                        EndConnection(true);
+                        return;
+                    }
+                    if (UserWantToClose)
+                    {
+                        if (IsListening == true)
+                            EndConnection(false);
+                        else
+                            EndConnection(false, false);
+                        return;
+                    }
+                    byte[] Data = new byte[] { 10 };
+                    SendData(Data);
+                }
+                while (!(DateTime.Now.Subtract(LastPaketDate).TotalSeconds > 9));
+                if (UserWantToClose)
+                    return;
+                if (IPAddressServices.GetLocalIpAddress().ToString() == "127.0.0.1")
+                {
+                    if (IsListening == true)
+                        EndConnection(false);
+                    else
+                        EndConnection(true, false);
+                }
+                else
+                {
+                    if (IsListening == true)
+                        EndConnection(true);
+                    else
+                        EndConnection(false, true);
+                }
+            }
+            catch (Exception)
+            {
+
+            }
+        }
+
+        public void EndConnection(bool ShowNoNetworkMessage,bool StartHandShaking)
+        {
+            if (Client != null)
+            {
+                Client.Close();
+                Client = null;
+            }
+            if (myList != null)
+            {
+                myList.Stop();
+                myList = null;
+            }
+            Brodcasting = false;
+            Device.BeginInvokeOnMainThread(() =>
+            {
+                ConnectionState.Text = "Waiting for connection..";
+                ConnectionState.TextColor = Color.Default;
+            });
+            if(ShowNoNetworkMessage == false && StartHandShaking == false)
+                UserWantToClose = true;
+        }
+
+        public void EndConnection(bool StartListening)
+        {
+            Device.BeginInvokeOnMainThread(() =>
+            {
+                ConnectionState.Text = "Connection lost" + (StartListening ? ", waiting new connection.." : "");
+                ConnectionState.TextColor = Color.Red;
+            });
+            if (Client == null)
+                return;
+            if (StartListening)
+                ListenToRemoteBrodcasting();
+        }
+
+        private CancellationTokenSource cts;
+
+        public async void ListenToRemoteBrodcasting()
+        {
+            try
+            {
+                IsListening = true;
+                StopListening = false;
+                Device.BeginInvokeOnMainThread(() =>
+                {
+                    ConnectionState.Text = $"Waiting for connection..";
+                    ConnectionState.TextColor = Color.Default;
+                });
+                if (UdpListener == null)
+                    UdpListener = new UdpClient(BrodcastingPortNumber);
+                IPEndPoint groupEP = new IPEndPoint(IPAddressServices.GetBroadcastAddress(IPAddressServices.GetLocalIpAddress()), BrodcastingPortNumber);
+                do
+                {
+                    UdpListener.Receive(ref groupEP);
+                }
+                while (groupEP.Address.ToString() == IPAddressServices.GetLocalIpAddress().ToString());
+                if (UserWantToClose)
+                    return;
+                Device.BeginInvokeOnMainThread(() =>
+                {
+                    ConnectionState.Text = $"Start Connection";
+                    ConnectionState.TextColor = Color.Blue;
+                });
+                TcpClient TcpClient = new TcpClient() { SendBufferSize = BufferSize, ReceiveTimeout = 10 * 60 * 1000, SendTimeout = 10 * 60 * 1000 };
+                IPEndPoint TcpserverEP = new IPEndPoint(groupEP.Address, ConnectionPortNumber);
+                TcpClient.Connect(TcpserverEP);
+                Client = TcpClient;
+                epRemote = Client.Client.RemoteEndPoint;
+                byte[] buffer = new byte[BufferSize];
+                Client.Client.BeginReceiveFrom(buffer, 0, buffer.Length,
+                                SocketFlags.None, ref epRemote,
+                                new AsyncCallback(MessageCallBack), buffer);
+                LastPaketDate = DateTime.Now;
+                Device.BeginInvokeOnMainThread(() =>
+                {
+                    ConnectionState.Text = $"✓ Connected";
+                    ConnectionState.TextColor = Color.Green;
+                    CameraBtn.IsEnabled = true;
+                });
+                UdpListener.Close();
+                UdpListener = null;
+                // Start Monitoring
+                try
+                {
+                    cts = new CancellationTokenSource();
+                    Task task = new Task(() => MonitorConnection(cts.Token));
+                    task.Start();
+                    await task;
+                }
+                catch (OperationCanceledException)
+                {
+                    return;
+                }
+                finally
+                {
+                    cts = null;
+                }
+                return;
+            }
+            catch (Exception)
+            {
+            }
+        }
+
+        byte[] TrimBytes(byte[] array)
+        {
+            var lastIndex = Array.FindLastIndex(array, b => b != 0);
+            Array.Resize(ref array, lastIndex + 1);
+            return array;
+        }
+
+    }
+}

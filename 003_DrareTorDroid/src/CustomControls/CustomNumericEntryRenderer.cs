@@ -1,0 +1,22 @@
+using System;
+using Android.Content;
+using Xamarin.Forms.Platform.Android;
+using Xamarin.Forms;
+using Android.Text.Method;
+namespace DrareTor.Droid.CustomControls
+{
+    [Obsolete]
+    public class CustomNumericEntryRenderer : EntryRenderer
+    {
+        protected override void OnElementChanged(ElementChangedEventArgs<Entry> e)
+        {
+            base.OnElementChanged(e);
+
+            if (Control == null)
+                return;
+
+            // Typing is limited to the digits and '.'; a minus sign or a comma cannot be entered.
+            Control.KeyListener = DigitsKeyListener.GetInstance("1234567890.");
+        }
+    }
+}

@@ -1,0 +1,22 @@
+using DrareTor.Services;
+using System.Net;
+using System.Net.Sockets;
+
+namespace DrareTor.Droid.Services
+{
+    public class AndroidIPAddress : DeviceIPAddress
+    {
+        /// <summary>
+        /// Returns the first IPv4 address found for this host and skips IPv6. Falls back to
+        /// loopback when there is none.
+        /// </summary>
+        public IPAddress GetIPAddress()
+        {
+            IPAddress[] allHostAdresses = Dns.GetHostAddresses(Dns.GetHostName());
+            foreach (IPAddress address in allHostAdresses)
+                if (address.AddressFamily == AddressFamily.InterNetwork)
+                    return address;
+            return IPAddress.Parse("127.0.0.1");
+        }
+    }
+}

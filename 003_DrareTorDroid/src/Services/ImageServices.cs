@@ -1,0 +1,170 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Android.Graphics;
+using DrareTor.Services;
+namespace DrareTor.Droid.Services
+{
+    /// <summary>
+    /// Resizes photos to JPEG and keeps the aspect ratio. Only the longer side is fitted to the
+    /// requested size, so the other size argument has no effect.
+    /// </summary>
+    public class ImageServices : PhotoResizer
+    {
+        public ImageServices()
+        {
+
+        }
+        public byte[] ResizeImage(Stream ImageStream, float width, float height, int quality)
+        {
+            byte[] Imagedata = BytingServices.StreamToBytes(ImageStream);
+            Bitmap originalImage = BitmapFactory.DecodeByteArray(Imagedata, 0, Imagedata.Length);
+            float imageWidth = originalImage.Width;
+            float imageHeight = originalImage.Height;
+
+            float Scalefacotor = 0;
+            // Landscape scales by width; portrait and square scale by height. Example: 4000x3000
+            // with width 800 gives factor 0.2, so 800x600.
+            if (imageWidth > imageHeight)
+            {
+                Scalefacotor = width / imageWidth;
+            }
+            else
+            {
+                Scalefacotor = height / imageHeight;
+            }
+
+            float newHeight = imageHeight * Scalefacotor;
+            float newWidth = imageWidth * Scalefacotor;
+            // The new sizes are cut down to whole pixels. Passing false turns off bilinear
+            // filtering when scaling.
+            Bitmap resizedImage = Bitmap.CreateScaledBitmap(originalImage, (int)newWidth, (int)newHeight, false);
+            using (MemoryStream MS = new MemoryStream())
+            {
+                // Quality runs from 0 to 100; higher keeps more detail and gives larger output.
+                resizedImage.Compress(Bitmap.CompressFormat.Jpeg, quality, MS);
+                return MS.ToArray();
+            }
+
+
+        }
+        /// <summary>
+        /// Writes the result next to the source file, named "Min" plus its file name. Any earlier
+        /// file with that name is replaced, and the new path is returned.
+        /// </summary>
+        public string ResizeImage(string FilePath, float width, float height, int quality)
+        {
+
+            byte[] Imagedata;
+            var imageFile = new FileStream(FilePath, FileMode.Open, FileAccess.Read);
+            Imagedata = BytingServices.StreamToBytes(imageFile);
+
+            Bitmap originalImage = BitmapFactory.DecodeByteArray(Imagedata, 0, Imagedata.Length);
+            float imageWidth = originalImage.Width;
+            float imageHeight = originalImage.Height;
+
+            float Scalefacotor = 0;
+            if (imageWidth > imageHeight)
+            {
+                Scalefacotor = width / imageWidth;
+            }
+            else
+            {
+                Scalefacotor = height / imageHeight;
+            }
+
+            float newHeight = imageHeight * Scalefacotor;
+            float newWidth = imageWidth * Scalefacotor;
+            Bitmap resizedImage = Bitmap.CreateScaledBitmap(originalImage, (int)newWidth, (int)newHeight, false);
+            var DirectoryPath = Path.GetDirectoryName(FilePath);
+            var ImageFileName = Path.GetFileName(FilePath);
+            string NewFilePath = Path.Combine(DirectoryPath, @"Min" + ImageFileName);
+            using (MemoryStream MS = new MemoryStream())
+            {
+                resizedImage.Compress(Bitmap.CompressFormat.Jpeg, quality, MS);
+                // Rewinds the stream after compressing; otherwise CopyTo would start at the end
+                // and copy nothing.
+                MS.Position = 0;
+                using (FileStream fs = new FileStream(NewFilePath, FileMode.Create, FileAccess.Write)) {
+                    MS.CopyTo(fs);
+                    
+                    return NewFilePath;
+                }
+              
+            }
+
+        }
+        /// <summary>
+        /// Shrinks the longer side by 10 pixels and returns the JPEG bytes. Nothing is written to
+        /// disk.
+        /// </summary>
+        public byte[] ResizeImage(string FilePath, int quality)
+        {
+            byte[] Imagedata;
+            var imageFile = new FileStream(FilePath, FileMode.Open, FileAccess.Read);
+            Imagedata = BytingServices.StreamToBytes(imageFile);
+
+            Bitmap originalImage = BitmapFactory.DecodeByteArray(Imagedata, 0, Imagedata.Length);
+            // Example: 1000x800 gives factor 990/1000, so the result is 990x792.
+            float width = originalImage.Width - 10;
+            float height = originalImage.Height - 10;
+            float imageWidth = originalImage.Width;
+            float imageHeight = originalImage.Height;
+
+            float Scalefacotor = 0;
+            if (imageWidth > imageHeight)
+            {
+                Scalefacotor = width / imageWidth;
+            }
+            else
+            {
+                Scalefacotor = height / imageHeight;
+            }
+
+            float newHeight = imageHeight * Scalefacotor;
+            float newWidth = imageWidth * Scalefacotor;
+            Bitmap resizedImage = Bitmap.CreateScaledBitmap(originalImage, (int)newWidth, (int)newHeight, false);
+            var DirectoryPath = Path.GetDirectoryName(FilePath);
+            var ImageFileName = Path.GetFileName(FilePath);
+            string NewFilePath = Path.Combine(DirectoryPath, @"Min" + ImageFileName);
+            using (MemoryStream MS = new MemoryStream())
+            {
+                resizedImage.Compress(Bitmap.CompressFormat.Jpeg, quality, MS);
+                return MS.ToArray();
+            }
+
+        }
+        /// <summary>
+        /// The caller owns the returned stream and must dispose it. It is already rewound to
+        /// position 0.
+        /// </summary>
+        public System.IO.Stream ResizeImageAsMemoryStream(System.IO.Stream ImageStream, float width, float height, int quality)
+        {
+            byte[] Imagedata = BytingServices.StreamToBytes(ImageStream);
+            Bitmap originalImage = BitmapFactory.DecodeByteArray(Imagedata, 0, Imagedata.Length);
+            float imageWidth = originalImage.Width;
+            float imageHeight = originalImage.Height;
+
+            float Scalefacotor = 0;
+            if (imageWidth > imageHeight)
+            {
+                Scalefacotor = width / imageWidth;
+            }
+            else
+            {
+                Scalefacotor = height / imageHeight;
+            }
+
+            float newHeight = imageHeight * Scalefacotor;
+            float newWidth = imageWidth * Scalefacotor;
+            Bitmap resizedImage = Bitmap.CreateScaledBitmap(originalImage, (int)newWidth, (int)newHeight, false);
+            MemoryStream MS = new MemoryStream();
+            resizedImage.Compress(Bitmap.CompressFormat.Jpeg, quality, MS);
+            MS.Position = 0;
+            return MS;
+
+
+        }
+    }
+}
