@@ -13,5 +13,7 @@ namespace DrareTor.Services
                 return false;
             }
         }
+
+        public static bool IsStringEmpty(this string Text, bool _ = false) => IsStringEmpty(Text);
     }
 }

@@ -194,7 +194,7 @@ namespace DrareTor.Services
         private string SaveFileAndGetPath(string FilePath, string FileName,byte[] FileBytes)
         {
             string NewFilePath = Path.Combine(Path.GetDirectoryName(FilePath), FileName);
-            BytingServices.ByteArrayToFile(NewFilePath, FileBytes);
+            E_ClinicCommonFiles.BytingServices.ByteArrayToFile(NewFilePath, FileBytes);
             return NewFilePath;
         }
 
@@ -287,7 +287,7 @@ namespace DrareTor.Services
                         });
                         break;
                     case 200:
-                        RealData = BytingServices.RemoveAt(RealData, 0);
+                        RealData = E_ClinicCommonFiles.BytingServices.RemoveAt(RealData, 0);
                         var list = RealData.ToList();
                         while (list.Count != 4)
                             list.Add(0);
