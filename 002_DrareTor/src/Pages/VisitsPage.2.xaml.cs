@@ -5,11 +5,10 @@ using System.Xml.Linq;
 using DrareTor.CustomControls;
 using DrareTor.Database;
 using DrareTor.Services;
-using DrareTor.ViewModels;
+using DrareTor.Models;
 using Microsoft.EntityFrameworkCore;
 using Plugin.Media;
 using Plugin.Media.Abstractions;
-using XLabs;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Xamarin.Forms.Xaml.Internals;
@@ -248,7 +247,8 @@ namespace DrareTor.Pages
 
                                 // Child i of the definition is paired with row i of the group's
                                 // layout, so both must keep the same order. Inside a row, the
-                                // input is child 1 and the error label is child 2.
+                                // input is child 1, the value label child 2 and the error label
+                                // child 3.
                                 for (int i = 0; i < element.Elements().Count(); i++)
                                 {
                                     XElement element2 = element.Elements().ElementAt(i);
@@ -263,7 +263,7 @@ namespace DrareTor.Pages
                                         case 2:
                                             if (eletype <= 1)
                                             {
-                                                label = (((((CustomFieldsStack.Children[index] as Frame).Children[0] as StackLayout).Children[1] as StackLayout).Children[i] as StackLayout).Children[2] as Label);
+                                                label = (((((CustomFieldsStack.Children[index] as Frame).Children[0] as StackLayout).Children[1] as StackLayout).Children[i] as StackLayout).Children[3] as Label);
                                                 label.IsVisible = false;
                                             }
 
@@ -406,6 +406,16 @@ namespace DrareTor.Pages
             }
         }
         
+        /// <summary>
+        /// A tap on the attachment opens its file, whose full path is its BindingContext.
+        /// </summary>
+        private void AddClickToAttachment(View item)
+        {
+            var tapGestureRecognizer = new TapGestureRecognizer();
+            tapGestureRecognizer.Tapped += (s, e) => DependencyService.Get<ISaveAndLoad>().OpenFile((s as View).BindingContext.ToString());
+            item.GestureRecognizers.Add(tapGestureRecognizer);
+        }
+
         protected override bool OnBackButtonPressed()
         {
             // While SaveAll is visible the visit has not been saved. Photos taken for it are files

@@ -1,4 +1,3 @@
-using E_ClinicCommonFiles.Models_Classes;
 using DrareTor.CustomControls;
 using DrareTor.Database;
 using Plugin.Media;
@@ -273,7 +272,7 @@ namespace DrareTor.Pages
                     var VisitsAttachments = Context.Visitors.Where(x => x.Id == this.VisitId).Select(x => x.VisitsAttachments).First();
                     foreach (var oneFile in VisitsAttachments)
                     {
-                        var FileToDelete = Path.Combine(Context.GetSavingPath(), oneFile.FileName);
+                        var FileToDelete = Path.Combine(Context.GetSavingPath(), PatientId.ToString(), oneFile.FileName);
                         if (File.Exists(FileToDelete)) File.Delete(FileToDelete);
                     }
 

@@ -1,4 +1,3 @@
-using E_ClinicCommonFiles.Models;
 using DrareTor.Database;
 using DrareTor.Services;
 using Microsoft.EntityFrameworkCore;

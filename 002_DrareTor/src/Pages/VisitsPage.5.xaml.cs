@@ -1,4 +1,3 @@
-using EClinicForCompmonFiles;
 using DrareTor.Database;
 using DrareTor.Models;
 using DrareTor.Services;
@@ -349,7 +348,7 @@ namespace DrareTor.Pages
                 DiagnosisLK.Text = DiagnosisTB.Text;
                 using (DoctorDatabaseContext _db = new DoctorDatabaseContext())
                 {
-                    var visit = new Visitors { Id = PatientId, Diagnosis = DiagnosisTB.Text };
+                    var visit = new Visitors { Id = VisitId, Diagnosis = DiagnosisTB.Text };
                     _db.Visitors.Attach(visit);
                     _db.Entry(visit).Property(x => x.Diagnosis).IsModified = true;
                     _db.SaveChanges();

@@ -124,8 +124,9 @@ namespace DrareTor.Pages
         private void TreatmentTB_TextChanged(object sender, EventArgs e)
         {
             var LastString = string.Empty;
-            // With no newline the whole text is the current line.
-            if (TreatmentTB.Text.IndexOf("\n") == -1)
+            // With no newline the whole text is the current line. The text is null when the
+            // editor is reopened on an unset treatment.
+            if ((TreatmentTB.Text ?? "").IndexOf("\n") == -1)
             {
                 LastString = TreatmentTB.Text;
                 AutoCompleteForDrugStack.Margin = new Thickness(0, -70, 0, 0);

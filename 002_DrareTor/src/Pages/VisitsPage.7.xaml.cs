@@ -1,11 +1,12 @@
 using E_ClinicCommonFiles;
-using E_ClinicCommonFiles.Data_Objects;
-using E_ClinicCommonFiles.Tables;
 using DrareTor.CustomControls;
+using DrareTor.Database;
 using DrareTor.Services;
+using Microsoft.EntityFrameworkCore;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Xml.Linq;
 using Xamarin.Forms;
 
 namespace DrareTor.Pages
@@ -95,6 +96,15 @@ namespace DrareTor.Pages
                 };
                 btsaveit.Clicked += (s1, s2) =>
                 {
+                    // A number that does not parse shows the error label under the row and keeps
+                    // the editor open, as the grouped save does.
+                    if (FieldType <= 1)
+                    {
+                        Label Warning = (frame.Children[0] as StackLayout).Children[1] as Label;
+                        Warning.IsVisible = !entry.Text.IsStringEmpty() && (FieldType == 0 ? !int.TryParse(entry.Text, out _) : !double.TryParse(entry.Text, out _));
+                        if (Warning.IsVisible)
+                            return;
+                    }
                     switch (FieldType)
                     {
                         case 0:
@@ -108,9 +118,21 @@ namespace DrareTor.Pages
                             LK.Text = editor.Text;
                             break;
                         case 4:
-                            // Throws if nothing is selected, since SelectedItem is null.
-                            LK.Text = picker.SelectedItem.ToString();
+                            // Nothing selected leaves the field unset.
+                            LK.Text = picker.SelectedItem?.ToString() ?? NotSpecified;
                             break;
+                    }
+                    // The value is the text of the field's own element in the visit's custom
+                    // fields; an emptied field loses its element.
+                    using (DoctorDatabaseContext DC = new DoctorDatabaseContext())
+                    {
+                        string VisitorFields = DC.Visitors.Where(x => x.Id == VisitId).First().CutomFields;
+                        XElement Visitor = XElement.Parse(string.IsNullOrEmpty(VisitorFields) ? "<C></C>" : VisitorFields);
+                        string TableName = frame.BindingContext.ToString().Remove(frame.BindingContext.ToString().Length - 5);
+                        Visitor.Element(TableName)?.Remove();
+                        if (!LK.Text.IsStringEmpty() && LK.Text != NotSpecified)
+                            Visitor.Add(new XElement(TableName, LK.Text));
+                        DC.Database.ExecuteSqlCommand("UPDATE Visitors set CutomFields = {0} where Id = {1}", Visitor.ToString(), VisitId);
                     }
                     s.IsVisible = false;
                     LK.IsVisible = true;
@@ -147,9 +169,8 @@ namespace DrareTor.Pages
                         case 2:
                             (TB as Entry).Text = LK.Text == NotSpecified ? "" : LK.Text;
                             break;
-                        // In the grouped case type 3 is handled as a picker, while the save
-                        // handler reads pickers under type 4; the two switches must agree for a
-                        // field to round-trip.
+                        // In the grouped case type 3 is handled as a picker, and Save reads
+                        // pickers under type 3 too.
                         case 3:
                             (TB as Picker).SelectedItem = LK.Text == NotSpecified ? "" : LK.Text;
                             break;
@@ -174,28 +195,10 @@ namespace DrareTor.Pages
                     TBs.ForEach(x => x.IsVisible = false);
                     ZalritoTools.RefreshPage(this);
                 };
+                // Save (VisitsPage.9) writes the group to the visit and removes this button row.
                 btsaveit.Clicked += (s1, s2) =>
                 {
-                    // Zip pairs each label with the input read from the same row, relying on both
-                    // lists being filled in the same order.
-                    foreach (var item in LKs.Zip(TBs, (a, b) => new { LK = a, TB = b }))
-                    {
-                        int FieldType = int.Parse(item.TB.BindingContext.ToString());
-                        switch (FieldType)
-                        {
-                            case 0:
-                            case 1:
-                            case 2:
-                                item.LK.Text = (item.TB as Entry).Text;
-                                break;
-                            case 4:
-                                item.LK.Text = (item.TB as Picker).SelectedItem.ToString();
-                                break;
-                        }
-                    }
-                    s.IsVisible = false;
-                    LKs.ForEach(x => x.IsVisible = true);
-                    TBs.ForEach(x => x.IsVisible = false);
+                    Save(frame, LKs, TBs, s);
                     ZalritoTools.RefreshPage(this);
                 };
             }

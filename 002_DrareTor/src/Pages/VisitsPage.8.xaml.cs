@@ -1,7 +1,3 @@
-using E_ClinicCommonFiles.LanroriaHTTPRequest;
-using E_ClinicCommonFiles.LanroriaPublicAccessClasses;
-using DrareTor.Addintionals;
-using DrareTor.BusinessLayer;
 using DrareTor.CustomControls;
 using DrareTor.Database;
 using DrareTor.Services;
@@ -14,7 +10,6 @@ using System.Timers;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using static E_ClinicCommonFiles.LanroriaPublicAccessClasses.PublicProperites;
 using Grid = Xamarin.Forms.Grid;
 using Label = Xamarin.Forms.Label;
 

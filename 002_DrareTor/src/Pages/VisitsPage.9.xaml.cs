@@ -14,7 +14,7 @@ using Xamarin.Forms.Xaml;
 namespace DrareTor.Pages {
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class VisitsPage : ContentPage {
-        void Save(object senderSaveBtn, EventArgs eSaveBtn) {
+        void Save(Frame frame, List<Label> LKs, List<View> TBs, StackLayout Stack) {
             using (DoctorDatabaseContext DC = new DoctorDatabaseContext()) {
                 string VisitorFields = DC.Visitors.Where(x => x.Id == VisitId).First().CutomFields;
                 if (string.IsNullOrEmpty(VisitorFields)) {
@@ -75,7 +75,9 @@ namespace DrareTor.Pages {
                                 break;
                             }
                         case 3: {
-                                value = LKs[i].Text = ((TBs[i] as Picker).SelectedItem).ToString();
+                                // Nothing selected leaves the sub-field unset.
+                                value = ((TBs[i] as Picker).SelectedItem)?.ToString();
+                                LKs[i].Text = value ?? NotSpecified;
                                 break;
                             }
                     }

@@ -3,6 +3,7 @@ using DrareTor.Models;
 using DrareTor.Services;
 using Microsoft.EntityFrameworkCore;
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Xml.Linq;
@@ -12,6 +13,14 @@ namespace DrareTor.Pages
 {
     public partial class VisitsPage : ContentPage
     {
+        const string NotSpecified = "Not specified";
+        long PatientId { get; set; }
+        // 0 while no stored visit is shown.
+        long VisitId { get; set; }
+        // Index-aligned with VisitsCB.Items.
+        List<long> AllVisitsIds;
+        readonly Color ApplicationColor;
+
         /// <summary>
         /// Display mode equals one of these values Add, PreviousInfo, Details
         /// </summary>
@@ -171,6 +180,79 @@ namespace DrareTor.Pages
                 // picker index is also an index into AllVisitsIds.
                 long ViId = AllVisitsIds[(sender as Picker).SelectedIndex];
                 ShowVisit(context.Visitors.Where(x => x.Id == ViId).Include(x => x.VisitsAttachments).First());
+            }
+        }
+
+        /// <summary>
+        /// Shows one stored visit in the read-only labels with its attachments and switches the
+        /// page to display mode. It expects VisitsAttachments to be loaded.
+        /// </summary>
+        private void ShowVisit(Visitors visit)
+        {
+            VisitId = visit.Id;
+            CCLK.Text = StringServices.IsStringEmpty(visit.ChiefComplaint) ? NotSpecified : visit.ChiefComplaint;
+            HPILK.Text = StringServices.IsStringEmpty(visit.HPI) ? NotSpecified : visit.HPI;
+            OSystemsLK.Text = StringServices.IsStringEmpty(visit.OtherSystemsReview) ? NotSpecified : visit.OtherSystemsReview;
+            SYSLK.Text = (!visit.SYS.HasValue) ? NotSpecified : visit.SYS.ToString();
+            DIALK.Text = (!visit.DIA.HasValue) ? NotSpecified : visit.DIA.ToString();
+            SYSUnit.IsVisible = visit.SYS.HasValue;
+            DIAUnit.IsVisible = visit.DIA.HasValue;
+            PulseRateLK.Text = (!visit.PulseRate.HasValue) ? NotSpecified : visit.PulseRate.ToString();
+            TemperatureLK.Text = (!visit.BodyTemperature.HasValue) ? NotSpecified : visit.BodyTemperature.ToString();
+            RespiratoryRateLK.Text = (!visit.RespiratoryRate.HasValue) ? NotSpecified : visit.RespiratoryRate.ToString();
+            // The stored hydration status is the picker index as text.
+            HydrationLK.Text = visit.HydrationStatus == null ? NotSpecified : HydrationCB.Items[int.Parse(visit.HydrationStatus)];
+            Spo2LK.Text = (!visit.Spo2.HasValue) ? NotSpecified : visit.Spo2.ToString();
+            WeightLK.Text = (!visit.Weight.HasValue) ? NotSpecified : visit.Weight.ToString();
+            HeightLK.Text = (!visit.Height.HasValue) ? NotSpecified : visit.Height.ToString();
+            BMILK.Text = (!visit.BMI.HasValue) ? NotSpecified : visit.BMI.ToString();
+            RequiredCheckLK.Text = StringServices.IsStringEmpty(visit.RequiredCheck) ? NotSpecified : visit.RequiredCheck;
+            ImagingTestsLK.Text = StringServices.IsStringEmpty(visit.ImagingTests) ? NotSpecified : visit.ImagingTests;
+            ResultOfRequiredCheckLK.Text = StringServices.IsStringEmpty(visit.ResultOfRequiredCheck) ? NotSpecified : visit.ResultOfRequiredCheck;
+            DiagnosisLK.Text = StringServices.IsStringEmpty(visit.Diagnosis) ? NotSpecified : visit.Diagnosis;
+            TreatmentLK.Text = StringServices.IsStringEmpty(visit.Treatment) ? NotSpecified : visit.Treatment;
+            VisitDateLK.Text = visit.DateOfVisiting.Date.ToString(ApplicatoinProperties.DateFormat() + " dddd");
+            VisitFreeLK.Text = (!visit.IsVisitFree.HasValue) ? NotSpecified : visit.IsVisitFree.Value ? "Yes" : "No";
+            VisitReviewLK.Text = (!visit.IsVisitReview.HasValue) ? NotSpecified : visit.IsVisitReview.Value ? "Yes" : "No";
+            ReferredFromLK.Text = visit.ReferredFrom == null ? NotSpecified : visit.ReferredFrom == "$$$" ? ReferredFromCB.Items[1] : visit.ReferredFrom;
+            CostLK.Text = (!visit.Cost.HasValue) ? NotSpecified : visit.Cost.ToString();
+            NotesLK.Text = StringServices.IsStringEmpty(visit.Notes) ? NotSpecified : visit.Notes;
+
+            // Photos are kept in the patient's folder under the saving path; a missing file is
+            // skipped.
+            ImgsGrid2.Children.Clear();
+            string patientFolderPath;
+            using (var context = new DoctorDatabaseContext())
+            {
+                patientFolderPath = System.IO.Path.Combine(context.GetSavingPath(), visit.PatientId.ToString());
+            }
+            foreach (var item in visit.VisitsAttachments)
+            {
+                string fullpath = System.IO.Path.Combine(patientFolderPath, item.FileName);
+                if (!System.IO.File.Exists(fullpath))
+                    continue;
+                Image img = new Image() { WidthRequest = 80, HeightRequest = 80, Source = fullpath, ClassId = item.Id.ToString(), BindingContext = fullpath };
+                var loc = GetNextLocation();
+                ImgsGrid2.Children.Add(img, loc.Column, loc.Row);
+                AddClickToAttachment(img);
+            }
+
+            // The shared styles switch the labels and pickers to display mode; the other editors
+            // are hidden one by one.
+            Resources["InfoLabelsHidden"] = Resources["InfoLabelsShown"];
+            Resources["PickersShown"] = Resources["PickersHidden"];
+            this.CCTB.IsVisible = this.HPITB.IsVisible = this.OSystemsTB.IsVisible = this.SYSTB.IsVisible = this.DIATB.IsVisible =
+            this.PulseRateTB.IsVisible = this.TemperatureTB.IsVisible = this.RespiratoryRateTB.IsVisible = this.Spo2TB.IsVisible =
+            this.WeightTB.IsVisible = this.HeightTB.IsVisible = this.BMITB.IsVisible = this.RequiredCheckTB.IsVisible =
+            this.ImagingTestsTB.IsVisible = this.ResultOfRequiredCheckTB.IsVisible = this.DiagnosisTB.IsVisible = this.TreatmentTB.IsVisible =
+            this.VisitDateDP.IsVisible = this.VisitFreeCB.IsVisible = this.VisitReviewCB.IsVisible = this.ReferredFromTB.IsVisible =
+            this.CostTB.IsVisible = this.NotesTB.IsVisible = this.SaveAll.IsVisible = false;
+
+            // Custom fields on the page are built again, so they show this visit's values.
+            foreach (XElement field in ToolbarItems.Select(x => x.BindingContext).OfType<XElement>().ToList())
+            {
+                if (RemoveOneCustomFieldIfExsit(field))
+                    AddOneCustomFieldInMainTable(field);
             }
         }
         private void LabelInfo_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
