@@ -1,6 +1,7 @@
-// Stand-in for Mono.Android's app, content and OS types (no Android here): contexts and
-// activities, Bundle, Intent, the device's storage folder, MIME types, AndroidX's FileProvider
-// and Java.IO.File. Intents the app starts are recorded and printed. Build.cs has the device facts.
+// Stand-in for Mono.Android's app, content and OS types (no Android here): contexts, Bundle,
+// Intent, the device's storage folder, MIME types, AndroidX's FileProvider and Java.IO.File.
+// Intents the app starts are recorded and printed. Activities.cs has the activities, Build.cs the
+// device facts, Widgets.cs the views the renderers style.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -54,10 +55,6 @@ namespace Android.Content
 
 namespace Android.App
 {
-    public class Activity : Android.Content.Context
-    {
-    }
-
     public class Application : Android.Content.Context
     {
         /// <summary>The application's context.</summary>

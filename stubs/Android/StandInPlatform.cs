@@ -12,7 +12,7 @@ using Xamarin.Forms.Internals;
 
 namespace Xamarin.Forms.Platform.Android
 {
-    public static class StandInPlatform
+    public static partial class StandInPlatform
     {
         /// <summary>The app's data folder: DRARETOR_DATA, else ~/.draretor. Tests set their own.</summary>
         public static string DataFolder { get; set; } = Environment.GetEnvironmentVariable("DRARETOR_DATA")
