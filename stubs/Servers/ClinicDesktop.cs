@@ -26,6 +26,7 @@ namespace StandIn.Servers
         readonly int broadcastPort;
         TcpListener listener;
         UdpClient announcer;
+        readonly ConcurrentBag<TcpClient> clients = new ConcurrentBag<TcpClient>();
         volatile bool stopped;
         int photoNumber;
 
@@ -61,6 +62,8 @@ namespace StandIn.Servers
             stopped = true;
             listener.Stop();
             announcer.Close();
+            foreach (TcpClient client in clients)
+                client.Close();
         }
 
         void Announce()
@@ -82,6 +85,7 @@ namespace StandIn.Servers
                 TcpClient client;
                 try { client = listener.AcceptTcpClient(); }
                 catch { return; }
+                clients.Add(client);
                 Console.WriteLine($"ClinicDesktop: phone connected from {client.Client.RemoteEndPoint}");
                 new Thread(() => Receive(client)) { IsBackground = true }.Start();
             }
@@ -143,7 +147,7 @@ namespace StandIn.Servers
                     int read = socket.Receive(buffer);
                     if (read == 0) break;
                     // Keep-alives come as receives of their own, also between the parts of a chunk.
-                    if (!afterHeaderByte && Array.TrueForAll(buffer.Take(read).ToArray(), b => b == 10))
+                    if (!afterHeaderByte && read < 8 && buffer.Take(read).All(b => b == 10))
                     {
                         KeepAlive();
                         continue;
