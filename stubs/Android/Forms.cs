@@ -1,6 +1,7 @@
 // Stand-in for Xamarin.Forms.Platform.Android's Forms.Init (no renderer here): it sets up the
 // platform services, the system styles and the Properties store (a file in the app's data
-// folder), and starts the stand-in screen (StandInPlatform) that shows pages and answers alerts.
+// folder), applies the device's host routing (HostRouting.cs), and starts the stand-in screen
+// (StandInPlatform) that shows pages and answers alerts.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -35,6 +36,7 @@ namespace Xamarin.Forms
             Device.PlatformServices = new StandInPlatformServices();
             DependencyService.Register<ISystemResourcesProvider, SystemResourcesProvider>();
             DependencyService.Register<IDeserializer, Deserializer>();
+            global::Android.StandIn.HostRouting.Apply();
             StandInPlatform.Start();
         }
     }
