@@ -193,6 +193,26 @@ namespace Tests
         }
 
         [Fact]
+        public void PhotosTakenBeforeAndAfterSavingBecomeTheVisitsAttachments()
+        {
+            Start();
+            Plugin.Media.CrossMedia.ImageFile = Path.Combine(folder, "camera.jpg");
+            File.WriteAllText(Plugin.Media.CrossMedia.ImageFile, "");
+            var page = Show(new VisitsPage(1, DisplayMode.Add));
+            Grid images = Get<Grid>(page, "ImgsGrid2");
+            var takePhoto = (Button)((StackLayout)images.Parent).Children[((StackLayout)images.Parent).Children.IndexOf(images) - 1];
+
+            takePhoto.SendClicked();
+            Get<Button>(page, "SaveAll").SendClicked();
+            takePhoto.SendClicked();
+
+            using (var db = new DoctorDatabaseContext())
+                Assert.Equal(new[] { "1.jpg", "2.jpg" }, db.VisitsAttachments.Where(x => x.VisitId == 1).OrderBy(x => x.Id).Select(x => x.FileName));
+            Assert.True(File.Exists(Path.Combine(folder, "1", "2.jpg")));
+            Assert.Equal(new[] { 0, 1 }, images.Children.Select(Grid.GetColumn));
+        }
+
+        [Fact]
         public async Task DeletingAVisitRemovesItsAttachmentRowsAndFiles()
         {
             var first = new Visitors { DateOfVisiting = DateTime.Today };
