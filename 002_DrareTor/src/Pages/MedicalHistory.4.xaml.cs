@@ -30,8 +30,8 @@ namespace DrareTor.Pages
 
             // We need to crate an entry box to edit.
             ContraceptiveTB.Text = ContraceptiveLK.Text != NotSpecified ? ContraceptiveLK.Text : null;
-            CommonTasks.ShowHideListOfControls(lstToShow: new System.Collections.Generic.List<View>() { ContraceptiveTB },
-                lstToHide: new System.Collections.Generic.List<View>() { ContraceptiveLK });
+            CommonTasks.ShowHideListOfControls(new System.Collections.Generic.List<View>() { ContraceptiveTB },
+                new System.Collections.Generic.List<View>() { ContraceptiveLK });
 
             // The buttons are created again on every edit and their handlers capture this layout,
             // so removing the layout from its parent also takes the handlers out of use.
@@ -53,8 +53,8 @@ namespace DrareTor.Pages
             cancelButton.Clicked += (senderSaveBtn, eSaveBtn) =>
             {
                 ParentView.Children.Remove(buttonLayout);
-                CommonTasks.ShowHideListOfControls(lstToShow: new System.Collections.Generic.List<View>() { ContraceptiveLK },
-                lstToHide: new System.Collections.Generic.List<View>() { ContraceptiveTB });
+                CommonTasks.ShowHideListOfControls(new System.Collections.Generic.List<View>() { ContraceptiveLK },
+                new System.Collections.Generic.List<View>() { ContraceptiveTB });
             };
 
             saveButton.Clicked += (senderSaveBtn, eSaveBtn) =>
@@ -79,8 +79,8 @@ namespace DrareTor.Pages
                     context.SaveChanges();
                 }
 
-                CommonTasks.ShowHideListOfControls(lstToShow: new System.Collections.Generic.List<View>() { ContraceptiveLK },
-                lstToHide: new System.Collections.Generic.List<View>() { ContraceptiveTB });
+                CommonTasks.ShowHideListOfControls(new System.Collections.Generic.List<View>() { ContraceptiveLK },
+                new System.Collections.Generic.List<View>() { ContraceptiveTB });
             };
         }
 
@@ -94,8 +94,8 @@ namespace DrareTor.Pages
 
             // We need to crate an entry box to edit.
             NotesTB.Text = NotesLK.Text != NotSpecified ? NotesLK.Text : null;
-            CommonTasks.ShowHideListOfControls(lstToShow: new System.Collections.Generic.List<View>() { NotesTB },
-                lstToHide: new System.Collections.Generic.List<View>() { NotesLK });
+            CommonTasks.ShowHideListOfControls(new System.Collections.Generic.List<View>() { NotesTB },
+                new System.Collections.Generic.List<View>() { NotesLK });
 
             var buttonLayout = CommonTasks.ContainerStackLayout();
             var saveButton = CommonTasks.SaveButtonView();
@@ -114,8 +114,8 @@ namespace DrareTor.Pages
             cancelButton.Clicked += (senderSaveBtn, eSaveBtn) =>
             {
                 ParentView.Children.Remove(buttonLayout);
-                CommonTasks.ShowHideListOfControls(lstToShow: new System.Collections.Generic.List<View>() { NotesLK },
-                lstToHide: new System.Collections.Generic.List<View>() { NotesTB });
+                CommonTasks.ShowHideListOfControls(new System.Collections.Generic.List<View>() { NotesLK },
+                new System.Collections.Generic.List<View>() { NotesTB });
             };
 
             saveButton.Clicked += (senderSaveBtn, eSaveBtn) =>
@@ -135,8 +135,8 @@ namespace DrareTor.Pages
                     context.SaveChanges();
                 }
 
-                CommonTasks.ShowHideListOfControls(lstToShow: new System.Collections.Generic.List<View>() { NotesLK },
-                lstToHide: new System.Collections.Generic.List<View>() { NotesTB });
+                CommonTasks.ShowHideListOfControls(new System.Collections.Generic.List<View>() { NotesLK },
+                new System.Collections.Generic.List<View>() { NotesTB });
             };
         }
     } 

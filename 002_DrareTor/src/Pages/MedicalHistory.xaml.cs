@@ -83,7 +83,7 @@ namespace DrareTor.Pages
             var layout = (picker.Parent.Parent as StackLayout).Children[1];
             layout.IsVisible = picker.SelectedIndex == 2;
         }
-        private void OtherChronicDiseases_CheckedChanged(object sender, XLabs.EventArgs<bool> e)
+        private void OtherChronicDiseases_CheckedChanged(object sender, CheckedChangedEventArgs e)
         {
             ChronicTB.IsVisible = e.Value;
         }
@@ -110,10 +110,10 @@ namespace DrareTor.Pages
                 FamilyHistory = (IsStringEmpty(FamilyHistoryTB.Text) ? null : FamilyHistoryTB.Text),
                 DrugsAllergy = (IsStringEmpty(DrugsAllergyTB.Text) ? null : DrugsAllergyTB.Text),
                 DrugsUsed = (IsStringEmpty(DrugsUsedTB.Text) ? null : DrugsUsedTB.Text),
-                BloodGroup = (short?)(BloodGroupCB.SelectedIndex == -1 ? null : (BloodGroupCB.SelectedIndex)),
-                Smoking = (short?)(SmokingCB.SelectedIndex == -1 ? null : (SmokingCB.SelectedIndex)),
+                BloodGroup = (BloodGroupCB.SelectedIndex == -1 ? null : (short?)(BloodGroupCB.SelectedIndex)),
+                Smoking = (SmokingCB.SelectedIndex == -1 ? null : (short?)(SmokingCB.SelectedIndex)),
                 Alcohol = (bool?)(AlcoholCB.SelectedIndex == -1 ? null : (AlcoholCB.SelectedIndex == 0 ? false : true)),
-                Brestfeeding = (short?)(BrestfeedingCB.SelectedIndex == -1 ? null : (BrestfeedingCB.SelectedIndex)),
+                Brestfeeding = (BrestfeedingCB.SelectedIndex == -1 ? null : (short?)(BrestfeedingCB.SelectedIndex)),
                 Milestones = (IsStringEmpty(MilestonesTB.Text) ? null : MilestonesTB.Text),
                 Vaccination = (IsStringEmpty(VaccinationTB.Text) ? null : VaccinationTB.Text),
                 Contraceptive = (IsStringEmpty(ContraceptiveTB.Text) ? null : ContraceptiveTB.Text),

@@ -9,7 +9,6 @@ using Xamarin.Forms.Xaml;
 
 namespace DrareTor.Pages
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class OperationsPage : ContentPage
     {
         void SurgeryLocation_Clicked(object sender, EventArgs e)

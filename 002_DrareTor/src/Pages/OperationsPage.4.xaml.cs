@@ -1,4 +1,3 @@
-using DrareTor.Data;
 using DrareTor.Database;
 using DrareTor.Services;
 using Microsoft.EntityFrameworkCore;

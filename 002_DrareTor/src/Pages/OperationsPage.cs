@@ -48,9 +48,10 @@ namespace DrareTor.Pages
             CostLK.Text = (!operation.Cost.HasValue) ? NotSpecified : operation.Cost.ToString();
             NotesLK.Text = StringServices.IsStringEmpty(operation.Notes) ? NotSpecified : operation.Notes;
             FollowUpLK.Text = StringServices.IsStringEmpty(operation.FollowUp) ? NotSpecified : operation.FollowUp;
-            // The grid is cleared so GetNextLocation starts filling from row 0. AttachmentsFiles
-            // is not cleared here, so non-image links from an earlier operation stay.
+            // The grid is cleared so GetNextLocation starts filling from row 0, and the links of
+            // an earlier operation go with it.
             ImgsGrid2.Children.Clear();
+            AttachmentsFiles.Children.Clear();
 
             string patientFolderPath;
             using (var context = new DoctorDatabaseContext())

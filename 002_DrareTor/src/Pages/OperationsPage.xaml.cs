@@ -1,4 +1,5 @@
 using DrareTor.Database;
+using DrareTor.Models;
 using DrareTor.Services;
 using Microsoft.EntityFrameworkCore;
 using System;
@@ -13,6 +14,62 @@ namespace DrareTor.Pages
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class OperationsPage : ContentPage
     {
+        const string NotSpecified = "Not specified";
+        long PatientId { get; set; }
+        long OperationId { get; set; }
+        List<long> AllOperationsIds = new List<long>();
+
+        /// <summary>
+        /// Display mode equals one of these values Add, PreviousInfo, Details
+        /// </summary>
+        /// <param name="Id">Patient Id in Add and PreviousInfo modes, but in Details mode it'll be Operation Id</param>
+        public OperationsPage(long Id, DisplayMode DisplayMode)
+        {
+            InitializeComponent();
+
+            AssistantNameFrame.IsVisible = ApplicatoinProperties.IsPropertyChecked("NeedAssistantName");
+            AnesthetistNameFrame.IsVisible = ApplicatoinProperties.IsPropertyChecked("NeedAnesthetistName");
+            SurgeryTypeFrame.IsVisible = ApplicatoinProperties.IsPropertyChecked("NeedSurgeryType");
+            SurgerySiteFrame.IsVisible = ApplicatoinProperties.IsPropertyChecked("NeedSurgerySite");
+            SurgeryLocationFrame.IsVisible = ApplicatoinProperties.IsPropertyChecked("NeedSurgeryLocation");
+            AnesthesiaTypeFrame.IsVisible = ApplicatoinProperties.IsPropertyChecked("NeedAnesthesiaType");
+            OperationPlaceFrame.IsVisible = ApplicatoinProperties.IsPropertyChecked("NeedOperationPlace");
+            HPExamFrame.IsVisible = ApplicatoinProperties.IsPropertyChecked("NeedHPExam");
+            FollowUpFrame.IsVisible = ApplicatoinProperties.IsPropertyChecked("NeedOperationFollowUp");
+            CostFrame.IsVisible = ApplicatoinProperties.IsPropertyChecked("NeedOperationCost");
+
+            using (DoctorDatabaseContext ddc = new DoctorDatabaseContext())
+            {
+                //New operation
+                if (DisplayMode == DisplayMode.Add)
+                {
+                    this.PatientId = Id;
+                    this.Title = "Add operation for " + ddc.PatientInformation.Where(x => x.Id == PatientId).Select(x => x.Name).FirstOrDefault();
+                    OperationsCB.IsVisible = false;
+                    return;
+                }
+                //in Details mode, id is operation's id
+                this.PatientId = DisplayMode == DisplayMode.Details ? ddc.Operations.Where(x => x.Id == Id).Select(x => x.PatientId).First() : Id;
+                this.Title = (DisplayMode == DisplayMode.Details ? "Operation Details of " : "Previous operations of ") + ddc.PatientInformation.Where(x => x.Id == PatientId).Select(x => x.Name).First();
+
+                var res = ddc.Operations.Where(x => x.PatientId == PatientId).Select(x => new { x.Id, x.OperationDate }).ToList();
+                AllOperationsIds = res.Select(x => x.Id).ToList();
+                int selectedindex = 0;
+                for (int i = 0; i < res.Count; i++)
+                {
+                    OperationsCB.Items.Add("Operation " + (i + 1).ToString() + " (" + res[i].OperationDate.Date.ToString(ApplicatoinProperties.DateFormat()) + ")");
+                    if (DisplayMode == DisplayMode.Details && res[i].Id == Id)
+                        selectedindex = i;
+                }
+                // Setting the index raises OperationsCB_SelectedIndexChanged, which shows the operation.
+                OperationsCB.SelectedIndex = selectedindex;
+
+                ToolbarItem tb = new ToolbarItem() { Text = "Delete", Order = ToolbarItemOrder.Primary };
+                tb.Clicked += OperationDeleteBtn_Click;
+                this.ToolbarItems.Add(tb);
+            }
+        }
+
         /// <summary>
         /// Opens inline editing of the assistant name: the label is swapped for a text box, and
         /// Save and Cancel buttons are added under it. Every other *_Clicked handler on this page
