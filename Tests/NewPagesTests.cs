@@ -25,7 +25,9 @@ namespace Tests
             using (var db = new DoctorDatabaseContext(Path.Combine(folder, "DoctorDatabase.db")))
             {
                 db.CreateIndexiesAndTriggers();
-                db.DatabaseInforamtion.Add(new DatabaseInforamtion { Version = ApplicatoinProperties.ApplicationVersion(), CutomFields = "<C></C>" });
+                // The App seeds this row on its first start, once it is the device's application.
+                if (!db.DatabaseInforamtion.Any())
+                    db.DatabaseInforamtion.Add(new DatabaseInforamtion { Version = ApplicatoinProperties.ApplicationVersion(), CutomFields = "<C></C>" });
                 db.SaveChanges();
             }
             // App.xaml's style that OperationsSearch's rows use (it comes with issue 7).
@@ -110,7 +112,7 @@ namespace Tests
             page.FindByName<Entry>("SearchInOperationsTB").Text = "APPEND";
             page.FindByName<Button>("GetOperationsBtn").SendClicked();
             var list = page.FindByName<ListView>("OperationsGridView");
-            await Until(() => page.FindByName<Label>("TotalMatchesLabel").Text != null);
+            await Until(() => page.FindByName<Button>("GetOperationsBtn").IsEnabled);
 
             var row = Assert.Single((List<GetOperationsModel>)list.ItemsSource);
             Assert.Equal(inside, row.OperationId);
@@ -141,7 +143,7 @@ namespace Tests
             page.FindByName<DatePicker>("FromDate").Date = day.Date.AddDays(1);
             page.FindByName<DatePicker>("ToDate").Date = day.Date;
             page.FindByName<Button>("GetStatisticsBtn").SendClicked();
-            await Until(() => page.FindByName<Label>("VisitsLabel").Text != null);
+            await Until(() => page.FindByName<Button>("GetStatisticsBtn").IsEnabled);
 
             Assert.Equal("Patients: 1", page.FindByName<Label>("PatientsLabel").Text);
             Assert.Equal("Visits: 2", page.FindByName<Label>("VisitsLabel").Text);
