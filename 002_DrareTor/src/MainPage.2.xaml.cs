@@ -1,5 +1,4 @@
 using DrareTor.Database;
-using DrareTor.Database.ScannedPhotos;
 using DrareTor.Models;
 using DrareTor.Services;
 using System;

@@ -1,7 +1,5 @@
 using DrareTor.Database;
 using DrareTor.Models;
-using DrareTor.Pages.AuthorizationFolder;
-using DrareTor.Pages.GridPages;
 using DrareTor.Services;
 using System;
 using System.Collections.Generic;

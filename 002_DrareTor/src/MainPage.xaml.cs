@@ -7,7 +7,6 @@ using DrareTor.Database;
 using System.Linq;
 using Xamarin.Essentials;
 using DrareTor.Models;
-using DrareTor.ClassHelper;
 using System;
 using System.Threading.Tasks;
 using System.IO;

@@ -1,0 +1,11 @@
+namespace DrareTor.Models
+{
+    /// <summary>
+    /// Patient gender as stored in PatientInformation.Gender: 1 is male, 2 is female.
+    /// </summary>
+    public enum Gender
+    {
+        Male = 1,
+        Female = 2
+    }
+}
