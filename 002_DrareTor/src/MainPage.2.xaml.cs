@@ -152,7 +152,7 @@ namespace DrareTor
                             // must stay in step, or the shown total will disagree with the rows
                             // that can be paged in.
                             var TotalMatchesCount = db.Visitors.Where(x => x.DateOfVisiting.Date == ShowWhichDate.Date).Count();
-                            InLabel.IsVisible = TotalMatches.IsVisible = true;
+                            InLabel.IsVisible = TotalMatches.IsVisible = TotalMatchesStack.IsVisible = true;
                             TotalMatches.Text = $"Matches: {TotalMatchesCount}";
                             Visits = db.Visitors.Where(x => x.DateOfVisiting.Date == ShowWhichDate.Date).Select(x => new VisitsBasicInfo
                             {
@@ -176,7 +176,7 @@ namespace DrareTor
                             // Name search here is combined with the day filter, so only that day's
                             // matching visits are counted and listed.
                             var TotalMatchesCount = db.Visitors.Where(x => x.DateOfVisiting.Date == ShowWhichDate.Date && x.PatientInformation.Name.Contains(SearchNameTB.Text)).Count();
-                            InLabel.IsVisible = TotalMatches.IsVisible = true;
+                            InLabel.IsVisible = TotalMatches.IsVisible = TotalMatchesStack.IsVisible = true;
                             TotalMatches.Text = $"Matches: {TotalMatchesCount}";
                             Visits = db.Visitors.Where(x => x.DateOfVisiting.Date == ShowWhichDate.Date && x.PatientInformation.Name.Contains(SearchNameTB.Text)).Select(x => new VisitsBasicInfo
                             {
@@ -239,7 +239,7 @@ namespace DrareTor
                         if (string.IsNullOrEmpty(SearchNameTB.Text))
                         {
                             var TotalMatchesCount = db.Operations.Where(x => x.OperationDate.Date == ShowWhichDate.Date).Count();
-                            InLabel.IsVisible = TotalMatches.IsVisible = true;
+                            InLabel.IsVisible = TotalMatches.IsVisible = TotalMatchesStack.IsVisible = true;
                             TotalMatches.Text = $"Matches: {TotalMatchesCount}";
                             Operations = db.Operations.Where(x => x.OperationDate.Date == ShowWhichDate.Date).Select(x => new OperationsBasicInfo
                             {
@@ -263,7 +263,7 @@ namespace DrareTor
                             // The count and the page query share the same day and name filter, so
                             // the total matches what paging can reach.
                             var TotalMatchesCount = db.Operations.Where(x => x.OperationDate.Date == ShowWhichDate.Date && x.PatientInformation.Name.Contains(SearchNameTB.Text)).Count();
-                            InLabel.IsVisible = TotalMatches.IsVisible = true;
+                            InLabel.IsVisible = TotalMatches.IsVisible = TotalMatchesStack.IsVisible = true;
                             TotalMatches.Text = $"Matches: {TotalMatchesCount}";
                             Operations = db.Operations.Where(x => x.OperationDate.Date == ShowWhichDate.Date && x.PatientInformation.Name.Contains(SearchNameTB.Text)).Select(x => new OperationsBasicInfo
                             {

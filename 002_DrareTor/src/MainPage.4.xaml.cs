@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Specialized;
 using System.IO;
+using System.Threading.Tasks;
 using System.Net;
 using System.Web;
 using DrareTor.CustomControls;
@@ -16,7 +17,7 @@ namespace DrareTor
 {
     public partial class MainPage : ContentPage
     {
-        private async void SubmitDoctorCompleteInfo()
+        private async Task SubmitDoctorCompleteInfo()
         {
             string _machineCode = DependencyService.Get<MyDevice>().GetIdentifier();
         		

@@ -110,9 +110,7 @@ namespace DrareTor
                     }
                     else
                     {
-                        Task task = new Task(SubmitDoctorCompleteInfo);
-                        task.Start();
-                        await task;
+                        await Task.Run(SubmitDoctorCompleteInfo);
                         // A disabled page after the submission means the activation was rejected.
                         // The page is re-enabled first so the alert and the activation page can be
                         // used.
@@ -263,14 +261,11 @@ namespace DrareTor
                             pdc.PatientInformation.Attach(p);
                             pdc.PatientInformation.Remove(p);
                             pdc.SaveChanges();
-                        }
 
-                        if (Application.Current.Properties.ContainsKey("AttachmentPath"))
-                        {
-                            // Attachments are kept in a folder named after the patient id under
-                            // the stored AttachmentPath. The folder is deleted recursively only
-                            // after the database row is gone.
-                            var AttachmentPath = Path.Combine(Application.Current.Properties["AttachmentPath"].ToString(), PatientId.ToString());
+                            // Attachments are kept in a folder named after the patient id beside
+                            // the database. The folder is deleted recursively only after the
+                            // database row is gone.
+                            var AttachmentPath = Path.Combine(pdc.GetSavingPath(), PatientId.ToString());
                             //Delete its attachment
                             if (Directory.Exists(AttachmentPath))
                             {
@@ -295,7 +290,7 @@ namespace DrareTor
             long PatientId = (Stack.BindingContext as VisitsBasicInfo).PatientId;
             var MenuOptions = GetListOfPatientOptions(PatientId);
 
-            switch (await DisplayActionSheet("Choose what you want to do for " + (Stack.BindingContext as VisitsBasicInfo).Name + "?", "Cancel", "", MenuOptions.ToArray()))
+            switch (await DisplayActionSheet("Choose what you want to do for " + (Stack.BindingContext as VisitsBasicInfo).Name + "?", "Cancel", null, MenuOptions.ToArray()))
             {
                 case "Edit":
                     await Navigation.PushAsync(new AddPatientPage(PatientId));
@@ -349,7 +344,7 @@ namespace DrareTor
             long PatientId = (Stack.BindingContext as OperationsBasicInfo).PatientId;
             var MenuOptions = GetListOfPatientOptions(PatientId);
 
-            switch (await DisplayActionSheet("Choose what you want to do for " + (Stack.BindingContext as OperationsBasicInfo).Name + "?", "Cancel", "", MenuOptions.ToArray()))
+            switch (await DisplayActionSheet("Choose what you want to do for " + (Stack.BindingContext as OperationsBasicInfo).Name + "?", "Cancel", null, MenuOptions.ToArray()))
             {
                 case "Edit":
                     await Navigation.PushAsync(new AddPatientPage(PatientId));
