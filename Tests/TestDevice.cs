@@ -33,7 +33,7 @@ namespace Tests
             DependencyService.Register<DeviceIPAddress, AndroidIPAddress>();
             DependencyService.Register<PhotoResizer, ImageServices>();
             DependencyService.Register<ISaveAndLoad, SaveAndLoad>();
-            var app = new Xamarin.Forms.Application();
+            var app = new DrareTor.App(Path.Combine(folder, "DoctorDatabase.db"));
             Xamarin.Forms.Application.Current = app;
             StandInPlatform.Attach(app);
             return folder;
