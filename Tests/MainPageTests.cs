@@ -1,0 +1,158 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using DrareTor;
+using DrareTor.Database;
+using DrareTor.Menus;
+using DrareTor.Models;
+using DrareTor.Pages;
+using DrareTor.Services;
+using XLabs.Ioc;
+using XLabs.Platform.Device;
+using Xamarin.Forms;
+using Xunit;
+
+namespace Tests
+{
+    [Collection("App")]
+    public class MainPageTests
+    {
+        // Properties an activated (or free) device has after Activation; the pages are then built as
+        // Activation builds them.
+        static MainPage ShowMainPage(bool freeVersion)
+        {
+            var properties = Application.Current.Properties;
+            properties["DoctorName"] = "Dr Test";
+            properties["Specialization"] = "Surgery";
+            properties["Address"] = "Main Street";
+            properties["PhoneNumber"] = "0123456789";
+            properties["IsFreeVersion"] = freeVersion;
+            if (!freeVersion)
+            {
+                properties["ProgramKey"] = "ABCDEFGHIJKLMNOPQRST";
+                properties["ActivationCode"] = "code";
+            }
+            Resolver.SetResolver(new SimpleContainer().Register<IDevice>(AndroidDevice.CurrentDevice).GetResolver());
+            var mainPage = new MainPage();
+            var masterDetailPage = new MasterDetailPage { Master = new MainPageMenusAsContentPage(), Detail = new NavigationPage(mainPage) };
+            ApplicationSettings.MainPage = masterDetailPage;
+            Application.Current.MainPage = masterDetailPage;
+            return mainPage;
+        }
+
+        static PatientInformation AddPatient(DoctorDatabaseContext db, string name, short gender, DateTime birthDate, short? maritalStatus = null)
+        {
+            var patient = new PatientInformation { Name = name, Gender = gender, BirthDate = birthDate, MaritalStatus = maritalStatus };
+            db.PatientInformation.Add(patient);
+            db.SaveChanges();
+            return patient;
+        }
+
+        static void Until(Func<bool> condition)
+        {
+            for (int i = 0; i < 200 && !condition(); i++)
+                Thread.Sleep(25);
+            Assert.True(condition());
+        }
+
+        static List<T> Rows<T>(MainPage page, string list) => ((page.FindByName<ListView>(list).ItemsSource as IEnumerable<T>) ?? new T[0]).ToList();
+
+        static string Matches(MainPage page) =>
+            page.FindByName<StackLayout>("TotalMatchesStack").IsVisible && page.FindByName<Label>("TotalMatches").IsVisible ? page.FindByName<Label>("TotalMatches").Text : null;
+
+        [Fact]
+        public void PatientsNewestFirstVisitsOfTheChosenDayAndNameSearch()
+        {
+            TestDevice.Start();
+            DateTime today = DateTime.Today;
+            using (var db = new DoctorDatabaseContext())
+            {
+                var ali = AddPatient(db, "Ali Hasan", 1, today.AddYears(-30), 2);
+                var sara = AddPatient(db, "Sara Omar", 2, today.AddYears(-25), 4);
+                db.Visitors.Add(new Visitors { PatientId = ali.Id, DateOfVisiting = today.AddHours(10), Diagnosis = "Flu" });
+                db.Visitors.Add(new Visitors { PatientId = ali.Id, DateOfVisiting = today.AddDays(-1).AddHours(9), Diagnosis = "Cough" });
+                db.Visitors.Add(new Visitors { PatientId = sara.Id, DateOfVisiting = today.AddDays(-1).AddHours(11), Diagnosis = "Asthma" });
+                db.SaveChanges();
+            }
+            MainPage page = ShowMainPage(false);
+
+            var patients = Rows<PatientBasicInfo>(page, "PatientsGridView");
+            Assert.Equal(new[] { "Sara Omar", "Ali Hasan" }, patients.Select(p => p.Name));
+            Assert.Equal(new[] { "25 Year", "30 Year" }, patients.Select(p => p.BirthDateString));
+            Assert.Equal(new[] { "Widow", "Married" }, patients.Select(p => p.MaritalStatus));
+            Assert.Equal(new[] { 1, 2 }, patients.Select(p => p.VisitsCount));
+            Assert.Null(Matches(page));
+
+            page.FindByName<Picker>("TableShowOptions").SelectedIndex = 1;
+            Assert.True(page.FindByName<DatePicker>("ShowWhichDate").IsVisible);
+            Assert.Equal(new[] { "Flu" }, Rows<VisitsBasicInfo>(page, "VisitsGrid").Select(v => v.Diagnosis));
+            Assert.Equal("Matches: 1", Matches(page));
+            page.FindByName<DatePicker>("ShowWhichDate").Date = today.AddDays(-1);
+            Assert.Equal(new[] { "Asthma", "Cough" }, Rows<VisitsBasicInfo>(page, "VisitsGrid").Select(v => v.Diagnosis));
+            Assert.Equal("Matches: 2", Matches(page));
+
+            page.FindByName<Entry>("SearchNameTB").Text = "Sara";
+            Assert.Equal(new[] { "Asthma" }, Rows<VisitsBasicInfo>(page, "VisitsGrid").Select(v => v.Diagnosis));
+            Assert.Equal("Matches: 1", Matches(page));
+            page.FindByName<Picker>("TableShowOptions").SelectedIndex = 0;
+            Assert.Equal(new[] { "Sara Omar" }, Rows<PatientBasicInfo>(page, "PatientsGridView").Select(p => p.Name));
+            Assert.Equal("Matches: 1", Matches(page));
+        }
+
+        [Fact]
+        public void AddPatientPageTakesAnAgeInYearsAndRefusesLettersInThePhone()
+        {
+            TestDevice.Start();
+            MainPage main = ShowMainPage(false);
+            main.FindByName<Button>("AddPatientBtn").SendClicked();
+            Until(() => TestDevice.CurrentPage is AddPatientPage);
+            var page = (AddPatientPage)TestDevice.CurrentPage;
+            page.FindByName<Entry>("PatientName").Text = "Omar Said";
+            page.FindByName<Entry>("AgeTB").Text = "40";
+            page.FindByName<Picker>("Gender").SelectedIndex = 0;
+            page.FindByName<Entry>("Phone").Text = "0123abc";
+            page.FindByName<Button>("AddOrSavePatientBtn").SendClicked();
+            Assert.True(page.FindByName<Label>("PhoneError").IsVisible);
+            Assert.Equal("The number contains characters or symbols", page.FindByName<Label>("PhoneError").Text);
+
+            page.FindByName<Entry>("Phone").Text = "0123456789";
+            page.FindByName<Button>("AddOrSavePatientBtn").SendClicked();
+            Until(() => TestDevice.CurrentPage == main);
+            using (var db = new DoctorDatabaseContext())
+            {
+                var patient = db.PatientInformation.Single();
+                Assert.Equal(("Omar Said", (short)1, "0123456789"), (patient.Name, patient.Gender, patient.PhoneNumber));
+                Assert.Equal(DateTime.Today.AddYears(-40), patient.BirthDate);
+            }
+            Assert.Equal("40 Year", Rows<PatientBasicInfo>(main, "PatientsGridView").Single().BirthDateString);
+        }
+
+        [Fact]
+        public void FreeVersionTakesTheTenthPatientAndRefusesTheEleventh()
+        {
+            TestDevice.Start();
+            using (var db = new DoctorDatabaseContext())
+                for (int i = 1; i <= 9; i++)
+                    AddPatient(db, "Patient " + i, 1, DateTime.Today.AddYears(-i));
+            MainPage main = ShowMainPage(true);
+            Assert.False(main.FindByName<StackLayout>("FreeVersionStack").IsVisible);
+
+            main.FindByName<Button>("AddPatientBtn").SendClicked();
+            Until(() => TestDevice.CurrentPage is AddPatientPage);
+            var page = (AddPatientPage)TestDevice.CurrentPage;
+            page.FindByName<Entry>("PatientName").Text = "Tenth";
+            page.FindByName<Picker>("Gender").SelectedIndex = 1;
+            page.FindByName<Button>("AddOrSavePatientBtn").SendClicked();
+            Until(() => TestDevice.CurrentPage == main);
+            Assert.Equal(10, Rows<PatientBasicInfo>(main, "PatientsGridView").Count);
+            Assert.True(main.FindByName<StackLayout>("FreeVersionStack").IsVisible);
+
+            main.FindByName<Button>("AddPatientBtn").SendClicked();
+            Until(() => TestDevice.Alerts.Any(a => a.Title == "Demo version expired"));
+            Assert.Same(main, TestDevice.CurrentPage);
+            using (var db = new DoctorDatabaseContext())
+                Assert.Equal(10, db.PatientInformation.Count());
+        }
+    }
+}
