@@ -154,5 +154,42 @@ namespace Tests
             using (var db = new DoctorDatabaseContext())
                 Assert.Equal(10, db.PatientInformation.Count());
         }
+
+        [Fact]
+        public void AddCustomFieldsWritesAGroupWithAMenuAndLoadsItForEditing()
+        {
+            TestDevice.Start();
+            ShowMainPage(false);
+            var page = new DrareTor.SettingsPages.AddCustomFields();
+            ApplicationSettings.MainPage.Detail.Navigation.PushAsync(page);
+            StackLayout Row(DrareTor.SettingsPages.AddCustomFields p, int i, int part) =>
+                (StackLayout)((StackLayout)((Frame)p.FindByName<StackLayout>("MultiCustomFiledStack").Children[i]).Content).Children[part];
+            page.FindByName<Entry>("CutomFieldNameTB").Text = "Blood Test";
+            page.FindByName<Picker>("NoResultsCB").SelectedIndex = 1;
+            Assert.True(page.FindByName<Frame>("MultiCustomFieldFrame").IsVisible);
+            Assert.False(page.FindByName<StackLayout>("MultiCustomFiledStack").Children[2].IsVisible);
+            ((Entry)Row(page, 0, 1).Children[0]).Text = "Sugar";
+            ((Picker)Row(page, 0, 1).Children[1]).SelectedIndex = 1;
+            ((Entry)Row(page, 1, 1).Children[0]).Text = "Result";
+            ((Picker)Row(page, 1, 1).Children[1]).SelectedIndex = 3;
+            Assert.True(Row(page, 1, 2).IsVisible);
+            ((Editor)Row(page, 1, 2).Children[1]).Text = "Normal\nHigh\n";
+            page.FindByName<CheckBox>("AlwaysShownCheckBox").IsChecked = true;
+            page.FindByName<Button>("SaveCustomFields").SendClicked();
+            Until(() => TestDevice.Alerts.Any(a => a.Title == "Custom Field"));
+            using (var db = new DoctorDatabaseContext())
+            {
+                Assert.Equal("<C><BloodTest Name=\"Blood Test\" Shown=\"\"><Sugar Name=\"Sugar\" Type=\"1\" /><Result Name=\"Result\" Type=\"3\">Normal\nHigh</Result></BloodTest></C>",
+                    System.Xml.Linq.XElement.Parse(db.DatabaseInforamtion.First().CutomFields).ToString(System.Xml.Linq.SaveOptions.DisableFormatting));
+                Assert.Equal("BloodTest", db.ReservedCustomFields.Single().Name);
+            }
+
+            var edit = new DrareTor.SettingsPages.AddCustomFields("BloodTest");
+            Assert.Equal("Blood Test", edit.FindByName<Entry>("CutomFieldNameTB").Text);
+            Assert.Equal(new[] { "Sugar", "Result" }, new[] { 0, 1 }.Select(i => ((Entry)Row(edit, i, 1).Children[0]).Text));
+            Assert.Equal(3, ((Picker)Row(edit, 1, 1).Children[1]).SelectedIndex);
+            Assert.Equal("Normal" + Environment.NewLine + "High", ((Editor)Row(edit, 1, 2).Children[1]).Text);
+            Assert.True(edit.FindByName<CheckBox>("AlwaysShownCheckBox").IsChecked);
+        }
     }
 }
