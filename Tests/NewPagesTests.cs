@@ -88,13 +88,16 @@ namespace Tests
                 long patient = AddPatient(db, "Operated");
                 var operations = new[]
                 {
-                    new Operations { PatientId = patient, OperationName = "Appendectomy", OperationDate = day },
                     new Operations { PatientId = patient, OperationName = "Appendectomy", OperationDate = day.AddDays(-10) },
                     new Operations { PatientId = patient, OperationName = "Hernia repair", OperationDate = day },
+                    new Operations { PatientId = patient, OperationName = "Appendectomy", OperationDate = day },
                 };
-                db.Operations.AddRange(operations);
-                db.SaveChanges();
-                inside = operations[0].Id;
+                foreach (var operation in operations)
+                {
+                    db.Operations.Add(operation);
+                    db.SaveChanges();
+                }
+                inside = operations[2].Id;
             }
 
             var page = new OperationsSearch();
@@ -110,6 +113,15 @@ namespace Tests
             Assert.Equal(inside, row.OperationId);
             Assert.Equal("Operated", row.Name);
             Assert.StartsWith("Matches: 1 from 3", page.FindByName<Label>("TotalMatchesLabel").Text);
+
+            // Tapping the row opens the operation's details.
+            await ApplicationSettings.MainPage.Detail.Navigation.PushAsync(page);
+            var cell = (ViewCell)list.ItemTemplate.CreateContent();
+            cell.BindingContext = row;
+            ((TapGestureRecognizer)cell.View.GestureRecognizers[0]).SendTapped(cell.View);
+            await Until(() => TestDevice.CurrentPage is OperationsPage);
+            Assert.Equal("Operation Details of Operated", TestDevice.CurrentPage.Title);
+            Assert.Equal(2, TestDevice.CurrentPage.FindByName<Picker>("OperationsCB").SelectedIndex);
         }
 
         [Fact]
@@ -177,6 +189,7 @@ namespace Tests
             Assert.Equal("Review visits: 1", page.FindByName<Label>("ReviewVisitsLabel").Text);
             Assert.Equal("Total cost of visits: 15", page.FindByName<Label>("VisitsCostLabel").Text);
             Assert.Equal("Operations: 0", page.FindByName<Label>("OperationsLabel").Text);
+            Assert.Equal("Total cost of operations: 0", page.FindByName<Label>("OperationsCostLabel").Text);
         }
     }
 }
