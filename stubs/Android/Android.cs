@@ -68,7 +68,7 @@ namespace Android.OS
     {
     }
 
-    public static class Environment
+    public static partial class Environment
     {
         /// <summary>The device's shared storage ("/sdcard"): the sdcard folder in the app's data folder.</summary>
         public static Java.IO.File ExternalStorageDirectory

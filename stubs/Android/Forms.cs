@@ -35,6 +35,7 @@ namespace Xamarin.Forms
             Device.PlatformServices = new StandInPlatformServices();
             DependencyService.Register<ISystemResourcesProvider, SystemResourcesProvider>();
             DependencyService.Register<IDeserializer, Deserializer>();
+            Registrar.RegisterAll(new[] { typeof(ExportRendererAttribute) });
             StandInPlatform.Start();
         }
     }

@@ -8,8 +8,7 @@ namespace DrareTor.Droid.Services
     {
         public string GetIdentifier()
         {
-            // Every device gets the same fixed string here.
-            return "unknown";
+            return Android.Provider.Settings.Secure.GetString(Android.App.Application.Context.ContentResolver, Android.Provider.Settings.Secure.AndroidId);
         }
     }
 }
