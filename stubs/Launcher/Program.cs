@@ -78,6 +78,13 @@ namespace Launcher
                     Run(() => Do(command, rest));
                 Console.Write(Screen());
             }
+            // Leaving the app closes a dialog still open (as cancelled) and sends the app to sleep.
+            if (popup != null)
+            {
+                answer = null;
+                popup = null;
+                answered.Set();
+            }
             Run(StandInPlatform.StopActivity);
             Environment.Exit(0);
             return 0;

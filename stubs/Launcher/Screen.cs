@@ -371,12 +371,18 @@ namespace Launcher
         static void ChooseRow(Row row) => row.List.NotifyRowTapped(row.Index, row.Cell);
 
         /// <summary>
-        /// Android's Back: the top modal page or the main page handles it first (a menu closes, a
-        /// navigation page pops); else a modal page is popped. False when nothing took it (the app
-        /// would leave the screen).
+        /// Android's Back: an open menu closes; else the top modal page or the main page handles it
+        /// (a navigation page pops), else a modal page is popped. False when nothing took it (the
+        /// app would leave the screen).
         /// </summary>
         public static bool Back()
         {
+            FlyoutPage open = Chain().OfType<FlyoutPage>().FirstOrDefault(f => f.IsPresented);
+            if (open != null)
+            {
+                open.IsPresented = false;
+                return true;
+            }
             Application app = Application.Current;
             Page modal = app.NavigationProxy.ModalStack.LastOrDefault();
             if (modal != null)
