@@ -1,14 +1,13 @@
 // Stand-in for Android's part in starting the app and for the phone's screen (no Android here):
-// it routes the vendor hosts to the loopback servers, starts the MainLauncher activity of the
-// Android head on the app's main thread, then shows each page as text (Screen) and takes typed
-// commands from standard input until "quit", so a run can be scripted. Alerts, action sheets and
-// prompts wait for an "answer" command, as a dialog waits for a finger.
+// it starts the MainLauncher activity of the Android head on the app's main thread, then shows each
+// page as text (Screen) and takes typed commands from standard input until "quit", so a run can
+// be scripted. Alerts, action sheets and prompts wait for an "answer" command, as a dialog waits
+// for a finger.
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
-using Android.StandIn;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
@@ -37,7 +36,6 @@ namespace Launcher
 
         public static int Main(string[] args)
         {
-            HostRouting.Apply();
             StandInPlatform.AlertAnswerer = (page, a) => Ask($"Alert: {a.Title} | {a.Message} [{a.Accept}/{a.Cancel}]") is string s
                 && s.Equals(a.Accept, StringComparison.OrdinalIgnoreCase);
             StandInPlatform.ActionSheetAnswerer = (page, a) => Ask($"Action sheet: {a.Title} [{string.Join("/", a.Buttons)}] {a.Cancel} {a.Destruction}") ?? a.Cancel;
