@@ -19,8 +19,11 @@ namespace Tests
 {
     /// <summary>The app started as Android starts it: the MainLauncher activity (the splash screen) first.</summary>
     [Collection("App")]
-    public class StartTests
+    public class StartTests : IDisposable
     {
+        /// <summary>The app leaves the screen (sleeps into its own data folder) before the next test's device starts.</summary>
+        public void Dispose() => StandInPlatform.StopActivity();
+
         static void Launch() => StandInPlatform.Launch(typeof(SplashScreenActivity).Assembly);
 
         /// <summary>A device the app has never run on: an empty data folder.</summary>
