@@ -15,7 +15,7 @@ namespace Launcher
 {
     public static class Program
     {
-        const string Help = @"Commands (an element is its [number], x:Name or text):
+        const string Help = @"Commands (an element is its [number], x:Name or text; before a value, one word: its number or x:Name):
   tap <element>                 tap a button, toolbar item, label, row, switch ...
   type <element> <text>         type into an entry or editor (its text is replaced)
   enter <element>               press Enter in an entry or search bar
