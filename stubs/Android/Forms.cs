@@ -36,6 +36,7 @@ namespace Xamarin.Forms
             Device.PlatformServices = new StandInPlatformServices();
             DependencyService.Register<ISystemResourcesProvider, SystemResourcesProvider>();
             DependencyService.Register<IDeserializer, Deserializer>();
+            Registrar.RegisterAll(new[] { typeof(ExportRendererAttribute) });
             global::Android.StandIn.HostRouting.Apply();
             StandInPlatform.Start();
         }
