@@ -22,14 +22,6 @@ namespace Tests
         static string Start()
         {
             string folder = TestDevice.Start();
-            using (var db = new DoctorDatabaseContext(Path.Combine(folder, "DoctorDatabase.db")))
-            {
-                db.CreateIndexiesAndTriggers();
-                db.DatabaseInforamtion.Add(new DatabaseInforamtion { Version = ApplicatoinProperties.ApplicationVersion(), CutomFields = "<C></C>" });
-                db.SaveChanges();
-            }
-            // App.xaml's style that OperationsSearch's rows use (it comes with issue 7).
-            Application.Current.Resources["PatientNameStyle"] = new Style(typeof(Label));
             ApplicationSettings.MainPage = new MasterDetailPage { Master = new ContentPage { Title = "Menu" }, Detail = new NavigationPage(new ContentPage()) };
             Application.Current.MainPage = ApplicationSettings.MainPage;
             return folder;
