@@ -102,7 +102,7 @@ namespace Tests
             page.FindByName<Entry>("SearchInOperationsTB").Text = "APPEND";
             page.FindByName<Button>("GetOperationsBtn").SendClicked();
             var list = page.FindByName<ListView>("OperationsGridView");
-            await Until(() => page.FindByName<Label>("TotalMatchesLabel").Text != null);
+            await Until(() => page.FindByName<Button>("GetOperationsBtn").IsEnabled);
 
             var row = Assert.Single((List<GetOperationsModel>)list.ItemsSource);
             Assert.Equal(inside, row.OperationId);
@@ -133,7 +133,7 @@ namespace Tests
             page.FindByName<DatePicker>("FromDate").Date = day.Date.AddDays(1);
             page.FindByName<DatePicker>("ToDate").Date = day.Date;
             page.FindByName<Button>("GetStatisticsBtn").SendClicked();
-            await Until(() => page.FindByName<Label>("VisitsLabel").Text != null);
+            await Until(() => page.FindByName<Button>("GetStatisticsBtn").IsEnabled);
 
             Assert.Equal("Patients: 1", page.FindByName<Label>("PatientsLabel").Text);
             Assert.Equal("Visits: 2", page.FindByName<Label>("VisitsLabel").Text);
