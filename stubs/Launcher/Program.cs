@@ -17,7 +17,7 @@ namespace Launcher
     {
         const string Help = @"Commands (an element is its [number], x:Name or text):
   tap <element>                 tap a button, toolbar item, label, row, switch ...
-  type <element> <text>         type into an entry or editor (its text is replaced)
+  type <element> <text>         type into an entry or editor (its text is replaced; \n is Enter)
   enter <element>               press Enter in an entry or search bar
   pick <picker> <item>          pick an item (its text or number from 0)
   check <element> [on|off]      set a switch or check box
@@ -95,7 +95,7 @@ namespace Launcher
             switch (command)
             {
                 case "tap": screen.Tap(rest); break;
-                case "type": screen.Type(first, second ?? ""); break;
+                case "type": screen.Type(first, (second ?? "").Replace("\\n", "\n")); break;
                 case "enter": screen.Enter(rest); break;
                 case "pick": screen.Pick(first, second ?? ""); break;
                 case "check": screen.Check(first, second == null ? (bool?)null : second == "on" || second == "true"); break;

@@ -70,7 +70,7 @@ namespace DrareTor.Pages
                 FromDate.Date = ToDate.Date;
                 ToDate.Date = tmpDate;
             }
-            // From the start of the first day to midnight after the last day, as in VisitsSearch.
+            // From the start of the first day up to (not including) midnight after the last day, as in VisitsSearch.
             DateTime FromDateTemp = FromDate.Date;
             DateTime ToDateTemp = ToDate.Date.AddDays(1);
             GetOperationsBtn.Text = "Please wait ..";
@@ -81,7 +81,7 @@ namespace DrareTor.Pages
                 using (DoctorDatabaseContext dcontext = new DoctorDatabaseContext())
                 {
                     TotalOperationsCount = dcontext.Operations.Count();
-                    var query = dcontext.Operations.Where(x => x.OperationDate >= FromDateTemp && x.OperationDate <= ToDateTemp);
+                    var query = dcontext.Operations.Where(x => x.OperationDate >= FromDateTemp && x.OperationDate < ToDateTemp);
                     // With no search text, every operation in the range is returned. The cases
                     // follow the order of the picker's items: name, operation name, diagnosis.
                     if (!StringServices.IsStringEmpty(SerachText))

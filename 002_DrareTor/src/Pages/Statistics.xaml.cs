@@ -46,7 +46,7 @@ namespace DrareTor.Pages
                 FromDate.Date = ToDate.Date;
                 ToDate.Date = tmpDate;
             }
-            // From the start of the first day to midnight after the last day, as in VisitsSearch.
+            // From the start of the first day up to (not including) midnight after the last day, as in VisitsSearch.
             DateTime FromDateTemp = FromDate.Date;
             DateTime ToDateTemp = ToDate.Date.AddDays(1);
             GetStatisticsBtn.Text = "Please wait ..";
@@ -60,12 +60,12 @@ namespace DrareTor.Pages
                     Patients = dcontext.PatientInformation.Count();
                     Males = dcontext.PatientInformation.Count(x => x.Gender == 1);
                     Females = dcontext.PatientInformation.Count(x => x.Gender == 2);
-                    var visits = dcontext.Visitors.Where(x => x.DateOfVisiting >= FromDateTemp && x.DateOfVisiting <= ToDateTemp);
+                    var visits = dcontext.Visitors.Where(x => x.DateOfVisiting >= FromDateTemp && x.DateOfVisiting < ToDateTemp);
                     Visits = visits.Count();
                     FreeVisits = visits.Count(x => x.IsVisitFree == true);
                     ReviewVisits = visits.Count(x => x.IsVisitReview == true);
                     VisitsCost = visits.Sum(x => x.Cost);
-                    var operations = dcontext.Operations.Where(x => x.OperationDate >= FromDateTemp && x.OperationDate <= ToDateTemp);
+                    var operations = dcontext.Operations.Where(x => x.OperationDate >= FromDateTemp && x.OperationDate < ToDateTemp);
                     Operations = operations.Count();
                     OperationsCost = operations.Sum(x => x.Cost);
                 }

@@ -85,9 +85,10 @@ namespace DrareTor.Pages
             // visits from the start of that day onward match.
             DateTime FromDateTemp = FromDate.Date + new TimeSpan(0, 0, 0);
             DateTime ToDateTemp = ToDate.Date + new TimeSpan(0, 0, 0);
-            // The upper bound is midnight after the end day, compared with <=, so visits at any
+            // The upper bound is midnight after the end day, compared with <, so visits at any
             // time on the end day match. For example, an end day D gives a bound of D+1 00:00, so
-            // a visit on D at 18:30 matches, and so does one stamped exactly D+1 00:00.
+            // a visit on D at 18:30 matches, and one stamped D+1 00:00 (a visit of the next day)
+            // does not.
             ToDateTemp = ToDateTemp.AddDays(1);
             GetVisitsBtn.Text = "Please wait ..";
             GetVisitsBtn.IsEnabled = false;
@@ -117,7 +118,7 @@ namespace DrareTor.Pages
                                     // case. Results are ordered by visit id, highest first, so the
                                     // scroll after loading starts at the highest id.
                                     visits = dcontext.Visitors.Where(x => x.DateOfVisiting >= FromDateTemp
-                                    && x.DateOfVisiting <= ToDateTemp.Date && x.PatientInformation.Name.ToLower().Contains(SerachText.ToLower())).Select(x => new GetVisitsModel()
+                                    && x.DateOfVisiting < ToDateTemp.Date && x.PatientInformation.Name.ToLower().Contains(SerachText.ToLower())).Select(x => new GetVisitsModel()
                                     {
                                         VisitId = x.Id,
                                         PatientId = x.PatientId,
@@ -139,7 +140,7 @@ namespace DrareTor.Pages
                             case 1:
                                 {
                                     visits = dcontext.Visitors.Where(x => x.DateOfVisiting >= FromDateTemp
-                                    && x.DateOfVisiting <= ToDateTemp.Date && x.ChiefComplaint.ToLower().Contains(SerachText.ToLower())).Select(x => new GetVisitsModel()
+                                    && x.DateOfVisiting < ToDateTemp.Date && x.ChiefComplaint.ToLower().Contains(SerachText.ToLower())).Select(x => new GetVisitsModel()
                                     {
                                         VisitId = x.Id,
                                         PatientId = x.PatientId,
@@ -161,7 +162,7 @@ namespace DrareTor.Pages
                             case 2:
                                 {
                                     visits = dcontext.Visitors.Where(x => x.DateOfVisiting >= FromDateTemp
-                                    && x.DateOfVisiting <= ToDateTemp.Date && x.Diagnosis.ToLower().Contains(SerachText.ToLower())).Select(x => new GetVisitsModel()
+                                    && x.DateOfVisiting < ToDateTemp.Date && x.Diagnosis.ToLower().Contains(SerachText.ToLower())).Select(x => new GetVisitsModel()
                                     {
                                         VisitId = x.Id,
                                         PatientId = x.PatientId,
@@ -182,7 +183,7 @@ namespace DrareTor.Pages
                             case 3:
                                 {
                                     visits = dcontext.Visitors.Where(x => x.DateOfVisiting >= FromDateTemp
-                                    && x.DateOfVisiting <= ToDateTemp.Date && x.Treatment.ToLower().Contains(SerachText.ToLower())).Select(x => new GetVisitsModel()
+                                    && x.DateOfVisiting < ToDateTemp.Date && x.Treatment.ToLower().Contains(SerachText.ToLower())).Select(x => new GetVisitsModel()
                                     {
                                         VisitId = x.Id,
                                         PatientId = x.PatientId,
@@ -208,7 +209,7 @@ namespace DrareTor.Pages
                     else
                     {
                         visits = dcontext.Visitors.Where(x => x.DateOfVisiting >= FromDateTemp
-                        && x.DateOfVisiting <= ToDateTemp.Date).Select(x => new GetVisitsModel()
+                        && x.DateOfVisiting < ToDateTemp.Date).Select(x => new GetVisitsModel()
                         {
                             VisitId = x.Id,
                             PatientId = x.PatientId,
