@@ -191,5 +191,28 @@ namespace Tests
             Assert.Equal("Normal" + Environment.NewLine + "High", ((Editor)Row(edit, 1, 2).Children[1]).Text);
             Assert.True(edit.FindByName<CheckBox>("AlwaysShownCheckBox").IsChecked);
         }
+
+        static IEnumerable<View> Views(View view) =>
+            new[] { view }.Concat(view is ScrollView scroll ? Views(scroll.Content) : view is Layout<View> layout ? layout.Children.SelectMany(Views) : new View[0]);
+
+        [Fact]
+        public void EveryRowOfThePaidMenuOpensItsPage()
+        {
+            TestDevice.Start();
+            MainPage main = ShowMainPage(false);
+            var menu = (MainPageMenusAsContentPage)ApplicationSettings.MainPage.Master;
+            var rows = Views(menu.Content).OfType<StackLayout>().Where(row => row.IsVisible && row.GestureRecognizers.Count > 0).ToList();
+            var opened = new List<string>();
+            foreach (StackLayout row in rows.Where(row => !row.Children.OfType<Label>().Any(l => l.Text == "Send attachment to computer")))
+            {
+                ((TapGestureRecognizer)row.GestureRecognizers[0]).SendTapped(row);
+                Until(() => TestDevice.CurrentPage != main);
+                opened.Add(TestDevice.CurrentPage.GetType().Name);
+                ApplicationSettings.MainPage.Detail.Navigation.PopAsync();
+            }
+            Assert.Equal(new[] { "ApplicationSetting", "MedicalHistorySettings", "VisitsSettings", "OperationsSettings", "VisitsSearch", "OperationsSearch",
+                "Statistics", "DisplayCustomFields", "CreateBackup", "RestoreBackupPage", "UploadBackupToCloudPage", "RestoreBackupFromCloud", "About" }, opened);
+            Assert.Equal(14, rows.Count);
+        }
     }
 }
