@@ -214,5 +214,20 @@ namespace Tests
                 "Statistics", "DisplayCustomFields", "CreateBackup", "RestoreBackupPage", "UploadBackupToCloudPage", "RestoreBackupFromCloud", "About" }, opened);
             Assert.Equal(14, rows.Count);
         }
+
+        [Fact]
+        public void AFreshStartShowsActivationAndAnActivatedStartTheShell()
+        {
+            string folder = TestDevice.Start();
+            Assert.IsType<Activation>(TestDevice.CurrentPage);
+            Application.Current.Properties["ActivationCode"] = "code";
+            Application.Current.SavePropertiesAsync().Wait();
+            var app = new App(System.IO.Path.Combine(folder, "DoctorDatabase.db"));
+            var shell = Assert.IsType<MasterDetailPage>(app.MainPage);
+            Assert.Same(shell, ApplicationSettings.MainPage);
+            Assert.IsType<MainPage>(((NavigationPage)shell.Detail).RootPage);
+            using (var db = new DoctorDatabaseContext())
+                Assert.Equal(("<C></C>", 42L), (db.DatabaseInforamtion.Single().CutomFields, db.DatabaseInforamtion.Single().Version));
+        }
     }
 }

@@ -189,7 +189,7 @@ namespace DrareTor.SettingsPages
 
             // An XML element name cannot begin with a digit. Substring is safe here because an
             // empty name was rejected above.
-            if (int.TryParse((CutomFieldNameTB.Text.Substring(0, 1)), out _))
+            if (int.TryParse((CutomFieldNameTB.Text.Trim().Substring(0, 1)), out _))
             {
                 await DisplayAlert("Error", "Field name cannot begin with a number. Please use letter at the begining of the field name. ", "Ok");
 
@@ -404,7 +404,7 @@ namespace DrareTor.SettingsPages
                 return;
             }
 
-            if (int.TryParse((CutomFieldNameTB.Text.Substring(0, 1)), out _))
+            if (int.TryParse((CutomFieldNameTB.Text.Trim().Substring(0, 1)), out _))
             {
                 await DisplayAlert("Error", "Field name cannot begin with a number. Please use letter at the begining of the field name.", "Ok");
                 return;
