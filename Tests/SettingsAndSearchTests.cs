@@ -234,7 +234,7 @@ namespace Tests
         }
 
         [Fact]
-        public void CustomFieldValuesAreSavedWithTheVisitAndShownWhenItIsReopened()
+        public void OnlyAlwaysShownFieldsComeWithANewVisitAndTheToolbarAddsTheOthers()
         {
             Launch(db =>
             {
@@ -250,28 +250,18 @@ namespace Tests
             screen.Tap("Vitals");
             screen.Tap("Mood");
             Assert.Equal(new[] { "SugarLevelFrame", "VitalsFrame", "MoodFrame" }, fields.Children.Select(f => f.BindingContext));
+            Assert.Equal(new[] { "\u2713  Sugar Level", "\u2713  Mood", "\u2713  Vitals" }, TestDevice.CurrentPage.ToolbarItems.Select(t => t.Text));
             var inputs = Descendants(fields).Where(e => e is Entry || e is Picker).ToList();
             ((Entry)inputs[0]).Text = "120";
             ((Entry)inputs[1]).Text = "72";
             ((Picker)inputs[2]).SelectedIndex = 1;
             ((Picker)inputs[3]).SelectedIndex = 1;
             screen.Type("CCTB", "Headache");
-            screen.Type("DiagnosisTB", "Migraine");
             screen.Tap("SaveAll");
             Until(() => !Named<Button>("SaveAll").IsVisible);
             using (var db = new DoctorDatabaseContext())
                 Assert.Equal("<C><SugarLevel>120</SugarLevel><Mood>Bad</Mood><Vitals><Pulse>72</Pulse><Tone>High</Tone></Vitals></C>",
                     System.Xml.Linq.XElement.Parse(db.Visitors.Single().CutomFields).ToString(System.Xml.Linq.SaveOptions.DisableFormatting));
-
-            Screen.Back();
-            Home();
-            TestDevice.Answer("Open Previous Visits");
-            screen.Tap("Omar Said");
-            Until(() => TestDevice.CurrentPage is VisitsPage);
-            screen.Tap("Mood");
-            screen.Tap("Vitals");
-            Assert.Equal(new[] { "Mood", "Bad", "Vitals", "Pulse", "72", "Tone", "High" },
-                Descendants(Named<StackLayout>("CustomFieldsStack")).OfType<Label>().Where(l => l.IsVisible).Select(l => l.Text));
         }
 
         static Visitors Visit(long patient, DateTime day, string cc, string diagnosis, string treatment) =>

@@ -30,7 +30,8 @@ namespace Tests
             using (var db = new DoctorDatabaseContext(Path.Combine(folder, "DoctorDatabase.db")))
             {
                 db.CreateIndexiesAndTriggers();
-                db.DatabaseInforamtion.Add(new DatabaseInforamtion { Version = 42, CutomFields = Fields });
+                // The App seeds this row on its first start, once it is the device's application.
+                (db.DatabaseInforamtion.FirstOrDefault() ?? db.DatabaseInforamtion.Add(new DatabaseInforamtion { Version = 42 }).Entity).CutomFields = Fields;
                 db.PatientInformation.Add(new PatientInformation { Name = "P", Gender = 1, BirthDate = DateTime.Today.AddYears(-30) });
                 db.SaveChanges();
                 foreach (var v in visits)
