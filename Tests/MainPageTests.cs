@@ -191,5 +191,43 @@ namespace Tests
             Assert.Equal("Normal" + Environment.NewLine + "High", ((Editor)Row(edit, 1, 2).Children[1]).Text);
             Assert.True(edit.FindByName<CheckBox>("AlwaysShownCheckBox").IsChecked);
         }
+
+        static IEnumerable<View> Views(View view) =>
+            new[] { view }.Concat(view is ScrollView scroll ? Views(scroll.Content) : view is Layout<View> layout ? layout.Children.SelectMany(Views) : new View[0]);
+
+        [Fact]
+        public void EveryRowOfThePaidMenuOpensItsPage()
+        {
+            TestDevice.Start();
+            MainPage main = ShowMainPage(false);
+            var menu = (MainPageMenusAsContentPage)ApplicationSettings.MainPage.Master;
+            var rows = Views(menu.Content).OfType<StackLayout>().Where(row => row.IsVisible && row.GestureRecognizers.Count > 0).ToList();
+            var opened = new List<string>();
+            foreach (StackLayout row in rows.Where(row => !row.Children.OfType<Label>().Any(l => l.Text == "Send attachment to computer")))
+            {
+                ((TapGestureRecognizer)row.GestureRecognizers[0]).SendTapped(row);
+                Until(() => TestDevice.CurrentPage != main);
+                opened.Add(TestDevice.CurrentPage.GetType().Name);
+                ApplicationSettings.MainPage.Detail.Navigation.PopAsync();
+            }
+            Assert.Equal(new[] { "ApplicationSetting", "MedicalHistorySettings", "VisitsSettings", "OperationsSettings", "VisitsSearch", "OperationsSearch",
+                "Statistics", "DisplayCustomFields", "CreateBackup", "RestoreBackupPage", "UploadBackupToCloudPage", "RestoreBackupFromCloud", "About" }, opened);
+            Assert.Equal(14, rows.Count);
+        }
+
+        [Fact]
+        public void AFreshStartShowsActivationAndAnActivatedStartTheShell()
+        {
+            string folder = TestDevice.Start();
+            Assert.IsType<Activation>(TestDevice.CurrentPage);
+            Application.Current.Properties["ActivationCode"] = "code";
+            Application.Current.SavePropertiesAsync().Wait();
+            var app = new App(System.IO.Path.Combine(folder, "DoctorDatabase.db"));
+            var shell = Assert.IsType<MasterDetailPage>(app.MainPage);
+            Assert.Same(shell, ApplicationSettings.MainPage);
+            Assert.IsType<MainPage>(((NavigationPage)shell.Detail).RootPage);
+            using (var db = new DoctorDatabaseContext())
+                Assert.Equal(("<C></C>", 42L), (db.DatabaseInforamtion.Single().CutomFields, db.DatabaseInforamtion.Single().Version));
+        }
     }
 }
