@@ -236,6 +236,8 @@ namespace DrareTor.Pages
                 using (DoctorDatabaseContext doctorDatabaseContext = new DoctorDatabaseContext())
                 {
                     long DatabaseVersion = doctorDatabaseContext.DatabaseInforamtion.FirstOrDefault().Version, AppVersion = ApplicatoinProperties.ApplicationVersion();
+                    if (DatabaseVersion < AppVersion)
+                        RestoreBackupPage.UpgradeDatabase(doctorDatabaseContext, DatabaseVersion);
                 }
             }
 

@@ -206,8 +206,7 @@ namespace DrareTor.Pages
                 // to the current one so the upgrade is not repeated.
                 if (version.Version < ApplicatoinProperties.ApplicationVersion())
                 {
-                    db.UpdateDatabase(version.Version);
-                    db.Database.ExecuteSqlCommand("update DatabaseInforamtion set Version={0}", ApplicatoinProperties.ApplicationVersion());
+                    UpgradeDatabase(db, version.Version);
                 }
             }
             // Making the counters equal ends the loop in CheckProgressbar, which then fills the
@@ -215,6 +214,13 @@ namespace DrareTor.Pages
             CopyCount= FilesCount;
         }
         
+        /// <summary>Upgrades a restored database from its stored version and stores the app's version.</summary>
+        public static void UpgradeDatabase(DoctorDatabaseContext db, long version)
+        {
+            db.UpdateDatabase(version);
+            db.Database.ExecuteSqlCommand("update DatabaseInforamtion set Version={0}", ApplicatoinProperties.ApplicationVersion());
+        }
+
         private static bool IsInsideFolder(string path, string folder)
         {
             string root = Path.GetFullPath(string.IsNullOrEmpty(folder) ? "." : folder);

@@ -1,0 +1,263 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+using Android.StandIn;
+using DrareTor;
+using DrareTor.Database;
+using DrareTor.Services;
+using ICSharpCode.SharpZipLib.Zip;
+using Microsoft.EntityFrameworkCore;
+using Plugin.FilePicker;
+using StandIn.Servers;
+using Xamarin.Forms;
+using Xamarin.Forms.Platform.Android;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>The backup jobs, each run from the side menu of a paid (activated) device.</summary>
+    [Collection("App")]
+    public class BackupTests
+    {
+        const string Key = "PAID-KEY-1";
+
+        /// <summary>
+        /// Launches the app as a device activated before has it: the first run's settings, the
+        /// doctor's details, key and activation code. The licence host leads to a closed port, so
+        /// MainPage's re-check finds no server and the activation stays.
+        /// </summary>
+        static async Task<string> StartPaidDevice()
+        {
+            string folder = TestDevice.Start();
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            HostRouting.Route("www.activation-server.example", "127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port);
+            listener.Stop();
+            ApplicationSettings.IsRunFirstTime();
+            var properties = Application.Current.Properties;
+            properties["DoctorName"] = "Dr Test";
+            properties["Specialization"] = properties["Address"] = properties["PhoneNumber"] = "-";
+            properties["ProgramKey"] = Key;
+            properties["ActivationCode"] = "activated";
+            properties["IsFreeVersion"] = false;
+            await Application.Current.SavePropertiesAsync();
+            StandInPlatform.Launch(typeof(DrareTor.Droid.MainActivity).Assembly);
+            Assert.IsType<MainPage>(TestDevice.CurrentPage);
+            return folder;
+        }
+
+        static CloudBackupServer StartCloud(string folder)
+        {
+            var cloud = new CloudBackupServer(Path.Combine(folder, "Cloud"), 0);
+            cloud.Start();
+            HostRouting.Route("backup.example", "127.0.0.1:" + cloud.Port);
+            HostRouting.Route("www.vendor.example", "127.0.0.1:" + cloud.Port);
+            return cloud;
+        }
+
+        /// <summary>Opens a page from the side menu by tapping its row.</summary>
+        static Page OpenFromMenu(string row)
+        {
+            var view = ((ContentPage)ApplicationSettings.MainPage.Master).FindByName<View>(row);
+            Assert.True(view.IsVisible);
+            view.GestureRecognizers.OfType<TapGestureRecognizer>().Single().SendTapped(view);
+            return TestDevice.CurrentPage;
+        }
+
+        static void Click(Page page, string button) => page.FindByName<Button>(button).SendClicked();
+
+        static async Task Until(Func<bool> condition)
+        {
+            for (var watch = Stopwatch.StartNew(); !condition(); await Task.Delay(20))
+                Assert.True(watch.Elapsed < TimeSpan.FromSeconds(30), "timed out");
+        }
+
+        static async Task UntilAlert(string title, int count = 1) =>
+            await Until(() => TestDevice.Alerts.Count(a => a.Title == title) >= count);
+
+        /// <summary>Makes the app's database hold just this patient at this version and zips it as a backup.</summary>
+        static long WriteBackup(string zipPath, string patient, long version, string attachment = null)
+        {
+            var added = new PatientInformation { Name = patient, Gender = 1 };
+            using (var db = new DoctorDatabaseContext())
+            {
+                db.Database.ExecuteSqlRaw("DELETE FROM PatientInformation");
+                db.PatientInformation.Add(added);
+                db.SaveChanges();
+                db.Visitors.Add(new Visitors { PatientId = added.Id, DateOfVisiting = DateTime.Today, RequiredCheck = "$$$" });
+                db.SaveChanges();
+                db.Database.ExecuteSqlRaw("UPDATE DatabaseInforamtion SET Version = {0}", version);
+            }
+            Directory.CreateDirectory(Path.GetDirectoryName(zipPath));
+            using (var zip = new ZipOutputStream(File.Create(zipPath)))
+            {
+                zip.PutNextEntry(new ZipEntry("DoctorDatabase.db"));
+                byte[] database = File.ReadAllBytes(FixedDatabasePath.Path);
+                zip.Write(database, 0, database.Length);
+                if (attachment != null)
+                {
+                    zip.PutNextEntry(new ZipEntry(added.Id + "/" + attachment));
+                    zip.WriteByte(42);
+                }
+            }
+            return added.Id;
+        }
+
+        static void AddPatient(string name)
+        {
+            using (var db = new DoctorDatabaseContext())
+            {
+                db.PatientInformation.Add(new PatientInformation { Name = name, Gender = 2 });
+                db.SaveChanges();
+                db.Database.ExecuteSqlRaw("UPDATE DatabaseInforamtion SET Version = {0}", ApplicatoinProperties.ApplicationVersion());
+            }
+        }
+
+        /// <summary>The patients MainPage lists, once it is back on the screen.</summary>
+        static async Task<string[]> ListedPatients()
+        {
+            await Until(() => TestDevice.CurrentPage is MainPage);
+            var list = TestDevice.CurrentPage.FindByName<ListView>("PatientsGridView");
+            return ((System.Collections.IEnumerable)list.ItemsSource).Cast<object>()
+                .Select(row => (string)row.GetType().GetProperty("Name").GetValue(row)).ToArray();
+        }
+
+        /// <summary>The restored database is upgraded: the old visit marker is rewritten and the app's version stored.</summary>
+        static void AssertUpgraded()
+        {
+            using (var db = new DoctorDatabaseContext())
+            {
+                Assert.Equal(ApplicatoinProperties.ApplicationVersion(), db.DatabaseInforamtion.First().Version);
+                Assert.Equal("Does not need any investigation", db.Visitors.Single().RequiredCheck);
+            }
+        }
+
+        [Fact]
+        public async Task CreateBackupWritesTheZipIntoTheBackupFolder()
+        {
+            string data = await StartPaidDevice();
+            AddPatient("Kept");
+            Click(OpenFromMenu("CreateBakupStack"), "CreateBackupButton");
+            await UntilAlert("Creating Backup");
+            string backups = DependencyService.Get<ISaveAndLoad>().GetSavingPath();
+            string zip = Directory.GetFiles(backups, "Mobile*.zip").Single();
+            Assert.Contains(zip, TestDevice.Alerts.Single().Message);
+            using (var archive = new ZipFile(zip))
+                Assert.NotNull(archive.GetEntry("DoctorDatabase.db"));
+            Assert.Equal(new[] { "Kept" }, await ListedPatients());
+        }
+
+        [Fact]
+        public async Task RestoreBackupReplacesDatabaseAndAttachmentsAndUpgradesAnOlderVersion()
+        {
+            string data = await StartPaidDevice();
+            string zip = Path.Combine(data, "Downloads", "backup.zip");
+            long id = WriteBackup(zip, "Restored", 38, "photo.jpg");
+            using (var db = new DoctorDatabaseContext())
+                db.Database.ExecuteSqlRaw("DELETE FROM PatientInformation");
+            AddPatient("Current");
+            CrossFilePicker.FileToPick = zip;
+            Click(OpenFromMenu("RestoreBackupStack"), "RestoreBackupButton");
+            await UntilAlert("Restoring Backup");
+            Assert.Equal(new[] { "Restored" }, await ListedPatients());
+            Assert.True(File.Exists(Path.Combine(data, id.ToString(), "photo.jpg")));
+            AssertUpgraded();
+        }
+
+        [Fact]
+        public async Task FastRestoreTakesTheNewestZipOrSaysNoBackup()
+        {
+            await StartPaidDevice();
+            string backups = DependencyService.Get<ISaveAndLoad>().GetSavingPath();
+            AddPatient("Current");
+            Page page = OpenFromMenu("RestoreBackupStack");
+            Click(page, "FastRestoreBackupButton");
+            await UntilAlert("No backup");
+            using (var db = new DoctorDatabaseContext())
+                Assert.Equal("Current", db.PatientInformation.Single().Name);
+
+            WriteBackup(Path.Combine(backups, "Mobile1.zip"), "Newest", 42);
+            WriteBackup(Path.Combine(backups, "Mobile2.zip"), "Older", 42);
+            File.SetLastWriteTime(Path.Combine(backups, "Mobile2.zip"), DateTime.Now.AddDays(-1));
+            Click(page, "FastRestoreBackupButton");
+            await UntilAlert("Restoring Backup");
+            Assert.Equal(new[] { "Newest" }, await ListedPatients());
+        }
+
+        [Fact]
+        public async Task UploadToCloudNeedsAPaidSubscriptionAndStoresTheDatabase()
+        {
+            string data = await StartPaidDevice();
+            CloudBackupServer cloud = StartCloud(data);
+            try
+            {
+                Page page = OpenFromMenu("UploadBackupToCloudStack");
+                Click(page, "CheckCloudButton");
+                var message = page.FindByName<Label>("MessageLabel");
+                await Until(() => message.Text.StartsWith("Uploading is not allowed"));
+                Assert.Contains(DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd"), message.Text);
+                Assert.False(page.FindByName<Button>("UploadBackupButton").IsVisible);
+
+                cloud.SetPaid(Key);
+                await ApplicationSettings.MainPage.Detail.Navigation.PopAsync();
+                page = OpenFromMenu("UploadBackupToCloudStack");
+                Click(page, "CheckCloudButton");
+                message = page.FindByName<Label>("MessageLabel");
+                await Until(() => message.Text.StartsWith("Uploading to cloud is allowed"));
+                Assert.True(page.FindByName<Button>("UploadBackupButton").IsVisible);
+                Click(page, "UploadBackupButton");
+                await UntilAlert("Upload backup");
+                Assert.Equal("Uploading backup to cloud is completed successfully.", TestDevice.Alerts.Last().Message);
+                await Until(() => TestDevice.CurrentPage is MainPage);
+                using (var archive = new ZipFile(cloud.BackupPath(Key)))
+                using (var stored = new MemoryStream())
+                {
+                    archive.GetInputStream(archive.GetEntry("DoctorDatabase.db")).CopyTo(stored);
+                    Assert.Equal(File.ReadAllBytes(FixedDatabasePath.Path), stored.ToArray());
+                }
+            }
+            finally
+            {
+                cloud.Stop();
+            }
+        }
+
+        [Fact]
+        public async Task RestoreFromCloudNeedsAPaidSubscriptionAndUpgradesTheDownloadedDatabase()
+        {
+            string data = await StartPaidDevice();
+            CloudBackupServer cloud = StartCloud(data);
+            try
+            {
+                Page page = OpenFromMenu("RestoreBackupFromCloudStack");
+                Click(page, "CheckCloudButton");
+                var message = page.FindByName<Label>("MessageLabel");
+                await Until(() => message.Text.StartsWith("Downloading is not allowed"));
+                Assert.Contains(DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd"), message.Text);
+                Assert.False(page.FindByName<Button>("DownloadBackupFileBtn").IsVisible);
+
+                WriteBackup(cloud.BackupPath(Key), "FromCloud", 38);
+                AddPatient("Current");
+                cloud.SetPaid(Key);
+                await ApplicationSettings.MainPage.Detail.Navigation.PopAsync();
+                page = OpenFromMenu("RestoreBackupFromCloudStack");
+                Click(page, "CheckCloudButton");
+                var creationTime = page.FindByName<Label>("BackupCreationTime");
+                await Until(() => creationTime.IsVisible);
+                Assert.EndsWith(File.GetLastWriteTime(cloud.BackupPath(Key)).ToString("yyyy-MM-dd HH:mm:ss"), creationTime.Text);
+                Click(page, "DownloadBackupFileBtn");
+                await UntilAlert("Restoring Backup");
+                Assert.Equal(new[] { "FromCloud" }, await ListedPatients());
+                AssertUpgraded();
+            }
+            finally
+            {
+                cloud.Stop();
+            }
+        }
+    }
+}
