@@ -1,9 +1,11 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 using Android.StandIn;
 using DrareTor;
@@ -24,6 +26,38 @@ namespace Tests
     public class BackupTests
     {
         const string Key = "PAID-KEY-1";
+
+        /// <summary>
+        /// The app's UI thread, as Android's main looper runs it: what is posted to it runs in
+        /// turn on one thread, after the handler that posted it has returned.
+        /// </summary>
+        sealed class UiThread : SynchronizationContext
+        {
+            readonly BlockingCollection<Action> queue = new BlockingCollection<Action>();
+
+            public override void Post(SendOrPostCallback work, object state)
+            {
+                try { queue.Add(() => work(state)); }
+                catch (InvalidOperationException) { base.Post(work, state); }
+            }
+
+            public static void Run(Func<Task> test)
+            {
+                var ui = new UiThread();
+                Task run = null;
+                var thread = new Thread(() =>
+                {
+                    SetSynchronizationContext(ui);
+                    run = test();
+                    run.ContinueWith(_ => ui.queue.CompleteAdding(), TaskScheduler.Default);
+                    foreach (Action work in ui.queue.GetConsumingEnumerable())
+                        work();
+                });
+                thread.Start();
+                thread.Join();
+                run.GetAwaiter().GetResult();
+            }
+        }
 
         /// <summary>
         /// Launches the app as a device activated before has it: the first run's settings, the
@@ -137,127 +171,142 @@ namespace Tests
         }
 
         [Fact]
-        public async Task CreateBackupWritesTheZipIntoTheBackupFolder()
+        public void CreateBackupWritesTheZipIntoTheBackupFolder()
         {
-            string data = await StartPaidDevice();
-            AddPatient("Kept");
-            Click(OpenFromMenu("CreateBakupStack"), "CreateBackupButton");
-            await UntilAlert("Creating Backup");
-            string backups = DependencyService.Get<ISaveAndLoad>().GetSavingPath();
-            string zip = Directory.GetFiles(backups, "Mobile*.zip").Single();
-            Assert.Contains(zip, TestDevice.Alerts.Single().Message);
-            using (var archive = new ZipFile(zip))
-                Assert.NotNull(archive.GetEntry("DoctorDatabase.db"));
-            Assert.Equal(new[] { "Kept" }, await ListedPatients());
-        }
-
-        [Fact]
-        public async Task RestoreBackupReplacesDatabaseAndAttachmentsAndUpgradesAnOlderVersion()
-        {
-            string data = await StartPaidDevice();
-            string zip = Path.Combine(data, "Downloads", "backup.zip");
-            long id = WriteBackup(zip, "Restored", 38, "photo.jpg");
-            using (var db = new DoctorDatabaseContext())
-                db.Database.ExecuteSqlRaw("DELETE FROM PatientInformation");
-            AddPatient("Current");
-            CrossFilePicker.FileToPick = zip;
-            Click(OpenFromMenu("RestoreBackupStack"), "RestoreBackupButton");
-            await UntilAlert("Restoring Backup");
-            Assert.Equal(new[] { "Restored" }, await ListedPatients());
-            Assert.True(File.Exists(Path.Combine(data, id.ToString(), "photo.jpg")));
-            AssertUpgraded();
-        }
-
-        [Fact]
-        public async Task FastRestoreTakesTheNewestZipOrSaysNoBackup()
-        {
-            await StartPaidDevice();
-            string backups = DependencyService.Get<ISaveAndLoad>().GetSavingPath();
-            AddPatient("Current");
-            Page page = OpenFromMenu("RestoreBackupStack");
-            Click(page, "FastRestoreBackupButton");
-            await UntilAlert("No backup");
-            using (var db = new DoctorDatabaseContext())
-                Assert.Equal("Current", db.PatientInformation.Single().Name);
-
-            WriteBackup(Path.Combine(backups, "Mobile1.zip"), "Newest", 42);
-            WriteBackup(Path.Combine(backups, "Mobile2.zip"), "Older", 42);
-            File.SetLastWriteTime(Path.Combine(backups, "Mobile2.zip"), DateTime.Now.AddDays(-1));
-            Click(page, "FastRestoreBackupButton");
-            await UntilAlert("Restoring Backup");
-            Assert.Equal(new[] { "Newest" }, await ListedPatients());
-        }
-
-        [Fact]
-        public async Task UploadToCloudNeedsAPaidSubscriptionAndStoresTheDatabase()
-        {
-            string data = await StartPaidDevice();
-            CloudBackupServer cloud = StartCloud(data);
-            try
+            UiThread.Run(async () =>
             {
-                Page page = OpenFromMenu("UploadBackupToCloudStack");
-                Click(page, "CheckCloudButton");
-                var message = page.FindByName<Label>("MessageLabel");
-                await Until(() => message.Text.StartsWith("Uploading is not allowed"));
-                Assert.Contains(DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd"), message.Text);
-                Assert.False(page.FindByName<Button>("UploadBackupButton").IsVisible);
-
-                cloud.SetPaid(Key);
-                await ApplicationSettings.MainPage.Detail.Navigation.PopAsync();
-                page = OpenFromMenu("UploadBackupToCloudStack");
-                Click(page, "CheckCloudButton");
-                message = page.FindByName<Label>("MessageLabel");
-                await Until(() => message.Text.StartsWith("Uploading to cloud is allowed"));
-                Assert.True(page.FindByName<Button>("UploadBackupButton").IsVisible);
-                Click(page, "UploadBackupButton");
-                await UntilAlert("Upload backup");
-                Assert.Equal("Uploading backup to cloud is completed successfully.", TestDevice.Alerts.Last().Message);
-                await Until(() => TestDevice.CurrentPage is MainPage);
-                using (var archive = new ZipFile(cloud.BackupPath(Key)))
-                using (var stored = new MemoryStream())
-                {
-                    archive.GetInputStream(archive.GetEntry("DoctorDatabase.db")).CopyTo(stored);
-                    Assert.Equal(File.ReadAllBytes(FixedDatabasePath.Path), stored.ToArray());
-                }
-            }
-            finally
-            {
-                cloud.Stop();
-            }
+                string data = await StartPaidDevice();
+                AddPatient("Kept");
+                Click(OpenFromMenu("CreateBakupStack"), "CreateBackupButton");
+                await UntilAlert("Creating Backup");
+                string backups = DependencyService.Get<ISaveAndLoad>().GetSavingPath();
+                string zip = Directory.GetFiles(backups, "Mobile*.zip").Single();
+                Assert.Contains(zip, TestDevice.Alerts.Single().Message);
+                using (var archive = new ZipFile(zip))
+                    Assert.NotNull(archive.GetEntry("DoctorDatabase.db"));
+                Assert.Equal(new[] { "Kept" }, await ListedPatients());
+            });
         }
 
         [Fact]
-        public async Task RestoreFromCloudNeedsAPaidSubscriptionAndUpgradesTheDownloadedDatabase()
+        public void RestoreBackupReplacesDatabaseAndAttachmentsAndUpgradesAnOlderVersion()
         {
-            string data = await StartPaidDevice();
-            CloudBackupServer cloud = StartCloud(data);
-            try
+            UiThread.Run(async () =>
             {
-                Page page = OpenFromMenu("RestoreBackupFromCloudStack");
-                Click(page, "CheckCloudButton");
-                var message = page.FindByName<Label>("MessageLabel");
-                await Until(() => message.Text.StartsWith("Downloading is not allowed"));
-                Assert.Contains(DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd"), message.Text);
-                Assert.False(page.FindByName<Button>("DownloadBackupFileBtn").IsVisible);
-
-                WriteBackup(cloud.BackupPath(Key), "FromCloud", 38);
+                string data = await StartPaidDevice();
+                string zip = Path.Combine(data, "Downloads", "backup.zip");
+                long id = WriteBackup(zip, "Restored", 38, "photo.jpg");
+                using (var db = new DoctorDatabaseContext())
+                    db.Database.ExecuteSqlRaw("DELETE FROM PatientInformation");
                 AddPatient("Current");
-                cloud.SetPaid(Key);
-                await ApplicationSettings.MainPage.Detail.Navigation.PopAsync();
-                page = OpenFromMenu("RestoreBackupFromCloudStack");
-                Click(page, "CheckCloudButton");
-                var creationTime = page.FindByName<Label>("BackupCreationTime");
-                await Until(() => creationTime.IsVisible);
-                Assert.EndsWith(File.GetLastWriteTime(cloud.BackupPath(Key)).ToString("yyyy-MM-dd HH:mm:ss"), creationTime.Text);
-                Click(page, "DownloadBackupFileBtn");
+                CrossFilePicker.FileToPick = zip;
+                Click(OpenFromMenu("RestoreBackupStack"), "RestoreBackupButton");
                 await UntilAlert("Restoring Backup");
-                Assert.Equal(new[] { "FromCloud" }, await ListedPatients());
+                Assert.Equal(new[] { "Restored" }, await ListedPatients());
+                Assert.True(File.Exists(Path.Combine(data, id.ToString(), "photo.jpg")));
                 AssertUpgraded();
-            }
-            finally
+            });
+        }
+
+        [Fact]
+        public void FastRestoreTakesTheNewestZipOrSaysNoBackup()
+        {
+            UiThread.Run(async () =>
             {
-                cloud.Stop();
-            }
+                await StartPaidDevice();
+                string backups = DependencyService.Get<ISaveAndLoad>().GetSavingPath();
+                AddPatient("Current");
+                Page page = OpenFromMenu("RestoreBackupStack");
+                Click(page, "FastRestoreBackupButton");
+                await UntilAlert("No backup");
+                using (var db = new DoctorDatabaseContext())
+                    Assert.Equal("Current", db.PatientInformation.Single().Name);
+
+                WriteBackup(Path.Combine(backups, "Mobile1.zip"), "Newest", 42);
+                WriteBackup(Path.Combine(backups, "Mobile2.zip"), "Older", 42);
+                File.SetLastWriteTime(Path.Combine(backups, "Mobile2.zip"), DateTime.Now.AddDays(-1));
+                Click(page, "FastRestoreBackupButton");
+                await UntilAlert("Restoring Backup");
+                Assert.Equal(new[] { "Newest" }, await ListedPatients());
+            });
+        }
+
+        [Fact]
+        public void UploadToCloudNeedsAPaidSubscriptionAndStoresTheDatabase()
+        {
+            UiThread.Run(async () =>
+            {
+                string data = await StartPaidDevice();
+                CloudBackupServer cloud = StartCloud(data);
+                try
+                {
+                    Page page = OpenFromMenu("UploadBackupToCloudStack");
+                    Click(page, "CheckCloudButton");
+                    var message = page.FindByName<Label>("MessageLabel");
+                    await Until(() => message.Text.StartsWith("Uploading is not allowed"));
+                    Assert.Contains(DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd"), message.Text);
+                    Assert.False(page.FindByName<Button>("UploadBackupButton").IsVisible);
+
+                    cloud.SetPaid(Key);
+                    await ApplicationSettings.MainPage.Detail.Navigation.PopAsync();
+                    page = OpenFromMenu("UploadBackupToCloudStack");
+                    Click(page, "CheckCloudButton");
+                    message = page.FindByName<Label>("MessageLabel");
+                    await Until(() => message.Text.StartsWith("Uploading to cloud is allowed"));
+                    Assert.True(page.FindByName<Button>("UploadBackupButton").IsVisible);
+                    Click(page, "UploadBackupButton");
+                    await UntilAlert("Upload backup");
+                    Assert.Equal("Uploading backup to cloud is completed successfully.", TestDevice.Alerts.Last().Message);
+                    await Until(() => TestDevice.CurrentPage is MainPage);
+                    using (var archive = new ZipFile(cloud.BackupPath(Key)))
+                    using (var stored = new MemoryStream())
+                    {
+                        archive.GetInputStream(archive.GetEntry("DoctorDatabase.db")).CopyTo(stored);
+                        Assert.Equal(File.ReadAllBytes(FixedDatabasePath.Path), stored.ToArray());
+                    }
+                }
+                finally
+                {
+                    cloud.Stop();
+                }
+            });
+        }
+
+        [Fact]
+        public void RestoreFromCloudNeedsAPaidSubscriptionAndUpgradesTheDownloadedDatabase()
+        {
+            UiThread.Run(async () =>
+            {
+                string data = await StartPaidDevice();
+                CloudBackupServer cloud = StartCloud(data);
+                try
+                {
+                    Page page = OpenFromMenu("RestoreBackupFromCloudStack");
+                    Click(page, "CheckCloudButton");
+                    var message = page.FindByName<Label>("MessageLabel");
+                    await Until(() => message.Text.StartsWith("Downloading is not allowed"));
+                    Assert.Contains(DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd"), message.Text);
+                    Assert.False(page.FindByName<Button>("DownloadBackupFileBtn").IsVisible);
+
+                    WriteBackup(cloud.BackupPath(Key), "FromCloud", 38);
+                    AddPatient("Current");
+                    cloud.SetPaid(Key);
+                    await ApplicationSettings.MainPage.Detail.Navigation.PopAsync();
+                    page = OpenFromMenu("RestoreBackupFromCloudStack");
+                    Click(page, "CheckCloudButton");
+                    var creationTime = page.FindByName<Label>("BackupCreationTime");
+                    await Until(() => creationTime.IsVisible);
+                    Assert.EndsWith(File.GetLastWriteTime(cloud.BackupPath(Key)).ToString("yyyy-MM-dd HH:mm:ss"), creationTime.Text);
+                    Click(page, "DownloadBackupFileBtn");
+                    await UntilAlert("Restoring Backup");
+                    Assert.Equal(new[] { "FromCloud" }, await ListedPatients());
+                    AssertUpgraded();
+                }
+                finally
+                {
+                    cloud.Stop();
+                }
+            });
         }
     }
 }

@@ -7,6 +7,7 @@ using Xunit;
 
 namespace Tests
 {
+    [Collection("App")]
     public class DatabaseTests
     {
         static string NewDatabasePath()
