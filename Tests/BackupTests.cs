@@ -11,6 +11,7 @@ using Android.StandIn;
 using DrareTor;
 using DrareTor.Database;
 using DrareTor.Services;
+using Launcher;
 using ICSharpCode.SharpZipLib.Zip;
 using Microsoft.EntityFrameworkCore;
 using Plugin.FilePicker;
@@ -23,8 +24,11 @@ namespace Tests
 {
     /// <summary>The backup jobs, each run from the side menu of a paid (activated) device.</summary>
     [Collection("App")]
-    public class BackupTests
+    public class BackupTests : IDisposable
     {
+        /// <summary>The app leaves the screen (sleeps into its own data folder) before the next test's device starts.</summary>
+        public void Dispose() => StandInPlatform.StopActivity();
+
         const string Key = "PAID-KEY-1";
 
         /// <summary>
@@ -93,16 +97,15 @@ namespace Tests
             return cloud;
         }
 
-        /// <summary>Opens a page from the side menu by tapping its row.</summary>
+        /// <summary>Opens a page from the side menu by tapping its row (found only while shown).</summary>
         static Page OpenFromMenu(string row)
         {
-            var view = ((ContentPage)ApplicationSettings.MainPage.Master).FindByName<View>(row);
-            Assert.True(view.IsVisible);
-            view.GestureRecognizers.OfType<TapGestureRecognizer>().Single().SendTapped(view);
-            return TestDevice.CurrentPage;
+            Screen.OpenMenu();
+            new Screen().Tap(row);
+            return Screen.Page;
         }
 
-        static void Click(Page page, string button) => page.FindByName<Button>(button).SendClicked();
+        static void Click(string button) => new Screen().Tap(button);
 
         static async Task Until(Func<bool> condition)
         {
@@ -177,7 +180,8 @@ namespace Tests
             {
                 string data = await StartPaidDevice();
                 AddPatient("Kept");
-                Click(OpenFromMenu("CreateBakupStack"), "CreateBackupButton");
+                OpenFromMenu("Create Backup");
+                Click("CreateBackupButton");
                 await UntilAlert("Creating Backup");
                 string backups = DependencyService.Get<ISaveAndLoad>().GetSavingPath();
                 string zip = Directory.GetFiles(backups, "Mobile*.zip").Single();
@@ -200,7 +204,8 @@ namespace Tests
                     db.Database.ExecuteSqlRaw("DELETE FROM PatientInformation");
                 AddPatient("Current");
                 CrossFilePicker.FileToPick = zip;
-                Click(OpenFromMenu("RestoreBackupStack"), "RestoreBackupButton");
+                OpenFromMenu("Restore Backup");
+                Click("RestoreBackupButton");
                 await UntilAlert("Restoring Backup");
                 Assert.Equal(new[] { "Restored" }, await ListedPatients());
                 Assert.True(File.Exists(Path.Combine(data, id.ToString(), "photo.jpg")));
@@ -216,8 +221,8 @@ namespace Tests
                 await StartPaidDevice();
                 string backups = DependencyService.Get<ISaveAndLoad>().GetSavingPath();
                 AddPatient("Current");
-                Page page = OpenFromMenu("RestoreBackupStack");
-                Click(page, "FastRestoreBackupButton");
+                Page page = OpenFromMenu("Restore Backup");
+                Click("FastRestoreBackupButton");
                 await UntilAlert("No backup");
                 using (var db = new DoctorDatabaseContext())
                     Assert.Equal("Current", db.PatientInformation.Single().Name);
@@ -225,7 +230,7 @@ namespace Tests
                 WriteBackup(Path.Combine(backups, "Mobile1.zip"), "Newest", 42);
                 WriteBackup(Path.Combine(backups, "Mobile2.zip"), "Older", 42);
                 File.SetLastWriteTime(Path.Combine(backups, "Mobile2.zip"), DateTime.Now.AddDays(-1));
-                Click(page, "FastRestoreBackupButton");
+                Click("FastRestoreBackupButton");
                 await UntilAlert("Restoring Backup");
                 Assert.Equal(new[] { "Newest" }, await ListedPatients());
             });
@@ -240,21 +245,20 @@ namespace Tests
                 CloudBackupServer cloud = StartCloud(data);
                 try
                 {
-                    Page page = OpenFromMenu("UploadBackupToCloudStack");
-                    Click(page, "CheckCloudButton");
+                    Page page = OpenFromMenu("Upload backup to cloud");
+                    Click("CheckCloudButton");
                     var message = page.FindByName<Label>("MessageLabel");
                     await Until(() => message.Text.StartsWith("Uploading is not allowed"));
                     Assert.Contains(DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd"), message.Text);
                     Assert.False(page.FindByName<Button>("UploadBackupButton").IsVisible);
 
                     cloud.SetPaid(Key);
-                    await ApplicationSettings.MainPage.Detail.Navigation.PopAsync();
-                    page = OpenFromMenu("UploadBackupToCloudStack");
-                    Click(page, "CheckCloudButton");
+                    Assert.True(Screen.Back());
+                    page = OpenFromMenu("Upload backup to cloud");
+                    Click("CheckCloudButton");
                     message = page.FindByName<Label>("MessageLabel");
                     await Until(() => message.Text.StartsWith("Uploading to cloud is allowed"));
-                    Assert.True(page.FindByName<Button>("UploadBackupButton").IsVisible);
-                    Click(page, "UploadBackupButton");
+                    Click("UploadBackupButton");
                     await UntilAlert("Upload backup");
                     Assert.Equal("Uploading backup to cloud is completed successfully.", TestDevice.Alerts.Last().Message);
                     await Until(() => TestDevice.CurrentPage is MainPage);
@@ -281,8 +285,8 @@ namespace Tests
                 CloudBackupServer cloud = StartCloud(data);
                 try
                 {
-                    Page page = OpenFromMenu("RestoreBackupFromCloudStack");
-                    Click(page, "CheckCloudButton");
+                    Page page = OpenFromMenu("Restore backup from Cloud");
+                    Click("CheckCloudButton");
                     var message = page.FindByName<Label>("MessageLabel");
                     await Until(() => message.Text.StartsWith("Downloading is not allowed"));
                     Assert.Contains(DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd"), message.Text);
@@ -291,13 +295,13 @@ namespace Tests
                     WriteBackup(cloud.BackupPath(Key), "FromCloud", 38);
                     AddPatient("Current");
                     cloud.SetPaid(Key);
-                    await ApplicationSettings.MainPage.Detail.Navigation.PopAsync();
-                    page = OpenFromMenu("RestoreBackupFromCloudStack");
-                    Click(page, "CheckCloudButton");
+                    Assert.True(Screen.Back());
+                    page = OpenFromMenu("Restore backup from Cloud");
+                    Click("CheckCloudButton");
                     var creationTime = page.FindByName<Label>("BackupCreationTime");
                     await Until(() => creationTime.IsVisible);
                     Assert.EndsWith(File.GetLastWriteTime(cloud.BackupPath(Key)).ToString("yyyy-MM-dd HH:mm:ss"), creationTime.Text);
-                    Click(page, "DownloadBackupFileBtn");
+                    Click("DownloadBackupFileBtn");
                     await UntilAlert("Restoring Backup");
                     Assert.Equal(new[] { "FromCloud" }, await ListedPatients());
                     AssertUpgraded();
