@@ -64,8 +64,8 @@ namespace Tests
         }
 
         /// <summary>
-        /// Launches the app as a device activated before has it: the first run's settings, the
-        /// doctor's details, key and activation code. The licence host leads to a closed port, so
+        /// Launches the app as a device activated before has it: the first run's settings (the
+        /// fixture's first start), the doctor's details, key and activation code. The licence host leads to a closed port, so
         /// MainPage's re-check finds no server and the activation stays.
         /// </summary>
         static async Task<string> StartPaidDevice()
@@ -75,7 +75,6 @@ namespace Tests
             listener.Start();
             HostRouting.Route("www.activation-server.example", "127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port);
             listener.Stop();
-            ApplicationSettings.IsRunFirstTime();
             var properties = Application.Current.Properties;
             properties["DoctorName"] = "Dr Test";
             properties["Specialization"] = properties["Address"] = properties["PhoneNumber"] = "-";
@@ -113,8 +112,7 @@ namespace Tests
                 Assert.True(watch.Elapsed < TimeSpan.FromSeconds(30), "timed out");
         }
 
-        static async Task UntilAlert(string title, int count = 1) =>
-            await Until(() => TestDevice.Alerts.Count(a => a.Title == title) >= count);
+        static Task UntilAlert(string title) => Until(() => TestDevice.Alerts.Any(a => a.Title == title));
 
         /// <summary>Makes the app's database hold just this patient at this version and zips it as a backup.</summary>
         static long WriteBackup(string zipPath, string patient, long version, string attachment = null)
