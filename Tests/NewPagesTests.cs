@@ -3,10 +3,12 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using System.Xml.Linq;
 using DrareTor.Database;
 using DrareTor.Models;
 using DrareTor.Pages;
 using DrareTor.Services;
+using DrareTor.SettingsPages;
 using Xamarin.Forms;
 using Xunit;
 
@@ -16,8 +18,8 @@ namespace Tests
     public class NewPagesTests
     {
         /// <summary>
-        /// A fresh device with a database holding the row App seeds, and the side-menu shell the
-        /// pages open in. Returns the data folder.
+        /// A fresh device (the App seeds its database), in the side-menu shell the pages open in.
+        /// Returns the data folder.
         /// </summary>
         static string Start()
         {
@@ -86,13 +88,16 @@ namespace Tests
                 long patient = AddPatient(db, "Operated");
                 var operations = new[]
                 {
-                    new Operations { PatientId = patient, OperationName = "Appendectomy", OperationDate = day },
                     new Operations { PatientId = patient, OperationName = "Appendectomy", OperationDate = day.AddDays(-10) },
                     new Operations { PatientId = patient, OperationName = "Hernia repair", OperationDate = day },
+                    new Operations { PatientId = patient, OperationName = "Appendectomy", OperationDate = day },
                 };
-                db.Operations.AddRange(operations);
-                db.SaveChanges();
-                inside = operations[0].Id;
+                foreach (var operation in operations)
+                {
+                    db.Operations.Add(operation);
+                    db.SaveChanges();
+                }
+                inside = operations[2].Id;
             }
 
             var page = new OperationsSearch();
@@ -102,12 +107,55 @@ namespace Tests
             page.FindByName<Entry>("SearchInOperationsTB").Text = "APPEND";
             page.FindByName<Button>("GetOperationsBtn").SendClicked();
             var list = page.FindByName<ListView>("OperationsGridView");
-            await Until(() => page.FindByName<Label>("TotalMatchesLabel").Text != null);
+            await Until(() => page.FindByName<Button>("GetOperationsBtn").IsEnabled);
 
             var row = Assert.Single((List<GetOperationsModel>)list.ItemsSource);
             Assert.Equal(inside, row.OperationId);
             Assert.Equal("Operated", row.Name);
             Assert.StartsWith("Matches: 1 from 3", page.FindByName<Label>("TotalMatchesLabel").Text);
+
+            // Tapping the row opens the operation's details.
+            await ApplicationSettings.MainPage.Detail.Navigation.PushAsync(page);
+            var cell = (ViewCell)list.ItemTemplate.CreateContent();
+            cell.BindingContext = row;
+            ((TapGestureRecognizer)cell.View.GestureRecognizers[0]).SendTapped(cell.View);
+            await Until(() => TestDevice.CurrentPage is OperationsPage);
+            Assert.Equal("Operation Details of Operated", TestDevice.CurrentPage.Title);
+            Assert.Equal(2, TestDevice.CurrentPage.FindByName<Picker>("OperationsCB").SelectedIndex);
+        }
+
+        [Fact]
+        public async Task DeletingACustomFieldRemovesItFromTheDefinitionAndKeepsItsNameReserved()
+        {
+            Start();
+            using (var db = new DoctorDatabaseContext())
+            {
+                db.DatabaseInforamtion.First().CutomFields = "<C><BloodTest Name=\"Blood Test\" Type=\"4\">A\nB</BloodTest><Vitals Name=\"Vitals\" Shown=\"\"><Pulse Name=\"Pulse\" Type=\"0\" /><Mood Name=\"Mood\" Type=\"3\">Good\nBad</Mood></Vitals></C>";
+                db.ReservedCustomFields.AddRange(new ReservedCustomFields { Name = "BloodTest" }, new ReservedCustomFields { Name = "Vitals" });
+                db.SaveChanges();
+            }
+
+            var page = new DisplayCustomFields();
+            await ApplicationSettings.MainPage.Detail.Navigation.PushAsync(page);
+            var list = page.FindByName<ListView>("CustomFieldsList");
+            var rows = list.ItemsSource.Cast<DisplayCustomFields.CustomFieldInfo>().ToList();
+            Assert.Equal(new[] { "Blood Test", "Vitals" }, rows.Select(x => x.Name));
+            Assert.Equal(new[] { "Type: Menu", "Pulse (Integer), Mood (Menu)" }, rows.Select(x => x.Details));
+            Assert.Equal(new[] { false, true }, rows.Select(x => x.Shown));
+
+            // The Delete button of Blood Test's row, as the list's template builds it.
+            var cell = (ViewCell)list.ItemTemplate.CreateContent();
+            cell.BindingContext = rows[0];
+            TestDevice.Answer(true);
+            cell.View.LogicalChildren.OfType<StackLayout>().Last().Children.OfType<Button>().Single(x => x.Text == "Delete").SendClicked();
+            await Until(() => list.ItemsSource.Cast<object>().Count() == 1);
+
+            using (var db = new DoctorDatabaseContext())
+            {
+                Assert.Equal(new[] { "Vitals" }, XElement.Parse(db.DatabaseInforamtion.First().CutomFields).Elements().Select(x => x.Name.LocalName));
+                Assert.Equal(2, db.ReservedCustomFields.Count());
+            }
+            Assert.Equal("Vitals", list.ItemsSource.Cast<DisplayCustomFields.CustomFieldInfo>().Single().Name);
         }
 
         [Fact]
@@ -133,7 +181,7 @@ namespace Tests
             page.FindByName<DatePicker>("FromDate").Date = day.Date.AddDays(1);
             page.FindByName<DatePicker>("ToDate").Date = day.Date;
             page.FindByName<Button>("GetStatisticsBtn").SendClicked();
-            await Until(() => page.FindByName<Label>("VisitsLabel").Text != null);
+            await Until(() => page.FindByName<Button>("GetStatisticsBtn").IsEnabled);
 
             Assert.Equal("Patients: 1", page.FindByName<Label>("PatientsLabel").Text);
             Assert.Equal("Visits: 2", page.FindByName<Label>("VisitsLabel").Text);
@@ -141,6 +189,7 @@ namespace Tests
             Assert.Equal("Review visits: 1", page.FindByName<Label>("ReviewVisitsLabel").Text);
             Assert.Equal("Total cost of visits: 15", page.FindByName<Label>("VisitsCostLabel").Text);
             Assert.Equal("Operations: 0", page.FindByName<Label>("OperationsLabel").Text);
+            Assert.Equal("Total cost of operations: 0", page.FindByName<Label>("OperationsCostLabel").Text);
         }
     }
 }
