@@ -32,7 +32,6 @@ namespace Tests
             long patient = OperationsPageTests.StartWithPatient();
             var page = new MedicalHistory(patient);
             Application.Current.MainPage = page;
-            OperationsPageTests.FinishScrolls(page);
             Box(page, 1).IsChecked = true;
             Box(page, 9).IsChecked = true;
             var otherRow = (StackLayout)((StackLayout)Find<StackLayout>(page, "ChronicListBox").Children[10]).Children[0];

@@ -33,17 +33,12 @@ namespace Tests
 
         static T Find<T>(Page page, string name) where T : Element => page.FindByName<T>(name);
 
-        /// <summary>Finishes the page's scroll requests at once, as the ScrollView's renderer does.</summary>
-        internal static void FinishScrolls(Page page) =>
-            page.FindByName<ScrollView>("MainScroller").ScrollToRequested += (s, e) => ((IScrollViewController)s).SendScrollFinished();
-
         [Fact]
         public void AddingAnOperationWritesItsRowAndAMissingSurgeonBlocksTheSave()
         {
             long patient = StartWithPatient();
             var page = new OperationsPage(patient, DisplayMode.Add);
             Application.Current.MainPage = new NavigationPage(page);
-            FinishScrolls(page);
             Find<Entry>(page, "DiagnosisTB").Text = "Appendicitis";
             Find<Entry>(page, "OperationNameTB").Text = "Appendectomy";
             Find<DatePicker>(page, "OperationDateDP").Date = new DateTime(2026, 3, 2);

@@ -51,8 +51,6 @@ namespace Tests
         static VisitsPage Show(VisitsPage page)
         {
             Application.Current.MainPage = new NavigationPage(page);
-            // The renderer's part: a requested scroll is done at once (the stand-in screen has no scrolling).
-            Get<ScrollView>(page, "MainScroller").ScrollToRequested += (s, e) => ((IScrollViewController)s).SendScrollFinished();
             return page;
         }
 

@@ -47,6 +47,7 @@ namespace Xamarin.Forms.Platform.Android
 
         static readonly object subscriber = new object();
         static readonly HashSet<Page> watched = new HashSet<Page>();
+        static readonly HashSet<ScrollView> scrolls = new HashSet<ScrollView>();
         static List<Page> shown = new List<Page>();
         static Application application;
         static ScreenNavigation navigation = new ScreenNavigation();
@@ -131,7 +132,10 @@ namespace Xamarin.Forms.Platform.Android
             foreach (Page page in gone)
                 page.SendDisappearing();
             foreach (Page page in come)
+            {
                 page.IsPlatformEnabled = true;
+                FinishScrolls(page);
+            }
             foreach (Page page in come)
                 page.SendAppearing();
             Page current = chain.LastOrDefault();
@@ -140,6 +144,15 @@ namespace Xamarin.Forms.Platform.Android
                 CurrentPage = current;
                 PageShown?.Invoke(current);
             }
+        }
+
+        /// <summary>A renderer's part of ScrollToAsync: the page's scroll views report each scroll finished at once.</summary>
+        static void FinishScrolls(Element element)
+        {
+            if (element is ScrollView scroll && scrolls.Add(scroll))
+                scroll.ScrollToRequested += (sender, e) => ((IScrollViewController)sender).SendScrollFinished();
+            foreach (Element child in ((IElementController)element).LogicalChildren)
+                FinishScrolls(child);
         }
 
         static void AddShown(List<Page> chain, Page page)
