@@ -7,6 +7,8 @@ using Xunit;
 
 namespace Tests
 {
+    // The parameterless context opens the process-wide FixedDatabasePath, which the app sets too.
+    [Collection("App")]
     public class DatabaseTests
     {
         static string NewDatabasePath()

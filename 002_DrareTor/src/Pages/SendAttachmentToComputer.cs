@@ -126,6 +126,7 @@ namespace DrareTor.Pages {
 					PhotoStatusStack.IsVisible = true;
 					SendingImg.IsVisible = true;
 					PhotoStatusLabel.Text = "Prepering photo for sending";
+					TakePhotoBtn.IsEnabled = false;
 				});
 				// Resets the counter before each new send or resend.
 				PhoneConnection.SendingCount = 0;

@@ -377,6 +377,11 @@ namespace DrareTor.Services
                 myList.Stop();
                 myList = null;
             }
+            if (UdpListener != null)
+            {
+                UdpListener.Close();
+                UdpListener = null;
+            }
             Brodcasting = false;
             Device.BeginInvokeOnMainThread(() =>
             {
