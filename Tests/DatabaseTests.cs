@@ -7,7 +7,6 @@ using Xunit;
 
 namespace Tests
 {
-    // The parameterless context opens the process-wide FixedDatabasePath, which the app sets too.
     [Collection("App")]
     public class DatabaseTests
     {

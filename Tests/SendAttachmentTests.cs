@@ -7,6 +7,7 @@ using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 using Android.StandIn;
+using Launcher;
 using DrareTor.Droid;
 using DrareTor.Droid.Services;
 using DrareTor.Pages;
@@ -20,14 +21,17 @@ using Xunit;
 namespace Tests
 {
     [Collection("App")]
-    public class SendAttachmentTests
+    public class SendAttachmentTests : IDisposable
     {
-        static int FreePort(bool udp)
+        /// <summary>The app leaves the screen (sleeps into its own data folder) before the next test's device starts.</summary>
+        public void Dispose() => StandInPlatform.StopActivity();
+
+        static int FreePort(bool udp, string address = "127.0.0.2")
         {
             if (udp)
                 using (var client = new UdpClient(0))
                     return ((IPEndPoint)client.Client.LocalEndPoint).Port;
-            var listener = new TcpListener(IPAddress.Parse("127.0.0.2"), 0);
+            var listener = new TcpListener(IPAddress.Parse(address), 0);
             listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
@@ -44,20 +48,6 @@ namespace Tests
             }
         }
 
-        static IEnumerable<Element> All(Element element) =>
-            new[] { element }.Concat(((IElementController)element).LogicalChildren.SelectMany(All));
-
-        /// <summary>Taps the row or image whose tap the view (or the label with this text) belongs to.</summary>
-        static void Tap(Element root, string text)
-        {
-            Element view = All(root).First(e => e is Label label && label.Text == text);
-            while (!((View)view).GestureRecognizers.Any())
-                view = view.Parent;
-            ((View)view).GestureRecognizers.OfType<TapGestureRecognizer>().Single().SendTapped((View)view);
-        }
-
-        static void Tap(View view) => view.GestureRecognizers.OfType<TapGestureRecognizer>().Single().SendTapped(view);
-
         // From the side menu of an activated device: the ports set in Application settings are the
         // ones used; with no computer the page waits and leaving it frees the broadcast port; with the
         // computer announcing it connects, sends the camera's photo resized, resends the full photo
@@ -66,7 +56,8 @@ namespace Tests
         public async Task SendsThePhotoToTheClinicsComputer()
         {
             string folder = TestDevice.Start();
-            HostRouting.Route("www.activation-server.example", "127.0.0.1:" + FreePort(false));
+            // MainPage's licence check finds no server and leaves the device as it is.
+            HostRouting.Route("www.activation-server.example", "127.0.0.1:" + FreePort(false, "127.0.0.1"));
             var properties = Xamarin.Forms.Application.Current.Properties;
             properties["Version"] = 14;
             properties["ActivationCode"] = "activated";
@@ -87,24 +78,24 @@ namespace Tests
             int broadcastPort = FreePort(true), connectionPort = FreePort(false);
 
             StandInPlatform.Launch(typeof(MainActivity).Assembly);
-            var shell = (MasterDetailPage)Xamarin.Forms.Application.Current.MainPage;
-            Tap(shell.Master, "Application Settings");
-            var settings = (DrareTor.SettingsPages.ApplicationSetting)TestDevice.CurrentPage;
-            settings.FindByName<Entry>("BrodcastPortTB").Text = broadcastPort.ToString();
-            settings.FindByName<Entry>("ConnectionPortTB").Text = connectionPort.ToString();
-            ((IButtonController)settings.FindByName<Button>("SaveAll")).SendClicked();
+            var screen = new Screen();
+            Screen.OpenMenu();
+            screen.Tap("Application Settings");
+            screen.Type("BrodcastPortTB", broadcastPort.ToString());
+            screen.Type("ConnectionPortTB", connectionPort.ToString());
+            screen.Tap("SaveAll");
             await Until(() => TestDevice.CurrentPage is DrareTor.MainPage, "the main page");
 
-            Tap(shell.Master, "Send attachment to computer");
-            var page = (SendAttachmentToComputer)TestDevice.CurrentPage;
-            Label network = page.FindByName<Label>("NetworkStatusLabel");
-            Button cameraButton = page.FindByName<Button>("TakePhotoBtn");
+            screen.Tap("Send attachment to computer");
+            Assert.IsType<SendAttachmentToComputer>(TestDevice.CurrentPage);
+            Label network = screen.Find<Label>("NetworkStatusLabel");
+            Button cameraButton = screen.Find<Button>("TakePhotoBtn");
             Func<bool> listening = () => IPGlobalProperties.GetIPGlobalProperties().GetActiveUdpListeners().Any(e => e.Port == broadcastPort);
             await Until(listening, "the listening");
             Assert.Equal("Waiting for connection..", network.Text);
             Assert.False(cameraButton.IsEnabled);
-            page.FindByName<Picker>("PhotoSizeCB").SelectedIndex = 2;
-            shell.SendBackButtonPressed();
+            screen.Pick("PhotoSizeCB", "Large");
+            Screen.Back();
             Assert.IsType<DrareTor.MainPage>(TestDevice.CurrentPage);
             await Until(() => !listening(), "the listening to end");
             Assert.Equal(2, Xamarin.Forms.Application.Current.Properties["PhotoSize"]);
@@ -112,19 +103,18 @@ namespace Tests
             var desktop = new ClinicDesktop(Path.Combine(folder, "Computer"), broadcastPort, connectionPort).Start();
             try
             {
-                Tap(shell.Master, "Send attachment to computer");
-                page = (SendAttachmentToComputer)TestDevice.CurrentPage;
-                network = page.FindByName<Label>("NetworkStatusLabel");
-                Label photo = page.FindByName<Label>("PhotoStatusLabel");
-                cameraButton = page.FindByName<Button>("TakePhotoBtn");
-                Assert.Equal(2, page.FindByName<Picker>("PhotoSizeCB").SelectedIndex);
+                screen.Tap("Send attachment to computer");
+                network = screen.Find<Label>("NetworkStatusLabel");
+                cameraButton = screen.Find<Button>("TakePhotoBtn");
+                Assert.Equal(2, screen.Find<Picker>("PhotoSizeCB").SelectedIndex);
                 await Until(() => network.Text == "✓ Connected" && cameraButton.IsEnabled, "the connection");
 
                 var shown = new List<string>();
+                Label photo = ((Page)TestDevice.CurrentPage).FindByName<Label>("PhotoStatusLabel");
                 photo.PropertyChanged += (sender, e) => { if (e.PropertyName == "Text") lock (shown) shown.Add(photo.Text); };
-                ((IButtonController)cameraButton).SendClicked();
+                screen.Tap("Open Camera");
                 await Until(() => photo.Text == "✓ Photo sent successfully", "the photo to be sent");
-                var shownImage = page.FindByName<Xamarin.Forms.Image>("SendingImg");
+                var shownImage = screen.Find<Xamarin.Forms.Image>("SendingImg");
                 string taken = Path.Combine(folder, "Pictures", "Attachments for Computer", "1.jpg");
                 Assert.True(shownImage.IsVisible, "photo shown");
                 Assert.Equal(taken, ((FileImageSource)shownImage.Source).File);
@@ -135,15 +125,14 @@ namespace Tests
                     Assert.Contains($"450000 bytes sent  From {resized.Length} bytes", shown);
 
                 string first = desktop.LastPhoto;
-                Button resend = page.FindByName<Button>("ReSendPhotoBtn");
-                Assert.True(resend.IsVisible, "resend offered");
-                ((IButtonController)resend).SendClicked();
+                Assert.True(screen.Find<Button>("ReSendPhotoBtn").IsVisible, "resend offered");
+                screen.Tap("Resend photo");
                 await Until(() => desktop.LastPhoto != first && photo.Text == "✓ Photo sent successfully", "the photo to be resent");
                 Assert.Equal(File.ReadAllBytes(taken), File.ReadAllBytes(desktop.LastPhoto));
 
-                Tap(shownImage);
+                screen.Tap("SendingImg");
                 Assert.EndsWith(taken, TestDevice.Intents.Single().Data.ToString());
-                shell.SendBackButtonPressed();
+                Screen.Back();
                 Assert.IsType<DrareTor.MainPage>(TestDevice.CurrentPage);
             }
             finally
