@@ -24,13 +24,9 @@ namespace Tests
         void Start(params Visitors[] visits)
         {
             folder = TestDevice.Start();
-            // App.xaml's styles that the page looks up.
-            Application.Current.Resources["LabelInfo"] = new Style(typeof(Label));
-            Application.Current.Resources["ErrorLabel"] = new Style(typeof(Label)) { Setters = { new Setter { Property = VisualElement.IsVisibleProperty, Value = false } } };
             using (var db = new DoctorDatabaseContext(Path.Combine(folder, "DoctorDatabase.db")))
             {
-                db.CreateIndexiesAndTriggers();
-                db.DatabaseInforamtion.Add(new DatabaseInforamtion { Version = 42, CutomFields = Fields });
+                db.DatabaseInforamtion.Single().CutomFields = Fields;
                 db.PatientInformation.Add(new PatientInformation { Name = "P", Gender = 1, BirthDate = DateTime.Today.AddYears(-30) });
                 db.SaveChanges();
                 foreach (var v in visits)
