@@ -229,5 +229,34 @@ namespace Tests
             using (var db = new DoctorDatabaseContext())
                 Assert.Equal(("<C></C>", 42L), (db.DatabaseInforamtion.Single().CutomFields, db.DatabaseInforamtion.Single().Version));
         }
+
+        [Fact]
+        public void DeletingAPatientFromTheListRemovesTheirRowAndAttachmentFolder()
+        {
+            string folder = TestDevice.Start();
+            long keptId, goneId;
+            using (var db = new DoctorDatabaseContext())
+            {
+                keptId = AddPatient(db, "Kept", 1, DateTime.Today.AddYears(-20)).Id;
+                goneId = AddPatient(db, "Gone", 2, DateTime.Today.AddYears(-20)).Id;
+            }
+            foreach (long id in new[] { keptId, goneId })
+            {
+                System.IO.Directory.CreateDirectory(System.IO.Path.Combine(folder, id.ToString()));
+                System.IO.File.WriteAllText(System.IO.Path.Combine(folder, id.ToString(), "1.jpg"), "");
+            }
+            MainPage main = ShowMainPage(false);
+            var list = main.FindByName<ListView>("PatientsGridView");
+            var cell = (ViewCell)list.ItemTemplate.CreateContent();
+            cell.BindingContext = Rows<PatientBasicInfo>(main, "PatientsGridView").Single(p => p.Name == "Gone");
+            TestDevice.Answer("Delete", true);
+            ((TapGestureRecognizer)cell.View.GestureRecognizers[0]).SendTapped(cell.View);
+            Until(() => Rows<PatientBasicInfo>(main, "PatientsGridView").Count == 1);
+            Assert.Equal("Kept", Rows<PatientBasicInfo>(main, "PatientsGridView").Single().Name);
+            Assert.False(System.IO.Directory.Exists(System.IO.Path.Combine(folder, goneId.ToString())));
+            Assert.True(System.IO.File.Exists(System.IO.Path.Combine(folder, keptId.ToString(), "1.jpg")));
+            using (var db = new DoctorDatabaseContext())
+                Assert.Equal(new[] { keptId }, db.PatientInformation.Select(p => p.Id).ToArray());
+        }
     }
 }
