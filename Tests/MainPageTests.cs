@@ -245,6 +245,7 @@ namespace Tests
                 System.IO.Directory.CreateDirectory(System.IO.Path.Combine(folder, id.ToString()));
                 System.IO.File.WriteAllText(System.IO.Path.Combine(folder, id.ToString(), "1.jpg"), "");
             }
+            Application.Current.Properties["AttachmentPath"] = folder; // as the start writes it
             MainPage main = ShowMainPage(false);
             var list = main.FindByName<ListView>("PatientsGridView");
             var cell = (ViewCell)list.ItemTemplate.CreateContent();

@@ -261,11 +261,14 @@ namespace DrareTor
                             pdc.PatientInformation.Attach(p);
                             pdc.PatientInformation.Remove(p);
                             pdc.SaveChanges();
+                        }
 
-                            // Attachments are kept in a folder named after the patient id beside
-                            // the database. The folder is deleted recursively only after the
-                            // database row is gone.
-                            var AttachmentPath = Path.Combine(pdc.GetSavingPath(), PatientId.ToString());
+                        if (Application.Current.Properties.ContainsKey("AttachmentPath"))
+                        {
+                            // Attachments are kept in a folder named after the patient id under
+                            // the stored AttachmentPath. The folder is deleted recursively only
+                            // after the database row is gone.
+                            var AttachmentPath = Path.Combine(Application.Current.Properties["AttachmentPath"].ToString(), PatientId.ToString());
                             //Delete its attachment
                             if (Directory.Exists(AttachmentPath))
                             {
