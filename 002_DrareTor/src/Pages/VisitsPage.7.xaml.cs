@@ -96,15 +96,6 @@ namespace DrareTor.Pages
                 };
                 btsaveit.Clicked += (s1, s2) =>
                 {
-                    // A number that does not parse shows the error label under the row and keeps
-                    // the editor open, as the grouped save does.
-                    if (FieldType <= 1)
-                    {
-                        Label Warning = (frame.Children[0] as StackLayout).Children[1] as Label;
-                        Warning.IsVisible = !entry.Text.IsStringEmpty() && (FieldType == 0 ? !int.TryParse(entry.Text, out _) : !double.TryParse(entry.Text, out _));
-                        if (Warning.IsVisible)
-                            return;
-                    }
                     switch (FieldType)
                     {
                         case 0:
