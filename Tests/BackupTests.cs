@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Concurrent;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using Android.StandIn;
@@ -17,20 +14,14 @@ using Microsoft.EntityFrameworkCore;
 using Plugin.FilePicker;
 using StandIn.Servers;
 using Xamarin.Forms;
-using Xamarin.Forms.Platform.Android;
 using Xunit;
 
 namespace Tests
 {
     /// <summary>The backup jobs, each run from the side menu of a paid (activated) device.</summary>
     [Collection("App")]
-    public class BackupTests : IDisposable
+    public class BackupTests
     {
-        /// <summary>The app leaves the screen (sleeps into its own data folder) before the next test's device starts.</summary>
-        public void Dispose() => StandInPlatform.StopActivity();
-
-        const string Key = "PAID-KEY-1";
-
         /// <summary>
         /// The app's UI thread, as Android's main looper runs it: what is posted to it runs in
         /// turn on one thread, after the handler that posted it has returned.
@@ -63,30 +54,6 @@ namespace Tests
             }
         }
 
-        /// <summary>
-        /// Launches the app as a device activated before has it: the first run's settings (the
-        /// fixture's first start), the doctor's details, key and activation code. The licence host leads to a closed port, so
-        /// MainPage's re-check finds no server and the activation stays.
-        /// </summary>
-        static async Task<string> StartPaidDevice()
-        {
-            string folder = TestDevice.Start();
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            HostRouting.Route("www.activation-server.example", "127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port);
-            listener.Stop();
-            var properties = Application.Current.Properties;
-            properties["DoctorName"] = "Dr Test";
-            properties["Specialization"] = properties["Address"] = properties["PhoneNumber"] = "-";
-            properties["ProgramKey"] = Key;
-            properties["ActivationCode"] = "activated";
-            properties["IsFreeVersion"] = false;
-            await Application.Current.SavePropertiesAsync();
-            StandInPlatform.Launch(typeof(DrareTor.Droid.MainActivity).Assembly);
-            Assert.IsType<MainPage>(TestDevice.CurrentPage);
-            return folder;
-        }
-
         static CloudBackupServer StartCloud(string folder)
         {
             var cloud = new CloudBackupServer(Path.Combine(folder, "Cloud"), 0);
@@ -106,13 +73,7 @@ namespace Tests
 
         static void Click(string button) => new Screen().Tap(button);
 
-        static async Task Until(Func<bool> condition)
-        {
-            for (var watch = Stopwatch.StartNew(); !condition(); await Task.Delay(20))
-                Assert.True(watch.Elapsed < TimeSpan.FromSeconds(30), "timed out");
-        }
-
-        static Task UntilAlert(string title) => Until(() => TestDevice.Alerts.Any(a => a.Title == title));
+        static Task UntilAlert(string title) => TestDevice.UntilAsync(() => TestDevice.Alerts.Any(a => a.Title == title));
 
         /// <summary>Makes the app's database hold just this patient at this version and zips it as a backup.</summary>
         static long WriteBackup(string zipPath, string patient, long version, string attachment = null)
@@ -155,7 +116,7 @@ namespace Tests
         /// <summary>The patients MainPage lists, once it is back on the screen.</summary>
         static async Task<string[]> ListedPatients()
         {
-            await Until(() => TestDevice.CurrentPage is MainPage);
+            await TestDevice.UntilAsync(() => TestDevice.CurrentPage is MainPage);
             var list = TestDevice.CurrentPage.FindByName<ListView>("PatientsGridView");
             return ((System.Collections.IEnumerable)list.ItemsSource).Cast<object>()
                 .Select(row => (string)row.GetType().GetProperty("Name").GetValue(row)).ToArray();
@@ -176,7 +137,7 @@ namespace Tests
         {
             UiThread.Run(async () =>
             {
-                string data = await StartPaidDevice();
+                string data = TestDevice.LaunchActivated();
                 AddPatient("Kept");
                 OpenFromMenu("Create Backup");
                 Click("CreateBackupButton");
@@ -195,7 +156,7 @@ namespace Tests
         {
             UiThread.Run(async () =>
             {
-                string data = await StartPaidDevice();
+                string data = TestDevice.LaunchActivated();
                 string zip = Path.Combine(data, "Downloads", "backup.zip");
                 long id = WriteBackup(zip, "Restored", 38, "photo.jpg");
                 using (var db = new DoctorDatabaseContext())
@@ -216,7 +177,7 @@ namespace Tests
         {
             UiThread.Run(async () =>
             {
-                await StartPaidDevice();
+                TestDevice.LaunchActivated();
                 string backups = DependencyService.Get<ISaveAndLoad>().GetSavingPath();
                 AddPatient("Current");
                 Page page = OpenFromMenu("Restore Backup");
@@ -239,28 +200,28 @@ namespace Tests
         {
             UiThread.Run(async () =>
             {
-                string data = await StartPaidDevice();
+                string data = TestDevice.LaunchActivated();
                 CloudBackupServer cloud = StartCloud(data);
                 try
                 {
                     Page page = OpenFromMenu("Upload backup to cloud");
                     Click("CheckCloudButton");
                     var message = page.FindByName<Label>("MessageLabel");
-                    await Until(() => message.Text.StartsWith("Uploading is not allowed"));
+                    await TestDevice.UntilAsync(() => message.Text.StartsWith("Uploading is not allowed"));
                     Assert.Contains(DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd"), message.Text);
                     Assert.False(page.FindByName<Button>("UploadBackupButton").IsVisible);
 
-                    cloud.SetPaid(Key);
+                    cloud.SetPaid(TestDevice.ProgramKey);
                     Assert.True(Screen.Back());
                     page = OpenFromMenu("Upload backup to cloud");
                     Click("CheckCloudButton");
                     message = page.FindByName<Label>("MessageLabel");
-                    await Until(() => message.Text.StartsWith("Uploading to cloud is allowed"));
+                    await TestDevice.UntilAsync(() => message.Text.StartsWith("Uploading to cloud is allowed"));
                     Click("UploadBackupButton");
                     await UntilAlert("Upload backup");
                     Assert.Equal("Uploading backup to cloud is completed successfully.", TestDevice.Alerts.Last().Message);
-                    await Until(() => TestDevice.CurrentPage is MainPage);
-                    using (var archive = new ZipFile(cloud.BackupPath(Key)))
+                    await TestDevice.UntilAsync(() => TestDevice.CurrentPage is MainPage);
+                    using (var archive = new ZipFile(cloud.BackupPath(TestDevice.ProgramKey)))
                     using (var stored = new MemoryStream())
                     {
                         archive.GetInputStream(archive.GetEntry("DoctorDatabase.db")).CopyTo(stored);
@@ -279,26 +240,26 @@ namespace Tests
         {
             UiThread.Run(async () =>
             {
-                string data = await StartPaidDevice();
+                string data = TestDevice.LaunchActivated();
                 CloudBackupServer cloud = StartCloud(data);
                 try
                 {
                     Page page = OpenFromMenu("Restore backup from Cloud");
                     Click("CheckCloudButton");
                     var message = page.FindByName<Label>("MessageLabel");
-                    await Until(() => message.Text.StartsWith("Downloading is not allowed"));
+                    await TestDevice.UntilAsync(() => message.Text.StartsWith("Downloading is not allowed"));
                     Assert.Contains(DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd"), message.Text);
                     Assert.False(page.FindByName<Button>("DownloadBackupFileBtn").IsVisible);
 
-                    WriteBackup(cloud.BackupPath(Key), "FromCloud", 38);
+                    WriteBackup(cloud.BackupPath(TestDevice.ProgramKey), "FromCloud", 38);
                     AddPatient("Current");
-                    cloud.SetPaid(Key);
+                    cloud.SetPaid(TestDevice.ProgramKey);
                     Assert.True(Screen.Back());
                     page = OpenFromMenu("Restore backup from Cloud");
                     Click("CheckCloudButton");
                     var creationTime = page.FindByName<Label>("BackupCreationTime");
-                    await Until(() => creationTime.IsVisible);
-                    Assert.EndsWith(File.GetLastWriteTime(cloud.BackupPath(Key)).ToString("yyyy-MM-dd HH:mm:ss"), creationTime.Text);
+                    await TestDevice.UntilAsync(() => creationTime.IsVisible);
+                    Assert.EndsWith(File.GetLastWriteTime(cloud.BackupPath(TestDevice.ProgramKey)).ToString("yyyy-MM-dd HH:mm:ss"), creationTime.Text);
                     Click("DownloadBackupFileBtn");
                     await UntilAlert("Restoring Backup");
                     Assert.Equal(new[] { "FromCloud" }, await ListedPatients());

@@ -1,28 +1,22 @@
 // The licence jobs against the refusing licence stand-in, each from the start at SplashScreenActivity:
 // activation with a key, free-version registration, revocation, the help pages and the side menu.
-using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using Android.StandIn;
-using DrareTor.Droid;
 using DrareTor.Pages;
 using Launcher;
 using StandIn.Servers;
 using Xamarin.Forms;
-using Xamarin.Forms.Internals;
-using Xamarin.Forms.Platform.Android;
 using Xunit;
 
 namespace Tests
 {
     [Collection("App")]
-    public class LicenceTests : IDisposable
+    public class LicenceTests
     {
-        const string LicenceHost = "www.activation-server.example";
         const string DeviceId = "5f3c1a2b7d9e4068";
 
         /// <summary>The refusing licence server, keeping the requests it got.</summary>
@@ -30,7 +24,7 @@ namespace Tests
         {
             public readonly List<HttpListenerRequest> Requests = new List<HttpListenerRequest>();
 
-            public Licence() : base(0) { Start(); HostRouting.Route(LicenceHost, "127.0.0.1:" + Port); }
+            public Licence() : base(0) { Start(); HostRouting.Route(TestDevice.LicenceHost, "127.0.0.1:" + Port); }
 
             protected override void Handle(HttpListenerRequest request, HttpListenerResponse response)
             {
@@ -44,44 +38,6 @@ namespace Tests
             }
         }
 
-        /// <summary>No licence server reachable: the host goes to a closed port.</summary>
-        static void NoServer()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            HostRouting.Route(LicenceHost, "127.0.0.1:" + port);
-        }
-
-        static readonly Dictionary<string, object> Registered = new Dictionary<string, object>
-        {
-            ["Version"] = 14, ["DoctorName"] = "Doctor Name", ["Specialization"] = "Surgery", ["Address"] = "Main Street", ["PhoneNumber"] = "0123456789",
-        };
-
-        /// <summary>The Properties a device has after the free-version registration.</summary>
-        static Dictionary<string, object> FreeVersion => new Dictionary<string, object>(Registered) { ["IsFreeVersion"] = true };
-
-        /// <summary>The Properties an activated device has.</summary>
-        static Dictionary<string, object> Activated => new Dictionary<string, object>(Registered)
-        {
-            ["ProgramKey"] = "stored-program-key", ["ActivationCode"] = "stored-activation-code", ["IsFreeVersion"] = false,
-        };
-
-        /// <summary>The app sleeps (saving its Properties) in its own data folder before the next start.</summary>
-        public void Dispose() => StandInPlatform.StopActivity();
-
-        /// <summary>Starts the app as the home screen does, on a fresh data folder holding these Properties.</summary>
-        static void Launch(Dictionary<string, object> properties = null)
-        {
-            StandInPlatform.StopActivity(); // else the earlier app saves its Properties into the new folder
-            TestDevice.Start();
-            foreach (var property in properties ?? new Dictionary<string, object>())
-                Application.Current.Properties[property.Key] = property.Value;
-            Application.Current.SavePropertiesAsync().Wait();
-            StandInPlatform.Launch(typeof(SplashScreenActivity).Assembly);
-        }
-
         readonly Screen screen = new Screen();
 
         static T Named<T>(string name) where T : Element => (T)TestDevice.CurrentPage.FindByName(name);
@@ -90,18 +46,9 @@ namespace Tests
         void TapLine(string text) =>
             screen.Tap(screen.Show().Split('\n').First(l => l.Contains(text)).Split(']')[0].Trim(' ', '['));
 
-        static List<string> AlertTitles()
-        {
-            lock (StandInPlatform.Popups)
-                return StandInPlatform.Popups.OfType<AlertArguments>().Select(a => a.Title).ToList();
-        }
+        static List<string> AlertTitles() => TestDevice.Alerts.Select(a => a.Title).ToList();
 
-        static void WaitForAlert(string title)
-        {
-            for (int i = 0; i < 500 && !AlertTitles().Contains(title); i++)
-                Thread.Sleep(20);
-            Assert.Contains(title, AlertTitles());
-        }
+        static void WaitForAlert(string title) => TestDevice.Until(() => AlertTitles().Contains(title), title);
 
         void FillDoctor()
         {
@@ -120,7 +67,7 @@ namespace Tests
         public void ActivationWithKeyIsRefusedAndNothingIsStored()
         {
             var licence = new Licence();
-            Launch();
+            TestDevice.Launch();
             Assert.IsType<Activation>(TestDevice.CurrentPage);
 
             screen.Tap("ActivationBtn");
@@ -148,7 +95,7 @@ namespace Tests
             Assert.False(Application.Current.Properties.ContainsKey("ActivationCode"));
             Assert.False(Application.Current.Properties.ContainsKey("IsFreeVersion"));
 
-            NoServer();
+            TestDevice.NoLicenceServer();
             screen.Tap("ActivationBtn");
             WaitForAlert("Error!!");
             Assert.True(Named<Button>("ActivationBtn").IsVisible);
@@ -160,7 +107,7 @@ namespace Tests
         public void FreeVersionRegistrationIsRefused()
         {
             var licence = new Licence();
-            Launch();
+            TestDevice.Launch();
             screen.Tap("Do you want to use free version?");
             Assert.True(Named<Switch>("UsingFreeVersion").IsToggled);
             Assert.Contains("Attention!!!", AlertTitles());
@@ -183,7 +130,7 @@ namespace Tests
         public void RefusedKeyRevokesTheActivation()
         {
             var licence = new Licence();
-            Launch(Activated);
+            TestDevice.Launch(TestDevice.Activated);
             WaitForAlert("Activation invalid");
             Assert.Equal(DeviceId, licence.Query("/MobileApplication/DoctorActivation")["MachineCode"]);
             Assert.IsType<Activation>(TestDevice.CurrentPage);
@@ -192,8 +139,8 @@ namespace Tests
             Assert.True(DrareTor.Services.ApplicationSettings.IsFreeVersion());
             licence.Stop();
 
-            NoServer();
-            Launch(Activated);
+            TestDevice.NoLicenceServer();
+            TestDevice.Launch(TestDevice.Activated);
             Assert.IsType<DrareTor.MainPage>(TestDevice.CurrentPage);
             // The refused connection leaves no trace to wait for: give the submission 2 s to show an alert.
             for (int i = 0; i < 100 && !AlertTitles().Any(); i++)
@@ -206,8 +153,8 @@ namespace Tests
         [Fact]
         public void HelpPagesOpenAndTheirLinksGoToThePlatform()
         {
-            NoServer();
-            Launch();
+            TestDevice.NoLicenceServer();
+            TestDevice.Launch();
             Page activation = TestDevice.CurrentPage;
             screen.Tap("I don't have a key");
             Assert.IsType<HowToGetKey>(Assert.Single(Application.Current.NavigationProxy.ModalStack));
@@ -219,7 +166,7 @@ namespace Tests
             Assert.Empty(Application.Current.NavigationProxy.ModalStack);
             Assert.Same(activation, TestDevice.CurrentPage);
 
-            Launch(FreeVersion);
+            TestDevice.Launch(TestDevice.FreeVersion);
             Screen.OpenMenu();
             screen.Tap("About");
             Assert.IsType<About>(TestDevice.CurrentPage);
@@ -232,10 +179,10 @@ namespace Tests
         [Fact]
         public void SideMenuOffersActivationOnlyToTheFreeVersionAndBackupsOnlyToThePaidOne()
         {
-            NoServer();
+            TestDevice.NoLicenceServer();
             foreach (bool free in new[] { true, false })
             {
-                Launch(free ? FreeVersion : Activated);
+                TestDevice.Launch(free ? TestDevice.FreeVersion : TestDevice.Activated);
                 Screen.OpenMenu();
                 string menu = screen.Show();
                 Assert.Equal(free, menu.Contains("\"Activate the application\""));

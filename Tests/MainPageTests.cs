@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Threading;
 using DrareTor;
 using DrareTor.Database;
 using DrareTor.Menus;
@@ -22,17 +21,8 @@ namespace Tests
         // Activation builds them.
         static MainPage ShowMainPage(bool freeVersion)
         {
-            var properties = Application.Current.Properties;
-            properties["DoctorName"] = "Dr Test";
-            properties["Specialization"] = "Surgery";
-            properties["Address"] = "Main Street";
-            properties["PhoneNumber"] = "0123456789";
-            properties["IsFreeVersion"] = freeVersion;
-            if (!freeVersion)
-            {
-                properties["ProgramKey"] = "ABCDEFGHIJKLMNOPQRST";
-                properties["ActivationCode"] = "code";
-            }
+            foreach (var property in freeVersion ? TestDevice.FreeVersion : TestDevice.Activated)
+                Application.Current.Properties[property.Key] = property.Value;
             Resolver.SetResolver(new SimpleContainer().Register<IDevice>(AndroidDevice.CurrentDevice).GetResolver());
             var mainPage = new MainPage();
             var masterDetailPage = new MasterDetailPage { Master = new MainPageMenusAsContentPage(), Detail = new NavigationPage(mainPage) };
@@ -47,13 +37,6 @@ namespace Tests
             db.PatientInformation.Add(patient);
             db.SaveChanges();
             return patient;
-        }
-
-        static void Until(Func<bool> condition)
-        {
-            for (int i = 0; i < 200 && !condition(); i++)
-                Thread.Sleep(25);
-            Assert.True(condition());
         }
 
         static List<T> Rows<T>(MainPage page, string list) => ((page.FindByName<ListView>(list).ItemsSource as IEnumerable<T>) ?? new T[0]).ToList();
@@ -106,7 +89,7 @@ namespace Tests
             TestDevice.Start();
             MainPage main = ShowMainPage(false);
             main.FindByName<Button>("AddPatientBtn").SendClicked();
-            Until(() => TestDevice.CurrentPage is AddPatientPage);
+            TestDevice.Until(() => TestDevice.CurrentPage is AddPatientPage);
             var page = (AddPatientPage)TestDevice.CurrentPage;
             page.FindByName<Entry>("PatientName").Text = "Omar Said";
             page.FindByName<Entry>("AgeTB").Text = "40";
@@ -118,7 +101,7 @@ namespace Tests
 
             page.FindByName<Entry>("Phone").Text = "0123456789";
             page.FindByName<Button>("AddOrSavePatientBtn").SendClicked();
-            Until(() => TestDevice.CurrentPage == main);
+            TestDevice.Until(() => TestDevice.CurrentPage == main);
             using (var db = new DoctorDatabaseContext())
             {
                 var patient = db.PatientInformation.Single();
@@ -139,17 +122,17 @@ namespace Tests
             Assert.False(main.FindByName<StackLayout>("FreeVersionStack").IsVisible);
 
             main.FindByName<Button>("AddPatientBtn").SendClicked();
-            Until(() => TestDevice.CurrentPage is AddPatientPage);
+            TestDevice.Until(() => TestDevice.CurrentPage is AddPatientPage);
             var page = (AddPatientPage)TestDevice.CurrentPage;
             page.FindByName<Entry>("PatientName").Text = "Tenth";
             page.FindByName<Picker>("Gender").SelectedIndex = 1;
             page.FindByName<Button>("AddOrSavePatientBtn").SendClicked();
-            Until(() => TestDevice.CurrentPage == main);
+            TestDevice.Until(() => TestDevice.CurrentPage == main);
             Assert.Equal(10, Rows<PatientBasicInfo>(main, "PatientsGridView").Count);
             Assert.True(main.FindByName<StackLayout>("FreeVersionStack").IsVisible);
 
             main.FindByName<Button>("AddPatientBtn").SendClicked();
-            Until(() => TestDevice.Alerts.Any(a => a.Title == "Demo version expired"));
+            TestDevice.Until(() => TestDevice.Alerts.Any(a => a.Title == "Demo version expired"));
             Assert.Same(main, TestDevice.CurrentPage);
             using (var db = new DoctorDatabaseContext())
                 Assert.Equal(10, db.PatientInformation.Count());
@@ -176,7 +159,7 @@ namespace Tests
             ((Editor)Row(page, 1, 2).Children[1]).Text = "Normal\nHigh\n";
             page.FindByName<CheckBox>("AlwaysShownCheckBox").IsChecked = true;
             page.FindByName<Button>("SaveCustomFields").SendClicked();
-            Until(() => TestDevice.Alerts.Any(a => a.Title == "Custom Field"));
+            TestDevice.Until(() => TestDevice.Alerts.Any(a => a.Title == "Custom Field"));
             using (var db = new DoctorDatabaseContext())
             {
                 Assert.Equal("<C><BloodTest Name=\"Blood Test\" Shown=\"\"><Sugar Name=\"Sugar\" Type=\"1\" /><Result Name=\"Result\" Type=\"3\">Normal\nHigh</Result></BloodTest></C>",
@@ -206,7 +189,7 @@ namespace Tests
             foreach (StackLayout row in rows.Where(row => !row.Children.OfType<Label>().Any(l => l.Text == "Send attachment to computer")))
             {
                 ((TapGestureRecognizer)row.GestureRecognizers[0]).SendTapped(row);
-                Until(() => TestDevice.CurrentPage != main);
+                TestDevice.Until(() => TestDevice.CurrentPage != main);
                 opened.Add(TestDevice.CurrentPage.GetType().Name);
                 ApplicationSettings.MainPage.Detail.Navigation.PopAsync();
             }
@@ -252,7 +235,7 @@ namespace Tests
             cell.BindingContext = Rows<PatientBasicInfo>(main, "PatientsGridView").Single(p => p.Name == "Gone");
             TestDevice.Answer("Delete", true);
             ((TapGestureRecognizer)cell.View.GestureRecognizers[0]).SendTapped(cell.View);
-            Until(() => Rows<PatientBasicInfo>(main, "PatientsGridView").Count == 1);
+            TestDevice.Until(() => Rows<PatientBasicInfo>(main, "PatientsGridView").Count == 1);
             Assert.Equal("Kept", Rows<PatientBasicInfo>(main, "PatientsGridView").Single().Name);
             Assert.False(System.IO.Directory.Exists(System.IO.Path.Combine(folder, goneId.ToString())));
             Assert.True(System.IO.File.Exists(System.IO.Path.Combine(folder, keptId.ToString(), "1.jpg")));

@@ -37,13 +37,6 @@ namespace Tests
             return patient.Id;
         }
 
-        static async Task Until(Func<bool> done)
-        {
-            for (int i = 0; i < 200 && !done(); i++)
-                await Task.Delay(50);
-            Assert.True(done());
-        }
-
         [Fact]
         public async Task BackupOfCreateBackupRestoresADeletedPatientAndTheirAttachment()
         {
@@ -58,7 +51,7 @@ namespace Tests
             var page = new CreateBackup();
             await ApplicationSettings.MainPage.Detail.Navigation.PushAsync(page);
             page.FindByName<Button>("CreateBackupButton").SendClicked();
-            await Until(() => TestDevice.Alerts.Count == 1);
+            await TestDevice.UntilAsync(() => TestDevice.Alerts.Count == 1);
             string backupFolder = DependencyService.Get<ISaveAndLoad>().GetSavingPath();
             string zip = Directory.GetFiles(backupFolder, "Mobile*.zip").Single();
             Assert.Contains(zip, TestDevice.Alerts[0].Message);
@@ -107,7 +100,7 @@ namespace Tests
             page.FindByName<Entry>("SearchInOperationsTB").Text = "APPEND";
             page.FindByName<Button>("GetOperationsBtn").SendClicked();
             var list = page.FindByName<ListView>("OperationsGridView");
-            await Until(() => page.FindByName<Button>("GetOperationsBtn").IsEnabled);
+            await TestDevice.UntilAsync(() => page.FindByName<Button>("GetOperationsBtn").IsEnabled);
 
             var row = Assert.Single((List<GetOperationsModel>)list.ItemsSource);
             Assert.Equal(inside, row.OperationId);
@@ -119,7 +112,7 @@ namespace Tests
             var cell = (ViewCell)list.ItemTemplate.CreateContent();
             cell.BindingContext = row;
             ((TapGestureRecognizer)cell.View.GestureRecognizers[0]).SendTapped(cell.View);
-            await Until(() => TestDevice.CurrentPage is OperationsPage);
+            await TestDevice.UntilAsync(() => TestDevice.CurrentPage is OperationsPage);
             Assert.Equal("Operation Details of Operated", TestDevice.CurrentPage.Title);
             Assert.Equal(2, TestDevice.CurrentPage.FindByName<Picker>("OperationsCB").SelectedIndex);
         }
@@ -148,7 +141,7 @@ namespace Tests
             cell.BindingContext = rows[0];
             TestDevice.Answer(true);
             cell.View.LogicalChildren.OfType<StackLayout>().Last().Children.OfType<Button>().Single(x => x.Text == "Delete").SendClicked();
-            await Until(() => list.ItemsSource.Cast<object>().Count() == 1);
+            await TestDevice.UntilAsync(() => list.ItemsSource.Cast<object>().Count() == 1);
 
             using (var db = new DoctorDatabaseContext())
             {
@@ -181,7 +174,7 @@ namespace Tests
             page.FindByName<DatePicker>("FromDate").Date = day.Date.AddDays(1);
             page.FindByName<DatePicker>("ToDate").Date = day.Date;
             page.FindByName<Button>("GetStatisticsBtn").SendClicked();
-            await Until(() => page.FindByName<Button>("GetStatisticsBtn").IsEnabled);
+            await TestDevice.UntilAsync(() => page.FindByName<Button>("GetStatisticsBtn").IsEnabled);
 
             Assert.Equal("Patients: 1", page.FindByName<Label>("PatientsLabel").Text);
             Assert.Equal("Visits: 2", page.FindByName<Label>("VisitsLabel").Text);

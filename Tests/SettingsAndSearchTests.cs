@@ -4,67 +4,25 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Threading;
-using Android.StandIn;
 using DrareTor.Database;
-using DrareTor.Droid;
 using DrareTor.Models;
 using DrareTor.Pages;
 using DrareTor.Services;
 using Launcher;
 using Xamarin.Forms;
-using Xamarin.Forms.Platform.Android;
 using Xunit;
 
 namespace Tests
 {
     [Collection("App")]
-    public class SettingsAndSearchTests : IDisposable
+    public class SettingsAndSearchTests
     {
         readonly Screen screen = new Screen();
-
-        public void Dispose() => StandInPlatform.StopActivity();
-
-        /// <summary>
-        /// Starts the app on a device that has been through its first start and activation (the
-        /// first start's settings, the doctor and the key's Properties), with the licence host on a
-        /// closed port so the re-check can't reach a server. Patients etc. come from the seed.
-        /// </summary>
-        static void Launch(Action<DoctorDatabaseContext> seed = null)
-        {
-            StandInPlatform.StopActivity();
-            TestDevice.Start();
-            ApplicationSettings.IsRunFirstTime();
-            var properties = Application.Current.Properties;
-            properties["DoctorName"] = "Doctor Name";
-            properties["Specialization"] = "Surgery";
-            properties["Address"] = "Main Street";
-            properties["PhoneNumber"] = "0123456789";
-            properties["ProgramKey"] = "stored-program-key";
-            properties["ActivationCode"] = "stored-activation-code";
-            properties["IsFreeVersion"] = false;
-            Application.Current.SavePropertiesAsync().Wait();
-            if (seed != null)
-                using (var db = new DoctorDatabaseContext())
-                {
-                    seed(db);
-                    db.SaveChanges();
-                }
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            HostRouting.Route("www.activation-server.example", "127.0.0.1:" + port);
-            StandInPlatform.Launch(typeof(SplashScreenActivity).Assembly);
-            Assert.IsType<DrareTor.MainPage>(TestDevice.CurrentPage);
-        }
 
         /// <summary>Waits for the main page to be back on top and closes the menu the settings pages reopen.</summary>
         static void Home()
         {
-            Until(() => ApplicationSettings.MainPage.Detail.Navigation.NavigationStack.Count == 1);
+            TestDevice.Until(() => ApplicationSettings.MainPage.Detail.Navigation.NavigationStack.Count == 1);
             ApplicationSettings.MainPage.IsPresented = false;
         }
 
@@ -72,13 +30,6 @@ namespace Tests
         {
             Screen.OpenMenu();
             screen.Tap(row);
-        }
-
-        static void Until(Func<bool> done)
-        {
-            for (int i = 0; i < 250 && !done(); i++)
-                Thread.Sleep(20);
-            Assert.True(done());
         }
 
         static T Named<T>(string name) where T : Element => (T)TestDevice.CurrentPage.FindByName(name);
@@ -100,7 +51,7 @@ namespace Tests
         public void ApplicationSettingsAreSavedAndTakeEffect()
         {
             DateTime birth = DateTime.Today.AddYears(-40).AddMonths(-3);
-            Launch(db =>
+            TestDevice.LaunchActivated(db =>
             {
                 long id = Patient(db, "Omar Said", birth).Id;
                 db.Visitors.Add(new Visitors { PatientId = id, DateOfVisiting = new DateTime(2024, 5, 10), Diagnosis = "Flu" });
@@ -138,7 +89,7 @@ namespace Tests
             FromMenu("Search in visits");
             screen.SetDate("FromDate", "2024-05-01");
             screen.Tap("GetVisitsBtn");
-            Until(() => Named<Button>("GetVisitsBtn").IsEnabled);
+            TestDevice.Until(() => Named<Button>("GetVisitsBtn").IsEnabled);
             var row = Assert.Single((List<GetVisitsModel>)Named<ListView>("VisitsGridView").ItemsSource);
             Assert.Equal(("10/05/2024", fullAge), (row.DateOfVisiting, row.BirthDateString));
             Screen.Back();
@@ -158,7 +109,7 @@ namespace Tests
         public void FieldsSwitchedOffInTheSettingsAreHiddenOnThePatientPages()
         {
             long id = 0;
-            Launch(db => id = Patient(db, "Omar Said", new DateTime(1980, 1, 1)).Id);
+            TestDevice.LaunchActivated(db => id = Patient(db, "Omar Said", new DateTime(1980, 1, 1)).Id);
             foreach (var (menuRow, field) in new[] { ("Medical History Settings", "Previous admission to hospital"), ("Visits Settings", "Pulse rate"), ("Operations Settings", "Name of assistant") })
             {
                 FromMenu(menuRow);
@@ -172,7 +123,7 @@ namespace Tests
             {
                 TestDevice.Answer(option);
                 screen.Tap("Omar Said");
-                Until(() => !(TestDevice.CurrentPage is DrareTor.MainPage));
+                TestDevice.Until(() => !(TestDevice.CurrentPage is DrareTor.MainPage));
                 Assert.Equal((false, true), (Named<Frame>(hidden).IsVisible, Named<Frame>(shown).IsVisible));
                 Screen.Back();
                 Home();
@@ -182,7 +133,7 @@ namespace Tests
         [Fact]
         public void CustomFieldsAreAddedRefusedEditedAndListed()
         {
-            Launch(db => db.ReservedCustomFields.Add(new ReservedCustomFields { Name = "OldField" }));
+            TestDevice.LaunchActivated(db => db.ReservedCustomFields.Add(new ReservedCustomFields { Name = "OldField" }));
             FromMenu("Custom Fields");
             screen.Tap("AddCustomFieldBtn");
             void Add(string name, string type, string menu = null)
@@ -196,10 +147,10 @@ namespace Tests
             }
             Add("Sugar Level", "0");
             Add("Mood", "4", "Good\nBad");
-            Until(() => TestDevice.Alerts.Count(a => a.Title == "Custom Field") == 2);
+            TestDevice.Until(() => TestDevice.Alerts.Count(a => a.Title == "Custom Field") == 2);
             foreach (string name in new[] { "Sugar Level", "Old Field", "2nd Test" })
                 Add(name, "2");
-            Until(() => TestDevice.Alerts.Count == 5);
+            TestDevice.Until(() => TestDevice.Alerts.Count == 5);
             Assert.Equal(new[] { "used earlier", "used earlier", "cannot begin with a number" },
                 TestDevice.Alerts.Skip(2).Select(a => a.Message.Contains("already used earlier") ? "used earlier" : a.Message.Contains("cannot begin with a number") ? "cannot begin with a number" : a.Message));
             using (var db = new DoctorDatabaseContext())
@@ -214,11 +165,11 @@ namespace Tests
             var cell = (ViewCell)list.ItemTemplate.CreateContent();
             cell.BindingContext = ((IEnumerable<object>)list.ItemsSource).Last();
             Descendants(cell.View).OfType<Button>().Single(b => b.Text == "Edit").SendClicked();
-            Until(() => TestDevice.CurrentPage is DrareTor.SettingsPages.AddCustomFields);
+            TestDevice.Until(() => TestDevice.CurrentPage is DrareTor.SettingsPages.AddCustomFields);
             Assert.Equal(("Mood", false), (Named<Entry>("CutomFieldNameTB").Text, Named<Entry>("CutomFieldNameTB").IsEnabled));
             screen.Check("AlwaysShownCheckBox", true);
             screen.Tap("SaveCustomFields");
-            Until(() => TestDevice.CurrentPage is DrareTor.SettingsPages.DisplayCustomFields);
+            TestDevice.Until(() => TestDevice.CurrentPage is DrareTor.SettingsPages.DisplayCustomFields);
             Assert.True(((IEnumerable<DrareTor.SettingsPages.DisplayCustomFields.CustomFieldInfo>)list.ItemsSource).Last().Shown);
 
             // An eighth field is refused.
@@ -230,13 +181,13 @@ namespace Tests
             }
             screen.Tap("AddCustomFieldBtn");
             Add("Eighth", "2");
-            Until(() => TestDevice.Alerts.Last().Message == "You can't add more than 7 custom fields");
+            TestDevice.Until(() => TestDevice.Alerts.Last().Message == "You can't add more than 7 custom fields");
         }
 
         [Fact]
         public void OnlyAlwaysShownFieldsComeWithANewVisitAndTheToolbarAddsTheOthers()
         {
-            Launch(db =>
+            TestDevice.LaunchActivated(db =>
             {
                 Patient(db, "Omar Said", new DateTime(1980, 1, 1));
                 db.DatabaseInforamtion.First().CutomFields = "<C><SugarLevel Name=\"Sugar Level\" Type=\"0\" Shown=\"\" /><Mood Name=\"Mood\" Type=\"4\">Good\nBad</Mood>" +
@@ -244,7 +195,7 @@ namespace Tests
             });
             TestDevice.Answer("Add Visit");
             screen.Tap("Omar Said");
-            Until(() => TestDevice.CurrentPage is VisitsPage);
+            TestDevice.Until(() => TestDevice.CurrentPage is VisitsPage);
             var fields = Named<StackLayout>("CustomFieldsStack");
             Assert.Equal(new[] { "SugarLevelFrame" }, fields.Children.Select(f => f.BindingContext));
             screen.Tap("Vitals");
@@ -258,7 +209,7 @@ namespace Tests
             ((Picker)inputs[3]).SelectedIndex = 1;
             screen.Type("CCTB", "Headache");
             screen.Tap("SaveAll");
-            Until(() => !Named<Button>("SaveAll").IsVisible);
+            TestDevice.Until(() => !Named<Button>("SaveAll").IsVisible);
             using (var db = new DoctorDatabaseContext())
                 Assert.Equal("<C><SugarLevel>120</SugarLevel><Mood>Bad</Mood><Vitals><Pulse>72</Pulse><Tone>High</Tone></Vitals></C>",
                     System.Xml.Linq.XElement.Parse(db.Visitors.Single().CutomFields).ToString(System.Xml.Linq.SaveOptions.DisableFormatting));
@@ -271,7 +222,7 @@ namespace Tests
         public void VisitsSearchFindsEachFieldWithinTheRangeIncludingTheEndDayOnly()
         {
             // Visits are stored on their day at 00:00, as the visit page's date picker gives them.
-            Launch(db =>
+            TestDevice.LaunchActivated(db =>
             {
                 long ali = Patient(db, "Ali Hasan", new DateTime(1980, 1, 1)).Id, sara = Patient(db, "Sara Omar", new DateTime(1990, 1, 1)).Id;
                 db.Visitors.AddRange(
@@ -289,7 +240,7 @@ namespace Tests
                 Named<Picker>("SearchByCB").SelectedIndex = by;
                 screen.Type("SearchInVisitsTB", text);
                 screen.Tap("GetVisitsBtn");
-                Until(() => Named<Button>("GetVisitsBtn").IsEnabled);
+                TestDevice.Until(() => Named<Button>("GetVisitsBtn").IsEnabled);
                 return ((List<GetVisitsModel>)Named<ListView>("VisitsGridView").ItemsSource ?? new List<GetVisitsModel>()).Select(v => v.VisitId).ToList();
             }
             Assert.Equal(new long[] { 5, 3, 2 }, Search(0, ""));
@@ -301,14 +252,14 @@ namespace Tests
 
             Search(1, "fever");
             screen.Tap("Paracetamol");
-            Until(() => TestDevice.CurrentPage is VisitsPage);
+            TestDevice.Until(() => TestDevice.CurrentPage is VisitsPage);
             Assert.Equal(("Visit Details of Ali Hasan", "Fever", 2), (TestDevice.CurrentPage.Title, Named<Label>("CCLK").Text, Named<Picker>("VisitsCB").SelectedIndex));
         }
 
         [Fact]
         public void OperationsSearchAndStatisticsFromTheMenuLeaveOutTheDayAfterTheRange()
         {
-            Launch(db =>
+            TestDevice.LaunchActivated(db =>
             {
                 long id = Patient(db, "Ali Hasan", new DateTime(1980, 1, 1)).Id;
                 db.Operations.AddRange(
@@ -322,7 +273,7 @@ namespace Tests
             screen.SetDate("FromDate", "2024-05-12");
             screen.SetDate("ToDate", "2024-05-12");
             screen.Tap("GetOperationsBtn");
-            Until(() => Named<Button>("GetOperationsBtn").IsEnabled);
+            TestDevice.Until(() => Named<Button>("GetOperationsBtn").IsEnabled);
             Assert.Equal("Appendectomy", Assert.Single((List<GetOperationsModel>)Named<ListView>("OperationsGridView").ItemsSource).OperationName);
             Screen.Back();
             Home();
@@ -331,7 +282,7 @@ namespace Tests
             screen.SetDate("FromDate", "2024-05-12");
             screen.SetDate("ToDate", "2024-05-12");
             screen.Tap("GetStatisticsBtn");
-            Until(() => Named<Button>("GetStatisticsBtn").IsEnabled);
+            TestDevice.Until(() => Named<Button>("GetStatisticsBtn").IsEnabled);
             Assert.Equal(new[] { "Visits: 1", "Total cost of visits: 10", "Operations: 1" },
                 new[] { "VisitsLabel", "VisitsCostLabel", "OperationsLabel" }.Select(l => Named<Label>(l).Text));
         }

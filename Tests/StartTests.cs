@@ -9,7 +9,6 @@ using DrareTor.Pages;
 using DrareTor.Services;
 using Launcher;
 using Microsoft.EntityFrameworkCore;
-using Plugin.Media;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 using Xamarin.Forms.Platform.Android;
@@ -19,28 +18,14 @@ namespace Tests
 {
     /// <summary>The app started as Android starts it: the MainLauncher activity (the splash screen) first.</summary>
     [Collection("App")]
-    public class StartTests : IDisposable
+    public class StartTests
     {
-        /// <summary>The app leaves the screen (sleeps into its own data folder) before the next test's device starts.</summary>
-        public void Dispose() => StandInPlatform.StopActivity();
-
         static void Launch() => StandInPlatform.Launch(typeof(SplashScreenActivity).Assembly);
-
-        /// <summary>A device the app has never run on: an empty data folder.</summary>
-        static string NewDevice()
-        {
-            string folder = Path.Combine(Path.GetTempPath(), "DrareTorTests", Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            StandInPlatform.DataFolder = folder;
-            StandInPlatform.Reset();
-            CrossMedia.PicturesFolder = Path.Combine(folder, "Pictures");
-            return folder;
-        }
 
         [Fact]
         public void FirstStartCreatesTheDatabaseAndShowsActivation()
         {
-            string folder = NewDevice();
+            string folder = TestDevice.NewDevice();
             Launch();
 
             Assert.IsType<MainActivity>(StandInPlatform.CurrentActivity);
@@ -63,7 +48,7 @@ namespace Tests
         [Fact]
         public void StartOverAVersion38DatabaseUpgradesItAndKeepsThePatients()
         {
-            string folder = NewDevice();
+            string folder = TestDevice.NewDevice();
             string path = Path.Combine(folder, "DoctorDatabase.db");
             using (var db = new DoctorDatabaseContext(path))
             {
@@ -88,7 +73,7 @@ namespace Tests
         [Fact]
         public void PropertiesWrittenInOneStartAreReadInTheNext()
         {
-            string folder = NewDevice();
+            string folder = TestDevice.NewDevice();
             Launch();
             Application.Current.Properties["DoctorName"] = "Dr Samir Haddad";
             Application.Current.Properties["DateFormat"] = "dd/MM/yyyy";
