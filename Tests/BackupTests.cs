@@ -63,14 +63,6 @@ namespace Tests
             return cloud;
         }
 
-        /// <summary>Opens a page from the side menu by tapping its row (found only while shown).</summary>
-        static Page OpenFromMenu(string row)
-        {
-            Screen.OpenMenu();
-            new Screen().Tap(row);
-            return Screen.Page;
-        }
-
         static void Click(string button) => new Screen().Tap(button);
 
         static Task UntilAlert(string title) => TestDevice.UntilAsync(() => TestDevice.Alerts.Any(a => a.Title == title));
@@ -139,7 +131,7 @@ namespace Tests
             {
                 string data = TestDevice.LaunchActivated();
                 AddPatient("Kept");
-                OpenFromMenu("Create Backup");
+                TestDevice.OpenFromMenu("Create Backup");
                 Click("CreateBackupButton");
                 await UntilAlert("Creating Backup");
                 string backups = DependencyService.Get<ISaveAndLoad>().GetSavingPath();
@@ -163,7 +155,7 @@ namespace Tests
                     db.Database.ExecuteSqlRaw("DELETE FROM PatientInformation");
                 AddPatient("Current");
                 CrossFilePicker.FileToPick = zip;
-                OpenFromMenu("Restore Backup");
+                TestDevice.OpenFromMenu("Restore Backup");
                 Click("RestoreBackupButton");
                 await UntilAlert("Restoring Backup");
                 Assert.Equal(new[] { "Restored" }, await ListedPatients());
@@ -180,7 +172,7 @@ namespace Tests
                 TestDevice.LaunchActivated();
                 string backups = DependencyService.Get<ISaveAndLoad>().GetSavingPath();
                 AddPatient("Current");
-                Page page = OpenFromMenu("Restore Backup");
+                Page page = TestDevice.OpenFromMenu("Restore Backup");
                 Click("FastRestoreBackupButton");
                 await UntilAlert("No backup");
                 using (var db = new DoctorDatabaseContext())
@@ -204,7 +196,7 @@ namespace Tests
                 CloudBackupServer cloud = StartCloud(data);
                 try
                 {
-                    Page page = OpenFromMenu("Upload backup to cloud");
+                    Page page = TestDevice.OpenFromMenu("Upload backup to cloud");
                     Click("CheckCloudButton");
                     var message = page.FindByName<Label>("MessageLabel");
                     await TestDevice.UntilAsync(() => message.Text.StartsWith("Uploading is not allowed"));
@@ -213,7 +205,7 @@ namespace Tests
 
                     cloud.SetPaid(TestDevice.ProgramKey);
                     Assert.True(Screen.Back());
-                    page = OpenFromMenu("Upload backup to cloud");
+                    page = TestDevice.OpenFromMenu("Upload backup to cloud");
                     Click("CheckCloudButton");
                     message = page.FindByName<Label>("MessageLabel");
                     await TestDevice.UntilAsync(() => message.Text.StartsWith("Uploading to cloud is allowed"));
@@ -244,7 +236,7 @@ namespace Tests
                 CloudBackupServer cloud = StartCloud(data);
                 try
                 {
-                    Page page = OpenFromMenu("Restore backup from Cloud");
+                    Page page = TestDevice.OpenFromMenu("Restore backup from Cloud");
                     Click("CheckCloudButton");
                     var message = page.FindByName<Label>("MessageLabel");
                     await TestDevice.UntilAsync(() => message.Text.StartsWith("Downloading is not allowed"));
@@ -255,7 +247,7 @@ namespace Tests
                     AddPatient("Current");
                     cloud.SetPaid(TestDevice.ProgramKey);
                     Assert.True(Screen.Back());
-                    page = OpenFromMenu("Restore backup from Cloud");
+                    page = TestDevice.OpenFromMenu("Restore backup from Cloud");
                     Click("CheckCloudButton");
                     var creationTime = page.FindByName<Label>("BackupCreationTime");
                     await TestDevice.UntilAsync(() => creationTime.IsVisible);

@@ -10,12 +10,7 @@ namespace Tests
     [Collection("App")]
     public class DatabaseTests
     {
-        static string NewDatabasePath()
-        {
-            string folder = Path.Combine(Path.GetTempPath(), "DrareTorTests", Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            return Path.Combine(folder, "DoctorDatabase.db");
-        }
+        static string NewDatabasePath() => Path.Combine(TestDevice.NewFolder(), "DoctorDatabase.db");
 
         [Fact]
         public void NewDatabaseGetsSchemaAndTheTenDiseasesOnce()

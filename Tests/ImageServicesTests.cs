@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using DrareTor.Droid.Services;
 using SixLabors.ImageSharp;
@@ -14,9 +13,7 @@ namespace Tests
         /// <summary>Writes a width x height JPEG into a new folder and returns its path.</summary>
         static string NewJpeg(int width, int height)
         {
-            string folder = Path.Combine(Path.GetTempPath(), "DrareTorTests", Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            string path = Path.Combine(folder, "photo.jpg");
+            string path = Path.Combine(TestDevice.NewFolder(), "photo.jpg");
             using (var image = new Image<Rgba32>(width, height, new Rgba32(200, 40, 40)))
                 image.SaveAsJpeg(path);
             return path;

@@ -167,8 +167,7 @@ namespace Tests
             Assert.Same(activation, TestDevice.CurrentPage);
 
             TestDevice.Launch(TestDevice.FreeVersion);
-            Screen.OpenMenu();
-            screen.Tap("About");
+            TestDevice.OpenFromMenu("About");
             Assert.IsType<About>(TestDevice.CurrentPage);
             foreach (string link in new[] { "www.medical-guide.example", "www.facebook.com/ExampleMedicalPage", "0015550100", "Example Street 1 - Example District - Example City" })
                 screen.Tap(link);

@@ -31,14 +31,6 @@ namespace Tests
             return mainPage;
         }
 
-        static PatientInformation AddPatient(DoctorDatabaseContext db, string name, short gender, DateTime birthDate, short? maritalStatus = null)
-        {
-            var patient = new PatientInformation { Name = name, Gender = gender, BirthDate = birthDate, MaritalStatus = maritalStatus };
-            db.PatientInformation.Add(patient);
-            db.SaveChanges();
-            return patient;
-        }
-
         static List<T> Rows<T>(MainPage page, string list) => ((page.FindByName<ListView>(list).ItemsSource as IEnumerable<T>) ?? new T[0]).ToList();
 
         static string Matches(MainPage page) =>
@@ -51,8 +43,8 @@ namespace Tests
             DateTime today = DateTime.Today;
             using (var db = new DoctorDatabaseContext())
             {
-                var ali = AddPatient(db, "Ali Hasan", 1, today.AddYears(-30), 2);
-                var sara = AddPatient(db, "Sara Omar", 2, today.AddYears(-25), 4);
+                var ali = TestDevice.AddPatient(db, "Ali Hasan", 1, today.AddYears(-30), 2);
+                var sara = TestDevice.AddPatient(db, "Sara Omar", 2, today.AddYears(-25), 4);
                 db.Visitors.Add(new Visitors { PatientId = ali.Id, DateOfVisiting = today.AddHours(10), Diagnosis = "Flu" });
                 db.Visitors.Add(new Visitors { PatientId = ali.Id, DateOfVisiting = today.AddDays(-1).AddHours(9), Diagnosis = "Cough" });
                 db.Visitors.Add(new Visitors { PatientId = sara.Id, DateOfVisiting = today.AddDays(-1).AddHours(11), Diagnosis = "Asthma" });
@@ -117,7 +109,7 @@ namespace Tests
             TestDevice.Start();
             using (var db = new DoctorDatabaseContext())
                 for (int i = 1; i <= 9; i++)
-                    AddPatient(db, "Patient " + i, 1, DateTime.Today.AddYears(-i));
+                    TestDevice.AddPatient(db, "Patient " + i, 1, DateTime.Today.AddYears(-i));
             MainPage main = ShowMainPage(true);
             Assert.False(main.FindByName<StackLayout>("FreeVersionStack").IsVisible);
 
@@ -220,8 +212,8 @@ namespace Tests
             long keptId, goneId;
             using (var db = new DoctorDatabaseContext())
             {
-                keptId = AddPatient(db, "Kept", 1, DateTime.Today.AddYears(-20)).Id;
-                goneId = AddPatient(db, "Gone", 2, DateTime.Today.AddYears(-20)).Id;
+                keptId = TestDevice.AddPatient(db, "Kept", 1, DateTime.Today.AddYears(-20)).Id;
+                goneId = TestDevice.AddPatient(db, "Gone", 2, DateTime.Today.AddYears(-20)).Id;
             }
             foreach (long id in new[] { keptId, goneId })
             {

@@ -29,21 +29,13 @@ namespace Tests
             return folder;
         }
 
-        static long AddPatient(DoctorDatabaseContext db, string name)
-        {
-            var patient = new PatientInformation { Name = name, Gender = 1, BirthDate = new DateTime(1980, 1, 1) };
-            db.PatientInformation.Add(patient);
-            db.SaveChanges();
-            return patient.Id;
-        }
-
         [Fact]
         public async Task BackupOfCreateBackupRestoresADeletedPatientAndTheirAttachment()
         {
             string folder = Start();
             long id;
             using (var db = new DoctorDatabaseContext())
-                id = AddPatient(db, "Backed Up");
+                id = TestDevice.AddPatient(db, "Backed Up", 1, new DateTime(1980, 1, 1)).Id;
             Directory.CreateDirectory(Path.Combine(folder, id.ToString()));
             string attachment = Path.Combine(folder, id.ToString(), "1.jpg");
             File.WriteAllBytes(attachment, new byte[] { 1, 2, 3 });
@@ -78,7 +70,7 @@ namespace Tests
             long inside;
             using (var db = new DoctorDatabaseContext())
             {
-                long patient = AddPatient(db, "Operated");
+                long patient = TestDevice.AddPatient(db, "Operated", 1, new DateTime(1980, 1, 1)).Id;
                 var operations = new[]
                 {
                     new Operations { PatientId = patient, OperationName = "Appendectomy", OperationDate = day.AddDays(-10) },
@@ -159,7 +151,7 @@ namespace Tests
             DateTime day = new DateTime(2024, 5, 10, 9, 0, 0);
             using (var db = new DoctorDatabaseContext())
             {
-                long patient = AddPatient(db, "Visitor");
+                long patient = TestDevice.AddPatient(db, "Visitor", 1, new DateTime(1980, 1, 1)).Id;
                 db.Visitors.AddRange(
                     new Visitors { PatientId = patient, DateOfVisiting = day, Cost = 10, IsVisitFree = false },
                     new Visitors { PatientId = patient, DateOfVisiting = day.AddDays(1).AddHours(14), Cost = 5, IsVisitFree = true, IsVisitReview = true },

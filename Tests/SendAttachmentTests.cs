@@ -43,8 +43,7 @@ namespace Tests
                 broadcastPort = ((IPEndPoint)client.Client.LocalEndPoint).Port;
 
             var screen = new Screen();
-            Screen.OpenMenu();
-            screen.Tap("Application Settings");
+            TestDevice.OpenFromMenu("Application Settings");
             screen.Type("BrodcastPortTB", broadcastPort.ToString());
             screen.Type("ConnectionPortTB", connectionPort.ToString());
             screen.Tap("SaveAll");

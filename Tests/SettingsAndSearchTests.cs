@@ -26,24 +26,10 @@ namespace Tests
             ApplicationSettings.MainPage.IsPresented = false;
         }
 
-        void FromMenu(string row)
-        {
-            Screen.OpenMenu();
-            screen.Tap(row);
-        }
-
         static T Named<T>(string name) where T : Element => (T)TestDevice.CurrentPage.FindByName(name);
 
         static IEnumerable<Element> Descendants(Element element) =>
             new[] { element }.Concat(((IElementController)element).LogicalChildren.SelectMany(Descendants));
-
-        static PatientInformation Patient(DoctorDatabaseContext db, string name, DateTime birth)
-        {
-            var patient = new PatientInformation { Name = name, Gender = 1, BirthDate = birth };
-            db.PatientInformation.Add(patient);
-            db.SaveChanges();
-            return patient;
-        }
 
         static string[] LastActionSheet() => TestDevice.ActionSheets.Last().Buttons.ToArray();
 
@@ -53,11 +39,11 @@ namespace Tests
             DateTime birth = DateTime.Today.AddYears(-40).AddMonths(-3);
             TestDevice.LaunchActivated(db =>
             {
-                long id = Patient(db, "Omar Said", birth).Id;
+                long id = TestDevice.AddPatient(db, "Omar Said", 1, birth).Id;
                 db.Visitors.Add(new Visitors { PatientId = id, DateOfVisiting = new DateTime(2024, 5, 10), Diagnosis = "Flu" });
                 db.Operations.Add(new Operations { PatientId = id, OperationDate = new DateTime(2024, 5, 11), OperationName = "Appendectomy" });
             });
-            FromMenu("Application Settings");
+            TestDevice.OpenFromMenu("Application Settings");
             Assert.Equal("Doctor Name", Named<Entry>("NameTB").Text);
             screen.Type("NameTB", "Dr Lina Haddad");
             screen.Tap("Are you surgeon?");
@@ -71,7 +57,7 @@ namespace Tests
             var properties = Application.Current.Properties;
             Assert.Equal(("Dr Lina Haddad", "dd/MM/yyyy", false, true), (properties["DoctorName"], properties["DateFormat"], properties["NeedOperations"], properties["NeedFullAge"]));
             Assert.Equal((12000, 9010), (ApplicatoinProperties.BrodcastPort(), ApplicatoinProperties.ConnectionPort()));
-            FromMenu("Application Settings");
+            TestDevice.OpenFromMenu("Application Settings");
             Assert.Equal(new object[] { "Dr Lina Haddad", false, true, "day/month/year", "12000", "9010" }, new object[] { Named<Entry>("NameTB").Text,
                 Named<CheckBox>("NeedOperationsCheckBox").IsChecked, Named<CheckBox>("NeedFullAgeCeckBox").IsChecked, Named<Picker>("DateFormatCB").SelectedItem,
                 Named<Entry>("BrodcastPortTB").Text, Named<Entry>("ConnectionPortTB").Text });
@@ -86,7 +72,7 @@ namespace Tests
             Assert.Equal(new[] { "Edit", "Open Medical History", "Add Visit", "Open Previous Visits", "Delete" }, LastActionSheet());
 
             // Date format and full age in the visits search.
-            FromMenu("Search in visits");
+            TestDevice.OpenFromMenu("Search in visits");
             screen.SetDate("FromDate", "2024-05-01");
             screen.Tap("GetVisitsBtn");
             TestDevice.Until(() => Named<Button>("GetVisitsBtn").IsEnabled);
@@ -109,10 +95,10 @@ namespace Tests
         public void FieldsSwitchedOffInTheSettingsAreHiddenOnThePatientPages()
         {
             long id = 0;
-            TestDevice.LaunchActivated(db => id = Patient(db, "Omar Said", new DateTime(1980, 1, 1)).Id);
+            TestDevice.LaunchActivated(db => id = TestDevice.AddPatient(db, "Omar Said", 1, new DateTime(1980, 1, 1)).Id);
             foreach (var (menuRow, field) in new[] { ("Medical History Settings", "Previous admission to hospital"), ("Visits Settings", "Pulse rate"), ("Operations Settings", "Name of assistant") })
             {
-                FromMenu(menuRow);
+                TestDevice.OpenFromMenu(menuRow);
                 screen.Tap(field);
                 screen.Tap("SaveAll");
                 Home();
@@ -134,7 +120,7 @@ namespace Tests
         public void CustomFieldsAreAddedRefusedEditedAndListed()
         {
             TestDevice.LaunchActivated(db => db.ReservedCustomFields.Add(new ReservedCustomFields { Name = "OldField" }));
-            FromMenu("Custom Fields");
+            TestDevice.OpenFromMenu("Custom Fields");
             screen.Tap("AddCustomFieldBtn");
             void Add(string name, string type, string menu = null)
             {
@@ -189,7 +175,7 @@ namespace Tests
         {
             TestDevice.LaunchActivated(db =>
             {
-                Patient(db, "Omar Said", new DateTime(1980, 1, 1));
+                TestDevice.AddPatient(db, "Omar Said", 1, new DateTime(1980, 1, 1));
                 db.DatabaseInforamtion.First().CutomFields = "<C><SugarLevel Name=\"Sugar Level\" Type=\"0\" Shown=\"\" /><Mood Name=\"Mood\" Type=\"4\">Good\nBad</Mood>" +
                     "<Vitals Name=\"Vitals\"><Pulse Name=\"Pulse\" Type=\"0\" /><Tone Name=\"Tone\" Type=\"3\">Low\nHigh</Tone></Vitals></C>";
             });
@@ -224,7 +210,7 @@ namespace Tests
             // Visits are stored on their day at 00:00, as the visit page's date picker gives them.
             TestDevice.LaunchActivated(db =>
             {
-                long ali = Patient(db, "Ali Hasan", new DateTime(1980, 1, 1)).Id, sara = Patient(db, "Sara Omar", new DateTime(1990, 1, 1)).Id;
+                long ali = TestDevice.AddPatient(db, "Ali Hasan", 1, new DateTime(1980, 1, 1)).Id, sara = TestDevice.AddPatient(db, "Sara Omar", 1, new DateTime(1990, 1, 1)).Id;
                 db.Visitors.AddRange(
                     Visit(ali, new DateTime(2024, 5, 9), "Cough", "Flu", "Rest"),
                     Visit(ali, new DateTime(2024, 5, 10), "Headache", "Migraine", "Ibuprofen"),
@@ -232,7 +218,7 @@ namespace Tests
                     Visit(ali, new DateTime(2024, 5, 13), "Fever", "Flu", "Paracetamol"),
                     Visit(sara, new DateTime(2024, 5, 11), "Rash", "Eczema", "Cream"));
             });
-            FromMenu("Search in visits");
+            TestDevice.OpenFromMenu("Search in visits");
             screen.SetDate("FromDate", "2024-05-10");
             screen.SetDate("ToDate", "2024-05-12");
             List<long> Search(int by, string text)
@@ -261,7 +247,7 @@ namespace Tests
         {
             TestDevice.LaunchActivated(db =>
             {
-                long id = Patient(db, "Ali Hasan", new DateTime(1980, 1, 1)).Id;
+                long id = TestDevice.AddPatient(db, "Ali Hasan", 1, new DateTime(1980, 1, 1)).Id;
                 db.Operations.AddRange(
                     new Operations { PatientId = id, OperationName = "Appendectomy", OperationDate = new DateTime(2024, 5, 12, 10, 0, 0), Cost = 500 },
                     new Operations { PatientId = id, OperationName = "Hernia repair", OperationDate = new DateTime(2024, 5, 13), Cost = 700 });
@@ -269,7 +255,7 @@ namespace Tests
                     new Visitors { PatientId = id, DateOfVisiting = new DateTime(2024, 5, 12), Cost = 10 },
                     new Visitors { PatientId = id, DateOfVisiting = new DateTime(2024, 5, 13), Cost = 20 });
             });
-            FromMenu("Search in operations");
+            TestDevice.OpenFromMenu("Search in operations");
             screen.SetDate("FromDate", "2024-05-12");
             screen.SetDate("ToDate", "2024-05-12");
             screen.Tap("GetOperationsBtn");
@@ -278,7 +264,7 @@ namespace Tests
             Screen.Back();
             Home();
 
-            FromMenu("Statistics");
+            TestDevice.OpenFromMenu("Statistics");
             screen.SetDate("FromDate", "2024-05-12");
             screen.SetDate("ToDate", "2024-05-12");
             screen.Tap("GetStatisticsBtn");

@@ -15,6 +15,7 @@ using DrareTor.Database;
 using DrareTor.Droid;
 using DrareTor.Droid.Services;
 using DrareTor.Services;
+using Launcher;
 using Plugin.FilePicker;
 using Plugin.Media;
 using Xamarin.Forms;
@@ -26,6 +27,9 @@ namespace Tests
 {
     public static class TestDevice
     {
+        /// <summary>A new, empty folder of its own for a test.</summary>
+        public static string NewFolder() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "DrareTorTests", Guid.NewGuid().ToString("N"))).FullName;
+
         /// <summary>
         /// A device the app has never run on: a new, empty data folder. The app on the screen before
         /// sleeps first, else it saves its Properties into the new folder.
@@ -33,8 +37,7 @@ namespace Tests
         public static string NewDevice()
         {
             StandInPlatform.StopActivity();
-            string folder = Path.Combine(Path.GetTempPath(), "DrareTorTests", Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
+            string folder = NewFolder();
             StandInPlatform.DataFolder = folder;
             StandInPlatform.Reset();
             CrossMedia.PicturesFolder = Path.Combine(folder, "Pictures");
@@ -133,6 +136,23 @@ namespace Tests
         {
             for (DateTime end = DateTime.Now + Timeout; !done(); await Task.Delay(20))
                 Assert.True(DateTime.Now < end, "Timed out waiting for " + what);
+        }
+
+        /// <summary>Opens a page from the side menu by tapping its row (found only while shown).</summary>
+        public static Page OpenFromMenu(string row)
+        {
+            Screen.OpenMenu();
+            new Screen().Tap(row);
+            return Screen.Page;
+        }
+
+        /// <summary>Adds this patient to the database and returns it.</summary>
+        public static PatientInformation AddPatient(DoctorDatabaseContext db, string name, short gender, DateTime birthDate, short? maritalStatus = null)
+        {
+            var patient = new PatientInformation { Name = name, Gender = gender, BirthDate = birthDate, MaritalStatus = maritalStatus };
+            db.PatientInformation.Add(patient);
+            db.SaveChanges();
+            return patient;
         }
 
         /// <summary>Queues the answers to the next alerts (bool or button text), action sheets and prompts (text).</summary>
