@@ -1,6 +1,7 @@
 // Test fixture: starts the stand-in device afresh for a test (its own data folder, Forms set up,
-// a new Application on the screen, the platform services registered) and offers the screen's
-// answers and records.
+// a new Application on the screen, the platform services registered), launches the app on it as
+// a device that ran before (activated, say), waits for what the app does in the background and
+// offers the screen's answers and records.
 using System;
 using System.Collections.Generic;
 using System.IO;
