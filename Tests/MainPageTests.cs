@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Threading;
 using DrareTor;
 using DrareTor.Database;
 using DrareTor.Menus;
@@ -22,38 +21,14 @@ namespace Tests
         // Activation builds them.
         static MainPage ShowMainPage(bool freeVersion)
         {
-            var properties = Application.Current.Properties;
-            properties["DoctorName"] = "Dr Test";
-            properties["Specialization"] = "Surgery";
-            properties["Address"] = "Main Street";
-            properties["PhoneNumber"] = "0123456789";
-            properties["IsFreeVersion"] = freeVersion;
-            if (!freeVersion)
-            {
-                properties["ProgramKey"] = "ABCDEFGHIJKLMNOPQRST";
-                properties["ActivationCode"] = "code";
-            }
+            foreach (var property in freeVersion ? TestDevice.FreeVersion : TestDevice.Activated)
+                Application.Current.Properties[property.Key] = property.Value;
             Resolver.SetResolver(new SimpleContainer().Register<IDevice>(AndroidDevice.CurrentDevice).GetResolver());
             var mainPage = new MainPage();
             var masterDetailPage = new MasterDetailPage { Master = new MainPageMenusAsContentPage(), Detail = new NavigationPage(mainPage) };
             ApplicationSettings.MainPage = masterDetailPage;
             Application.Current.MainPage = masterDetailPage;
             return mainPage;
-        }
-
-        static PatientInformation AddPatient(DoctorDatabaseContext db, string name, short gender, DateTime birthDate, short? maritalStatus = null)
-        {
-            var patient = new PatientInformation { Name = name, Gender = gender, BirthDate = birthDate, MaritalStatus = maritalStatus };
-            db.PatientInformation.Add(patient);
-            db.SaveChanges();
-            return patient;
-        }
-
-        static void Until(Func<bool> condition)
-        {
-            for (int i = 0; i < 200 && !condition(); i++)
-                Thread.Sleep(25);
-            Assert.True(condition());
         }
 
         static List<T> Rows<T>(MainPage page, string list) => ((page.FindByName<ListView>(list).ItemsSource as IEnumerable<T>) ?? new T[0]).ToList();
@@ -68,8 +43,8 @@ namespace Tests
             DateTime today = DateTime.Today;
             using (var db = new DoctorDatabaseContext())
             {
-                var ali = AddPatient(db, "Ali Hasan", 1, today.AddYears(-30), 2);
-                var sara = AddPatient(db, "Sara Omar", 2, today.AddYears(-25), 4);
+                var ali = TestDevice.AddPatient(db, "Ali Hasan", 1, today.AddYears(-30), 2);
+                var sara = TestDevice.AddPatient(db, "Sara Omar", 2, today.AddYears(-25), 4);
                 db.Visitors.Add(new Visitors { PatientId = ali.Id, DateOfVisiting = today.AddHours(10), Diagnosis = "Flu" });
                 db.Visitors.Add(new Visitors { PatientId = ali.Id, DateOfVisiting = today.AddDays(-1).AddHours(9), Diagnosis = "Cough" });
                 db.Visitors.Add(new Visitors { PatientId = sara.Id, DateOfVisiting = today.AddDays(-1).AddHours(11), Diagnosis = "Asthma" });
@@ -106,7 +81,7 @@ namespace Tests
             TestDevice.Start();
             MainPage main = ShowMainPage(false);
             main.FindByName<Button>("AddPatientBtn").SendClicked();
-            Until(() => TestDevice.CurrentPage is AddPatientPage);
+            TestDevice.Until(() => TestDevice.CurrentPage is AddPatientPage);
             var page = (AddPatientPage)TestDevice.CurrentPage;
             page.FindByName<Entry>("PatientName").Text = "Omar Said";
             page.FindByName<Entry>("AgeTB").Text = "40";
@@ -118,7 +93,7 @@ namespace Tests
 
             page.FindByName<Entry>("Phone").Text = "0123456789";
             page.FindByName<Button>("AddOrSavePatientBtn").SendClicked();
-            Until(() => TestDevice.CurrentPage == main);
+            TestDevice.Until(() => TestDevice.CurrentPage == main);
             using (var db = new DoctorDatabaseContext())
             {
                 var patient = db.PatientInformation.Single();
@@ -134,22 +109,22 @@ namespace Tests
             TestDevice.Start();
             using (var db = new DoctorDatabaseContext())
                 for (int i = 1; i <= 9; i++)
-                    AddPatient(db, "Patient " + i, 1, DateTime.Today.AddYears(-i));
+                    TestDevice.AddPatient(db, "Patient " + i, 1, DateTime.Today.AddYears(-i));
             MainPage main = ShowMainPage(true);
             Assert.False(main.FindByName<StackLayout>("FreeVersionStack").IsVisible);
 
             main.FindByName<Button>("AddPatientBtn").SendClicked();
-            Until(() => TestDevice.CurrentPage is AddPatientPage);
+            TestDevice.Until(() => TestDevice.CurrentPage is AddPatientPage);
             var page = (AddPatientPage)TestDevice.CurrentPage;
             page.FindByName<Entry>("PatientName").Text = "Tenth";
             page.FindByName<Picker>("Gender").SelectedIndex = 1;
             page.FindByName<Button>("AddOrSavePatientBtn").SendClicked();
-            Until(() => TestDevice.CurrentPage == main);
+            TestDevice.Until(() => TestDevice.CurrentPage == main);
             Assert.Equal(10, Rows<PatientBasicInfo>(main, "PatientsGridView").Count);
             Assert.True(main.FindByName<StackLayout>("FreeVersionStack").IsVisible);
 
             main.FindByName<Button>("AddPatientBtn").SendClicked();
-            Until(() => TestDevice.Alerts.Any(a => a.Title == "Demo version expired"));
+            TestDevice.Until(() => TestDevice.Alerts.Any(a => a.Title == "Demo version expired"));
             Assert.Same(main, TestDevice.CurrentPage);
             using (var db = new DoctorDatabaseContext())
                 Assert.Equal(10, db.PatientInformation.Count());
@@ -176,7 +151,7 @@ namespace Tests
             ((Editor)Row(page, 1, 2).Children[1]).Text = "Normal\nHigh\n";
             page.FindByName<CheckBox>("AlwaysShownCheckBox").IsChecked = true;
             page.FindByName<Button>("SaveCustomFields").SendClicked();
-            Until(() => TestDevice.Alerts.Any(a => a.Title == "Custom Field"));
+            TestDevice.Until(() => TestDevice.Alerts.Any(a => a.Title == "Custom Field"));
             using (var db = new DoctorDatabaseContext())
             {
                 Assert.Equal("<C><BloodTest Name=\"Blood Test\" Shown=\"\"><Sugar Name=\"Sugar\" Type=\"1\" /><Result Name=\"Result\" Type=\"3\">Normal\nHigh</Result></BloodTest></C>",
@@ -206,7 +181,7 @@ namespace Tests
             foreach (StackLayout row in rows.Where(row => !row.Children.OfType<Label>().Any(l => l.Text == "Send attachment to computer")))
             {
                 ((TapGestureRecognizer)row.GestureRecognizers[0]).SendTapped(row);
-                Until(() => TestDevice.CurrentPage != main);
+                TestDevice.Until(() => TestDevice.CurrentPage != main);
                 opened.Add(TestDevice.CurrentPage.GetType().Name);
                 ApplicationSettings.MainPage.Detail.Navigation.PopAsync();
             }
@@ -237,8 +212,8 @@ namespace Tests
             long keptId, goneId;
             using (var db = new DoctorDatabaseContext())
             {
-                keptId = AddPatient(db, "Kept", 1, DateTime.Today.AddYears(-20)).Id;
-                goneId = AddPatient(db, "Gone", 2, DateTime.Today.AddYears(-20)).Id;
+                keptId = TestDevice.AddPatient(db, "Kept", 1, DateTime.Today.AddYears(-20)).Id;
+                goneId = TestDevice.AddPatient(db, "Gone", 2, DateTime.Today.AddYears(-20)).Id;
             }
             foreach (long id in new[] { keptId, goneId })
             {
@@ -252,7 +227,7 @@ namespace Tests
             cell.BindingContext = Rows<PatientBasicInfo>(main, "PatientsGridView").Single(p => p.Name == "Gone");
             TestDevice.Answer("Delete", true);
             ((TapGestureRecognizer)cell.View.GestureRecognizers[0]).SendTapped(cell.View);
-            Until(() => Rows<PatientBasicInfo>(main, "PatientsGridView").Count == 1);
+            TestDevice.Until(() => Rows<PatientBasicInfo>(main, "PatientsGridView").Count == 1);
             Assert.Equal("Kept", Rows<PatientBasicInfo>(main, "PatientsGridView").Single().Name);
             Assert.False(System.IO.Directory.Exists(System.IO.Path.Combine(folder, goneId.ToString())));
             Assert.True(System.IO.File.Exists(System.IO.Path.Combine(folder, keptId.ToString(), "1.jpg")));

@@ -29,28 +29,13 @@ namespace Tests
             return folder;
         }
 
-        static long AddPatient(DoctorDatabaseContext db, string name)
-        {
-            var patient = new PatientInformation { Name = name, Gender = 1, BirthDate = new DateTime(1980, 1, 1) };
-            db.PatientInformation.Add(patient);
-            db.SaveChanges();
-            return patient.Id;
-        }
-
-        static async Task Until(Func<bool> done)
-        {
-            for (int i = 0; i < 200 && !done(); i++)
-                await Task.Delay(50);
-            Assert.True(done());
-        }
-
         [Fact]
         public async Task BackupOfCreateBackupRestoresADeletedPatientAndTheirAttachment()
         {
             string folder = Start();
             long id;
             using (var db = new DoctorDatabaseContext())
-                id = AddPatient(db, "Backed Up");
+                id = TestDevice.AddPatient(db, "Backed Up", 1, new DateTime(1980, 1, 1)).Id;
             Directory.CreateDirectory(Path.Combine(folder, id.ToString()));
             string attachment = Path.Combine(folder, id.ToString(), "1.jpg");
             File.WriteAllBytes(attachment, new byte[] { 1, 2, 3 });
@@ -58,7 +43,7 @@ namespace Tests
             var page = new CreateBackup();
             await ApplicationSettings.MainPage.Detail.Navigation.PushAsync(page);
             page.FindByName<Button>("CreateBackupButton").SendClicked();
-            await Until(() => TestDevice.Alerts.Count == 1);
+            await TestDevice.UntilAsync(() => TestDevice.Alerts.Count == 1);
             string backupFolder = DependencyService.Get<ISaveAndLoad>().GetSavingPath();
             string zip = Directory.GetFiles(backupFolder, "Mobile*.zip").Single();
             Assert.Contains(zip, TestDevice.Alerts[0].Message);
@@ -85,7 +70,7 @@ namespace Tests
             long inside;
             using (var db = new DoctorDatabaseContext())
             {
-                long patient = AddPatient(db, "Operated");
+                long patient = TestDevice.AddPatient(db, "Operated", 1, new DateTime(1980, 1, 1)).Id;
                 var operations = new[]
                 {
                     new Operations { PatientId = patient, OperationName = "Appendectomy", OperationDate = day.AddDays(-10) },
@@ -107,7 +92,7 @@ namespace Tests
             page.FindByName<Entry>("SearchInOperationsTB").Text = "APPEND";
             page.FindByName<Button>("GetOperationsBtn").SendClicked();
             var list = page.FindByName<ListView>("OperationsGridView");
-            await Until(() => page.FindByName<Button>("GetOperationsBtn").IsEnabled);
+            await TestDevice.UntilAsync(() => page.FindByName<Button>("GetOperationsBtn").IsEnabled);
 
             var row = Assert.Single((List<GetOperationsModel>)list.ItemsSource);
             Assert.Equal(inside, row.OperationId);
@@ -119,7 +104,7 @@ namespace Tests
             var cell = (ViewCell)list.ItemTemplate.CreateContent();
             cell.BindingContext = row;
             ((TapGestureRecognizer)cell.View.GestureRecognizers[0]).SendTapped(cell.View);
-            await Until(() => TestDevice.CurrentPage is OperationsPage);
+            await TestDevice.UntilAsync(() => TestDevice.CurrentPage is OperationsPage);
             Assert.Equal("Operation Details of Operated", TestDevice.CurrentPage.Title);
             Assert.Equal(2, TestDevice.CurrentPage.FindByName<Picker>("OperationsCB").SelectedIndex);
         }
@@ -148,7 +133,7 @@ namespace Tests
             cell.BindingContext = rows[0];
             TestDevice.Answer(true);
             cell.View.LogicalChildren.OfType<StackLayout>().Last().Children.OfType<Button>().Single(x => x.Text == "Delete").SendClicked();
-            await Until(() => list.ItemsSource.Cast<object>().Count() == 1);
+            await TestDevice.UntilAsync(() => list.ItemsSource.Cast<object>().Count() == 1);
 
             using (var db = new DoctorDatabaseContext())
             {
@@ -166,7 +151,7 @@ namespace Tests
             DateTime day = new DateTime(2024, 5, 10, 9, 0, 0);
             using (var db = new DoctorDatabaseContext())
             {
-                long patient = AddPatient(db, "Visitor");
+                long patient = TestDevice.AddPatient(db, "Visitor", 1, new DateTime(1980, 1, 1)).Id;
                 db.Visitors.AddRange(
                     new Visitors { PatientId = patient, DateOfVisiting = day, Cost = 10, IsVisitFree = false },
                     new Visitors { PatientId = patient, DateOfVisiting = day.AddDays(1).AddHours(14), Cost = 5, IsVisitFree = true, IsVisitReview = true },
@@ -181,7 +166,7 @@ namespace Tests
             page.FindByName<DatePicker>("FromDate").Date = day.Date.AddDays(1);
             page.FindByName<DatePicker>("ToDate").Date = day.Date;
             page.FindByName<Button>("GetStatisticsBtn").SendClicked();
-            await Until(() => page.FindByName<Button>("GetStatisticsBtn").IsEnabled);
+            await TestDevice.UntilAsync(() => page.FindByName<Button>("GetStatisticsBtn").IsEnabled);
 
             Assert.Equal("Patients: 1", page.FindByName<Label>("PatientsLabel").Text);
             Assert.Equal("Visits: 2", page.FindByName<Label>("VisitsLabel").Text);
