@@ -22,8 +22,8 @@ namespace Tests
     {
         // From the side menu of an activated device: the ports set in Application settings are the
         // ones used; with no computer the page waits and leaving it frees the broadcast port; with the
-        // computer announcing it connects, sends the camera's photo resized, resends the full photo
-        // and opens it.
+        // computer announcing it connects, sends the camera's photo resized, then a second photo,
+        // resends the full photo and opens it.
         [Fact]
         public async Task SendsThePhotoToTheClinicsComputer()
         {
@@ -87,7 +87,16 @@ namespace Tests
                 lock (shown)
                     Assert.Contains($"450000 bytes sent  From {resized.Length} bytes", shown);
 
+                // A second photo in the same visit of the page is kept beside the first and sent too.
                 string first = desktop.LastPhoto;
+                screen.Tap("Open Camera");
+                await TestDevice.UntilAsync(() => desktop.LastPhoto != first && photo.Text == "✓ Photo sent successfully", "the second photo to be sent");
+                Assert.Equal(2, Directory.GetFiles(desktop.Folder).Length);
+                taken = Path.Combine(folder, "Pictures", "Attachments for Computer", "1_1.jpg");
+                Assert.Equal(taken, ((FileImageSource)shownImage.Source).File);
+                Assert.Equal(new ImageServices().ResizeImage(taken, 80), File.ReadAllBytes(desktop.LastPhoto));
+
+                first = desktop.LastPhoto;
                 Assert.True(screen.Find<Button>("ReSendPhotoBtn").IsVisible, "resend offered");
                 screen.Tap("Resend photo");
                 await TestDevice.UntilAsync(() => desktop.LastPhoto != first && photo.Text == "✓ Photo sent successfully", "the photo to be resent");

@@ -1,7 +1,8 @@
 // Stand-in for Plugin.Media (not served): the camera "takes" the image file that a setting names
 // (CrossMedia.ImageFile, from the DRARETOR_CAMERA_IMAGE variable unless a test sets it), copied to
-// the Directory/Name the options ask for under the app's pictures folder; with none named it
-// returns null, as a cancelled camera does.
+// the Directory/Name the options ask for under the app's pictures folder; as a phone's camera does,
+// it keeps a photo already there and writes the new one under that name with a number added
+// (1_1.jpg, 1_2.jpg, ...). With no image named it returns null, as a cancelled camera does.
 using System;
 using System.IO;
 using System.Threading.Tasks;
@@ -36,7 +37,9 @@ namespace Plugin.Media
             Directory.CreateDirectory(folder);
             string name = string.IsNullOrEmpty(options?.Name) ? "IMG_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".jpg" : options.Name;
             string path = Path.Combine(folder, name);
-            File.Copy(source, path, true);
+            for (int number = 1; File.Exists(path); number++)
+                path = Path.Combine(folder, Path.GetFileNameWithoutExtension(name) + "_" + number + Path.GetExtension(name));
+            File.Copy(source, path);
             return Task.FromResult(new MediaFile(path));
         }
     }
