@@ -1,15 +1,12 @@
 using System.IO;
 using System.Linq;
-using DrareTor.CustomControls;
 using DrareTor.Database;
 using DrareTor.Droid;
-using DrareTor.Droid.CustomControls;
 using DrareTor.Pages;
 using DrareTor.Services;
 using Launcher;
 using Microsoft.EntityFrameworkCore;
 using Xamarin.Forms;
-using Xamarin.Forms.Internals;
 using Xamarin.Forms.Platform.Android;
 using Xunit;
 
@@ -30,8 +27,6 @@ namespace Tests
             Assert.IsType<MainActivity>(StandInPlatform.CurrentActivity);
             Assert.IsType<Activation>(Screen.Page);
             Assert.IsType<Switch>(new Screen().Find("UsingFreeVersion"));
-            Assert.Equal(typeof(CustomEntryRenderer), Registrar.Registered.GetHandlerType(typeof(CustomEntry)));
-            Assert.Equal(typeof(CustomNumericEntryRenderer), Registrar.Registered.GetHandlerType(typeof(CustomNumericEntry)));
             Assert.Equal("5f3c1a2b7d9e4068", DependencyService.Get<MyDevice>().GetIdentifier());
             using (var db = new DoctorDatabaseContext(Path.Combine(folder, "DoctorDatabase.db")))
             {

@@ -1,11 +1,13 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using DrareTor.Database;
 using DrareTor.Models;
 using DrareTor.Pages;
+using Launcher;
 using Xamarin.Forms;
 using Xunit;
 
@@ -105,6 +107,20 @@ namespace Tests
             Assert.Equal("5", XElement.Parse(visit.CutomFields).Element("BloodTest").Value);
             Assert.False(save.IsVisible);
             Assert.Equal("72", Get<Label>(page, "PulseRateLK").Text);
+        }
+
+        // As on the phone, typed keys pass the entry renderer's key listener: a numeric custom
+        // field lets in only digits and '.', a plain entry all.
+        [Fact]
+        public void TypingIntoANumericCustomFieldKeepsOnlyDigitsAndThePoint()
+        {
+            Start();
+            var page = Show(new VisitsPage(1, DisplayMode.Add));
+            var screen = new Screen();
+            screen.Type(Regex.Match(screen.Show(), @"\[(\d+)\] CustomNumericEntry").Groups[1].Value, "12a.5-");
+            Assert.Equal("12.5", ((Entry)((StackLayout)((StackLayout)CustomField(page, 0).Content).Children[0]).Children[1]).Text);
+            screen.Type("PulseRateTB", "7x");
+            Assert.Equal("7x", Get<Entry>(page, "PulseRateTB").Text);
         }
 
         [Fact]

@@ -2,10 +2,12 @@
 // (Application.MainPage, the modal stack, NavigationPage/FlyoutPage/TabbedPage current pages),
 // marks them platform-enabled and sends them Appearing/Disappearing, hands alerts, action sheets
 // and prompts to answerers that the launcher or a test sets, and records what the app asks the
-// OS to open (Device.OpenUri, intents). It also holds the app's data folder.
+// OS to open (Device.OpenUri, intents). It also does the renderers' part in typing into an entry
+// (the renderer registered for it, its control's key listener). It holds the app's data folder.
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using Android.Content;
 using Xamarin.Forms.Internals;
@@ -153,6 +155,29 @@ namespace Xamarin.Forms.Platform.Android
                 scroll.ScrollToRequested += (sender, e) => ((IScrollViewController)sender).SendScrollFinished();
             foreach (Element child in ((IElementController)element).LogicalChildren)
                 FinishScrolls(child);
+        }
+
+        static readonly ConditionalWeakTable<Entry, EntryRenderer> renderers = new ConditionalWeakTable<Entry, EntryRenderer>();
+
+        /// <summary>
+        /// The text that typing this into an input view leaves in it, as on the phone: an entry gets
+        /// the renderer registered for its type once, attached as the platform attaches it, and the
+        /// typed keys pass its native control's key listener.
+        /// </summary>
+        public static string Typed(InputView input, string text)
+        {
+            if (!(input is Entry entry))
+                return text;
+            EntryRenderer renderer = renderers.GetValue(entry, shown =>
+            {
+                Type type = Registrar.Registered.GetHandlerType(shown.GetType());
+                if (type == null || !typeof(EntryRenderer).IsAssignableFrom(type))
+                    return null;
+                var created = (EntryRenderer)Activator.CreateInstance(type);
+                created.SetElement(shown);
+                return created;
+            });
+            return renderer?.Control != null ? renderer.Control.Typed(text) : text;
         }
 
         static void AddShown(List<Page> chain, Page page)

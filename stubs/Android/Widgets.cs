@@ -1,7 +1,9 @@
 // Stand-in for the Android views the head's entry renderers style (no Android here): colours,
 // ColorStateList, PorterDuff, Drawable, EditText and its key listener, ResourceIdManager, and
-// Xamarin.Forms' EntryRenderer. Styling is kept on the view objects; nothing is drawn.
+// Xamarin.Forms' EntryRenderer, which the stand-in screen attaches to an entry typed into
+// (StandInPlatform.Typed). Styling is kept on the view objects; nothing is drawn.
 using System;
+using System.Linq;
 using Android.Content.Res;
 using Android.Graphics;
 using Android.Graphics.Drawables;
@@ -91,6 +93,10 @@ namespace Android.Widget
     public class EditText : Android.Views.View
     {
         public IKeyListener KeyListener { get; set; }
+
+        /// <summary>The part of the typed text that the key listener lets in (all of it with none).</summary>
+        internal string Typed(string text) =>
+            KeyListener is DigitsKeyListener digits && text != null ? new string(text.Where(c => digits.Accepted.IndexOf(c) >= 0).ToArray()) : text;
     }
 }
 

@@ -12,6 +12,7 @@ using System.Reflection;
 using System.Text;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
+using Xamarin.Forms.Platform.Android;
 
 namespace Launcher
 {
@@ -274,13 +275,13 @@ namespace Launcher
             }
         }
 
-        /// <summary>Types the text into an entry, editor or search bar in place of what it held.</summary>
+        /// <summary>Types the text into an entry, editor or search bar in place of what it held (an entry's renderer may keep out some keys).</summary>
         public void Type(string key, string text)
         {
             switch (Find(key))
             {
                 case InputView input:
-                    input.Text = text;
+                    input.Text = StandInPlatform.Typed(input, text);
                     break;
                 default:
                     throw new ArgumentException(Quote(key) + " takes no text");
