@@ -7,6 +7,7 @@ using DrareTor.Menus;
 using DrareTor.Models;
 using DrareTor.Pages;
 using DrareTor.Services;
+using Launcher;
 using XLabs.Ioc;
 using XLabs.Platform.Device;
 using Xamarin.Forms;
@@ -18,9 +19,10 @@ namespace Tests
     public class MainPageTests
     {
         // Properties an activated (or free) device has after Activation; the pages are then built as
-        // Activation builds them.
+        // Activation builds them. No licence server answers the main page's re-check.
         static MainPage ShowMainPage(bool freeVersion)
         {
+            TestDevice.NoLicenceServer();
             foreach (var property in freeVersion ? TestDevice.FreeVersion : TestDevice.Activated)
                 Application.Current.Properties[property.Key] = property.Value;
             Resolver.SetResolver(new SimpleContainer().Register<IDevice>(AndroidDevice.CurrentDevice).GetResolver());
@@ -73,6 +75,22 @@ namespace Tests
             page.FindByName<Picker>("TableShowOptions").SelectedIndex = 0;
             Assert.Equal(new[] { "Sara Omar" }, Rows<PatientBasicInfo>(page, "PatientsGridView").Select(p => p.Name));
             Assert.Equal("Matches: 1", Matches(page));
+        }
+
+        // The activated version lists 50 patients at a time; scrolling to the last row loads the
+        // next page, until the list holds them all, oldest last, each once.
+        [Fact]
+        public void ScrollingThePatientsListToItsEndLoadsTheNextPages()
+        {
+            TestDevice.LaunchActivated(db =>
+            {
+                for (int i = 1; i <= 57; i++)
+                    TestDevice.AddPatient(db, $"Patient {i:00}", 1, DateTime.Today.AddYears(-30));
+            });
+            var main = (MainPage)TestDevice.CurrentPage;
+            Assert.Equal(50, Rows<PatientBasicInfo>(main, "PatientsGridView").Count);
+            new Screen().Scroll("PatientsGridView");
+            Assert.Equal(Enumerable.Range(1, 57).Reverse().Select(i => $"Patient {i:00}"), Rows<PatientBasicInfo>(main, "PatientsGridView").Select(p => p.Name));
         }
 
         [Fact]
@@ -194,6 +212,7 @@ namespace Tests
         public void AFreshStartShowsActivationAndAnActivatedStartTheShell()
         {
             string folder = TestDevice.Start();
+            TestDevice.NoLicenceServer();
             Assert.IsType<Activation>(TestDevice.CurrentPage);
             Application.Current.Properties["ActivationCode"] = "code";
             Application.Current.SavePropertiesAsync().Wait();

@@ -23,6 +23,7 @@ namespace Launcher
   check <element> [on|off]      set a switch or check box
   date <picker> <yyyy-mm-dd>    set a date (or hh:mm on a time picker)
   row <list> <row>              choose a list row (its index or text); or: row <row number>
+  scroll <list>                 scroll the list down to its end (more rows may load)
   back                          Android's Back button
   menu                          open the menu
   answer <button or text>       answer the alert, action sheet or prompt shown
@@ -101,6 +102,7 @@ namespace Launcher
                 case "check": screen.Check(first, second == null ? (bool?)null : second == "on" || second == "true"); break;
                 case "date": screen.SetDate(first, second); break;
                 case "row": screen.ChooseRow(first, second); break;
+                case "scroll": screen.Scroll(rest); break;
                 case "back":
                     if (!Launcher.Screen.Back())
                         Console.WriteLine("(Back leaves the app: it stays on this page here)");

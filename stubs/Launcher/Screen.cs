@@ -1,7 +1,7 @@
 // Stand-in for the phone's screen and touch (no renderer here): it shows the page on the stand-in
 // screen as text (title, toolbar items, each visible element with its x:Name or text, list rows,
 // the open menu) and does what a finger does (tap, type, pick, check, set a date, choose a row,
-// back, open the menu). Elements are found by the number last shown, their x:Name or their text.
+// scroll a list, back, open the menu). Elements are found by the number last shown, their x:Name or their text.
 // The launcher and the tests use it alike.
 using System;
 using System.Collections;
@@ -370,6 +370,18 @@ namespace Launcher
         }
 
         static void ChooseRow(Row row) => row.List.NotifyRowTapped(row.Index, row.Cell);
+
+        /// <summary>
+        /// Scrolls a list down to its end as a finger does: its rows appear in order, each raising
+        /// ItemAppearing as the list renderer does, and rows appended meanwhile appear in turn.
+        /// </summary>
+        public void Scroll(string key)
+        {
+            var list = Find<ListView>(key);
+            var rows = ((ITemplatedItemsView<Cell>)list).TemplatedItems;
+            for (int i = 0; i < rows.Count; i++)
+                list.SendCellAppearing(rows[i]);
+        }
 
         /// <summary>
         /// Android's Back: an open menu closes; else the top modal page or the main page handles it
