@@ -177,7 +177,7 @@ namespace Xamarin.Forms.Platform.Android
                 created.SetElement(shown);
                 return created;
             });
-            return renderer?.Control != null ? renderer.Control.Typed(text) : text;
+            return renderer?.Control?.Typed(text) ?? text;
         }
 
         static void AddShown(List<Page> chain, Page page)

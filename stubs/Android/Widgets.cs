@@ -96,7 +96,7 @@ namespace Android.Widget
 
         /// <summary>The part of the typed text that the key listener lets in (all of it with none).</summary>
         internal string Typed(string text) =>
-            KeyListener is DigitsKeyListener digits && text != null ? new string(text.Where(c => digits.Accepted.IndexOf(c) >= 0).ToArray()) : text;
+            KeyListener is DigitsKeyListener digits ? new string(text.Where(c => digits.Accepted.IndexOf(c) >= 0).ToArray()) : text;
     }
 }
 

@@ -1,8 +1,8 @@
 // Stand-in for the phone's screen and touch (no renderer here): it shows the page on the stand-in
 // screen as text (title, toolbar items, each visible element with its x:Name or text, list rows,
 // the open menu) and does what a finger does (tap, type, pick, check, set a date, choose a row,
-// scroll a list, back, open the menu). Elements are found by the number last shown, their x:Name or their text.
-// The launcher and the tests use it alike.
+// scroll a list, back, open the menu). Elements are found by the number last shown, their x:Name
+// or their text. The launcher and the tests use it alike.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -275,7 +275,10 @@ namespace Launcher
             }
         }
 
-        /// <summary>Types the text into an entry, editor or search bar in place of what it held (an entry's renderer may keep out some keys).</summary>
+        /// <summary>
+        /// Types the text into an entry, editor or search bar in place of what it held (an entry's
+        /// renderer may keep out some keys).
+        /// </summary>
         public void Type(string key, string text)
         {
             switch (Find(key))
