@@ -17,7 +17,8 @@ namespace Tests
     public class VisitsPageTests
     {
         const string Fields = "<C><BloodTest Name=\"Blood Test\" Type=\"0\" Shown=\"\" />"
-            + "<Lipids Name=\"Lipids\" Shown=\"\"><LDL Name=\"LDL\" Type=\"1\" /><Grade Name=\"Grade\" Type=\"3\">A\nB</Grade></Lipids></C>";
+            + "<Lipids Name=\"Lipids\" Shown=\"\"><LDL Name=\"LDL\" Type=\"1\" /><Grade Name=\"Grade\" Type=\"3\">A\nB</Grade></Lipids>"
+            + "<Labname Name=\"Lab name\" Type=\"2\" Shown=\"\" /></C>";
 
         string folder;
 
@@ -110,15 +111,18 @@ namespace Tests
         }
 
         // As on the phone, typed keys pass the entry renderer's key listener: a numeric custom
-        // field lets in only digits and '.', a plain entry all.
+        // field lets in only digits and '.', a String custom field and a plain entry all.
         [Fact]
-        public void TypingIntoANumericCustomFieldKeepsOnlyDigitsAndThePoint()
+        public void TypingIntoANumericCustomFieldKeepsOnlyDigitsAndThePointAndIntoAStringFieldAll()
         {
             Start();
             var page = Show(new VisitsPage(1, DisplayMode.Add));
             var screen = new Screen();
-            screen.Type(Regex.Match(screen.Show(), @"\[(\d+)\] CustomNumericEntry").Groups[1].Value, "12a.5-");
+            var entries = Regex.Matches(screen.Show(), @"\[(\d+)\] CustomNumericEntry");
+            screen.Type(entries[0].Groups[1].Value, "12a.5-");
             Assert.Equal("12.5", ((Entry)((StackLayout)((StackLayout)CustomField(page, 0).Content).Children[0]).Children[1]).Text);
+            screen.Type(entries[entries.Count - 1].Groups[1].Value, "City Lab 2");
+            Assert.Equal("City Lab 2", ((Entry)((StackLayout)((StackLayout)CustomField(page, 2).Content).Children[0]).Children[1]).Text);
             screen.Type("PulseRateTB", "7x");
             Assert.Equal("7x", Get<Entry>(page, "PulseRateTB").Text);
         }

@@ -12,10 +12,11 @@ namespace DrareTor.Droid.CustomControls
         {
             base.OnElementChanged(e);
 
-            if (Control == null)
+            if (Control == null || Element.Keyboard != Keyboard.Numeric)
                 return;
 
-            // Typing is limited to the digits and '.'; a minus sign or a comma cannot be entered.
+            // On a numeric keyboard, typing is limited to the digits and '.'; a minus sign or a
+            // comma cannot be entered. An entry with another keyboard keeps what is typed.
             Control.KeyListener = DigitsKeyListener.GetInstance("1234567890.");
         }
     }
