@@ -112,5 +112,27 @@ namespace Tests
                 desktop.Stop();
             }
         }
+
+        // The models shared with the clinic's computer come back from their bytes with their lists;
+        // bytes that name another type are refused before that type is built.
+        [Fact]
+        public void TheSharedModelsComeBackFromTheirBytesAndNoOtherTypeIsBuilt()
+        {
+            var sent = new E_ClinicCommonFiles.PatientCompleteInfoModel
+            {
+                PatientInformation = new E_ClinicCommonFiles.PatientInformation { Name = "Omar", BirthDate = new DateTime(1990, 5, 1), Smoking = 2 },
+                Visits = new List<E_ClinicCommonFiles.Visitors> { new E_ClinicCommonFiles.Visitors { Id = 7, Weight = 71.5 } },
+                VisitsAttachments = new List<E_ClinicCommonFiles.VisitsAttachments> { new E_ClinicCommonFiles.VisitsAttachments { FileName = "1.jpg", File = new byte[] { 1, 2, 3 } } },
+                InfoType = 3,
+            };
+            var received = E_ClinicCommonFiles.BytingServices.FromByteArray<E_ClinicCommonFiles.PatientCompleteInfoModel>(E_ClinicCommonFiles.BytingServices.ToByteArray(sent));
+            Assert.Equal("Omar", received.PatientInformation.Name);
+            Assert.Equal((short?)2, received.PatientInformation.Smoking);
+            Assert.Equal(71.5, received.Visits.Single().Weight);
+            Assert.Equal(new byte[] { 1, 2, 3 }, received.VisitsAttachments.Single().File);
+
+            byte[] other = E_ClinicCommonFiles.BytingServices.ToByteArray(new System.Text.StringBuilder("not a model"));
+            Assert.Throws<System.Runtime.Serialization.SerializationException>(() => E_ClinicCommonFiles.BytingServices.FromByteArray<E_ClinicCommonFiles.PatientCompleteInfoModel>(other));
+        }
     }
 }

@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 
 namespace E_ClinicCommonFiles
@@ -26,11 +28,34 @@ namespace E_ClinicCommonFiles
             {
                 return default(T);
             }
-            BinaryFormatter bf = new BinaryFormatter();
+            BinaryFormatter bf = new BinaryFormatter() { Binder = new TransferModelsBinder() };
             using (MemoryStream ms = new MemoryStream(data))
             {
                 object obj = bf.Deserialize(ms);
                 return (T)obj;
+            }
+        }
+        /// <summary>
+        /// Lets the formatter build only the models of this library and the plain values, lists
+        /// and arrays they hold; bytes that name any other type are refused before it is made.
+        /// </summary>
+        sealed class TransferModelsBinder : SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type type = Type.GetType(typeName + ", " + assemblyName);
+                if (type == null || !IsTransferType(type))
+                    throw new SerializationException("The data holds a type that is not a transfer model: " + typeName);
+                return type;
+            }
+
+            static bool IsTransferType(Type type)
+            {
+                if (type.IsArray)
+                    return IsTransferType(type.GetElementType());
+                if (type.IsGenericType)
+                    return (type.GetGenericTypeDefinition() == typeof(List<>) || type.GetGenericTypeDefinition() == typeof(Nullable<>)) && type.GetGenericArguments().All(IsTransferType);
+                return type.Assembly == typeof(BytingServices).Assembly || type.IsPrimitive || type == typeof(string) || type == typeof(decimal) || type == typeof(DateTime);
             }
         }
         public static T[] RemoveAt<T>(this T[] source, int index)
