@@ -154,10 +154,23 @@ namespace Tests
                 using (var db = new DoctorDatabaseContext())
                     db.Database.ExecuteSqlRaw("DELETE FROM PatientInformation");
                 AddPatient("Current");
-                CrossFilePicker.FileToPick = zip;
-                TestDevice.OpenFromMenu("Restore Backup");
+                // A picked file that is no zip is told as an error and leaves the database.
+                string notZip = Path.Combine(data, "Downloads", "notes.zip");
+                File.WriteAllText(notZip, "not a backup");
+                CrossFilePicker.FileToPick = notZip;
+                Page page = TestDevice.OpenFromMenu("Restore Backup");
                 Click("RestoreBackupButton");
                 await UntilAlert("Restoring Backup");
+                Assert.StartsWith("An error has occured while restoring backup.", TestDevice.Alerts.Single().Message);
+                Assert.True(page.FindByName<Button>("RestoreBackupButton").IsVisible);
+                Assert.False(page.FindByName<ProgressBar>("RestoreBackupProgress").IsVisible);
+                using (var db = new DoctorDatabaseContext())
+                    Assert.Equal("Current", db.PatientInformation.Single().Name);
+
+                CrossFilePicker.FileToPick = zip;
+                Click("RestoreBackupButton");
+                await TestDevice.UntilAsync(() => TestDevice.Alerts.Count == 2);
+                Assert.Equal("Backup is restored successfully.", TestDevice.Alerts.Last().Message);
                 Assert.Equal(new[] { "Restored" }, await ListedPatients());
                 Assert.True(File.Exists(Path.Combine(data, id.ToString(), "photo.jpg")));
                 AssertUpgraded();
@@ -178,11 +191,19 @@ namespace Tests
                 using (var db = new DoctorDatabaseContext())
                     Assert.Equal("Current", db.PatientInformation.Single().Name);
 
+                // A newest zip that is no backup is told as an error.
+                File.WriteAllText(Path.Combine(backups, "Mobile3.zip"), "not a backup");
+                Click("FastRestoreBackupButton");
+                await UntilAlert("Restoring Backup");
+                Assert.StartsWith("An error has occured while restoring backup.", TestDevice.Alerts.Last().Message);
+                Assert.True(page.FindByName<Button>("RestoreBackupButton").IsVisible);
+
+                File.Delete(Path.Combine(backups, "Mobile3.zip"));
                 WriteBackup(Path.Combine(backups, "Mobile1.zip"), "Newest", 42);
                 WriteBackup(Path.Combine(backups, "Mobile2.zip"), "Older", 42);
                 File.SetLastWriteTime(Path.Combine(backups, "Mobile2.zip"), DateTime.Now.AddDays(-1));
                 Click("FastRestoreBackupButton");
-                await UntilAlert("Restoring Backup");
+                await TestDevice.UntilAsync(() => TestDevice.Alerts.Last().Message == "Backup is restored successfully.");
                 Assert.Equal(new[] { "Newest" }, await ListedPatients());
             });
         }

@@ -121,6 +121,22 @@ namespace Tests
             Assert.Equal("40 Year", Rows<PatientBasicInfo>(main, "PatientsGridView").Single().BirthDateString);
         }
 
+        // A patient born on this day of the month some months ago is that many whole months old.
+        [Fact]
+        public void TheFullAgeOfAPatientBornOnThisDayOfTheMonthCountsWholeMonths()
+        {
+            TestDevice.Start();
+            DateTime today = DateTime.Today;
+            var births = Enumerable.Range(1, 11).Select(months => today.AddYears(-1).AddMonths(-months)).Where(birth => birth.Day == today.Day).ToList();
+            using (var db = new DoctorDatabaseContext())
+                foreach (DateTime birth in births)
+                    TestDevice.AddPatient(db, "Born " + birth.ToString("yyyy-MM-dd"), 1, birth);
+            Application.Current.Properties["NeedFullAge"] = true;
+            MainPage main = ShowMainPage(false);
+            Assert.Equal(births.Select(birth => $"1Y {(today.Year - birth.Year) * 12 + today.Month - birth.Month - 12}M "),
+                Rows<PatientBasicInfo>(main, "PatientsGridView").OrderByDescending(p => p.BirthDate).Select(p => p.BirthDateString));
+        }
+
         [Fact]
         public void FreeVersionTakesTheTenthPatientAndRefusesTheEleventh()
         {
@@ -233,6 +249,9 @@ namespace Tests
             {
                 keptId = TestDevice.AddPatient(db, "Kept", 1, DateTime.Today.AddYears(-20)).Id;
                 goneId = TestDevice.AddPatient(db, "Gone", 2, DateTime.Today.AddYears(-20)).Id;
+                db.Visitors.Add(new Visitors { PatientId = goneId, DateOfVisiting = DateTime.Today });
+                db.Operations.Add(new Operations { PatientId = goneId, OperationDate = DateTime.Today });
+                db.SaveChanges();
             }
             foreach (long id in new[] { keptId, goneId })
             {
@@ -241,6 +260,20 @@ namespace Tests
             }
             Application.Current.Properties["AttachmentPath"] = folder; // as the start writes it
             MainPage main = ShowMainPage(false);
+            // The visits and operations lists, whose handlers have no Delete, do not offer it.
+            foreach (int view in new[] { 1, 2 })
+            {
+                main.FindByName<Picker>("TableShowOptions").SelectedIndex = view;
+                var rows = main.FindByName<ListView>(view == 1 ? "VisitsGrid" : "OperationsGrid");
+                var row = (ViewCell)rows.ItemTemplate.CreateContent();
+                row.BindingContext = ((System.Collections.IEnumerable)rows.ItemsSource).Cast<object>().Single();
+                TestDevice.Answer("Cancel");
+                ((TapGestureRecognizer)row.View.GestureRecognizers[0]).SendTapped(row.View);
+                TestDevice.Until(() => TestDevice.ActionSheets.Count == view);
+                Assert.Contains("Edit", TestDevice.ActionSheets.Last().Buttons);
+                Assert.DoesNotContain("Delete", TestDevice.ActionSheets.Last().Buttons);
+            }
+            main.FindByName<Picker>("TableShowOptions").SelectedIndex = 0;
             var list = main.FindByName<ListView>("PatientsGridView");
             var cell = (ViewCell)list.ItemTemplate.CreateContent();
             cell.BindingContext = Rows<PatientBasicInfo>(main, "PatientsGridView").Single(p => p.Name == "Gone");

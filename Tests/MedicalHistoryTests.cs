@@ -79,9 +79,12 @@ namespace Tests
             Tap(chronic);
             Assert.True(Box(page, 0).IsChecked && Box(page, 2).IsChecked);
             Box(page, 4).IsChecked = true;
+            CheckBox other = (CheckBox)((StackLayout)((StackLayout)Find<StackLayout>(page, "ChronicListBox").Children[10]).Children[0]).Children[1];
+            other.IsChecked = true;
             RowButton(chronic, "Cancel").SendClicked();
             Tap(chronic);
             Assert.False(Box(page, 4).IsChecked);
+            Assert.False(other.IsChecked);
 
             Box(page, 0).IsChecked = false;
             Box(page, 1).IsChecked = true;

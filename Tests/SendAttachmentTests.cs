@@ -113,6 +113,65 @@ namespace Tests
             }
         }
 
+        // A computer whose acknowledgement of the photo comes in one read with its answer to a
+        // keep-alive: the phone takes the count from the first four bytes and finishes the photo.
+        [Fact]
+        public async Task AnAcknowledgementReadTogetherWithTheNextMessageStillCounts()
+        {
+            string folder = TestDevice.LaunchActivated();
+            string camera = Path.Combine(folder, "camera.jpg");
+            using (var image = new Image<Rgb24>(200, 150))
+                image.SaveAsJpeg(camera);
+            Plugin.Media.CrossMedia.ImageFile = camera;
+            byte[] photo = new ImageServices().ResizeImage(camera, 80);
+            int broadcastPort, connectionPort = TestDevice.FreePort("127.0.0.2");
+            using (var client = new UdpClient(0))
+                broadcastPort = ((IPEndPoint)client.Client.LocalEndPoint).Port;
+            Xamarin.Forms.Application.Current.Properties["BrodcastPort"] = broadcastPort;
+            Xamarin.Forms.Application.Current.Properties["ConnectionPort"] = connectionPort;
+
+            var computer = new TcpListener(IPAddress.Parse("127.0.0.2"), connectionPort);
+            computer.Start();
+            var announcer = new UdpClient(new IPEndPoint(IPAddress.Parse("127.0.0.2"), 0));
+            try
+            {
+                Task<TcpClient> accepted = computer.AcceptTcpClientAsync();
+                var screen = new Screen();
+                TestDevice.OpenFromMenu("Send attachment to computer");
+                Label network = screen.Find<Label>("NetworkStatusLabel");
+                while (!accepted.IsCompleted)
+                {
+                    announcer.Send(new byte[] { 1 }, 1, new IPEndPoint(IPAddress.Loopback, broadcastPort));
+                    await Task.Delay(200);
+                }
+                await TestDevice.UntilAsync(() => network.Text == "✓ Connected", "the connection");
+                Socket phone = (await accepted).Client;
+                // Reads this many of the phone's bytes, keep-alives ([10]) before them apart.
+                async Task<List<byte>> Read(int count)
+                {
+                    var buffer = new byte[1];
+                    var read = new List<byte>();
+                    while (read.Count < count)
+                        if (await Task.Run(() => phone.Receive(buffer)) == 1 && (read.Count > 0 || buffer[0] != 10))
+                            read.Add(buffer[0]);
+                    return read;
+                }
+                screen.Tap("Open Camera");
+                Assert.Equal(new byte[] { 100, 100 }.Concat(photo), await Read(2 + photo.Length));
+                phone.Send(new byte[] { 200 }.Concat(BitConverter.GetBytes(photo.Length)).Concat(new byte[] { 10 }).ToArray());
+                Assert.Equal(new byte[] { 100, 102 }, await Read(2));
+                phone.Send(new byte[] { 101 });
+                Label status = screen.Find<Label>("PhotoStatusLabel");
+                await TestDevice.UntilAsync(() => status.Text == "✓ Photo sent successfully", "the photo to be sent");
+                Screen.Back();
+            }
+            finally
+            {
+                announcer.Close();
+                computer.Stop();
+            }
+        }
+
         // The models shared with the clinic's computer come back from their bytes with their lists;
         // bytes that name another type are refused before that type is built.
         [Fact]

@@ -134,7 +134,7 @@ namespace Tests
             Add("Sugar Level", "0");
             Add("Mood", "4", "Good\nBad");
             TestDevice.Until(() => TestDevice.Alerts.Count(a => a.Title == "Custom Field") == 2);
-            foreach (string name in new[] { "Sugar Level", "Old Field", "2nd Test" })
+            foreach (string name in new[] { "Sugar Level", "Old Field", " 2nd Test" })
                 Add(name, "2");
             TestDevice.Until(() => TestDevice.Alerts.Count == 5);
             Assert.Equal(new[] { "used earlier", "used earlier", "cannot begin with a number" },
@@ -240,6 +240,35 @@ namespace Tests
             screen.Tap("Paracetamol");
             TestDevice.Until(() => TestDevice.CurrentPage is VisitsPage);
             Assert.Equal(("Visit Details of Ali Hasan", "Fever", 2), (TestDevice.CurrentPage.Title, Named<Label>("CCLK").Text, Named<Picker>("VisitsCB").SelectedIndex));
+        }
+
+        [Fact]
+        public void DetectingTheDatesTakesTheFirstAndLastStoredDayAndKeepsThePickersWhenThereIsNone()
+        {
+            TestDevice.LaunchActivated(db =>
+            {
+                long id = TestDevice.AddPatient(db, "Ali Hasan", 1, new DateTime(1980, 1, 1)).Id;
+                db.Operations.AddRange(
+                    new Operations { PatientId = id, OperationDate = new DateTime(2024, 5, 13, 10, 0, 0) },
+                    new Operations { PatientId = id, OperationDate = new DateTime(2024, 5, 9) });
+            });
+            (DateTime, DateTime, bool) Detect(string button)
+            {
+                screen.SetDate("FromDate", "2025-01-02");
+                screen.SetDate("ToDate", "2025-01-03");
+                screen.Tap("click here");
+                return (Named<DatePicker>("FromDate").Date, Named<DatePicker>("ToDate").Date, Named<Button>(button).IsEnabled);
+            }
+            TestDevice.OpenFromMenu("Search in operations");
+            Assert.Equal((new DateTime(2024, 5, 9), new DateTime(2024, 5, 13), true), Detect("GetOperationsBtn"));
+            Screen.Back();
+            Home();
+            TestDevice.OpenFromMenu("Search in visits");
+            Assert.Equal((new DateTime(2025, 1, 2), new DateTime(2025, 1, 3), true), Detect("GetVisitsBtn"));
+            Screen.Back();
+            Home();
+            TestDevice.OpenFromMenu("Statistics");
+            Assert.Equal((new DateTime(2025, 1, 2), new DateTime(2025, 1, 3), true), Detect("GetStatisticsBtn"));
         }
 
         [Fact]

@@ -292,6 +292,8 @@ namespace DrareTor
             var Stack = sender as StackLayout;
             long PatientId = (Stack.BindingContext as VisitsBasicInfo).PatientId;
             var MenuOptions = GetListOfPatientOptions(PatientId);
+            // A patient is deleted from the patients list only.
+            MenuOptions.Remove("Delete");
 
             switch (await DisplayActionSheet("Choose what you want to do for " + (Stack.BindingContext as VisitsBasicInfo).Name + "?", "Cancel", null, MenuOptions.ToArray()))
             {
@@ -346,6 +348,7 @@ namespace DrareTor
             var Stack = sender as StackLayout;
             long PatientId = (Stack.BindingContext as OperationsBasicInfo).PatientId;
             var MenuOptions = GetListOfPatientOptions(PatientId);
+            MenuOptions.Remove("Delete");
 
             switch (await DisplayActionSheet("Choose what you want to do for " + (Stack.BindingContext as OperationsBasicInfo).Name + "?", "Cancel", null, MenuOptions.ToArray()))
             {
@@ -397,7 +400,8 @@ namespace DrareTor
         private List<string> GetListOfPatientOptions(long PatientId)
         {
             // These strings must match the case labels in the three option handlers exactly, or a
-            // choice does nothing.
+            // choice does nothing. Only the patients list's handler has Delete; the other two
+            // remove it.
             var MenuOptions = new List<string>() { "Edit", "Open Medical History", "Add Visit", "Add Operation", "Open Previous Visits", "Open Previous Operations", "Delete" };
             using (DoctorDatabaseContext db = new DoctorDatabaseContext())
             {

@@ -350,9 +350,9 @@ END;
     }
 
     //this function deletes this database
-    public async void DeleteDatabase()
+    public void DeleteDatabase()
     {
-        await this.Database.EnsureDeletedAsync();
+        this.Database.EnsureDeleted();
     }
 
     //this will return the connection string of the database

@@ -136,8 +136,11 @@ namespace DrareTor.Pages
                     {
                         await db.SaveChangesAsync();
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        // The patient is not saved, so no page is opened for it.
+                        await DisplayAlert("Error", "The patient could not be saved: " + ex.Message, "Ok");
+                        return;
                     }
                     // Follow-up actions are offered after the save so the new patient Id can be
                     // passed to the next page.

@@ -30,10 +30,11 @@ namespace DrareTor.Pages
                 // First() throws if no PatientInformation row has this PatientId.
                 var preData = db.PatientInformation.Where(x => x.Id == PatientId).Select(x => new { x.OtherChronic, ChronicDiseases = x.ChronicDiseases.Select(y => y.DiseaseId).ToList() }).First();
 
-                // Every disease box is unticked first, so a box ticked in a cancelled edit is not
-                // saved with the next one.
+                // Every disease box and the "other" box are unticked first, so a box ticked in a
+                // cancelled edit is not shown or saved with the next one.
                 for (int i = 0; i < ChronicListBox.Children.Count - 1; i++)
                     (((ChronicListBox.Children[i] as StackLayout).Children[1]) as CheckBox).IsChecked = false;
+                ((((ChronicListBox.Children[ChronicListBox.Children.Count - 1]) as StackLayout).Children[0] as StackLayout).Children[1] as CheckBox).IsChecked = false;
 
                 // DiseaseId is 1-based and maps to a list position. Disease 1 is child 0 and
                 // disease 3 is child 2. Each row is a StackLayout with the Label at index 0 and

@@ -45,8 +45,8 @@ namespace DrareTor.Pages
             GetOperationsBtn.IsEnabled = FromDate.IsEnabled = ToDate.IsEnabled = false;
             using (DoctorDatabaseContext dcontext = new DoctorDatabaseContext())
             {
-                DateTime minOperationDate = dcontext.Operations.Min(x => x.OperationDate);
-                DateTime maxOperationDate = dcontext.Operations.Max(x => x.OperationDate);
+                DateTime minOperationDate = dcontext.Operations.Min(x => (DateTime?)x.OperationDate) ?? FromDate.Date;
+                DateTime maxOperationDate = dcontext.Operations.Max(x => (DateTime?)x.OperationDate) ?? ToDate.Date;
                 FromDate.IsEnabled = true;
                 FromDate.Date = minOperationDate;
                 ToDate.IsEnabled = true;

@@ -73,9 +73,9 @@ namespace DrareTor.Pages
                     await ApplicationSettings.MainPage.Detail.Navigation.PopToRootAsync();
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                return;
+                await ShowRestoreError(ex);
             }
             
         }
@@ -120,17 +120,29 @@ namespace DrareTor.Pages
 
                 await ApplicationSettings.MainPage.Detail.Navigation.PopToRootAsync();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                return;
+                await ShowRestoreError(ex);
             }
 
+        }
+
+        /// <summary>
+        /// Ends a restore that failed: the progress loop stops, the page is shown as before it began
+        /// and the error is told.
+        /// </summary>
+        async Task ShowRestoreError(Exception ex)
+        {
+            CopyCount = FilesCount;
+            RestoreBackupProgress.IsVisible = ProgressText.IsVisible = false;
+            RestoreBackupButton.IsVisible = NeedToShowMenu = true;
+            await DisplayAlert("Restoring Backup", "An error has occured while restoring backup.\nThe error message is:" + ex.Message, "Ok");
         }
 
         async void CheckProgressbar()
         {
             // Runs until UnzipFromStream sets CopyCount equal to FilesCount after extracting and
-            // upgrading the database.
+            // upgrading the database, or a failed restore does.
             while (CopyCount != FilesCount)
             {
                 await Task.Run(() =>
@@ -144,14 +156,14 @@ namespace DrareTor.Pages
 
         public void UnzipFromStream(Stream zipStream, string outFolder)
         {
+            ZipInputStream zipInputStream = new ZipInputStream(zipStream);
+            ZipEntry zipEntry = zipInputStream.GetNextEntry();
             using (DoctorDatabaseContext db = new DoctorDatabaseContext())
             {
                 // The existing database is removed before extraction so the archive's files take
-                // its place.
+                // its place, once the first entry has shown the file to be a zip.
                 db.DeleteDatabase();
             }
-            ZipInputStream zipInputStream = new ZipInputStream(zipStream);
-            ZipEntry zipEntry = zipInputStream.GetNextEntry();
             while (zipEntry != null)
             {
                 String entryFileName = zipEntry.Name;

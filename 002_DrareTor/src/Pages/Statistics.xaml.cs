@@ -28,8 +28,8 @@ namespace DrareTor.Pages
             GetStatisticsBtn.IsEnabled = FromDate.IsEnabled = ToDate.IsEnabled = false;
             using (DoctorDatabaseContext dcontext = new DoctorDatabaseContext())
             {
-                DateTime minVisitDate = dcontext.Visitors.Min(x => x.DateOfVisiting);
-                DateTime maxVisitDate = dcontext.Visitors.Max(x => x.DateOfVisiting);
+                DateTime minVisitDate = dcontext.Visitors.Min(x => (DateTime?)x.DateOfVisiting) ?? FromDate.Date;
+                DateTime maxVisitDate = dcontext.Visitors.Max(x => (DateTime?)x.DateOfVisiting) ?? ToDate.Date;
                 FromDate.IsEnabled = true;
                 FromDate.Date = minVisitDate;
                 ToDate.IsEnabled = true;

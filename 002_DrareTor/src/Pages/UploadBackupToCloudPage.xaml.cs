@@ -61,9 +61,12 @@ namespace DrareTor.Pages
                 }
                 catch
                 {
-                    MessageLabel.Text = "An error occured. Please check the Internet connection";
-                    MessageLabel.TextColor = Color.DarkRed;
-
+                    // This runs on a worker thread, so the label is changed on the UI thread.
+                    Device.BeginInvokeOnMainThread(() =>
+                    {
+                        MessageLabel.Text = "An error occured. Please check the Internet connection";
+                        MessageLabel.TextColor = Color.DarkRed;
+                    });
                 }
 
            });

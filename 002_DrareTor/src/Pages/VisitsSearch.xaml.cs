@@ -48,12 +48,13 @@ namespace DrareTor.Pages
         void DetectDates_LinkClicked(object sender, EventArgs args)
         {
             // The search button and date pickers stay disabled while the first and last visit
-            // dates are read, then are turned back on with those dates filled in.
+            // dates are read, then are turned back on with those dates filled in. With no visits
+            // the pickers keep their dates.
             GetVisitsBtn.IsEnabled = FromDate.IsEnabled = ToDate.IsEnabled = false;
             using (DoctorDatabaseContext dcontext = new DoctorDatabaseContext())
             {
-                DateTime minVisitDate = dcontext.Visitors.Min(x => x.DateOfVisiting);
-                DateTime maxVisitDate = dcontext.Visitors.Max(x => x.DateOfVisiting);
+                DateTime minVisitDate = dcontext.Visitors.Min(x => (DateTime?)x.DateOfVisiting) ?? FromDate.Date;
+                DateTime maxVisitDate = dcontext.Visitors.Max(x => (DateTime?)x.DateOfVisiting) ?? ToDate.Date;
                 FromDate.IsEnabled = true;
                 FromDate.Date = minVisitDate;
                 ToDate.IsEnabled = true;

@@ -289,7 +289,7 @@ namespace DrareTor.Services
                     case 200:
                         RealData = E_ClinicCommonFiles.BytingServices.RemoveAt(RealData, 0);
                         var list = RealData.ToList();
-                        while (list.Count != 4)
+                        while (list.Count < 4)
                             list.Add(0);
                         RecivedBytes = BitConverter.ToInt32(list.ToArray(), 0);
                         FileAck = true;

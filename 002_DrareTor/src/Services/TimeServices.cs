@@ -12,7 +12,10 @@ namespace DrareTor.Services
                 Age = Math.Floor(DateTime.Now.Date.Subtract(BirthDate.Date).TotalDays / 365.242199).ToString();
             if (Age == "0")
             {
-                Age = Math.Floor(DateTime.Now.Date.Subtract(BirthDate.Date).TotalDays / 30).ToString();
+                // On the birth day of the month the age is a whole number of months, which a month
+                // of fewer than 30 days would floor to one less.
+                double Months = DateTime.Now.Date.Subtract(BirthDate.Date).TotalDays / 30;
+                Age = (BirthDate.Day == DateTime.Now.Day ? Math.Round(Months) : Math.Floor(Months)).ToString();
                 if (Age == "0")
                 {
                     Age = $"{Math.Ceiling(DateTime.Now.Date.Subtract(BirthDate.Date).TotalDays).ToString()} Day";
@@ -47,6 +50,9 @@ namespace DrareTor.Services
                 MonthsNummber = (int)Math.Floor(RawMonthNummber);
                 if (BirthDate.Day == DateTime.Now.Day)
                 {
+                    // A whole number of months, which the average month length can put just
+                    // below it.
+                    MonthsNummber = (int)Math.Round(RawMonthNummber);
                     DaysNummber = 0;
                 }
                 else
