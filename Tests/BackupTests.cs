@@ -226,14 +226,23 @@ namespace Tests
 
                     cloud.SetPaid(TestDevice.ProgramKey);
                     Assert.True(Screen.Back());
-                    page = TestDevice.OpenFromMenu("Upload backup to cloud");
-                    Click("CheckCloudButton");
-                    message = page.FindByName<Label>("MessageLabel");
-                    await TestDevice.UntilAsync(() => message.Text.StartsWith("Uploading to cloud is allowed"));
-                    Click("UploadBackupButton");
-                    await UntilAlert("Upload backup");
-                    Assert.Equal("Uploading backup to cloud is completed successfully.", TestDevice.Alerts.Last().Message);
-                    await TestDevice.UntilAsync(() => TestDevice.CurrentPage is MainPage);
+                    // Checks with the cloud, then uploads to this address; returns the message told.
+                    async Task<string> Upload(string uploadAddress)
+                    {
+                        HostRouting.Route("backup.example", "127.0.0.1:" + cloud.Port);
+                        page = TestDevice.OpenFromMenu("Upload backup to cloud");
+                        Click("CheckCloudButton");
+                        message = page.FindByName<Label>("MessageLabel");
+                        await TestDevice.UntilAsync(() => message.Text.StartsWith("Uploading to cloud is allowed"));
+                        HostRouting.Route("backup.example", uploadAddress);
+                        int told = TestDevice.Alerts.Count;
+                        Click("UploadBackupButton");
+                        await TestDevice.UntilAsync(() => TestDevice.Alerts.Count > told && TestDevice.CurrentPage is MainPage);
+                        return TestDevice.Alerts.Last().Message;
+                    }
+                    // The cloud out of reach once the check has passed: the upload is told as failed.
+                    Assert.StartsWith("An error has occured while uploading backup.", await Upload("127.0.0.1:" + TestDevice.FreePort()));
+                    Assert.Equal("Uploading backup to cloud is completed successfully.", await Upload("127.0.0.1:" + cloud.Port));
                     using (var archive = new ZipFile(cloud.BackupPath(TestDevice.ProgramKey)))
                     using (var stored = new MemoryStream())
                     {
@@ -273,8 +282,16 @@ namespace Tests
                     var creationTime = page.FindByName<Label>("BackupCreationTime");
                     await TestDevice.UntilAsync(() => creationTime.IsVisible);
                     Assert.EndsWith(File.GetLastWriteTime(cloud.BackupPath(TestDevice.ProgramKey)).ToString("yyyy-MM-dd HH:mm:ss"), creationTime.Text);
+                    // A download that fails is told as such and can be tried again.
+                    string stored = cloud.BackupPath(TestDevice.ProgramKey);
+                    File.Move(stored, stored + ".away");
                     Click("DownloadBackupFileBtn");
                     await UntilAlert("Restoring Backup");
+                    Assert.StartsWith("An error has occured while restoring backup.", TestDevice.Alerts.Last().Message);
+                    Assert.Contains("(404) Not Found", TestDevice.Alerts.Last().Message);
+                    File.Move(stored + ".away", stored);
+                    Click("DownloadBackupFileBtn");
+                    await TestDevice.UntilAsync(() => TestDevice.Alerts.Last().Message == "Backup is restored successfully.");
                     Assert.Equal(new[] { "FromCloud" }, await ListedPatients());
                     AssertUpgraded();
                 }

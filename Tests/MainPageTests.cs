@@ -102,6 +102,10 @@ namespace Tests
             TestDevice.Until(() => TestDevice.CurrentPage is AddPatientPage);
             var page = (AddPatientPage)TestDevice.CurrentPage;
             page.FindByName<Entry>("PatientName").Text = "Omar Said";
+            page.FindByName<Entry>("AgeTB").Text = ".";
+            page.FindByName<Picker>("Gender").SelectedIndex = 0;
+            page.FindByName<Button>("AddOrSavePatientBtn").SendClicked();
+            TestDevice.Until(() => TestDevice.Alerts.Any(a => a.Title == "Incorrect age"));
             page.FindByName<Entry>("AgeTB").Text = "40";
             page.FindByName<Picker>("Gender").SelectedIndex = 0;
             page.FindByName<Entry>("Phone").Text = "0123abc";

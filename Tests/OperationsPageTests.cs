@@ -108,14 +108,18 @@ namespace Tests
             gone.OperationsAttachments.Add(new OperationsAttachments { FileName = "1.jpg" });
             var kept = new Operations { PatientId = patient, Dignosis = "Hernia", OperationName = "Hernioplasty", OperationDate = new DateTime(2026, 2, 5) };
             kept.OperationsAttachments.Add(new OperationsAttachments { FileName = "2.jpg" });
+            string report;
             using (var db = new DoctorDatabaseContext())
             {
                 db.Operations.AddRange(gone, kept);
                 db.SaveChanges();
                 Directory.CreateDirectory(Path.Combine(db.GetSavingPath(), patient.ToString()));
-                File.WriteAllText(Path.Combine(db.GetSavingPath(), patient.ToString(), "report.pdf"), "report");
+                File.WriteAllText(report = Path.Combine(db.GetSavingPath(), patient.ToString(), "report.pdf"), "report");
             }
-            var page = new OperationsPage(gone.Id, DisplayMode.Details);
+            OperationsPage page;
+            // The report open in another app is still read to tell it is no image.
+            using (File.Open(report, FileMode.Open, FileAccess.Read, FileShare.Read))
+                page = new OperationsPage(gone.Id, DisplayMode.Details);
             Application.Current.MainPage = new NavigationPage(page);
             Assert.Equal("Cholecystectomy", Find<Label>(page, "OperationNameLK").Text);
             Assert.Single(Find<StackLayout>(page, "AttachmentsFiles").Children);

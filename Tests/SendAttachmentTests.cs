@@ -113,10 +113,12 @@ namespace Tests
             }
         }
 
-        // A computer whose acknowledgement of the photo comes in one read with its answer to a
-        // keep-alive: the phone takes the count from the first four bytes and finishes the photo.
+        // A computer that announces itself before it takes connections: the phone tells the failed
+        // connection and listens again. Its acknowledgement of the photo then comes in one read with
+        // its answer to a keep-alive: the phone takes the count from the first four bytes and
+        // finishes the photo.
         [Fact]
-        public async Task AnAcknowledgementReadTogetherWithTheNextMessageStillCounts()
+        public async Task AFailedConnectionIsTriedAgainAndAnAcknowledgementReadWithTheNextMessageCounts()
         {
             string folder = TestDevice.LaunchActivated();
             string camera = Path.Combine(folder, "camera.jpg");
@@ -131,19 +133,21 @@ namespace Tests
             Xamarin.Forms.Application.Current.Properties["ConnectionPort"] = connectionPort;
 
             var computer = new TcpListener(IPAddress.Parse("127.0.0.2"), connectionPort);
-            computer.Start();
             var announcer = new UdpClient(new IPEndPoint(IPAddress.Parse("127.0.0.2"), 0));
+            bool Announced(bool done)
+            {
+                announcer.Send(new byte[] { 1 }, 1, new IPEndPoint(IPAddress.Loopback, broadcastPort));
+                return done;
+            }
             try
             {
-                Task<TcpClient> accepted = computer.AcceptTcpClientAsync();
                 var screen = new Screen();
                 TestDevice.OpenFromMenu("Send attachment to computer");
                 Label network = screen.Find<Label>("NetworkStatusLabel");
-                while (!accepted.IsCompleted)
-                {
-                    announcer.Send(new byte[] { 1 }, 1, new IPEndPoint(IPAddress.Loopback, broadcastPort));
-                    await Task.Delay(200);
-                }
+                await TestDevice.UntilAsync(() => Announced(network.Text == "Connection faild .."), "the failed connection");
+                computer.Start();
+                Task<TcpClient> accepted = computer.AcceptTcpClientAsync();
+                await TestDevice.UntilAsync(() => Announced(accepted.IsCompleted), "the connection again");
                 await TestDevice.UntilAsync(() => network.Text == "✓ Connected", "the connection");
                 Socket phone = (await accepted).Client;
                 // Reads this many of the phone's bytes, keep-alives ([10]) before them apart.

@@ -64,6 +64,28 @@ namespace Tests
             }
         }
 
+        // An upgrade that fails adds no second record: the old version stays for the next start to
+        // try again, and each start goes on to its page.
+        [Fact]
+        public void AStartWhoseUpgradeFailsKeepsTheOneRecordAndStarts()
+        {
+            string folder = TestDevice.NewDevice();
+            string path = Path.Combine(folder, "DoctorDatabase.db");
+            using (var db = new DoctorDatabaseContext(path))
+            {
+                db.Database.ExecuteSqlRaw("ALTER TABLE Visitors RENAME COLUMN RequiredCheck TO Checks");
+                db.Database.ExecuteSqlRaw("INSERT INTO DatabaseInforamtion (Version, CutomFields) VALUES (38, '<C></C>')");
+            }
+            for (int start = 0; start < 2; start++)
+            {
+                Launch();
+                Assert.IsType<Activation>(Screen.Page);
+                StandInPlatform.StopActivity();
+            }
+            using (var db = new DoctorDatabaseContext(path))
+                Assert.Equal(38, db.DatabaseInforamtion.Single().Version);
+        }
+
         [Fact]
         public void PropertiesWrittenInOneStartAreReadInTheNext()
         {

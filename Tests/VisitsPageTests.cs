@@ -207,6 +207,21 @@ namespace Tests
         }
 
         [Fact]
+        public void AVisitIsAddedWhenNoCustomFieldsAreStored()
+        {
+            Start();
+            using (var db = new DoctorDatabaseContext())
+            {
+                db.DatabaseInforamtion.Single().CutomFields = "";
+                db.SaveChanges();
+            }
+            var page = Show(new VisitsPage(1, DisplayMode.Add));
+            Assert.Empty(Get<StackLayout>(page, "CustomFieldsStack").Children);
+            Get<Button>(page, "SaveAll").SendClicked();
+            Assert.Single(Rows());
+        }
+
+        [Fact]
         public void PhotosTakenBeforeAndAfterSavingBecomeTheVisitsAttachments()
         {
             Start();

@@ -44,15 +44,17 @@ namespace DrareTor
                 }
                 catch
                 {
-                    // Any failure in the try, including a missing table, lands here and seeds a
-                    // fresh record. If it came after the upgrade, a second DatabaseInforamtion row
-                    // can appear.
-                    DB.AddingCommonChronicDiseases();
-                    DB.CreateIndexiesAndTriggers();
-                    DatabaseInforamtion dbInfo = new DatabaseInforamtion() { Version = ApplicatoinProperties.ApplicationVersion(), CutomFields = "<C></C>" };
-                    DB.DatabaseInforamtion.Add(dbInfo);
-                    DB.SaveChanges();
-
+                    // A failure while no record is stored lands here and seeds a fresh record. A
+                    // failed upgrade of a stored record seeds nothing: its old version stays, so
+                    // the upgrade runs again at the next start.
+                    if (!DB.DatabaseInforamtion.Any())
+                    {
+                        DB.AddingCommonChronicDiseases();
+                        DB.CreateIndexiesAndTriggers();
+                        DatabaseInforamtion dbInfo = new DatabaseInforamtion() { Version = ApplicatoinProperties.ApplicationVersion(), CutomFields = "<C></C>" };
+                        DB.DatabaseInforamtion.Add(dbInfo);
+                        DB.SaveChanges();
+                    }
                 }
 
             }

@@ -38,6 +38,9 @@ namespace Android.Graphics
             return new Bitmap(src.Image.Clone(x => x.Resize(dstWidth, dstHeight, filter ? KnownResamplers.Triangle : KnownResamplers.NearestNeighbor)));
         }
 
+        /// <summary>Frees the bitmap's pixels; it is not to be drawn or written after this.</summary>
+        public void Recycle() => Image.Dispose();
+
         /// <summary>Writes the bitmap to the stream in the format; quality (0-100) counts for JPEG.</summary>
         public bool Compress(CompressFormat format, int quality, Stream stream)
         {

@@ -107,6 +107,12 @@ namespace DrareTor.Pages
             }
             if (HasError)
                 return;
+            // SetPatientAge reads the age as a number, so an age such as a lone "." is refused here.
+            if (!StringServices.IsStringEmpty(AgeTB.Text) && !double.TryParse(AgeTB.Text, out _))
+            {
+                await DisplayAlert("Incorrect age", "The age should be a number.", "Ok");
+                return;
+            }
             using(var db = new DoctorDatabaseContext())
             {
                 //Add 
@@ -209,8 +215,8 @@ namespace DrareTor.Pages
             if (StringServices.IsStringEmpty(AgeTB.Text))
                 return BirthDate.Date;
             DateTime output = DateTime.Now.Date;
-            // double.Parse throws on text that is not a number in the current culture; the numeric
-            // keyboard is the only guard before this call.
+            // double.Parse throws on text that is not a number in the current culture; the click
+            // handler refuses such an age before this call.
             double age = double.Parse(AgeTB.Text);
             // Fractional part is turned into days using average year (365.25) and month (30.436875
             // = 365.25 / 12) lengths, since AddYears/AddMonths only take whole units.

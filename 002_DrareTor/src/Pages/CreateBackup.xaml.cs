@@ -40,7 +40,7 @@ namespace DrareTor.Pages
                 // The backup folder is the one Fast Restore searches for the newest .zip.
                 string BackupPath = DependencyService.Get<ISaveAndLoad>().GetSavingPath();
                 Directory.CreateDirectory(BackupPath);
-                string ZipFileName = Path.Combine(BackupPath, "Mobile" + DateTime.Now.ToString("yyyyMMddhhmmss") + ".zip");
+                string ZipFileName = Path.Combine(BackupPath, "Mobile" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".zip");
                 CreateBackupProgress.IsVisible = ProgressText.IsVisible = true;
                 CreateBackupButton.IsVisible = false;
 

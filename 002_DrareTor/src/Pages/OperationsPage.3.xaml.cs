@@ -189,8 +189,7 @@ namespace DrareTor.Pages
         /// <summary>
         /// Takes a camera photo, stores it under the patient's folder with the first free numbered
         /// name, shows it in the grid, and records it against the operation unless the page is
-        /// still in save-all mode. Any exception is swallowed, so a failed copy or save leaves no
-        /// message.
+        /// still in save-all mode. A failed copy or save is told.
         /// </summary>
         public async void TakePhotoAsAttachment(object sender, EventArgs e)
         {
@@ -279,9 +278,9 @@ namespace DrareTor.Pages
                 }
 
             }
-            catch
+            catch (Exception ex)
             {
-
+                await DisplayAlert("Error", "The photo could not be added: " + ex.Message, "Ok");
             }
         }
 

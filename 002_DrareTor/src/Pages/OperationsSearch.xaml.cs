@@ -135,7 +135,7 @@ namespace DrareTor.Pages
             }
             OperationsGridView.ItemsSource = operations.Count == 0 ? null : operations;
             TotalMatchesLabel.IsVisible = true;
-            TotalMatchesLabel.Text = $"Matches: {operations.Count} from {TotalOperationsCount} (" + string.Format("{0:0.00}", ((operations.Count * 100D) / TotalOperationsCount)) + "%)";
+            TotalMatchesLabel.Text = $"Matches: {operations.Count} from {TotalOperationsCount} (" + string.Format("{0:0.00}", TotalOperationsCount == 0 ? 0 : ((operations.Count * 100D) / TotalOperationsCount)) + "%)";
             GetOperationsBtn.Text = "Search";
             GetOperationsBtn.IsEnabled = true;
             if (operations.Count != 0)

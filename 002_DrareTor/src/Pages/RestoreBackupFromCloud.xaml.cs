@@ -57,8 +57,8 @@ namespace DrareTor.Pages
                        request.CachePolicy = new System.Net.Cache.HttpRequestCachePolicy(System.Net.Cache.HttpRequestCacheLevel.NoCacheNoStore);
                        request.Credentials = CredentialCache.DefaultCredentials;
 
-                       WebResponse response = request.GetResponse();
-                       StreamReader reader = new StreamReader(response.GetResponseStream());
+                       using WebResponse response = request.GetResponse();
+                       using StreamReader reader = new StreamReader(response.GetResponseStream());
                        string responseFromServer = reader.ReadToEnd();
                        JsonOb = JObject.Parse(responseFromServer);
                        CreationTime = (string)JsonOb["CreationTime"];
@@ -130,6 +130,9 @@ namespace DrareTor.Pages
 
             try
             {
+                // A failed or cancelled download leaves no backup to restore.
+                if (e2.Error != null || e2.Cancelled)
+                    throw e2.Error ?? new OperationCanceledException();
                 string TargetPath = System.IO.Path.Combine(DependencyService.Get<ISaveAndLoad>().GetSavingPath(), "E-Clinic");
                 NeedToShowMenu = false;
                 RestoreBackupProgress.IsVisible = ProgressText.IsVisible = true;
@@ -155,7 +158,16 @@ namespace DrareTor.Pages
                 await DisplayAlert("Restoring Backup", "Backup is restored successfully.", "Ok");
                 await ApplicationSettings.MainPage.Detail.Navigation.PopToRootAsync();
 
-            }catch(Exception){}
+            }catch(Exception ex)
+            {
+                // The progress loop stops and the page is left as before the download, so it can
+                // be tried again.
+                CopyCount = FilesCount;
+                RestoreBackupProgress.IsVisible = ProgressText.IsVisible = false;
+                DownloadBackupFileBtn.Text = "Download Backup";
+                DownloadBackupFileBtn.IsEnabled = NeedToShowMenu = true;
+                await DisplayAlert("Restoring Backup", "An error has occured while restoring backup.\nThe error message is:" + ex.Message, "Ok");
+            }
 
         }
         async void CheckProgressbar()
@@ -219,6 +231,8 @@ namespace DrareTor.Pages
                 CopyCount += 1;
                 zipEntry = zipInputStream.GetNextEntry();
             }
+            // Closing the zip stream closes the downloaded file too, before its folder is deleted.
+            zipInputStream.Close();
             // Updating the database
             string PathOfDoctorDatabase = System.IO.Path.Combine(outFolder, "DoctorDatabase.db");
 

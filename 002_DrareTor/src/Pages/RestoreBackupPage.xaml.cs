@@ -211,6 +211,8 @@ namespace DrareTor.Pages
                     zipEntry = zipInputStream.GetNextEntry();
                 }
             }
+            // Closing the zip stream closes the opened backup too.
+            zipInputStream.Close();
             using (DoctorDatabaseContext db = new DoctorDatabaseContext())
             {
                 var version = db.DatabaseInforamtion.FirstOrDefault();

@@ -50,8 +50,8 @@ namespace DrareTor.Pages
                     System.Net.WebRequest request = System.Net.WebRequest.Create(
                     "https://backup.example/Cloud/CheckIfUploadingAllowed?key=" + App.Current.Properties["ProgramKey"].ToString());
                     request.Credentials = System.Net.CredentialCache.DefaultCredentials;
-                    System.Net.WebResponse response = request.GetResponse();
-                    System.IO.StreamReader reader = new System.IO.StreamReader(response.GetResponseStream());
+                    using System.Net.WebResponse response = request.GetResponse();
+                    using System.IO.StreamReader reader = new System.IO.StreamReader(response.GetResponseStream());
                     string responseFromServer = reader.ReadToEnd();
 
                     Result = Newtonsoft.Json.Linq.JObject.Parse(responseFromServer);
@@ -74,6 +74,8 @@ namespace DrareTor.Pages
             // The cast yields null when "Message" is absent, which also falls through to the final
             // else branch.
             string CheckResult = (string)Result["Message"];
+            // Once the reply is in, the check can be made again unless uploading is allowed.
+            CheckCloudButton.IsVisible = CheckResult != "Ok";
 
             if (CheckResult == "Ok")
             {
@@ -117,7 +119,7 @@ namespace DrareTor.Pages
 
                     // The zip is written to the app's save path under a time-stamped name, so
                     // repeated backups do not overwrite each other within a second.
-                    CreateSample(System.IO.Path.Combine(DependencyService.Get<Services.ISaveAndLoad>().GetSavingPath(), "Mobile" + DateTime.Now.ToString("yyyyMMddhhmmss") + ".zip"),
+                    CreateSample(System.IO.Path.Combine(DependencyService.Get<Services.ISaveAndLoad>().GetSavingPath(), "Mobile" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".zip"),
                                  MyFolderToZip);
                 }
                 catch
@@ -359,20 +361,20 @@ namespace DrareTor.Pages
             // its exact length is known here.
             request.ContentLength = memStream.Length;
 
-            // Write out our post data
-            using (System.IO.Stream requestStream = request.GetRequestStream())
-            {
-                // Rewinds the buffer, which was left at its end by the writes, so the full body is
-                // copied.
-                memStream.Position = 0;
-                byte[] tempBuffer = new byte[memStream.Length];
-                memStream.Read(tempBuffer, 0, tempBuffer.Length);
-                memStream.Close();
-                requestStream.Write(tempBuffer, 0, tempBuffer.Length);
-            }
-
             try
             {
+                // Write out our post data
+                using (System.IO.Stream requestStream = request.GetRequestStream())
+                {
+                    // Rewinds the buffer, which was left at its end by the writes, so the full body
+                    // is copied.
+                    memStream.Position = 0;
+                    byte[] tempBuffer = new byte[memStream.Length];
+                    memStream.Read(tempBuffer, 0, tempBuffer.Length);
+                    memStream.Close();
+                    requestStream.Write(tempBuffer, 0, tempBuffer.Length);
+                }
+
                 using (System.Net.WebResponse response = request.GetResponse())
                 {
 
@@ -382,8 +384,8 @@ namespace DrareTor.Pages
             }
             catch (Exception ex)
             {
-                // On any failure the exception text is returned in place of the server reply.
-                // UploadBackup then shows it as the error message.
+                // On any failure, sending included, the exception text is returned in place of the
+                // server reply. UploadBackup then shows it as the error message.
                 return (ex.Message);
 
 

@@ -339,7 +339,7 @@ namespace DrareTor.Pages
                     Directory = PatientId.ToString(),
                     Name = "1.jpg"
                 });
-                var stream = file.GetStream();
+                var stream = file?.GetStream();
 
                 if (file != null)
                 {
@@ -367,6 +367,7 @@ namespace DrareTor.Pages
                         // The plugin's file is copied into the saving path and then deleted, so
                         // only one copy stays on the device.
                         File.Copy(file.Path, fullpath);
+                        stream.Dispose();
                         File.Delete(file.Path);
 
                         // BindingContext holds the full path. Saving reads the file name from it,
@@ -401,8 +402,9 @@ namespace DrareTor.Pages
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                await DisplayAlert("Error", "The photo could not be added: " + ex.Message, "Ok");
             }
         }
         

@@ -244,7 +244,7 @@ namespace DrareTor.Pages
                 CustomFieldsStack.Children.Remove(CustomFieldsStack.Children[FieldExist]);
 
                 foreach (var toolBarItem in ToolbarItems)
-                    if (toolBarItem.Text.IndexOf(Field.Attribute("Name").Value) != -1)
+                    if (toolBarItem.Text.Replace("✓", "").Trim() == Field.Attribute("Name").Value)
                     {
                         // Removing the check and trimming restores the exact name that the add
                         // path compares against.

@@ -75,21 +75,22 @@ namespace DrareTor.Pages
                 StackLayout s = CommonTasks.ContainerStackLayout();
                 Button btsaveit = CommonTasks.SaveButtonView();
                 Button btcancel = CommonTasks.CancelButtonView();
-                // A fresh button row is added on every open; closing only hides it, so each edit
-                // session leaves another hidden row in the frame.
+                // A fresh button row is added on every open and removed again when the edit ends.
                 s.Children.Add(btsaveit);
                 s.Children.Add(btcancel);
                 //***************************
                 (frame.Children[0] as StackLayout).Children.Add(s);
                 //***************************
-                TB.Focus();
                 TB.IsVisible = true;
                 LK.IsVisible = false;
-                // Cancel restores visibility only; the label keeps its old text because nothing is
-                // copied back.
+                // Focus is asked for once the input is shown.
+                TB.Focus();
+                // Cancel removes the row and restores visibility; the label keeps its old text
+                // because nothing is copied back.
                 btcancel.Clicked += (s1, s2) =>
                 {
                     s.IsVisible = false;
+                    (frame.Children[0] as StackLayout).Children.Remove(s);
                     LK.IsVisible = true;
                     TB.IsVisible = false;
                     ZalritoTools.RefreshPage(this);
@@ -126,6 +127,7 @@ namespace DrareTor.Pages
                         DC.Database.ExecuteSqlCommand("UPDATE Visitors set CutomFields = {0} where Id = {1}", Visitor.ToString(), VisitId);
                     }
                     s.IsVisible = false;
+                    (frame.Children[0] as StackLayout).Children.Remove(s);
                     LK.IsVisible = true;
                     TB.IsVisible = false;
                     ZalritoTools.RefreshPage(this);
@@ -182,6 +184,7 @@ namespace DrareTor.Pages
                 btcancel.Clicked += (s1, s2) =>
                 {
                     s.IsVisible = false;
+                    (frame.Children[0] as StackLayout).Children.Remove(s);
                     LKs.ForEach(x => x.IsVisible = true);
                     TBs.ForEach(x => x.IsVisible = false);
                     ZalritoTools.RefreshPage(this);

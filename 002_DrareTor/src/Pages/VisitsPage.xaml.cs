@@ -48,8 +48,9 @@ namespace DrareTor.Pages
 
             using (DoctorDatabaseContext ddc = new DoctorDatabaseContext())
             {
-                //Add a toolbar item for each custom field
-                XElement doc = XElement.Parse(ddc.DatabaseInforamtion.First().CutomFields);
+                //Add a toolbar item for each custom field; an empty store holds none
+                string StoredFields = ddc.DatabaseInforamtion.First().CutomFields;
+                XElement doc = XElement.Parse(string.IsNullOrEmpty(StoredFields) ? "<C></C>" : StoredFields);
                 foreach (var item in doc.Elements())
                 {
                     // The XML element is kept as BindingContext so ShowHideCustomFieldItem knows

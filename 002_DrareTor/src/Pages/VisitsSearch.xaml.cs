@@ -258,7 +258,7 @@ namespace DrareTor.Pages
             TotalMatchesLabel.IsVisible = true;
             // This shows matches against all visits with two decimals. For example, 3 matches from
             // 40 visits gives "Matches: 3 from 40 (7.50%)".
-            TotalMatchesLabel.Text = $"Matches: {visits.Count} from {TotalVisitsCount} (" + string.Format("{0:0.00}", ((visits.Count * 100D) / TotalVisitsCount)) + "%)";
+            TotalMatchesLabel.Text = $"Matches: {visits.Count} from {TotalVisitsCount} (" + string.Format("{0:0.00}", TotalVisitsCount == 0 ? 0 : ((visits.Count * 100D) / TotalVisitsCount)) + "%)";
             GetVisitsBtn.Text = "Search";
             GetVisitsBtn.IsEnabled = true;
             if (visits.Count != 0)

@@ -8,7 +8,7 @@ namespace DrareTor.Services
         public static bool IsFileImage(string FilePath)
         {
 
-            using (var fs = new FileStream(FilePath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
+            using (var fs = new FileStream(FilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
                 // each img type has these bytes at the starting of it,
                 byte[] imgPatern = new byte[4];

@@ -207,7 +207,8 @@ namespace DrareTor.Services
  
         async void CheckIfConnectionIsDone()
         {
-            while (true)
+            // Ends once EndConnection has stopped and cleared the listener.
+            while (myList != null)
             {
                 try
                 {
@@ -263,6 +264,10 @@ namespace DrareTor.Services
             {
                 if (Client == null || Client.Connected == false)
                     return;
+                // The finished receive is ended first: its errors reach the catch below, and a
+                // connection the computer closed reads no bytes and starts no further receive.
+                if (Client.Client.EndReceiveFrom(aResult, ref epRemote) == 0)
+                    throw new SocketException((int)SocketError.ConnectionReset);
                 byte[] ReceivedData = new byte[BufferSize];
                 Client.Client.BeginReceiveFrom(ReceivedData, 0, ReceivedData.Length,
                             SocketFlags.None, ref epRemote,
@@ -402,13 +407,20 @@ namespace DrareTor.Services
             if (Client == null)
                 return;
             if (StartListening)
+            {
+                // The lost connection is closed before a new one takes its place; a later call for
+                // the same loss then finds no client and returns.
+                Client.Close();
+                Client = null;
                 ListenToRemoteBrodcasting();
+            }
         }
 
         private CancellationTokenSource cts;
 
         public async void ListenToRemoteBrodcasting()
         {
+            TcpClient TcpClient = null;
             try
             {
                 IsListening = true;
@@ -433,7 +445,7 @@ namespace DrareTor.Services
                     ConnectionState.Text = $"Start Connection";
                     ConnectionState.TextColor = Color.Blue;
                 });
-                TcpClient TcpClient = new TcpClient() { SendBufferSize = BufferSize, ReceiveTimeout = 10 * 60 * 1000, SendTimeout = 10 * 60 * 1000 };
+                TcpClient = new TcpClient() { SendBufferSize = BufferSize, ReceiveTimeout = 10 * 60 * 1000, SendTimeout = 10 * 60 * 1000 };
                 IPEndPoint TcpserverEP = new IPEndPoint(groupEP.Address, ConnectionPortNumber);
                 TcpClient.Connect(TcpserverEP);
                 Client = TcpClient;
@@ -471,6 +483,19 @@ namespace DrareTor.Services
             }
             catch (Exception)
             {
+                // A connection that could not be made is closed and told, and the listening starts
+                // again a little later, unless the page was left.
+                TcpClient?.Close();
+                if (UserWantToClose)
+                    return;
+                Device.BeginInvokeOnMainThread(() =>
+                {
+                    ConnectionState.Text = "Connection faild ..";
+                    ConnectionState.TextColor = Color.Red;
+                });
+                await Task.Run(() => { Thread.Sleep(3000); });
+                if (!UserWantToClose)
+                    ListenToRemoteBrodcasting();
             }
         }
 

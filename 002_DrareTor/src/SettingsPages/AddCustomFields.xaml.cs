@@ -270,8 +270,9 @@ namespace DrareTor.SettingsPages
                         return;
                     }
 
-                    // At least two lines are required. For example, "Yes\nNo" splits into 2 items.
-                    if(MenuData.Split('\n').Count() <= 1)
+                    // At least two lines are required once trimmed. For example, "Yes\nNo" splits into
+                    // 2 items.
+                    if(MenuData.Trim().Split('\n').Count() <= 1)
                     {
                         await DisplayAlert("Error", "The menu item of sub-field " + (i + 1) + " should contains at least two items. Write a string, press enter, and write another string in order to create a menu.", "Ok");
                         return;
@@ -375,8 +376,9 @@ namespace DrareTor.SettingsPages
                     MenuItemsError.IsVisible = true;
                     return;
                 }
-                // The raw text is split on "\n". A single line, even a long one, is rejected.
-                if (MenuItemsTB.Text.Split('\n').Count() <= 1)
+                // The trimmed text is split on "\n". A single line, even a long one or one followed
+                // by Enter, is rejected.
+                if (MenuItemsTB.Text.Trim().Split('\n').Count() <= 1)
                 {
                     MenuItemsError.Text = "The menu items should contains at least two items. Write a string, press enter, and write another string in order to create a menu.";
                     MenuItemsError.IsVisible = true;

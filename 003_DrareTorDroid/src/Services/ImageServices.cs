@@ -44,6 +44,9 @@ namespace DrareTor.Droid.Services
             {
                 // Quality runs from 0 to 100; higher keeps more detail and gives larger output.
                 resizedImage.Compress(Bitmap.CompressFormat.Jpeg, quality, MS);
+                // Both bitmaps' pixels are freed once the JPEG is written.
+                originalImage.Recycle();
+                resizedImage.Recycle();
                 return MS.ToArray();
             }
 
@@ -57,8 +60,8 @@ namespace DrareTor.Droid.Services
         {
 
             byte[] Imagedata;
-            var imageFile = new FileStream(FilePath, FileMode.Open, FileAccess.Read);
-            Imagedata = BytingServices.StreamToBytes(imageFile);
+            using (var imageFile = new FileStream(FilePath, FileMode.Open, FileAccess.Read))
+                Imagedata = BytingServices.StreamToBytes(imageFile);
 
             Bitmap originalImage = BitmapFactory.DecodeByteArray(Imagedata, 0, Imagedata.Length);
             float imageWidth = originalImage.Width;
@@ -83,6 +86,8 @@ namespace DrareTor.Droid.Services
             using (MemoryStream MS = new MemoryStream())
             {
                 resizedImage.Compress(Bitmap.CompressFormat.Jpeg, quality, MS);
+                originalImage.Recycle();
+                resizedImage.Recycle();
                 // Rewinds the stream after compressing; otherwise CopyTo would start at the end
                 // and copy nothing.
                 MS.Position = 0;
@@ -102,8 +107,8 @@ namespace DrareTor.Droid.Services
         public byte[] ResizeImage(string FilePath, int quality)
         {
             byte[] Imagedata;
-            var imageFile = new FileStream(FilePath, FileMode.Open, FileAccess.Read);
-            Imagedata = BytingServices.StreamToBytes(imageFile);
+            using (var imageFile = new FileStream(FilePath, FileMode.Open, FileAccess.Read))
+                Imagedata = BytingServices.StreamToBytes(imageFile);
 
             Bitmap originalImage = BitmapFactory.DecodeByteArray(Imagedata, 0, Imagedata.Length);
             // Example: 1000x800 gives factor 990/1000, so the result is 990x792.
@@ -131,6 +136,8 @@ namespace DrareTor.Droid.Services
             using (MemoryStream MS = new MemoryStream())
             {
                 resizedImage.Compress(Bitmap.CompressFormat.Jpeg, quality, MS);
+                originalImage.Recycle();
+                resizedImage.Recycle();
                 return MS.ToArray();
             }
 
@@ -161,6 +168,8 @@ namespace DrareTor.Droid.Services
             Bitmap resizedImage = Bitmap.CreateScaledBitmap(originalImage, (int)newWidth, (int)newHeight, false);
             MemoryStream MS = new MemoryStream();
             resizedImage.Compress(Bitmap.CompressFormat.Jpeg, quality, MS);
+            originalImage.Recycle();
+            resizedImage.Recycle();
             MS.Position = 0;
             return MS;
 
