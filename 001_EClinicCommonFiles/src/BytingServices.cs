@@ -31,8 +31,7 @@ namespace E_ClinicCommonFiles
             BinaryFormatter bf = new BinaryFormatter() { Binder = new TransferModelsBinder() };
             using (MemoryStream ms = new MemoryStream(data))
             {
-                object obj = bf.Deserialize(ms);
-                return (T)obj;
+                return (T)bf.Deserialize(ms);
             }
         }
         /// <summary>
@@ -77,7 +76,7 @@ namespace E_ClinicCommonFiles
         {
             try
             {
-                using (var fs = new System.IO.FileStream(fileName, System.IO.FileMode.Create, System.IO.FileAccess.Write))
+                using (var fs = new FileStream(fileName, FileMode.Create, FileAccess.Write))
                 {
                     fs.Write(byteArray, 0, byteArray.Length);
                     return true;
