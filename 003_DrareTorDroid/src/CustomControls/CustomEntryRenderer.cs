@@ -1,4 +1,3 @@
-using Android.Content;
 using Android.Content.Res;
 using Android.Graphics;
 using Xamarin.Forms;
@@ -20,7 +19,7 @@ namespace DrareTor.Droid.CustomControls
             }
             // BackgroundTintList needs API 21 or later. Older versions colour the background
             // drawable through a filter instead.
-            if ((int)Android.OS.Build.VERSION.SdkInt >= 21)
+            if (Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.Lollipop)
             {
                 this.Control.BackgroundTintList = ColorStateList.ValueOf(global::Android.Graphics.Color.White);
             }

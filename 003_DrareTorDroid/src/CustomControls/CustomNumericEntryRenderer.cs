@@ -1,5 +1,4 @@
 using System;
-using Android.Content;
 using Xamarin.Forms.Platform.Android;
 using Xamarin.Forms;
 using Android.Text.Method;

@@ -1,7 +1,4 @@
 using DrareTor.Services;
-using Xamarin.Forms;
-using DrareTor.Droid;
-using DrareTor.Droid.Services;
 namespace DrareTor.Droid.Services
 {
     public class AndroidDevice : MyDevice

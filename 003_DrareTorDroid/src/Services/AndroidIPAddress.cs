@@ -12,11 +12,11 @@ namespace DrareTor.Droid.Services
         /// </summary>
         public IPAddress GetIPAddress()
         {
-            IPAddress[] allHostAdresses = Dns.GetHostAddresses(Dns.GetHostName());
-            foreach (IPAddress address in allHostAdresses)
+            IPAddress[] allHostAddresses = Dns.GetHostAddresses(Dns.GetHostName());
+            foreach (IPAddress address in allHostAddresses)
                 if (address.AddressFamily == AddressFamily.InterNetwork)
                     return address;
-            return IPAddress.Parse("127.0.0.1");
+            return IPAddress.Loopback;
         }
     }
 }

@@ -1,7 +1,4 @@
-using System;
-using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using Android.Graphics;
 using DrareTor.Services;
 namespace DrareTor.Droid.Services
@@ -12,10 +9,6 @@ namespace DrareTor.Droid.Services
     /// </summary>
     public class ImageServices : PhotoResizer
     {
-        public ImageServices()
-        {
-
-        }
         public byte[] ResizeImage(Stream ImageStream, float width, float height, int quality)
         {
             byte[] Imagedata = BytingServices.StreamToBytes(ImageStream);
@@ -23,20 +16,20 @@ namespace DrareTor.Droid.Services
             float imageWidth = originalImage.Width;
             float imageHeight = originalImage.Height;
 
-            float Scalefacotor = 0;
+            float scaleFactor = 0;
             // Landscape scales by width; portrait and square scale by height. Example: 4000x3000
             // with width 800 gives factor 0.2, so 800x600.
             if (imageWidth > imageHeight)
             {
-                Scalefacotor = width / imageWidth;
+                scaleFactor = width / imageWidth;
             }
             else
             {
-                Scalefacotor = height / imageHeight;
+                scaleFactor = height / imageHeight;
             }
 
-            float newHeight = imageHeight * Scalefacotor;
-            float newWidth = imageWidth * Scalefacotor;
+            float newHeight = imageHeight * scaleFactor;
+            float newWidth = imageWidth * scaleFactor;
             // The new sizes are cut down to whole pixels. Passing false turns off bilinear
             // filtering when scaling.
             Bitmap resizedImage = Bitmap.CreateScaledBitmap(originalImage, (int)newWidth, (int)newHeight, false);
@@ -67,18 +60,18 @@ namespace DrareTor.Droid.Services
             float imageWidth = originalImage.Width;
             float imageHeight = originalImage.Height;
 
-            float Scalefacotor = 0;
+            float scaleFactor = 0;
             if (imageWidth > imageHeight)
             {
-                Scalefacotor = width / imageWidth;
+                scaleFactor = width / imageWidth;
             }
             else
             {
-                Scalefacotor = height / imageHeight;
+                scaleFactor = height / imageHeight;
             }
 
-            float newHeight = imageHeight * Scalefacotor;
-            float newWidth = imageWidth * Scalefacotor;
+            float newHeight = imageHeight * scaleFactor;
+            float newWidth = imageWidth * scaleFactor;
             Bitmap resizedImage = Bitmap.CreateScaledBitmap(originalImage, (int)newWidth, (int)newHeight, false);
             var DirectoryPath = Path.GetDirectoryName(FilePath);
             var ImageFileName = Path.GetFileName(FilePath);
@@ -117,22 +110,19 @@ namespace DrareTor.Droid.Services
             float imageWidth = originalImage.Width;
             float imageHeight = originalImage.Height;
 
-            float Scalefacotor = 0;
+            float scaleFactor = 0;
             if (imageWidth > imageHeight)
             {
-                Scalefacotor = width / imageWidth;
+                scaleFactor = width / imageWidth;
             }
             else
             {
-                Scalefacotor = height / imageHeight;
+                scaleFactor = height / imageHeight;
             }
 
-            float newHeight = imageHeight * Scalefacotor;
-            float newWidth = imageWidth * Scalefacotor;
+            float newHeight = imageHeight * scaleFactor;
+            float newWidth = imageWidth * scaleFactor;
             Bitmap resizedImage = Bitmap.CreateScaledBitmap(originalImage, (int)newWidth, (int)newHeight, false);
-            var DirectoryPath = Path.GetDirectoryName(FilePath);
-            var ImageFileName = Path.GetFileName(FilePath);
-            string NewFilePath = Path.Combine(DirectoryPath, @"Min" + ImageFileName);
             using (MemoryStream MS = new MemoryStream())
             {
                 resizedImage.Compress(Bitmap.CompressFormat.Jpeg, quality, MS);
@@ -146,25 +136,25 @@ namespace DrareTor.Droid.Services
         /// The caller owns the returned stream and must dispose it. It is already rewound to
         /// position 0.
         /// </summary>
-        public System.IO.Stream ResizeImageAsMemoryStream(System.IO.Stream ImageStream, float width, float height, int quality)
+        public Stream ResizeImageAsMemoryStream(Stream ImageStream, float width, float height, int quality)
         {
             byte[] Imagedata = BytingServices.StreamToBytes(ImageStream);
             Bitmap originalImage = BitmapFactory.DecodeByteArray(Imagedata, 0, Imagedata.Length);
             float imageWidth = originalImage.Width;
             float imageHeight = originalImage.Height;
 
-            float Scalefacotor = 0;
+            float scaleFactor = 0;
             if (imageWidth > imageHeight)
             {
-                Scalefacotor = width / imageWidth;
+                scaleFactor = width / imageWidth;
             }
             else
             {
-                Scalefacotor = height / imageHeight;
+                scaleFactor = height / imageHeight;
             }
 
-            float newHeight = imageHeight * Scalefacotor;
-            float newWidth = imageWidth * Scalefacotor;
+            float newHeight = imageHeight * scaleFactor;
+            float newWidth = imageWidth * scaleFactor;
             Bitmap resizedImage = Bitmap.CreateScaledBitmap(originalImage, (int)newWidth, (int)newHeight, false);
             MemoryStream MS = new MemoryStream();
             resizedImage.Compress(Bitmap.CompressFormat.Jpeg, quality, MS);
