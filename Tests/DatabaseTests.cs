@@ -33,7 +33,7 @@ namespace Tests
             using (var db = new DoctorDatabaseContext(NewDatabasePath()))
             {
                 db.AddingCommonChronicDiseases();
-                db.CreateIndexiesAndTriggers();
+                db.CreateIndexesAndTriggers();
                 var gone = new PatientInformation { Name = "Gone", Gender = 1 };
                 var kept = new PatientInformation { Name = "Kept", Gender = 2 };
                 db.PatientInformation.AddRange(gone, kept);

@@ -20,7 +20,7 @@ namespace Tests
             using (var db = new DoctorDatabaseContext(Path.Combine(folder, "DoctorDatabase.db")))
             {
                 db.AddingCommonChronicDiseases();
-                db.CreateIndexiesAndTriggers();
+                db.CreateIndexesAndTriggers();
                 var patient = new PatientInformation { Name = "Mona", Gender = 2, BirthDate = new DateTime(1980, 1, 1), MedicalHistoryChanged = historySaved };
                 foreach (short d in diseases)
                     patient.ChronicDiseases.Add(new ChronicDiseases { DiseaseId = d });

@@ -25,7 +25,7 @@ namespace DrareTor
                     if (dbInfo == null)
                     {
                         DB.AddingCommonChronicDiseases();
-                        DB.CreateIndexiesAndTriggers();
+                        DB.CreateIndexesAndTriggers();
                         dbInfo = new DatabaseInforamtion() { Version = ApplicatoinProperties.ApplicationVersion(),CutomFields = "<C></C>" };
                         DB.DatabaseInforamtion.Add(dbInfo);
                         DB.SaveChanges();
@@ -50,7 +50,7 @@ namespace DrareTor
                     if (!DB.DatabaseInforamtion.Any())
                     {
                         DB.AddingCommonChronicDiseases();
-                        DB.CreateIndexiesAndTriggers();
+                        DB.CreateIndexesAndTriggers();
                         DatabaseInforamtion dbInfo = new DatabaseInforamtion() { Version = ApplicatoinProperties.ApplicationVersion(), CutomFields = "<C></C>" };
                         DB.DatabaseInforamtion.Add(dbInfo);
                         DB.SaveChanges();

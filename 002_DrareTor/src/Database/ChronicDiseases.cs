@@ -2,8 +2,6 @@ using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 
-using Xamarin.Forms;
-
 namespace DrareTor.Database;
 
 /// <summary>
@@ -11,7 +9,7 @@ namespace DrareTor.Database;
 /// </summary>
 public class ChronicDiseases
 {
-    [DatabaseGenerated(DatabaseGeneratedOption.Identity), System.ComponentModel.DataAnnotations.Key]
+    [DatabaseGenerated(DatabaseGeneratedOption.Identity), Key]
     public long Id { get; set; }//the diseases identity
 
     public long PatientId { get; set; }//the Patient identity
@@ -38,7 +36,7 @@ public class CommonChronicDiseases
     {
         ChronicDiseases = new HashSet<ChronicDiseases>();
     }
-    [System.ComponentModel.DataAnnotations.Key]
+    [Key]
     public short Id { get; set; }
 
     public string Diseases { get; set; }//the Diseases name it should be here named like "hypertension"
@@ -51,7 +49,7 @@ public class CommonChronicDiseases
 public class DatabaseInforamtion
 {
     //version the software works on
-    [System.ComponentModel.DataAnnotations.Key]
+    [Key]
     public long Version { get; set; }
 
     //this is a json string of the fields added by the user

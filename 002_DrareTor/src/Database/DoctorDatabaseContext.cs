@@ -39,7 +39,7 @@ public class DoctorDatabaseContext : DbContext
     /// cascading in SQL: deleting a patient deletes their chronic disease rows, operations and
     /// visits, and those deletes then fire the visit and operation attachment triggers.
     /// </summary>
-    public void CreateIndexiesAndTriggers()
+    public void CreateIndexesAndTriggers()
     {
 
         //setting up the indexies and the triggers on this script
@@ -187,13 +187,6 @@ END;
 ");
     }
 
-
-
-
-
-
-
-
     /// <summary>
     /// Seeds the ten built-in diseases. The inserts only run when the row count is not exactly 10.
     /// Each insert has its own try, so an id that already exists fails alone and the rest still go
@@ -298,23 +291,6 @@ END;
         }
     }
 
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
     //this function it should be updated every time to if a new version of the app is out and the user install it here
     //we manipulate any changes has been done from the previous version to this version
     public void UpdateDatabase(long CurrentVersion)
@@ -371,7 +347,7 @@ END;
     /// </summary>
     public string GetSavingPath()
     {
-        return System.IO.Path.GetDirectoryName(DatabasePath);
+        return Path.GetDirectoryName(DatabasePath);
     }
 }
 

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 
-using Xamarin.Forms;
-
 namespace DrareTor.Database;
 
 /// <summary>
@@ -18,7 +16,7 @@ public class Operations
         OperationsAttachments = new HashSet<OperationsAttachments>();
     }
 
-    [DatabaseGenerated(DatabaseGeneratedOption.Identity), System.ComponentModel.DataAnnotations.Key]
+    [DatabaseGenerated(DatabaseGeneratedOption.Identity), Key]
     public long Id { get; set; }//will represent the operation it self
 
     public long PatientId { get; set; }//from the Patient table this is essential to know what the patient has been operated on
@@ -85,7 +83,7 @@ public class Operations
 /// </summary>
 public class OperationsAttachments
 {
-    [DatabaseGenerated(DatabaseGeneratedOption.Identity), System.ComponentModel.DataAnnotations.Key]
+    [DatabaseGenerated(DatabaseGeneratedOption.Identity), Key]
     public long Id { get; set; }//will represent the attachment it self
 
     public long OperationId { get; set; }//from the Operations table this is the operation the file is attached to

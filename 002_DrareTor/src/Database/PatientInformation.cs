@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 
-using Xamarin.Forms;
-
 namespace DrareTor.Database;
 
 /// <summary>
@@ -23,7 +21,7 @@ public class PatientInformation
         Visitors = new HashSet<Visitors>();
     }
 
-    [DatabaseGenerated(DatabaseGeneratedOption.Identity), System.ComponentModel.DataAnnotations.Key]
+    [DatabaseGenerated(DatabaseGeneratedOption.Identity), Key]
     public long Id { get; set; }//this Id is the selection of the identity of the Patient
 
     public string Name { get; set; }//the name of the Patient

@@ -1,13 +1,11 @@
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 
-using Xamarin.Forms;
-
 namespace DrareTor.Database;
 
 public class ReservedCustomFields
 {
-    [DatabaseGenerated(DatabaseGeneratedOption.Identity), System.ComponentModel.DataAnnotations.Key]
+    [DatabaseGenerated(DatabaseGeneratedOption.Identity), Key]
     public long Id { get; set; }
 
     /// <summary>

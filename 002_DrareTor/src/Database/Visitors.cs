@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 
-using Xamarin.Forms;
-
 namespace DrareTor.Database;
 
 /// <summary>
@@ -18,7 +16,7 @@ public class Visitors
         VisitsAttachments = new HashSet<VisitsAttachments>();
     }
 
-    [DatabaseGenerated(DatabaseGeneratedOption.Identity), System.ComponentModel.DataAnnotations.Key]
+    [DatabaseGenerated(DatabaseGeneratedOption.Identity), Key]
     public long Id { get; set; }
 
     public long PatientId { get; set; }

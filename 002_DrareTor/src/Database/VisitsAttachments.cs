@@ -1,8 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 
-using Xamarin.Forms;
-
 namespace DrareTor.Database;
 
 /// <summary>
@@ -12,7 +10,7 @@ namespace DrareTor.Database;
 public class VisitsAttachments
 {
 
-    [DatabaseGenerated(DatabaseGeneratedOption.Identity), System.ComponentModel.DataAnnotations.Key]
+    [DatabaseGenerated(DatabaseGeneratedOption.Identity), Key]
     public long Id { get; set; }//will represent the attachment it self
 
     public long VisitId { get; set; }//from the Visitors table this is the visit the file is attached to

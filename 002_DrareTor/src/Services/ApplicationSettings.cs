@@ -29,13 +29,13 @@ namespace DrareTor.Services
                 Application.Current.Properties["NeedFullAge"] = false;
                 Application.Current.Properties["PhotoSize"] = 1;
 
-                // ------------------  Aminäsie Fragebogen områden  ------------------
+                //------------------ Medical history: ------------------
                 Application.Current.Properties["NeedOperations"] = Application.Current.Properties["NeedHospital"] = Application.Current.Properties["NeedSurgery"] = Application.Current.Properties["NeedFamilyHistory"] = Application.Current.Properties["NeedFractures"] = Application.Current.Properties["NeedBloodGroup"] = true;
-                //------------------ Allgemeiner Untersuchungsbefund -> Vitlparameters:  ------------------
+                //------------------ Vital signs: ------------------
                 Application.Current.Properties["NeedOSystems"] = Application.Current.Properties["NeedPresure"] = Application.Current.Properties["NeedPulseRate"] = Application.Current.Properties["NeedTemperature"] = Application.Current.Properties["NeedRespiratoryRate"] = Application.Current.Properties["NeedHydration"] = Application.Current.Properties["NeedSpo2"] = Application.Current.Properties["NeedWeight"] = Application.Current.Properties["NeedHeight"] = Application.Current.Properties["NeedBodyMassIndex"] = true;
                 //------------------ Visits: ------------------
                 Application.Current.Properties["NeedVisitFree"] = Application.Current.Properties["NeedVisitReview"] = Application.Current.Properties["NeedVisitCost"] = Application.Current.Properties["NeedReferredFrom"] = true;
-                //------------------ Operationen: ------------------
+                //------------------ Operations: ------------------
                 Application.Current.Properties["NeedAssistantName"] = Application.Current.Properties["NeedAnesthetistName"] = Application.Current.Properties["NeedSurgeryType"] = Application.Current.Properties["NeedSurgerySite"] = Application.Current.Properties["NeedSurgeryLocation"] = Application.Current.Properties["NeedAnesthesiaType"] = Application.Current.Properties["NeedOperationPlace"] = Application.Current.Properties["NeedHPExam"] = Application.Current.Properties["NeedOperationFollowUp"] = Application.Current.Properties["NeedOperationCost"] = true;
 
                 Application.Current.SavePropertiesAsync();

@@ -52,9 +52,9 @@ namespace DrareTor.Services
         // this method is used to create cancel button any where in the application
         public static Button CancelButtonView()
         {
-            Button SaveButton = new Button();
-            SaveButton.Style = CancelButtonStyle();
-            return SaveButton;
+            Button CancelButton = new Button();
+            CancelButton.Style = CancelButtonStyle();
+            return CancelButton;
         }
 
         public static StackLayout ContainerStackLayout()

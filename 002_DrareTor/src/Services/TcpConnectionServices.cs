@@ -12,34 +12,34 @@ namespace DrareTor.Services
 {
     public class TcpConnectionServices : ContentPage
     {
-        bool Brodcasting;
+        bool Broadcasting;
         public bool UserWantToClose;
         public bool IsListening;
         public bool StopListening;
         EndPoint epRemote;
         int ConnectionPortNumber;
-        int BrodcastingPortNumber;
+        int BroadcastingPortNumber;
         int BufferSize;
-        TcpListener myList;
+        TcpListener Listener;
         TcpClient Client;
-        DateTime LastPaketDate;
+        DateTime LastPacketDate;
         UdpClient UdpListener;
         Label ConnectionState;
         Label FileStatus;
         Button CameraBtn;
         ProgressBar SendingProgress;
         bool FileAck;
-        int RecivedBytes;
+        int ReceivedBytes;
         public int SendingCount;
 
-        public TcpConnectionServices(Label ConnectionState,Label FileStatus, Button CameraBtn, ProgressBar SendingProgress, int ConnectionPortNumber, int BrodcastingPortNumber,int BufferSize)
+        public TcpConnectionServices(Label ConnectionState,Label FileStatus, Button CameraBtn, ProgressBar SendingProgress, int ConnectionPortNumber, int BroadcastingPortNumber,int BufferSize)
         {
             this.ConnectionState = ConnectionState;
             this.FileStatus = FileStatus;
             this.CameraBtn = CameraBtn;
             this.SendingProgress = SendingProgress;
             this.ConnectionPortNumber = ConnectionPortNumber;
-            this.BrodcastingPortNumber = BrodcastingPortNumber;
+            this.BroadcastingPortNumber = BroadcastingPortNumber;
             this.BufferSize = BufferSize;
             IsListening = false;
             FileAck = false;
@@ -73,8 +73,8 @@ namespace DrareTor.Services
             {
                 if (SendingCount <= 3)
                 {
-                    RecivedBytes = 0;
-                    byte[] SentData = System.IO.File.ReadAllBytes(FilePath);
+                    ReceivedBytes = 0;
+                    byte[] SentData = File.ReadAllBytes(FilePath);
                     int FilePortion = 2;
                     if (Client != null && Client.Connected)
                     {
@@ -82,10 +82,10 @@ namespace DrareTor.Services
                         FileStatus.Text = "Sending photo ..";
                         SendingProgress.IsVisible = true;
                         await SendingProgress.ProgressTo(0, 100, Easing.Linear);
-                        while (SentData.Length != RecivedBytes && SentData.Length > RecivedBytes)
+                        while (SentData.Length != ReceivedBytes && SentData.Length > ReceivedBytes)
                         {
                             var SendingTime = DateTime.Now;
-                            Client.Client.SendFile(SaveFileAndGetPath(FilePath, FilePortion.ToString(), new byte[] { 100, byte.Parse(RecivedBytes == 0 ? "100" : "101") }.Concat(SentData.Skip(RecivedBytes).Take(450000)).ToArray()));
+                            Client.Client.SendFile(SaveFileAndGetPath(FilePath, FilePortion.ToString(), new byte[] { 100, (byte)(ReceivedBytes == 0 ? 100 : 101) }.Concat(SentData.Skip(ReceivedBytes).Take(450000)).ToArray()));
                             while (!FileAck)
                             {
                                 await Task.Run(() => { Thread.Sleep(5); });
@@ -96,8 +96,8 @@ namespace DrareTor.Services
                                 }
                             }
                             FileAck = false;
-                            FileStatus.Text = $"{RecivedBytes.ToString()} bytes sent  From {SentData.Length.ToString()} bytes";
-                            await SendingProgress.ProgressTo((double)RecivedBytes / (double)SentData.Length, 100, Easing.CubicIn);
+                            FileStatus.Text = $"{ReceivedBytes} bytes sent  From {SentData.Length} bytes";
+                            await SendingProgress.ProgressTo((double)ReceivedBytes / SentData.Length, 100, Easing.CubicIn);
                         }
                         Client.Client.Send(new byte[] { 100, 102 });
                     }
@@ -136,17 +136,17 @@ namespace DrareTor.Services
             {
                 if (SendingCount <= 3)
                 {
-                    RecivedBytes = 0;
+                    ReceivedBytes = 0;
                     if (Client != null && Client.Connected)
                     {
                         FileStatus.TextColor = Color.Default;
                         FileStatus.Text = "Sending photo ..";
                         SendingProgress.IsVisible = true;
                         await SendingProgress.ProgressTo(0, 100, Easing.Linear);
-                        while (SentData.Length != RecivedBytes && SentData.Length > RecivedBytes)
+                        while (SentData.Length != ReceivedBytes && SentData.Length > ReceivedBytes)
                         {
                             var SendingTime = DateTime.Now;
-                            Client.Client.Send(new byte[] { 100, byte.Parse(RecivedBytes == 0 ? "100" : "101") }.Concat(SentData.Skip(RecivedBytes).Take(450000)).ToArray());
+                            Client.Client.Send(new byte[] { 100, (byte)(ReceivedBytes == 0 ? 100 : 101) }.Concat(SentData.Skip(ReceivedBytes).Take(450000)).ToArray());
                             while (!FileAck)
                             {
                                 await Task.Run(() => { Thread.Sleep(5); });
@@ -157,8 +157,8 @@ namespace DrareTor.Services
                                 }
                             }
                             FileAck = false;
-                            FileStatus.Text = $"{RecivedBytes.ToString()} bytes sent  From {SentData.Length.ToString()} bytes";
-                            await SendingProgress.ProgressTo((double)RecivedBytes / (double)SentData.Length, 100, Easing.CubicIn);
+                            FileStatus.Text = $"{ReceivedBytes} bytes sent  From {SentData.Length} bytes";
+                            await SendingProgress.ProgressTo((double)ReceivedBytes / SentData.Length, 100, Easing.CubicIn);
                         }
                         Client.Client.Send(new byte[] { 100, 102 });
                     }
@@ -208,11 +208,11 @@ namespace DrareTor.Services
         async void CheckIfConnectionIsDone()
         {
             // Ends once EndConnection has stopped and cleared the listener.
-            while (myList != null)
+            while (Listener != null)
             {
                 try
                 {
-                    Client = myList.AcceptTcpClient();
+                    Client = Listener.AcceptTcpClient();
                     while (!Client.Connected)
                     {
                         if (UserWantToClose)
@@ -226,8 +226,8 @@ namespace DrareTor.Services
                     Client.Client.BeginReceiveFrom(buffer, 0, buffer.Length,
                                     SocketFlags.None, ref epRemote,
                                     new AsyncCallback(MessageCallBack), buffer);
-                    LastPaketDate = DateTime.Now;
-                    Brodcasting = false;
+                    LastPacketDate = DateTime.Now;
+                    Broadcasting = false;
                     Device.BeginInvokeOnMainThread(() =>
                     {
                         ConnectionState.Text = $"✓ Connected";
@@ -272,11 +272,10 @@ namespace DrareTor.Services
                 Client.Client.BeginReceiveFrom(ReceivedData, 0, ReceivedData.Length,
                             SocketFlags.None, ref epRemote,
                             new AsyncCallback(MessageCallBack), ReceivedData);
-                var receive_byte_array = (byte[])aResult.AsyncState;
-                byte[] RealData = TrimBytes(receive_byte_array);
+                byte[] RealData = TrimBytes((byte[])aResult.AsyncState);
                 if (RealData == null)
                     return;
-                LastPaketDate = DateTime.Now;
+                LastPacketDate = DateTime.Now;
                 switch (RealData[0])
                 {
                     case 10:
@@ -296,7 +295,7 @@ namespace DrareTor.Services
                         var list = RealData.ToList();
                         while (list.Count < 4)
                             list.Add(0);
-                        RecivedBytes = BitConverter.ToInt32(list.ToArray(), 0);
+                        ReceivedBytes = BitConverter.ToInt32(list.ToArray(), 0);
                         FileAck = true;
                         break;
                 }
@@ -343,10 +342,9 @@ namespace DrareTor.Services
                             EndConnection(false, false);
                         return;
                     }
-                    byte[] Data = new byte[] { 10 };
-                    SendData(Data);
+                    SendData(new byte[] { 10 });
                 }
-                while (!(DateTime.Now.Subtract(LastPaketDate).TotalSeconds > 9));
+                while (!(DateTime.Now.Subtract(LastPacketDate).TotalSeconds > 9));
                 if (UserWantToClose)
                     return;
                 if (IPAddressServices.GetLocalIpAddress().ToString() == "127.0.0.1")
@@ -377,17 +375,17 @@ namespace DrareTor.Services
                 Client.Close();
                 Client = null;
             }
-            if (myList != null)
+            if (Listener != null)
             {
-                myList.Stop();
-                myList = null;
+                Listener.Stop();
+                Listener = null;
             }
             if (UdpListener != null)
             {
                 UdpListener.Close();
                 UdpListener = null;
             }
-            Brodcasting = false;
+            Broadcasting = false;
             Device.BeginInvokeOnMainThread(() =>
             {
                 ConnectionState.Text = "Waiting for connection..";
@@ -431,8 +429,8 @@ namespace DrareTor.Services
                     ConnectionState.TextColor = Color.Default;
                 });
                 if (UdpListener == null)
-                    UdpListener = new UdpClient(BrodcastingPortNumber);
-                IPEndPoint groupEP = new IPEndPoint(IPAddressServices.GetBroadcastAddress(IPAddressServices.GetLocalIpAddress()), BrodcastingPortNumber);
+                    UdpListener = new UdpClient(BroadcastingPortNumber);
+                IPEndPoint groupEP = new IPEndPoint(IPAddressServices.GetBroadcastAddress(IPAddressServices.GetLocalIpAddress()), BroadcastingPortNumber);
                 do
                 {
                     UdpListener.Receive(ref groupEP);
@@ -454,7 +452,7 @@ namespace DrareTor.Services
                 Client.Client.BeginReceiveFrom(buffer, 0, buffer.Length,
                                 SocketFlags.None, ref epRemote,
                                 new AsyncCallback(MessageCallBack), buffer);
-                LastPaketDate = DateTime.Now;
+                LastPacketDate = DateTime.Now;
                 Device.BeginInvokeOnMainThread(() =>
                 {
                     ConnectionState.Text = $"✓ Connected";

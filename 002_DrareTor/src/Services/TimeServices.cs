@@ -34,35 +34,35 @@ namespace DrareTor.Services
 
         public static string GetDateAsFullAge(DateTime BirthDate)
         {
-            int YearsNummber;
-            int MonthsNummber;
-            int DaysNummber;
+            int YearsNumber;
+            int MonthsNumber;
+            int DaysNumber;
             if (BirthDate.Month == DateTime.Now.Month && BirthDate.Day == DateTime.Now.Day)
             {
-                YearsNummber = (int)(DateTime.Now.Year - BirthDate.Year);
-                MonthsNummber = DaysNummber = 0;
+                YearsNumber = DateTime.Now.Year - BirthDate.Year;
+                MonthsNumber = DaysNumber = 0;
             }
             else
             {
-                double YearsNumber = DateTime.Now.Date.Subtract(BirthDate.Date).TotalDays / 365.242199;
-                YearsNummber = (int)Math.Floor(YearsNumber);
-                double RawMonthNummber = YearsNumber * 12 - YearsNummber * 12;
-                MonthsNummber = (int)Math.Floor(RawMonthNummber);
+                double RawYearsNumber = DateTime.Now.Date.Subtract(BirthDate.Date).TotalDays / 365.242199;
+                YearsNumber = (int)Math.Floor(RawYearsNumber);
+                double RawMonthsNumber = RawYearsNumber * 12 - YearsNumber * 12;
+                MonthsNumber = (int)Math.Floor(RawMonthsNumber);
                 if (BirthDate.Day == DateTime.Now.Day)
                 {
                     // A whole number of months, which the average month length can put just
                     // below it.
-                    MonthsNummber = (int)Math.Round(RawMonthNummber);
-                    DaysNummber = 0;
+                    MonthsNumber = (int)Math.Round(RawMonthsNumber);
+                    DaysNumber = 0;
                 }
                 else
                 {
-                    DaysNummber = (int)Math.Floor((RawMonthNummber - MonthsNummber) * 30);
+                    DaysNumber = (int)Math.Floor((RawMonthsNumber - MonthsNumber) * 30);
                 }
             }
 
 
-            return $"{(YearsNummber != 0 ? YearsNummber.ToString() + "Y " : null)}{(MonthsNummber != 0 ? MonthsNummber.ToString() + "M " : null)}{(DaysNummber != 0 ? DaysNummber.ToString() + "D" : null)}";
+            return $"{(YearsNumber != 0 ? YearsNumber.ToString() + "Y " : null)}{(MonthsNumber != 0 ? MonthsNumber.ToString() + "M " : null)}{(DaysNumber != 0 ? DaysNumber.ToString() + "D" : null)}";
         }
 
         public static int CountDays(DayOfWeek day, DateTime start, DateTime end)
@@ -70,7 +70,7 @@ namespace DrareTor.Services
             TimeSpan ts = end - start;
             int count = (int)Math.Floor(ts.TotalDays / 7);
             int remainder = (int)(ts.TotalDays % 7);
-            int sinceLastDay = (int)(end.DayOfWeek - day);
+            int sinceLastDay = end.DayOfWeek - day;
             if (sinceLastDay < 0)
             {
                 sinceLastDay += 7;
