@@ -22,7 +22,7 @@ namespace DrareTor.Pages
             // The first list passed to ShowHideListOfControls is shown and the second is hidden.
             // The checkbox list is always shown, and the "other" text box is added only when text
             // was saved before.
-            List<View> hideViews = new List<View>() { ChronicListBox };
+            List<View> shownViews = new List<View>() { ChronicListBox };
 
             // Check previous data
             using (DoctorDatabaseContext db = new DoctorDatabaseContext())
@@ -51,12 +51,12 @@ namespace DrareTor.Pages
                     (((((ChronicListBox.Children[ChronicListBox.Children.Count - 1]) as StackLayout).Children[0])
                         as StackLayout).Children[1] as CheckBox).IsChecked = true;
                     ChronicTB.Text = preData.OtherChronic;
-                    hideViews.Add(ChronicTB);
+                    shownViews.Add(ChronicTB);
                 }
             }
 
             // Shows the list and hides the read-only label while editing.
-            CommonTasks.ShowHideListOfControls(hideViews, new List<View>() { ChronicLK });
+            CommonTasks.ShowHideListOfControls(shownViews, new List<View>() { ChronicLK });
 
             StackLayout container = CommonTasks.ContainerStackLayout();
 

@@ -16,7 +16,7 @@ namespace DrareTor.Pages
             // While the picker is visible, the editor is already open. Returning here stops a
             // second save/cancel row from being added to the parent.
             if (SurgeryLocationCB.IsVisible) return;
-            List<View> ViewsWhichNeedToBeHidden = new List<View> { SurgeryLocationCB };
+            List<View> shownViews = new List<View> { SurgeryLocationCB };
             using (var db = new DoctorDatabaseContext())
             {
                 // First() requires a row with OperationId to exist; if there is none it throws
@@ -33,11 +33,11 @@ namespace DrareTor.Pages
                     // Stored free text takes priority over the stored index, so the last picker
                     // item (the free-text choice) is selected and the text box is shown.
                     SurgeryLocationCB.SelectedItem = SurgeryLocationCB.Items.Last();
-                    ViewsWhichNeedToBeHidden.Add(SurgeryLocationTB);
+                    shownViews.Add(SurgeryLocationTB);
                 }
                 // Only the views in the first list are shown here, and the label in the second
                 // list takes their place. Cancel and save swap them back.
-                CommonTasks.ShowHideListOfControls(ViewsWhichNeedToBeHidden, new List<View> { SurgeryLocationLK });
+                CommonTasks.ShowHideListOfControls(shownViews, new List<View> { SurgeryLocationLK });
             }
             SurgeryLocationCB.Focus();
             StackLayout SubDetailStackLayout = CommonTasks.ContainerStackLayout();
@@ -94,7 +94,7 @@ namespace DrareTor.Pages
         void AnesthesiaType_Clicked(object sender, EventArgs e)
         {
             if (AnesthesiaTypeCB.IsVisible) return;
-            List<View> ViewsWhichNeedToBeHidden = new List<View> { AnesthesiaTypeCB };
+            List<View> shownViews = new List<View> { AnesthesiaTypeCB };
             using (var db = new DoctorDatabaseContext())
             {
                 var ResultItem = db.Operations.Where(x => x.Id == OperationId)
@@ -105,9 +105,9 @@ namespace DrareTor.Pages
                 if (!StringServices.IsStringEmpty(ResultItem.AnesthesiaTypeText))
                 {
                     AnesthesiaTypeTB.Text = ResultItem.AnesthesiaTypeText;
-                    ViewsWhichNeedToBeHidden.Add(AnesthesiaTypeTB);
+                    shownViews.Add(AnesthesiaTypeTB);
                 }
-                CommonTasks.ShowHideListOfControls(ViewsWhichNeedToBeHidden, new List<View> { AnesthesiaTypeLK });
+                CommonTasks.ShowHideListOfControls(shownViews, new List<View> { AnesthesiaTypeLK });
             }
             AnesthesiaTypeCB.Focus();
             StackLayout SubDetailStackLayout = CommonTasks.ContainerStackLayout();
@@ -154,7 +154,7 @@ namespace DrareTor.Pages
         void OperationPlace_Clicked(object sender, EventArgs e)
         {
             if (OperationPlaceCB.IsVisible) return;
-            List<View> ViewsWhichNeedToBeHidden = new List<View> { OperationPlaceCB };
+            List<View> shownViews = new List<View> { OperationPlaceCB };
             // When the label reads NotSpecified, the editor starts empty without a database query.
             if (OperationPlaceLK.Text == NotSpecified)
             {
@@ -178,12 +178,12 @@ namespace DrareTor.Pages
                             if (OperationPlaceCB.SelectedIndex > 1)
                             {
                                 OperationPlaceTB.Text = ResultItem.OperationPlaceText;
-                                ViewsWhichNeedToBeHidden.Add(OperationPlaceTB);
+                                shownViews.Add(OperationPlaceTB);
                             }
                         }
                 }
             }
-            CommonTasks.ShowHideListOfControls(ViewsWhichNeedToBeHidden, new List<View> { OperationPlaceLK});
+            CommonTasks.ShowHideListOfControls(shownViews, new List<View> { OperationPlaceLK});
             OperationPlaceCB.Focus();
             StackLayout SubDetailStackLayout = CommonTasks.ContainerStackLayout();
             var SaveBTN = CommonTasks.SaveButtonView();

@@ -336,7 +336,7 @@ namespace DrareTor.Pages
             if (SurgeonNameCB.IsVisible)
                 return;
 
-            var HiddenView = new List<View>() { SurgeonNameCB };
+            var shownViews = new List<View>() { SurgeonNameCB };
 
             if (SurgeonNameLK.Text == SurgeonNameCB.Items[0])
             {
@@ -346,10 +346,10 @@ namespace DrareTor.Pages
             {
                 SurgeonNameCB.SelectedIndex = 1;
                 SurgeonNameTB.Text = SurgeonNameLK.Text;
-                HiddenView.Add(SurgeonNameTB);
+                shownViews.Add(SurgeonNameTB);
             }
 
-            CommonTasks.ShowHideListOfControls(HiddenView, new List<View>() { SurgeonNameLK });
+            CommonTasks.ShowHideListOfControls(shownViews, new List<View>() { SurgeonNameLK });
             SurgeonNameCB.Focus();
 
             var ParentView = SurgeonNameTB.Parent as StackLayout;
