@@ -63,7 +63,7 @@ namespace DrareTor.Pages
         async void FillGridView()
         {
             int TotalOperationsCount = 0;
-            string SerachText = SearchInOperationsTB.Text;
+            string searchText = SearchInOperationsTB.Text;
             if(FromDate.Date > ToDate.Date)
             {
                 DateTime tmpDate = FromDate.Date;
@@ -84,18 +84,18 @@ namespace DrareTor.Pages
                     var query = dcontext.Operations.Where(x => x.OperationDate >= FromDateTemp && x.OperationDate < ToDateTemp);
                     // With no search text, every operation in the range is returned. The cases
                     // follow the order of the picker's items: name, operation name, diagnosis.
-                    if (!StringServices.IsStringEmpty(SerachText))
+                    if (!StringServices.IsStringEmpty(searchText))
                     {
                         switch (SearchByCB.SelectedIndex)
                         {
                             case 0:
-                                query = query.Where(x => x.PatientInformation.Name.ToLower().Contains(SerachText.ToLower()));
+                                query = query.Where(x => x.PatientInformation.Name.ToLower().Contains(searchText.ToLower()));
                                 break;
                             case 1:
-                                query = query.Where(x => x.OperationName.ToLower().Contains(SerachText.ToLower()));
+                                query = query.Where(x => x.OperationName.ToLower().Contains(searchText.ToLower()));
                                 break;
                             case 2:
-                                query = query.Where(x => x.Dignosis.ToLower().Contains(SerachText.ToLower()));
+                                query = query.Where(x => x.Dignosis.ToLower().Contains(searchText.ToLower()));
                                 break;
                         }
                     }
