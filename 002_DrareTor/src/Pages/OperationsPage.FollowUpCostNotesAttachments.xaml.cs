@@ -264,16 +264,16 @@ namespace DrareTor.Pages
                     if (!SaveAll.IsVisible)
                     {
 
-                        OperationsAttachments OppAth = new OperationsAttachments()
+                        OperationsAttachments attachment = new OperationsAttachments()
                         {
                             OperationId = OperationId,
                             FileName = filename,
                         };
-                        db.OperationsAttachments.Add(OppAth);
+                        db.OperationsAttachments.Add(attachment);
                         db.SaveChanges();
                         // The generated Id is only known after SaveChanges, so ClassId is set
                         // last; in save-all mode no row exists yet and ClassId stays unset.
-                        img.ClassId =  OppAth.Id.ToString();
+                        img.ClassId =  attachment.Id.ToString();
                     }
                 }
 

@@ -20,16 +20,16 @@ namespace DrareTor.Pages
             public int Column { get; set; }
         }
 
-        private void SurgeryLocationBtnPopupAction_ActionBtnPopupTapped(StackLayout ParentView, StackLayout s, object senderSaveBtn, EventArgs eSaveBtn)
+        private void CancelSurgeryLocationEdit(StackLayout ParentView, StackLayout buttonsLayout, object senderSaveBtn, EventArgs eSaveBtn)
         {
             // Cancel only closes the popup and switches back to the label; nothing is written, so
             // the label keeps its last saved text.
-            ParentView.Children.Remove(s);
+            ParentView.Children.Remove(buttonsLayout);
 
             CommonTasks.ShowHideListOfControls(new List<View> { SurgeryLocationLK }, new List<View> { SurgeryLocationCB, SurgeryLocationTB, SurgeryLocationError });
         }
 
-        private void SurgeryLocationBtnPopupAction_ActionBtnPopupTapped_Save(StackLayout ParentView, StackLayout s, object senderSaveBtn, EventArgs eSaveBtn)
+        private void SaveSurgeryLocationEdit(StackLayout ParentView, StackLayout buttonsLayout, object senderSaveBtn, EventArgs eSaveBtn)
         {
             SurgeryLocationError.IsVisible = false;
             // The error shows only when the text box is visible and empty; the method returns
@@ -39,7 +39,7 @@ namespace DrareTor.Pages
             if (SurgeryLocationError.IsVisible)
                 return;
 
-            ParentView.Children.Remove(s);
+            ParentView.Children.Remove(buttonsLayout);
 
             using (DoctorDatabaseContext dbContext = new DoctorDatabaseContext())
             {
@@ -67,14 +67,14 @@ namespace DrareTor.Pages
             CommonTasks.ShowHideListOfControls(new List<View> { SurgeryLocationLK }, new List<View> { SurgeryLocationCB, SurgeryLocationTB, SurgeryLocationError });
         }
 
-        private void AnesthesiaTypeBtnPopupAction_ActionBtnPopupTapped(StackLayout ParentView, StackLayout s, object senderSaveBtn, EventArgs eSaveBtn)
+        private void CancelAnesthesiaTypeEdit(StackLayout ParentView, StackLayout buttonsLayout, object senderSaveBtn, EventArgs eSaveBtn)
         {
-            ParentView.Children.Remove(s);
+            ParentView.Children.Remove(buttonsLayout);
 
             CommonTasks.ShowHideListOfControls(new List<View> { AnesthesiaTypeLK }, new List<View> { AnesthesiaTypeCB, AnesthesiaTypeTB, AnesthesiaTypeError });
         }
 
-        private void AnesthesiaTypeBtnPopupAction_ActionBtnPopupTapped_Save(StackLayout ParentView, StackLayout s, object senderSaveBtn, EventArgs eSaveBtn)
+        private void SaveAnesthesiaTypeEdit(StackLayout ParentView, StackLayout buttonsLayout, object senderSaveBtn, EventArgs eSaveBtn)
         {
             AnesthesiaTypeError.IsVisible = false;
             AnesthesiaTypeError.IsVisible = AnesthesiaTypeTB.IsVisible && StringServices.IsStringEmpty(AnesthesiaTypeTB.Text);
@@ -82,7 +82,7 @@ namespace DrareTor.Pages
             if (AnesthesiaTypeError.IsVisible)
                 return;
 
-            ParentView.Children.Remove(s);
+            ParentView.Children.Remove(buttonsLayout);
 
             using (DoctorDatabaseContext dbContext = new DoctorDatabaseContext())
             {
@@ -104,16 +104,16 @@ namespace DrareTor.Pages
             CommonTasks.ShowHideListOfControls(new List<View> { AnesthesiaTypeLK }, new List<View> { AnesthesiaTypeCB, AnesthesiaTypeTB, AnesthesiaTypeError });
         }
 
-        private void OperationPlaceBtnPopupAction_ActionBtnPopupTapped(StackLayout ParentView, StackLayout s, object senderSaveBtn, EventArgs eSaveBtn)
+        private void CancelOperationPlaceEdit(StackLayout ParentView, StackLayout buttonsLayout, object senderSaveBtn, EventArgs eSaveBtn)
         {
-            ParentView.Children.Remove(s);
+            ParentView.Children.Remove(buttonsLayout);
 
             CommonTasks.ShowHideListOfControls(new List<View> { OperationPlaceLK }, new List<View> { OperationPlaceCB, OperationPlaceTB });
         }
 
-        private void OperationPlaceBtnPopupAction_ActionBtnPopupTapped_Save(StackLayout ParentView, StackLayout s, object senderSaveBtn, EventArgs eSaveBtn)
+        private void SaveOperationPlaceEdit(StackLayout ParentView, StackLayout buttonsLayout, object senderSaveBtn, EventArgs eSaveBtn)
         {
-            ParentView.Children.Remove(s);
+            ParentView.Children.Remove(buttonsLayout);
 
             using (DoctorDatabaseContext dbContext = new DoctorDatabaseContext())
             {
