@@ -186,10 +186,10 @@ namespace DrareTor.Pages
             DrugsUsedLK.Text = IsStringEmpty(info.DrugsUsed) ? NotSpecified : info.DrugsUsed;
             // Stored indexes are looked up in the picker's current Items, so reordering those
             // items changes how saved records read.
-            BloodGroupLK.Text = info.BloodGroup == null ? NotSpecified : BloodGroupCB.Items[(int)info.BloodGroup.Value];
-            SmokingLK.Text = info.Smoking == null ? NotSpecified : SmokingCB.Items[(int)info.Smoking.Value];
+            BloodGroupLK.Text = info.BloodGroup == null ? NotSpecified : BloodGroupCB.Items[info.BloodGroup.Value];
+            SmokingLK.Text = info.Smoking == null ? NotSpecified : SmokingCB.Items[info.Smoking.Value];
             AlcoholLK.Text = info.Alcohol == null ? NotSpecified : AlcoholCB.Items[info.Alcohol.Value ? 1 : 0];
-            BrestfeedingLK.Text = info.Brestfeeding == null ? NotSpecified : BrestfeedingCB.Items[(int)info.Brestfeeding.Value];
+            BrestfeedingLK.Text = info.Brestfeeding == null ? NotSpecified : BrestfeedingCB.Items[info.Brestfeeding.Value];
             VaccinationLK.Text = IsStringEmpty(info.Vaccination) ? NotSpecified : info.Vaccination;
             MilestonesLK.Text = IsStringEmpty(info.Milestones) ? NotSpecified : info.Milestones;
             ContraceptiveLK.Text = IsStringEmpty(info.Contraceptive) ? NotSpecified : info.Contraceptive;

@@ -23,7 +23,7 @@ namespace DrareTor.Pages
             OperationId = operation.Id;
             // An empty surgeon name is shown as the first picker item rather than NotSpecified.
             // SurgeonName_Clicked relies on this exact text to tell the two cases apart.
-            SurgeonNameLK.Text = StringServices.IsStringEmpty(operation.SurgeonName) ? (string)SurgeonNameCB.Items[0] : operation.SurgeonName;
+            SurgeonNameLK.Text = StringServices.IsStringEmpty(operation.SurgeonName) ? SurgeonNameCB.Items[0] : operation.SurgeonName;
             AssistantNameLK.Text = StringServices.IsStringEmpty(operation.AssistantName) ? NotSpecified : operation.AssistantName;
             AnesthetistNameLK.Text = StringServices.IsStringEmpty(operation.AnesthetistName) ? NotSpecified : operation.AnesthetistName;
             DiagnosisLK.Text = operation.Dignosis;
@@ -34,16 +34,16 @@ namespace DrareTor.Pages
             OperationDateLK.BindingContext = operation.OperationDate.ToString();
             // SurgeryType is a tri-state: null shows NotSpecified, false shows item 1, true shows
             // item 2, matching how SaveOperation_Click maps picker index 2 to true.
-            SurgeryTypeLK.Text = (!operation.SurgeryType.HasValue) ? NotSpecified : (string)SurgeryTypeCB.Items[operation.SurgeryType.Value ? 2 : 1];
+            SurgeryTypeLK.Text = (!operation.SurgeryType.HasValue) ? NotSpecified : SurgeryTypeCB.Items[operation.SurgeryType.Value ? 2 : 1];
             // SurgerySite is stored as picker index minus one, so stored 2 displays
             // SurgerySiteCB.Items[3].
-            SurgerySiteLK.Text = (!operation.SurgerySite.HasValue) ? NotSpecified : (string)SurgerySiteCB.Items[operation.SurgerySite.Value + 1];
+            SurgerySiteLK.Text = (!operation.SurgerySite.HasValue) ? NotSpecified : SurgerySiteCB.Items[operation.SurgerySite.Value + 1];
             // A non-empty free-text location takes precedence over the picker index. Stored
             // indexes are offset by one against picker items, because item 0 is the "not
             // specified" choice: stored 0 shows Items[1].
-            SurgeryLocationLK.Text = (StringServices.IsStringEmpty(operation.SurgeryLocationText)) ? (!operation.SurgeryLocationIndex.HasValue) ? NotSpecified : (string)SurgeryLocationCB.Items[operation.SurgeryLocationIndex.Value + 1] : operation.SurgeryLocationText;
-            AnesthesiaTypeLK.Text = (StringServices.IsStringEmpty(operation.AnesthesiaTypeText)) ? (!operation.AnesthesiaTypeIndex.HasValue) ? NotSpecified : (string)AnesthesiaTypeCB.Items[operation.AnesthesiaTypeIndex.Value + 1] : operation.AnesthesiaTypeText;
-            OperationPlaceLK.Text = (!operation.OperationPlaceIndex.HasValue) ? NotSpecified : (string)OperationPlaceCB.Items[operation.OperationPlaceIndex.Value + 1] + (StringServices.IsStringEmpty(operation.OperationPlaceText) ? "" : " - " + operation.OperationPlaceText);
+            SurgeryLocationLK.Text = (StringServices.IsStringEmpty(operation.SurgeryLocationText)) ? (!operation.SurgeryLocationIndex.HasValue) ? NotSpecified : SurgeryLocationCB.Items[operation.SurgeryLocationIndex.Value + 1] : operation.SurgeryLocationText;
+            AnesthesiaTypeLK.Text = (StringServices.IsStringEmpty(operation.AnesthesiaTypeText)) ? (!operation.AnesthesiaTypeIndex.HasValue) ? NotSpecified : AnesthesiaTypeCB.Items[operation.AnesthesiaTypeIndex.Value + 1] : operation.AnesthesiaTypeText;
+            OperationPlaceLK.Text = (!operation.OperationPlaceIndex.HasValue) ? NotSpecified : OperationPlaceCB.Items[operation.OperationPlaceIndex.Value + 1] + (StringServices.IsStringEmpty(operation.OperationPlaceText) ? "" : " - " + operation.OperationPlaceText);
             HPExamLK.Text = StringServices.IsStringEmpty(operation.HPExam) ? NotSpecified : operation.HPExam;
             CostLK.Text = (!operation.Cost.HasValue) ? NotSpecified : operation.Cost.ToString();
             NotesLK.Text = StringServices.IsStringEmpty(operation.Notes) ? NotSpecified : operation.Notes;
@@ -377,7 +377,7 @@ namespace DrareTor.Pages
                     context.Operations.Attach(op);
                     context.Entry(op).Property(x => x.SurgeonName).IsModified = true;
                     context.SaveChanges();
-                    SurgeonNameLK.Text = StringServices.IsStringEmpty(op.SurgeonName) ? (string)SurgeonNameCB.Items[0] : op.SurgeonName;
+                    SurgeonNameLK.Text = StringServices.IsStringEmpty(op.SurgeonName) ? SurgeonNameCB.Items[0] : op.SurgeonName;
                 }
                 CommonTasks.ShowHideListOfControls(new List<View>() { SurgeonNameLK }, new List<View> { SurgeonNameCB, SurgeonNameTB, SurgeonNameError });
             };
