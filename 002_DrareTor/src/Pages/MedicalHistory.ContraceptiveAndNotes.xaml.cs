@@ -74,8 +74,7 @@ namespace DrareTor.Pages
                     // modified makes SaveChanges issue an UPDATE of this one column for that Id,
                     // with no read first; the other columns of the row are left as they are.
                     context.PatientInformation.Attach(patientInfo);
-                    var entry = context.Entry(patientInfo);
-                    entry.Property(x => x.Contraceptive).IsModified = true;
+                    context.Entry(patientInfo).Property(x => x.Contraceptive).IsModified = true;
                     context.SaveChanges();
                 }
 
@@ -130,8 +129,7 @@ namespace DrareTor.Pages
                     // with PatientId is updated, and a blank entry is stored as null.
                     var patientInfo = new PatientInformation { Id = PatientId, Notes = StringServices.IsStringEmpty(NotesTB.Text) ? null : NotesTB.Text };
                     context.PatientInformation.Attach(patientInfo);
-                    var entry = context.Entry(patientInfo);
-                    entry.Property(x => x.Notes).IsModified = true;
+                    context.Entry(patientInfo).Property(x => x.Notes).IsModified = true;
                     context.SaveChanges();
                 }
 

@@ -80,8 +80,7 @@ namespace DrareTor.Pages
             var picker = sender as Picker;
             // The answer layout is the second child of the picker's grandparent. It appears only
             // when the third option, index 2, is chosen.
-            var layout = (picker.Parent.Parent as StackLayout).Children[1];
-            layout.IsVisible = picker.SelectedIndex == 2;
+            (picker.Parent.Parent as StackLayout).Children[1].IsVisible = picker.SelectedIndex == 2;
         }
         private void OtherChronicDiseases_CheckedChanged(object sender, CheckedChangedEventArgs e)
         {

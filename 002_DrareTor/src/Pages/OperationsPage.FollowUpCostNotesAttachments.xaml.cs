@@ -312,8 +312,7 @@ namespace DrareTor.Pages
         private void TapGestureRecognizer_Tapped(object sender, EventArgs e)
         {
             // BindingContext holds the full file path set when the image was added.
-            View data = sender as View;
-            DependencyService.Get<ISaveAndLoad>().OpenFile(data.BindingContext.ToString());
+            DependencyService.Get<ISaveAndLoad>().OpenFile((sender as View).BindingContext.ToString());
         }
 
         private void AssistantNameTB_Completed(object sender, EventArgs e)

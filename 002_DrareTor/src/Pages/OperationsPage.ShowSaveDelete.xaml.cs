@@ -75,8 +75,7 @@ namespace DrareTor.Pages
                         {
                             using (var input = new FileStream(OriginalImage, FileMode.Open, FileAccess.Read))
                             {
-                                PhotoResizer resizer = DependencyService.Get<PhotoResizer>();
-                                var scaledImageBytes = resizer.ResizeImage(input, 80f, 80f, 60);
+                                var scaledImageBytes = DependencyService.Get<PhotoResizer>().ResizeImage(input, 80f, 80f, 60);
                                 using (var ms1 = new MemoryStream(scaledImageBytes))
                                 {
                                     using (var fs = new FileStream(MinImage, FileMode.Create, FileAccess.Write))

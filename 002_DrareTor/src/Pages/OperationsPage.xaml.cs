@@ -419,11 +419,10 @@ namespace DrareTor.Pages
                 {
                     // The date picker supplies midnight of the chosen day, and the time picker
                     // adds the time of day. For example, 2 Mar 00:00 plus 14:30 gives 2 Mar 14:30.
-                    DateTime operationDate = OperationDateDP.Date + OperationTimeDP.Time;
                     Operations operation = new Operations
                     {
                         Id = OperationId,
-                        OperationDate = operationDate
+                        OperationDate = OperationDateDP.Date + OperationTimeDP.Time
                     };
 
                     db.Operations.Attach(operation);
