@@ -14,7 +14,7 @@ namespace DrareTor.Pages
         /// Opens the chronic-disease editor. The early return stops a second open, so only one
         /// Save/Cancel pair is ever added under the label.
         /// </summary>
-        private void Chronic_Clicked(object sender, System.EventArgs e)
+        private void Chronic_Clicked(object sender, EventArgs e)
         {
             // If ListofChronics Is visible, will not do anything
             if (ChronicListBox.IsVisible) { return; }
@@ -145,7 +145,7 @@ namespace DrareTor.Pages
         /// Opens the hospital-visit editor. The same pattern is used for surgery, fractures, family
         /// history and drug allergy.
         /// </summary>
-        private void Hospital_Clicked(object sender, System.EventArgs e)
+        private void Hospital_Clicked(object sender, EventArgs e)
         {
             // Will Only Be Visible If The Entery is Off and Normal Label Is Visable
             if (HospitalTB.IsVisible) { return; }
@@ -205,7 +205,7 @@ namespace DrareTor.Pages
             };
         }
 
-        private void Surgery_Clicked(object sender, System.EventArgs e)
+        private void Surgery_Clicked(object sender, EventArgs e)
         {
             // Will Only Be Visible If The Entery is Off and Normal Label Is Visable
             if (SurgeryTB.IsVisible) { return; }
@@ -262,7 +262,7 @@ namespace DrareTor.Pages
             };
         }
 
-        private void Fractures_Clicked(object sender, System.EventArgs e)
+        private void Fractures_Clicked(object sender, EventArgs e)
         {
             // Will Only Be Visible If The Entery is Off and Normal Label Is Visable
             if (FracturesTB.IsVisible) { return; }
@@ -318,7 +318,7 @@ namespace DrareTor.Pages
             };
         }
 
-        private void FamilyHistory_Clicked(object sender, System.EventArgs e)
+        private void FamilyHistory_Clicked(object sender, EventArgs e)
         {
             // Will Only Be Visible If The Entery is Off and Normal Label Is Visable
             if (FamilyHistoryTB.IsVisible) { return; }
@@ -374,7 +374,7 @@ namespace DrareTor.Pages
             };
         }
 
-        private void DrugsAllergy_Clicked(object sender, System.EventArgs e)
+        private void DrugsAllergy_Clicked(object sender, EventArgs e)
         {
             // Will Only Be Visible If The Entery is Off and Normal Label Is Visable
             if (DrugsAllergyTB.IsVisible) { return; }

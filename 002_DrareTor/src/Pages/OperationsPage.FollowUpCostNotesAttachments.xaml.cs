@@ -71,7 +71,7 @@ namespace DrareTor.Pages
         }
 
 
-        private void Cost_Clicked(object sender, System.EventArgs e)
+        private void Cost_Clicked(object sender, EventArgs e)
         {
             if (CostTB.IsVisible) return;
 
@@ -137,7 +137,7 @@ namespace DrareTor.Pages
 
         }
 
-        private void NotesChange_LinkClicked(object sender, System.EventArgs e)
+        private void NotesChange_LinkClicked(object sender, EventArgs e)
         {
             if (NotesTB.IsVisible) return;
 
@@ -205,7 +205,7 @@ namespace DrareTor.Pages
 
                 var file = await CrossMedia.Current.TakePhotoAsync(new StoreCameraMediaOptions
                 {
-                    PhotoSize = Plugin.Media.Abstractions.PhotoSize.Medium,
+                    PhotoSize = PhotoSize.Medium,
                     CompressionQuality = 80,
                     Directory = PatientId.ToString(),
                     Name = "1.jpg"

@@ -56,22 +56,22 @@ namespace DrareTor.Pages
             string patientFolderPath;
             using (var context = new DoctorDatabaseContext())
             {
-                patientFolderPath = System.IO.Path.Combine(context.GetSavingPath(), operation.PatientId.ToString());
+                patientFolderPath = Path.Combine(context.GetSavingPath(), operation.PatientId.ToString());
             }
             // Attachments whose file no longer exists on disk are skipped without notice.
             foreach (var item in operation.OperationsAttachments)
             {
-                var OriginalImage = System.IO.Path.Combine(patientFolderPath, item.FileName);
-                var MinImage = System.IO.Path.Combine(patientFolderPath, "Min" + item.FileName);
+                var OriginalImage = Path.Combine(patientFolderPath, item.FileName);
+                var MinImage = Path.Combine(patientFolderPath, "Min" + item.FileName);
 
-                if (System.IO.File.Exists(OriginalImage))
+                if (File.Exists(OriginalImage))
                 {
                     if (FileServies.IsFileImage(OriginalImage))
                     {
                         // An 80x80 thumbnail, prefixed "Min", is made once and reused on later
                         // views. If the original is replaced under the same name, the old
                         // thumbnail stays.
-                        if (!System.IO.File.Exists(MinImage))
+                        if (!File.Exists(MinImage))
                         {
                             using (var input = new FileStream(OriginalImage, FileMode.Open, FileAccess.Read))
                             {
