@@ -1,4 +1,5 @@
 using DrareTor.Database;
+using DrareTor.Models;
 using DrareTor.Services;
 using System;
 using System.Collections.Generic;
@@ -37,7 +38,7 @@ namespace DrareTor.Pages
 
                 List<View> ControlsToHide = new List<View>();
                 // A Gender of 1, or an age under 18, hides the contraceptive section.
-                if (Info.Gender == 1 || Age < 18)
+                if (Info.Gender == (int)Gender.Male || Age < 18)
                     ControlsToHide.Add(ContraceptiveFrame);
                 if (Age < 18)
                 {

@@ -105,7 +105,7 @@ namespace DrareTor.Pages
                         PatientId = x.PatientId,
                         Name = x.PatientInformation.Name,
                         BirthDate = x.PatientInformation.BirthDate,
-                        Gender = x.PatientInformation.Gender == 1 ? "Male" : "Female",
+                        Gender = x.PatientInformation.Gender == (int)Gender.Male ? "Male" : "Female",
                         MaritalStatusShort = x.PatientInformation.MaritalStatus,
                         Address = x.PatientInformation.Address,
                         PhoneNumber = x.PatientInformation.PhoneNumber,

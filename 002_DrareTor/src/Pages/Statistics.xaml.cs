@@ -1,4 +1,5 @@
 using DrareTor.Database;
+using DrareTor.Models;
 using DrareTor.Services;
 using System;
 using System.Linq;
@@ -58,8 +59,8 @@ namespace DrareTor.Pages
                 using (DoctorDatabaseContext dcontext = new DoctorDatabaseContext())
                 {
                     Patients = dcontext.PatientInformation.Count();
-                    Males = dcontext.PatientInformation.Count(x => x.Gender == 1);
-                    Females = dcontext.PatientInformation.Count(x => x.Gender == 2);
+                    Males = dcontext.PatientInformation.Count(x => x.Gender == (int)Gender.Male);
+                    Females = dcontext.PatientInformation.Count(x => x.Gender == (int)Gender.Female);
                     var visits = dcontext.Visitors.Where(x => x.DateOfVisiting >= FromDateTemp && x.DateOfVisiting < ToDateTemp);
                     Visits = visits.Count();
                     FreeVisits = visits.Count(x => x.IsVisitFree == true);
