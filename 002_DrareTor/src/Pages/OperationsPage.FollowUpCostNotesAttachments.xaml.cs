@@ -27,9 +27,9 @@ namespace DrareTor.Pages
 
 
             var ButtonPanel = ContainerStackLayout();   
-            var button = SaveButtonView();
+            var SaveButton = SaveButtonView();
             var CancelButton = CancelButtonView();
-            ButtonPanel.Children.Add(button);
+            ButtonPanel.Children.Add(SaveButton);
             ButtonPanel.Children.Add(CancelButton);
 
             var ParentView = FollowUpLK.Parent as StackLayout;
@@ -42,7 +42,7 @@ namespace DrareTor.Pages
                 ShowHideListOfControls(new List<View>() { FollowUpLK}, new List<View>() { FollowUpTB });
             };
 
-            button.Clicked += (senderSaveBtn, eSaveBtn) =>
+            SaveButton.Clicked += (senderSaveBtn, eSaveBtn) =>
             {
                 ParentView.Children.Remove(ButtonPanel);
 
@@ -81,9 +81,9 @@ namespace DrareTor.Pages
 
 
             var ButtonPanel = ContainerStackLayout();
-            var button = SaveButtonView();
+            var SaveButton = SaveButtonView();
             var CancelButton = CancelButtonView();
-            ButtonPanel.Children.Add(button);
+            ButtonPanel.Children.Add(SaveButton);
             ButtonPanel.Children.Add(CancelButton);
 
             // Cost's label sits one layout deeper than the other fields, so the panel goes on the
@@ -102,7 +102,7 @@ namespace DrareTor.Pages
                 ShowHideListOfControls(new List<View>() { CostLK }, new List<View>() { CostTB,CostError });
             };
 
-            button.Clicked += (senderSaveBtn, eSaveBtn) =>
+            SaveButton.Clicked += (senderSaveBtn, eSaveBtn) =>
             {
 
                 // An empty entry skips parsing and saves null; text that does not parse as a
@@ -147,9 +147,9 @@ namespace DrareTor.Pages
 
 
             var ButtonPanel = ContainerStackLayout();
-            var button = SaveButtonView();
+            var SaveButton = SaveButtonView();
             var CancelButton = CancelButtonView();
-            ButtonPanel.Children.Add(button);
+            ButtonPanel.Children.Add(SaveButton);
             ButtonPanel.Children.Add(CancelButton);
 
             var ParentView = NotesLK.Parent as StackLayout;
@@ -163,7 +163,7 @@ namespace DrareTor.Pages
                 ShowHideListOfControls(new List<View>() { NotesLK }, new List<View>() { NotesTB });
             };
 
-            button.Clicked += (senderSaveBtn, eSaveBtn) =>
+            SaveButton.Clicked += (senderSaveBtn, eSaveBtn) =>
             {
                 ParentView.Children.Remove(ButtonPanel);
                 NotesLK.Text = StringServices.IsStringEmpty(NotesTB.Text) ? NotSpecified : NotesTB.Text;

@@ -64,9 +64,9 @@ namespace DrareTor.Pages
                 // Setting the index raises OperationsCB_SelectedIndexChanged, which shows the operation.
                 OperationsCB.SelectedIndex = selectedindex;
 
-                ToolbarItem tb = new ToolbarItem() { Text = "Delete", Order = ToolbarItemOrder.Primary };
-                tb.Clicked += OperationDeleteBtn_Click;
-                this.ToolbarItems.Add(tb);
+                ToolbarItem deleteBtn = new ToolbarItem() { Text = "Delete", Order = ToolbarItemOrder.Primary };
+                deleteBtn.Clicked += OperationDeleteBtn_Click;
+                this.ToolbarItems.Add(deleteBtn);
             }
         }
 
