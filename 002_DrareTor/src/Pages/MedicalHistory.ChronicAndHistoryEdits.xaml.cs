@@ -72,7 +72,7 @@ namespace DrareTor.Pages
 
             // These handlers are attached to buttons created for this open only. Removing the
             // container drops them together with the buttons.
-            cancelBtn.Clicked += (senderSaveBtn, eSaveBtn) =>
+            cancelBtn.Clicked += (senderCancelBtn, eCancelBtn) =>
             {
                 parentView.Children.Remove(container);
                 // Cancel writes nothing. Checkbox states already set stay as they are until the
@@ -170,7 +170,7 @@ namespace DrareTor.Pages
 
             HospitalTB.Focus();
 
-            cancelBtn.Clicked += (senderSaveBtn, eSaveBtn) =>
+            cancelBtn.Clicked += (senderCancelBtn, eCancelBtn) =>
             {
                 parentView.Children.Remove(container);
                 CommonTasks.ShowHideListOfControls(new List<View> { HospitalLK }, new List<View> { HospitalTB });
@@ -229,7 +229,7 @@ namespace DrareTor.Pages
 
             SurgeryTB.Focus();
 
-            cancelBtn.Clicked += (senderSaveBtn, eSaveBtn) =>
+            cancelBtn.Clicked += (senderCancelBtn, eCancelBtn) =>
             {
                 parentView.Children.Remove(container);
                 CommonTasks.ShowHideListOfControls(new List<View> { SurgeryLK }, new List<View> { SurgeryTB });
@@ -286,7 +286,7 @@ namespace DrareTor.Pages
 
             FracturesTB.Focus();
 
-            cancelBtn.Clicked += (senderSaveBtn, eSaveBtn) =>
+            cancelBtn.Clicked += (senderCancelBtn, eCancelBtn) =>
             {
                 parentView.Children.Remove(container);
                 CommonTasks.ShowHideListOfControls(new List<View> { FracturesLK }, new List<View> { FracturesTB });
@@ -342,7 +342,7 @@ namespace DrareTor.Pages
 
             FamilyHistoryTB.Focus();
 
-            cancelBtn.Clicked += (senderSaveBtn, eSaveBtn) =>
+            cancelBtn.Clicked += (senderCancelBtn, eCancelBtn) =>
             {
                 parentView.Children.Remove(container);
                 CommonTasks.ShowHideListOfControls(new List<View> { FamilyHistoryLK }, new List<View> { FamilyHistoryTB });
@@ -398,7 +398,7 @@ namespace DrareTor.Pages
 
             DrugsAllergyTB.Focus();
 
-            cancelBtn.Clicked += (senderSaveBtn, eSaveBtn) =>
+            cancelBtn.Clicked += (senderCancelBtn, eCancelBtn) =>
             {
                 parentView.Children.Remove(container);
                 CommonTasks.ShowHideListOfControls(new List<View> { DrugsAllergyLK }, new List<View> { DrugsAllergyTB });

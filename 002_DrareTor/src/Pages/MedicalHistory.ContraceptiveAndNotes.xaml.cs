@@ -50,7 +50,7 @@ namespace DrareTor.Pages
             ContraceptiveTB.Focus();
 
             //If cancel button pressed then keep the text the same and show the label again.
-            cancelButton.Clicked += (senderSaveBtn, eSaveBtn) =>
+            cancelButton.Clicked += (senderCancelBtn, eCancelBtn) =>
             {
                 ParentView.Children.Remove(buttonLayout);
                 CommonTasks.ShowHideListOfControls(new System.Collections.Generic.List<View>() { ContraceptiveLK },
@@ -110,7 +110,7 @@ namespace DrareTor.Pages
             NotesTB.Focus();
 
             //If cancel button pressed then keep the text the same and show the label again.
-            cancelButton.Clicked += (senderSaveBtn, eSaveBtn) =>
+            cancelButton.Clicked += (senderCancelBtn, eCancelBtn) =>
             {
                 ParentView.Children.Remove(buttonLayout);
                 CommonTasks.ShowHideListOfControls(new System.Collections.Generic.List<View>() { NotesLK },

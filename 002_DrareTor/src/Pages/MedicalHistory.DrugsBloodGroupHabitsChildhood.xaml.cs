@@ -43,7 +43,7 @@ namespace DrareTor.Pages
 
 			// Each tap creates fresh buttons, so these handlers belong to this edit session only
 			// and are discarded with the container.
-			CancelBtn.Clicked += (senderSaveBtn, eSaveBtn) =>
+			CancelBtn.Clicked += (senderCancelBtn, eCancelBtn) =>
 			{
 				// Cancel writes nothing; the label still holds the last saved text because the
 				// editor was filled from a copy.
@@ -133,7 +133,7 @@ namespace DrareTor.Pages
 			ParentView.Children.Add(ContainerStackLayout);
 			BloodGroupCB.Focus();
 
-			CancelBtn.Clicked += (senderSaveBtn, eSaveBtn) =>
+			CancelBtn.Clicked += (senderCancelBtn, eCancelBtn) =>
 			{
 				ParentView.Children.Remove(ContainerStackLayout);
 				CommonTasks.ShowHideListOfControls(
@@ -213,7 +213,7 @@ namespace DrareTor.Pages
 			ParentView.Children.Add(ContainerStackLayout);
 			SmokingCB.Focus();
 
-			CancelBtn.Clicked += (senderSaveBtn, eSaveBtn) =>
+			CancelBtn.Clicked += (senderCancelBtn, eCancelBtn) =>
 			{
 				ParentView.Children.Remove(ContainerStackLayout);
 				CommonTasks.ShowHideListOfControls(
@@ -288,7 +288,7 @@ namespace DrareTor.Pages
 			ParentView.Children.Add(ContainerStackLayout);
 			AlcoholCB.Focus();
 
-			CancelBtn.Clicked += (senderSaveBtn, eSaveBtn) =>
+			CancelBtn.Clicked += (senderCancelBtn, eCancelBtn) =>
 			{
 				ParentView.Children.Remove(ContainerStackLayout);
 				CommonTasks.ShowHideListOfControls(
@@ -364,7 +364,7 @@ namespace DrareTor.Pages
 			ParentView.Children.Add(ContainerStackLayout);
 			BrestfeedingCB.Focus();
 
-			CancelBtn.Clicked += (senderSaveBtn, eSaveBtn) =>
+			CancelBtn.Clicked += (senderCancelBtn, eCancelBtn) =>
 			{
 				ParentView.Children.Remove(ContainerStackLayout);
 				CommonTasks.ShowHideListOfControls(
@@ -437,7 +437,7 @@ namespace DrareTor.Pages
 			ParentView.Children.Add(ContainerStackLayout);
 			MilestonesTB.Focus();
 
-			CancelBtn.Clicked += (senderSaveBtn, eSaveBtn) =>
+			CancelBtn.Clicked += (senderCancelBtn, eCancelBtn) =>
 			{
 				ParentView.Children.Remove(ContainerStackLayout);
 				CommonTasks.ShowHideListOfControls(
@@ -509,7 +509,7 @@ namespace DrareTor.Pages
 			ParentView.Children.Add(ContainerStackLayout);
 			VaccinationTB.Focus();
 
-			CancelBtn.Clicked += (senderSaveBtn, eSaveBtn) =>
+			CancelBtn.Clicked += (senderCancelBtn, eCancelBtn) =>
 			{
 				ParentView.Children.Remove(ContainerStackLayout);
 				CommonTasks.ShowHideListOfControls(

@@ -36,7 +36,7 @@ namespace DrareTor.Pages
             ParentView.Children.Add(ButtonPanel);
             FollowUpTB.Focus();
 
-            CancelButton.Clicked += (senderSaveBtn, eSaveBtn) =>
+            CancelButton.Clicked += (senderCancelBtn, eCancelBtn) =>
             {
                 ParentView.Children.Remove(ButtonPanel);
                 ShowHideListOfControls(new List<View>() { FollowUpLK}, new List<View>() { FollowUpTB });
@@ -92,7 +92,7 @@ namespace DrareTor.Pages
             ParentView.Children.Add(ButtonPanel);
             CostTB.Focus();
 
-            CancelButton.Clicked += (senderSaveBtn, eSaveBtn) =>
+            CancelButton.Clicked += (senderCancelBtn, eCancelBtn) =>
             {
 
                 ParentView.Children.Remove(ButtonPanel);
@@ -156,7 +156,7 @@ namespace DrareTor.Pages
             ParentView.Children.Add(ButtonPanel);
             NotesTB.Focus();
 
-            CancelButton.Clicked += (senderSaveBtn, eSaveBtn) =>
+            CancelButton.Clicked += (senderCancelBtn, eCancelBtn) =>
             {
                 ParentView.Children.Remove(ButtonPanel);
 

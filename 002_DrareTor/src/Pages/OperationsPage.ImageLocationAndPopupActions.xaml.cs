@@ -20,7 +20,7 @@ namespace DrareTor.Pages
             public int Column { get; set; }
         }
 
-        private void CancelSurgeryLocationEdit(StackLayout ParentView, StackLayout buttonsLayout, object senderSaveBtn, EventArgs eSaveBtn)
+        private void CancelSurgeryLocationEdit(StackLayout ParentView, StackLayout buttonsLayout, object senderCancelBtn, EventArgs eCancelBtn)
         {
             // Cancel only closes the popup and switches back to the label; nothing is written, so
             // the label keeps its last saved text.
@@ -67,7 +67,7 @@ namespace DrareTor.Pages
             CommonTasks.ShowHideListOfControls(new List<View> { SurgeryLocationLK }, new List<View> { SurgeryLocationCB, SurgeryLocationTB, SurgeryLocationError });
         }
 
-        private void CancelAnesthesiaTypeEdit(StackLayout ParentView, StackLayout buttonsLayout, object senderSaveBtn, EventArgs eSaveBtn)
+        private void CancelAnesthesiaTypeEdit(StackLayout ParentView, StackLayout buttonsLayout, object senderCancelBtn, EventArgs eCancelBtn)
         {
             ParentView.Children.Remove(buttonsLayout);
 
@@ -104,7 +104,7 @@ namespace DrareTor.Pages
             CommonTasks.ShowHideListOfControls(new List<View> { AnesthesiaTypeLK }, new List<View> { AnesthesiaTypeCB, AnesthesiaTypeTB, AnesthesiaTypeError });
         }
 
-        private void CancelOperationPlaceEdit(StackLayout ParentView, StackLayout buttonsLayout, object senderSaveBtn, EventArgs eSaveBtn)
+        private void CancelOperationPlaceEdit(StackLayout ParentView, StackLayout buttonsLayout, object senderCancelBtn, EventArgs eCancelBtn)
         {
             ParentView.Children.Remove(buttonsLayout);
 

@@ -49,7 +49,7 @@ namespace DrareTor.Pages
             // parent and the row so they can remove exactly this row again.
             StackLayout ParentView = this.SurgeryLocationTB.Parent as StackLayout;
             ParentView.Children.Add(SubDetailStackLayout);
-            CancelBTN.Clicked += (senderSaveBtn, eSaveBtn) =>
+            CancelBTN.Clicked += (senderCancelBtn, eCancelBtn) =>
             {
 
                 ParentView.Children.Remove(SubDetailStackLayout);
@@ -117,7 +117,7 @@ namespace DrareTor.Pages
             SubDetailStackLayout.Children.Add(CancelBTN);
             StackLayout ParentView = this.AnesthesiaTypeTB.Parent as StackLayout;
             ParentView.Children.Add(SubDetailStackLayout);
-            CancelBTN.Clicked += (senderSaveBtn, eSaveBtn) =>
+            CancelBTN.Clicked += (senderCancelBtn, eCancelBtn) =>
             {
 
                 ParentView.Children.Remove(SubDetailStackLayout);
@@ -192,7 +192,7 @@ namespace DrareTor.Pages
             SubDetailStackLayout.Children.Add(CancelBTN);
             StackLayout ParentView = this.OperationPlaceTB.Parent as StackLayout;
             ParentView.Children.Add(SubDetailStackLayout);
-            CancelBTN.Clicked += (senderSaveBtn, eSaveBtn) =>
+            CancelBTN.Clicked += (senderCancelBtn, eCancelBtn) =>
             {
 
                 ParentView.Children.Remove(SubDetailStackLayout);
@@ -254,7 +254,7 @@ namespace DrareTor.Pages
             SubDetailStackLayout.Children.Add(CancelBTN);
             StackLayout ParentView = this.HPExamTB.Parent as StackLayout;
             ParentView.Children.Add(SubDetailStackLayout);
-            CancelBTN.Clicked += (senderSaveBtn, eSaveBtn) =>
+            CancelBTN.Clicked += (senderCancelBtn, eCancelBtn) =>
             {
 
                 ParentView.Children.Remove(SubDetailStackLayout);

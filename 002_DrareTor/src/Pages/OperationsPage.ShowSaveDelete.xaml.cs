@@ -357,7 +357,7 @@ namespace DrareTor.Pages
             var stckView = CommonTasks.ContainerStackLayout(); stckView.Children.Add(SaveView); stckView.Children.Add(CancelView);
             ParentView.Children.Add(stckView);
 
-            CancelView.Clicked += (senderSaveBtn, eSaveBtn) =>
+            CancelView.Clicked += (senderCancelBtn, eCancelBtn) =>
             {
                 ParentView.Children.Remove(stckView);
                 CommonTasks.ShowHideListOfControls(new List<View>() { SurgeonNameLK }, new List<View> { SurgeonNameCB, SurgeonNameTB, SurgeonNameError });

@@ -109,7 +109,7 @@ namespace DrareTor.Pages
 
             // The buttons are created fresh for each edit and discarded when the container is
             // removed. Because of that, these lambdas never need to be detached.
-            cancelBtn.Clicked += (senderSaveBtn, eSaveBtn) =>
+            cancelBtn.Clicked += (senderCancelBtn, eCancelBtn) =>
             {
                 ParentView.Children.Remove(mainContainerLayout);
 
@@ -176,7 +176,7 @@ namespace DrareTor.Pages
 
             AnesthetistNameTB.Focus();
 
-            cancelBtn.Clicked += (senderSaveBtn, eSaveBtn) =>
+            cancelBtn.Clicked += (senderCancelBtn, eCancelBtn) =>
             {
                 ParentView.Children.Remove(mainContainerLayout);
 
@@ -238,7 +238,7 @@ namespace DrareTor.Pages
 
             DiagnosisTB.Focus();
 
-            cancelBtn.Clicked += (senderSaveBtn, eSaveBtn) =>
+            cancelBtn.Clicked += (senderCancelBtn, eCancelBtn) =>
             {
                 ParentView.Children.Remove(mainContainerLayout);
 
@@ -317,7 +317,7 @@ namespace DrareTor.Pages
 
             OperationNameTB.Focus();
 
-            cancelBtn.Clicked += (senderSaveBtn, eSaveBtn) =>
+            cancelBtn.Clicked += (senderCancelBtn, eCancelBtn) =>
             {
                 ParentView.Children.Remove(mainContainerLayout);
 
@@ -402,7 +402,7 @@ namespace DrareTor.Pages
             var ParentView = OperationDateLK.Parent as StackLayout;
             ParentView.Children.Add(mainContainerLayout);
 
-            cancelBtn.Clicked += (senderSaveBtn, eSaveBtn) =>
+            cancelBtn.Clicked += (senderCancelBtn, eCancelBtn) =>
             {
                 ParentView.Children.Remove(mainContainerLayout);
 
@@ -478,7 +478,7 @@ namespace DrareTor.Pages
 
             SurgeryTypeCB.Focus();
 
-            cancelBtn.Clicked += (senderSaveBtn, eSaveBtn) =>
+            cancelBtn.Clicked += (senderCancelBtn, eCancelBtn) =>
             {
                 ParentView.Children.Remove(mainContainerLayout);
 
@@ -550,7 +550,7 @@ namespace DrareTor.Pages
 
             SurgerySiteCB.Focus();
 
-            cancelBtn.Clicked += (senderSaveBtn, eSaveBtn) =>
+            cancelBtn.Clicked += (senderCancelBtn, eCancelBtn) =>
             {
                 ParentView.Children.Remove(mainContainerLayout);
 
