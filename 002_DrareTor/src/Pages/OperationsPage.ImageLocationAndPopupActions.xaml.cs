@@ -61,7 +61,7 @@ namespace DrareTor.Pages
 
                 // The label prefers the free text, then the picker item at stored index + 1 to
                 // undo the shift on save, then NotSpecified.
-                SurgeryLocationLK.Text = !StringServices.IsStringEmpty(operations.SurgeryLocationText) ? operations.SurgeryLocationText : operations.SurgeryLocationIndex != null ? SurgeryLocationCB.Items[(int)operations.SurgeryLocationIndex + 1].ToString() : NotSpecified;
+                SurgeryLocationLK.Text = !StringServices.IsStringEmpty(operations.SurgeryLocationText) ? operations.SurgeryLocationText : operations.SurgeryLocationIndex != null ? SurgeryLocationCB.Items[(int)operations.SurgeryLocationIndex + 1] : NotSpecified;
             }
 
             CommonTasks.ShowHideListOfControls(new List<View> { SurgeryLocationLK }, new List<View> { SurgeryLocationCB, SurgeryLocationTB, SurgeryLocationError });
@@ -98,7 +98,7 @@ namespace DrareTor.Pages
                 dbContext.Entry(operations).Property(x => x.AnesthesiaTypeText).IsModified = true;
                 dbContext.SaveChanges();
 
-                AnesthesiaTypeLK.Text = !StringServices.IsStringEmpty(operations.AnesthesiaTypeText) ? operations.AnesthesiaTypeText : operations.AnesthesiaTypeIndex != null ? AnesthesiaTypeCB.Items[(int)operations.AnesthesiaTypeIndex + 1].ToString() : NotSpecified;
+                AnesthesiaTypeLK.Text = !StringServices.IsStringEmpty(operations.AnesthesiaTypeText) ? operations.AnesthesiaTypeText : operations.AnesthesiaTypeIndex != null ? AnesthesiaTypeCB.Items[(int)operations.AnesthesiaTypeIndex + 1] : NotSpecified;
             }
 
             CommonTasks.ShowHideListOfControls(new List<View> { AnesthesiaTypeLK }, new List<View> { AnesthesiaTypeCB, AnesthesiaTypeTB, AnesthesiaTypeError });
@@ -130,7 +130,7 @@ namespace DrareTor.Pages
 
                 // The label shows the place item, adding " - " and the text when present; with no
                 // index the text is not shown even if saved.
-                OperationPlaceLK.Text = operations.OperationPlaceIndex != null ? OperationPlaceCB.Items[(int)operations.OperationPlaceIndex + 1].ToString() + (StringServices.IsStringEmpty(operations.OperationPlaceText) ? "" : " - " + operations.OperationPlaceText) : NotSpecified;
+                OperationPlaceLK.Text = operations.OperationPlaceIndex != null ? OperationPlaceCB.Items[(int)operations.OperationPlaceIndex + 1] + (StringServices.IsStringEmpty(operations.OperationPlaceText) ? "" : " - " + operations.OperationPlaceText) : NotSpecified;
             }
 
             CommonTasks.ShowHideListOfControls(new List<View> { OperationPlaceLK }, new List<View> { OperationPlaceCB, OperationPlaceTB });

@@ -26,7 +26,7 @@ namespace DrareTor.Pages
                 // Picker item 0 is a blank entry, so the stored index is shifted by one. For
                 // example, a stored index of 2 selects Items[3], and a null index selects the
                 // empty string.
-                SurgeryLocationCB.SelectedItem = ResultItem.SurgeryLocationIndex == null ? "" : SurgeryLocationCB.Items[ResultItem.SurgeryLocationIndex.Value + 1].ToString();
+                SurgeryLocationCB.SelectedItem = ResultItem.SurgeryLocationIndex == null ? "" : SurgeryLocationCB.Items[ResultItem.SurgeryLocationIndex.Value + 1];
                 if(!StringServices.IsStringEmpty(ResultItem.SurgeryLocationText))
                 {
                     SurgeryLocationTB.Text = ResultItem.SurgeryLocationText;
@@ -86,7 +86,7 @@ namespace DrareTor.Pages
                     // item for the stored index (shifted by one, as when loading), or NotSpecified
                     // when the index is null.
                     SurgeryLocationLK.Text = StringServices.IsStringEmpty(Operation.SurgeryLocationText) ? Operation.SurgeryLocationIndex != null ?
-                        SurgeryLocationCB.Items[Operation.SurgeryLocationIndex.Value + 1].ToString() : NotSpecified : Operation.SurgeryLocationText;
+                        SurgeryLocationCB.Items[Operation.SurgeryLocationIndex.Value + 1] : NotSpecified : Operation.SurgeryLocationText;
                 }
                 CommonTasks.ShowHideListOfControls(new List<View> { SurgeryLocationLK }, new List<View> { SurgeryLocationCB, SurgeryLocationTB, SurgeryLocationError });
             };
@@ -101,7 +101,7 @@ namespace DrareTor.Pages
                     .Select(x => new { x.AnesthesiaTypeIndex, x.AnesthesiaTypeText }).First();
                 // Same one-place shift as for the surgery location: a stored index n selects
                 // Items[n + 1].
-                AnesthesiaTypeCB.SelectedItem = ResultItem.AnesthesiaTypeIndex == null ? "" : AnesthesiaTypeCB.Items[ResultItem.AnesthesiaTypeIndex.Value + 1].ToString();
+                AnesthesiaTypeCB.SelectedItem = ResultItem.AnesthesiaTypeIndex == null ? "" : AnesthesiaTypeCB.Items[ResultItem.AnesthesiaTypeIndex.Value + 1];
                 if (!StringServices.IsStringEmpty(ResultItem.AnesthesiaTypeText))
                 {
                     AnesthesiaTypeTB.Text = ResultItem.AnesthesiaTypeText;
@@ -146,7 +146,7 @@ namespace DrareTor.Pages
                     db.Entry(Operation).Property(x => x.AnesthesiaTypeText).IsModified = true;
                     db.SaveChanges();
                     AnesthesiaTypeLK.Text = StringServices.IsStringEmpty(Operation.AnesthesiaTypeText) ? Operation.AnesthesiaTypeIndex != null ?
-                        AnesthesiaTypeCB.Items[Operation.AnesthesiaTypeIndex.Value + 1].ToString() : NotSpecified : Operation.AnesthesiaTypeText;
+                        AnesthesiaTypeCB.Items[Operation.AnesthesiaTypeIndex.Value + 1] : NotSpecified : Operation.AnesthesiaTypeText;
                 }
                 CommonTasks.ShowHideListOfControls(new List<View> { AnesthesiaTypeLK }, new List<View> { AnesthesiaTypeCB, AnesthesiaTypeTB, AnesthesiaTypeError });
             };
@@ -220,7 +220,7 @@ namespace DrareTor.Pages
                     // The label combines the item and the text, for example "Item - text". A null
                     // index shows NotSpecified even if text was saved.
                     OperationPlaceLK.Text = Operation.OperationPlaceIndex != null ? 
-                        OperationPlaceCB.Items[Operation.OperationPlaceIndex.Value + 1].ToString() + 
+                        OperationPlaceCB.Items[Operation.OperationPlaceIndex.Value + 1] + 
                         (StringServices.IsStringEmpty(Operation.OperationPlaceText) ? "" : " - " +
                         Operation.OperationPlaceText) : NotSpecified;
                 }
@@ -234,14 +234,14 @@ namespace DrareTor.Pages
             // answers, and any other label text counts as free text under Items[2].
             if (HPExamLK.Text == NotSpecified)
                 HPExamCB.SelectedIndex = -1;
-            else if (HPExamLK.Text == HPExamCB.Items[1].ToString() || HPExamLK.Text == HPExamCB.Items[2].ToString())
+            else if (HPExamLK.Text == HPExamCB.Items[1] || HPExamLK.Text == HPExamCB.Items[2])
             {
                 HPExamCB.SelectedItem = HPExamLK.Text;
                 HPExamTB.Text = null;
             }
             else
             {
-                HPExamCB.SelectedItem = HPExamCB.Items[2].ToString();
+                HPExamCB.SelectedItem = HPExamCB.Items[2];
                 HPExamTB.IsVisible = true;
                 HPExamTB.Text = HPExamLK.Text;
             }
