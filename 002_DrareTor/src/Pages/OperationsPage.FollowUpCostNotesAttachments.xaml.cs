@@ -220,12 +220,12 @@ namespace DrareTor.Pages
 
                     // Names run 1.jpg, 2.jpg, ... and the first one missing on disk is used, e.g.
                     // with 1.jpg and 2.jpg present the photo becomes 3.jpg.
-                    int filenameinc = 1;
+                    int fileNumber = 1;
                     string filename = "1.jpg";
                     while (File.Exists(Path.Combine(db.GetSavingPath(), (PatientId).ToString(), filename)))
                     {
-                        filenameinc++;
-                        filename = filenameinc.ToString() + ".jpg";
+                        fileNumber++;
+                        filename = fileNumber.ToString() + ".jpg";
                     }
 
                     // Checked after the name loop because File.Exists on a missing folder just
