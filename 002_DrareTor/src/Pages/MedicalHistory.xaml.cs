@@ -1,4 +1,5 @@
 using DrareTor.Database;
+using DrareTor.Models;
 using DrareTor.Services;
 using System;
 using System.Collections.Generic;
@@ -37,7 +38,7 @@ namespace DrareTor.Pages
 
                 List<View> ControlsToHide = new List<View>();
                 // A Gender of 1, or an age under 18, hides the contraceptive section.
-                if (Info.Gender == 1 || Age < 18)
+                if (Info.Gender == (int)Gender.Male || Age < 18)
                     ControlsToHide.Add(ContraceptiveFrame);
                 if (Age < 18)
                 {
@@ -80,8 +81,7 @@ namespace DrareTor.Pages
             var picker = sender as Picker;
             // The answer layout is the second child of the picker's grandparent. It appears only
             // when the third option, index 2, is chosen.
-            var layout = (picker.Parent.Parent as StackLayout).Children[1];
-            layout.IsVisible = picker.SelectedIndex == 2;
+            (picker.Parent.Parent as StackLayout).Children[1].IsVisible = picker.SelectedIndex == 2;
         }
         private void OtherChronicDiseases_CheckedChanged(object sender, CheckedChangedEventArgs e)
         {
@@ -186,10 +186,10 @@ namespace DrareTor.Pages
             DrugsUsedLK.Text = IsStringEmpty(info.DrugsUsed) ? NotSpecified : info.DrugsUsed;
             // Stored indexes are looked up in the picker's current Items, so reordering those
             // items changes how saved records read.
-            BloodGroupLK.Text = info.BloodGroup == null ? NotSpecified : BloodGroupCB.Items[(int)info.BloodGroup.Value];
-            SmokingLK.Text = info.Smoking == null ? NotSpecified : SmokingCB.Items[(int)info.Smoking.Value];
+            BloodGroupLK.Text = info.BloodGroup == null ? NotSpecified : BloodGroupCB.Items[info.BloodGroup.Value];
+            SmokingLK.Text = info.Smoking == null ? NotSpecified : SmokingCB.Items[info.Smoking.Value];
             AlcoholLK.Text = info.Alcohol == null ? NotSpecified : AlcoholCB.Items[info.Alcohol.Value ? 1 : 0];
-            BrestfeedingLK.Text = info.Brestfeeding == null ? NotSpecified : BrestfeedingCB.Items[(int)info.Brestfeeding.Value];
+            BrestfeedingLK.Text = info.Brestfeeding == null ? NotSpecified : BrestfeedingCB.Items[info.Brestfeeding.Value];
             VaccinationLK.Text = IsStringEmpty(info.Vaccination) ? NotSpecified : info.Vaccination;
             MilestonesLK.Text = IsStringEmpty(info.Milestones) ? NotSpecified : info.Milestones;
             ContraceptiveLK.Text = IsStringEmpty(info.Contraceptive) ? NotSpecified : info.Contraceptive;

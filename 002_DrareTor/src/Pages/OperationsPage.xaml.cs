@@ -64,9 +64,9 @@ namespace DrareTor.Pages
                 // Setting the index raises OperationsCB_SelectedIndexChanged, which shows the operation.
                 OperationsCB.SelectedIndex = selectedindex;
 
-                ToolbarItem tb = new ToolbarItem() { Text = "Delete", Order = ToolbarItemOrder.Primary };
-                tb.Clicked += OperationDeleteBtn_Click;
-                this.ToolbarItems.Add(tb);
+                ToolbarItem deleteBtn = new ToolbarItem() { Text = "Delete", Order = ToolbarItemOrder.Primary };
+                deleteBtn.Clicked += OperationDeleteBtn_Click;
+                this.ToolbarItems.Add(deleteBtn);
             }
         }
 
@@ -109,7 +109,7 @@ namespace DrareTor.Pages
 
             // The buttons are created fresh for each edit and discarded when the container is
             // removed. Because of that, these lambdas never need to be detached.
-            cancelBtn.Clicked += (senderSaveBtn, eSaveBtn) =>
+            cancelBtn.Clicked += (senderCancelBtn, eCancelBtn) =>
             {
                 ParentView.Children.Remove(mainContainerLayout);
 
@@ -176,7 +176,7 @@ namespace DrareTor.Pages
 
             AnesthetistNameTB.Focus();
 
-            cancelBtn.Clicked += (senderSaveBtn, eSaveBtn) =>
+            cancelBtn.Clicked += (senderCancelBtn, eCancelBtn) =>
             {
                 ParentView.Children.Remove(mainContainerLayout);
 
@@ -238,7 +238,7 @@ namespace DrareTor.Pages
 
             DiagnosisTB.Focus();
 
-            cancelBtn.Clicked += (senderSaveBtn, eSaveBtn) =>
+            cancelBtn.Clicked += (senderCancelBtn, eCancelBtn) =>
             {
                 ParentView.Children.Remove(mainContainerLayout);
 
@@ -317,7 +317,7 @@ namespace DrareTor.Pages
 
             OperationNameTB.Focus();
 
-            cancelBtn.Clicked += (senderSaveBtn, eSaveBtn) =>
+            cancelBtn.Clicked += (senderCancelBtn, eCancelBtn) =>
             {
                 ParentView.Children.Remove(mainContainerLayout);
 
@@ -402,7 +402,7 @@ namespace DrareTor.Pages
             var ParentView = OperationDateLK.Parent as StackLayout;
             ParentView.Children.Add(mainContainerLayout);
 
-            cancelBtn.Clicked += (senderSaveBtn, eSaveBtn) =>
+            cancelBtn.Clicked += (senderCancelBtn, eCancelBtn) =>
             {
                 ParentView.Children.Remove(mainContainerLayout);
 
@@ -419,11 +419,10 @@ namespace DrareTor.Pages
                 {
                     // The date picker supplies midnight of the chosen day, and the time picker
                     // adds the time of day. For example, 2 Mar 00:00 plus 14:30 gives 2 Mar 14:30.
-                    DateTime operationDate = OperationDateDP.Date + OperationTimeDP.Time;
                     Operations operation = new Operations
                     {
                         Id = OperationId,
-                        OperationDate = operationDate
+                        OperationDate = OperationDateDP.Date + OperationTimeDP.Time
                     };
 
                     db.Operations.Attach(operation);
@@ -479,7 +478,7 @@ namespace DrareTor.Pages
 
             SurgeryTypeCB.Focus();
 
-            cancelBtn.Clicked += (senderSaveBtn, eSaveBtn) =>
+            cancelBtn.Clicked += (senderCancelBtn, eCancelBtn) =>
             {
                 ParentView.Children.Remove(mainContainerLayout);
 
@@ -551,7 +550,7 @@ namespace DrareTor.Pages
 
             SurgerySiteCB.Focus();
 
-            cancelBtn.Clicked += (senderSaveBtn, eSaveBtn) =>
+            cancelBtn.Clicked += (senderCancelBtn, eCancelBtn) =>
             {
                 ParentView.Children.Remove(mainContainerLayout);
 

@@ -16,7 +16,7 @@ namespace DrareTor.Pages
             // While the picker is visible, the editor is already open. Returning here stops a
             // second save/cancel row from being added to the parent.
             if (SurgeryLocationCB.IsVisible) return;
-            List<View> ViewsWhichNeedToBeHidden = new List<View> { SurgeryLocationCB };
+            List<View> shownViews = new List<View> { SurgeryLocationCB };
             using (var db = new DoctorDatabaseContext())
             {
                 // First() requires a row with OperationId to exist; if there is none it throws
@@ -26,18 +26,18 @@ namespace DrareTor.Pages
                 // Picker item 0 is a blank entry, so the stored index is shifted by one. For
                 // example, a stored index of 2 selects Items[3], and a null index selects the
                 // empty string.
-                SurgeryLocationCB.SelectedItem = ResultItem.SurgeryLocationIndex == null ? "" : SurgeryLocationCB.Items[ResultItem.SurgeryLocationIndex.Value + 1].ToString();
+                SurgeryLocationCB.SelectedItem = ResultItem.SurgeryLocationIndex == null ? "" : SurgeryLocationCB.Items[ResultItem.SurgeryLocationIndex.Value + 1];
                 if(!StringServices.IsStringEmpty(ResultItem.SurgeryLocationText))
                 {
                     SurgeryLocationTB.Text = ResultItem.SurgeryLocationText;
                     // Stored free text takes priority over the stored index, so the last picker
                     // item (the free-text choice) is selected and the text box is shown.
                     SurgeryLocationCB.SelectedItem = SurgeryLocationCB.Items.Last();
-                    ViewsWhichNeedToBeHidden.Add(SurgeryLocationTB);
+                    shownViews.Add(SurgeryLocationTB);
                 }
                 // Only the views in the first list are shown here, and the label in the second
                 // list takes their place. Cancel and save swap them back.
-                CommonTasks.ShowHideListOfControls(ViewsWhichNeedToBeHidden, new List<View> { SurgeryLocationLK });
+                CommonTasks.ShowHideListOfControls(shownViews, new List<View> { SurgeryLocationLK });
             }
             SurgeryLocationCB.Focus();
             StackLayout SubDetailStackLayout = CommonTasks.ContainerStackLayout();
@@ -49,7 +49,7 @@ namespace DrareTor.Pages
             // parent and the row so they can remove exactly this row again.
             StackLayout ParentView = this.SurgeryLocationTB.Parent as StackLayout;
             ParentView.Children.Add(SubDetailStackLayout);
-            CancelBTN.Clicked += (senderSaveBtn, eSaveBtn) =>
+            CancelBTN.Clicked += (senderCancelBtn, eCancelBtn) =>
             {
 
                 ParentView.Children.Remove(SubDetailStackLayout);
@@ -86,7 +86,7 @@ namespace DrareTor.Pages
                     // item for the stored index (shifted by one, as when loading), or NotSpecified
                     // when the index is null.
                     SurgeryLocationLK.Text = StringServices.IsStringEmpty(Operation.SurgeryLocationText) ? Operation.SurgeryLocationIndex != null ?
-                        SurgeryLocationCB.Items[Operation.SurgeryLocationIndex.Value + 1].ToString() : NotSpecified : Operation.SurgeryLocationText;
+                        SurgeryLocationCB.Items[Operation.SurgeryLocationIndex.Value + 1] : NotSpecified : Operation.SurgeryLocationText;
                 }
                 CommonTasks.ShowHideListOfControls(new List<View> { SurgeryLocationLK }, new List<View> { SurgeryLocationCB, SurgeryLocationTB, SurgeryLocationError });
             };
@@ -94,20 +94,20 @@ namespace DrareTor.Pages
         void AnesthesiaType_Clicked(object sender, EventArgs e)
         {
             if (AnesthesiaTypeCB.IsVisible) return;
-            List<View> ViewsWhichNeedToBeHidden = new List<View> { AnesthesiaTypeCB };
+            List<View> shownViews = new List<View> { AnesthesiaTypeCB };
             using (var db = new DoctorDatabaseContext())
             {
                 var ResultItem = db.Operations.Where(x => x.Id == OperationId)
                     .Select(x => new { x.AnesthesiaTypeIndex, x.AnesthesiaTypeText }).First();
                 // Same one-place shift as for the surgery location: a stored index n selects
                 // Items[n + 1].
-                AnesthesiaTypeCB.SelectedItem = ResultItem.AnesthesiaTypeIndex == null ? "" : AnesthesiaTypeCB.Items[ResultItem.AnesthesiaTypeIndex.Value + 1].ToString();
+                AnesthesiaTypeCB.SelectedItem = ResultItem.AnesthesiaTypeIndex == null ? "" : AnesthesiaTypeCB.Items[ResultItem.AnesthesiaTypeIndex.Value + 1];
                 if (!StringServices.IsStringEmpty(ResultItem.AnesthesiaTypeText))
                 {
                     AnesthesiaTypeTB.Text = ResultItem.AnesthesiaTypeText;
-                    ViewsWhichNeedToBeHidden.Add(AnesthesiaTypeTB);
+                    shownViews.Add(AnesthesiaTypeTB);
                 }
-                CommonTasks.ShowHideListOfControls(ViewsWhichNeedToBeHidden, new List<View> { AnesthesiaTypeLK });
+                CommonTasks.ShowHideListOfControls(shownViews, new List<View> { AnesthesiaTypeLK });
             }
             AnesthesiaTypeCB.Focus();
             StackLayout SubDetailStackLayout = CommonTasks.ContainerStackLayout();
@@ -117,7 +117,7 @@ namespace DrareTor.Pages
             SubDetailStackLayout.Children.Add(CancelBTN);
             StackLayout ParentView = this.AnesthesiaTypeTB.Parent as StackLayout;
             ParentView.Children.Add(SubDetailStackLayout);
-            CancelBTN.Clicked += (senderSaveBtn, eSaveBtn) =>
+            CancelBTN.Clicked += (senderCancelBtn, eCancelBtn) =>
             {
 
                 ParentView.Children.Remove(SubDetailStackLayout);
@@ -146,7 +146,7 @@ namespace DrareTor.Pages
                     db.Entry(Operation).Property(x => x.AnesthesiaTypeText).IsModified = true;
                     db.SaveChanges();
                     AnesthesiaTypeLK.Text = StringServices.IsStringEmpty(Operation.AnesthesiaTypeText) ? Operation.AnesthesiaTypeIndex != null ?
-                        AnesthesiaTypeCB.Items[Operation.AnesthesiaTypeIndex.Value + 1].ToString() : NotSpecified : Operation.AnesthesiaTypeText;
+                        AnesthesiaTypeCB.Items[Operation.AnesthesiaTypeIndex.Value + 1] : NotSpecified : Operation.AnesthesiaTypeText;
                 }
                 CommonTasks.ShowHideListOfControls(new List<View> { AnesthesiaTypeLK }, new List<View> { AnesthesiaTypeCB, AnesthesiaTypeTB, AnesthesiaTypeError });
             };
@@ -154,7 +154,7 @@ namespace DrareTor.Pages
         void OperationPlace_Clicked(object sender, EventArgs e)
         {
             if (OperationPlaceCB.IsVisible) return;
-            List<View> ViewsWhichNeedToBeHidden = new List<View> { OperationPlaceCB };
+            List<View> shownViews = new List<View> { OperationPlaceCB };
             // When the label reads NotSpecified, the editor starts empty without a database query.
             if (OperationPlaceLK.Text == NotSpecified)
             {
@@ -178,12 +178,12 @@ namespace DrareTor.Pages
                             if (OperationPlaceCB.SelectedIndex > 1)
                             {
                                 OperationPlaceTB.Text = ResultItem.OperationPlaceText;
-                                ViewsWhichNeedToBeHidden.Add(OperationPlaceTB);
+                                shownViews.Add(OperationPlaceTB);
                             }
                         }
                 }
             }
-            CommonTasks.ShowHideListOfControls(ViewsWhichNeedToBeHidden, new List<View> { OperationPlaceLK});
+            CommonTasks.ShowHideListOfControls(shownViews, new List<View> { OperationPlaceLK});
             OperationPlaceCB.Focus();
             StackLayout SubDetailStackLayout = CommonTasks.ContainerStackLayout();
             var SaveBTN = CommonTasks.SaveButtonView();
@@ -192,7 +192,7 @@ namespace DrareTor.Pages
             SubDetailStackLayout.Children.Add(CancelBTN);
             StackLayout ParentView = this.OperationPlaceTB.Parent as StackLayout;
             ParentView.Children.Add(SubDetailStackLayout);
-            CancelBTN.Clicked += (senderSaveBtn, eSaveBtn) =>
+            CancelBTN.Clicked += (senderCancelBtn, eCancelBtn) =>
             {
 
                 ParentView.Children.Remove(SubDetailStackLayout);
@@ -220,7 +220,7 @@ namespace DrareTor.Pages
                     // The label combines the item and the text, for example "Item - text". A null
                     // index shows NotSpecified even if text was saved.
                     OperationPlaceLK.Text = Operation.OperationPlaceIndex != null ? 
-                        OperationPlaceCB.Items[Operation.OperationPlaceIndex.Value + 1].ToString() + 
+                        OperationPlaceCB.Items[Operation.OperationPlaceIndex.Value + 1] + 
                         (StringServices.IsStringEmpty(Operation.OperationPlaceText) ? "" : " - " +
                         Operation.OperationPlaceText) : NotSpecified;
                 }
@@ -234,14 +234,14 @@ namespace DrareTor.Pages
             // answers, and any other label text counts as free text under Items[2].
             if (HPExamLK.Text == NotSpecified)
                 HPExamCB.SelectedIndex = -1;
-            else if (HPExamLK.Text == HPExamCB.Items[1].ToString() || HPExamLK.Text == HPExamCB.Items[2].ToString())
+            else if (HPExamLK.Text == HPExamCB.Items[1] || HPExamLK.Text == HPExamCB.Items[2])
             {
                 HPExamCB.SelectedItem = HPExamLK.Text;
                 HPExamTB.Text = null;
             }
             else
             {
-                HPExamCB.SelectedItem = HPExamCB.Items[2].ToString();
+                HPExamCB.SelectedItem = HPExamCB.Items[2];
                 HPExamTB.IsVisible = true;
                 HPExamTB.Text = HPExamLK.Text;
             }
@@ -254,7 +254,7 @@ namespace DrareTor.Pages
             SubDetailStackLayout.Children.Add(CancelBTN);
             StackLayout ParentView = this.HPExamTB.Parent as StackLayout;
             ParentView.Children.Add(SubDetailStackLayout);
-            CancelBTN.Clicked += (senderSaveBtn, eSaveBtn) =>
+            CancelBTN.Clicked += (senderCancelBtn, eCancelBtn) =>
             {
 
                 ParentView.Children.Remove(SubDetailStackLayout);

@@ -27,22 +27,22 @@ namespace DrareTor.Pages
 
 
             var ButtonPanel = ContainerStackLayout();   
-            var button = SaveButtonView();
+            var SaveButton = SaveButtonView();
             var CancelButton = CancelButtonView();
-            ButtonPanel.Children.Add(button);
+            ButtonPanel.Children.Add(SaveButton);
             ButtonPanel.Children.Add(CancelButton);
 
             var ParentView = FollowUpLK.Parent as StackLayout;
             ParentView.Children.Add(ButtonPanel);
             FollowUpTB.Focus();
 
-            CancelButton.Clicked += (senderSaveBtn, eSaveBtn) =>
+            CancelButton.Clicked += (senderCancelBtn, eCancelBtn) =>
             {
                 ParentView.Children.Remove(ButtonPanel);
                 ShowHideListOfControls(new List<View>() { FollowUpLK}, new List<View>() { FollowUpTB });
             };
 
-            button.Clicked += (senderSaveBtn, eSaveBtn) =>
+            SaveButton.Clicked += (senderSaveBtn, eSaveBtn) =>
             {
                 ParentView.Children.Remove(ButtonPanel);
 
@@ -71,7 +71,7 @@ namespace DrareTor.Pages
         }
 
 
-        private void Cost_Clicked(object sender, System.EventArgs e)
+        private void Cost_Clicked(object sender, EventArgs e)
         {
             if (CostTB.IsVisible) return;
 
@@ -81,9 +81,9 @@ namespace DrareTor.Pages
 
 
             var ButtonPanel = ContainerStackLayout();
-            var button = SaveButtonView();
+            var SaveButton = SaveButtonView();
             var CancelButton = CancelButtonView();
-            ButtonPanel.Children.Add(button);
+            ButtonPanel.Children.Add(SaveButton);
             ButtonPanel.Children.Add(CancelButton);
 
             // Cost's label sits one layout deeper than the other fields, so the panel goes on the
@@ -92,7 +92,7 @@ namespace DrareTor.Pages
             ParentView.Children.Add(ButtonPanel);
             CostTB.Focus();
 
-            CancelButton.Clicked += (senderSaveBtn, eSaveBtn) =>
+            CancelButton.Clicked += (senderCancelBtn, eCancelBtn) =>
             {
 
                 ParentView.Children.Remove(ButtonPanel);
@@ -102,7 +102,7 @@ namespace DrareTor.Pages
                 ShowHideListOfControls(new List<View>() { CostLK }, new List<View>() { CostTB,CostError });
             };
 
-            button.Clicked += (senderSaveBtn, eSaveBtn) =>
+            SaveButton.Clicked += (senderSaveBtn, eSaveBtn) =>
             {
 
                 // An empty entry skips parsing and saves null; text that does not parse as a
@@ -137,7 +137,7 @@ namespace DrareTor.Pages
 
         }
 
-        private void NotesChange_LinkClicked(object sender, System.EventArgs e)
+        private void NotesChange_LinkClicked(object sender, EventArgs e)
         {
             if (NotesTB.IsVisible) return;
 
@@ -147,23 +147,23 @@ namespace DrareTor.Pages
 
 
             var ButtonPanel = ContainerStackLayout();
-            var button = SaveButtonView();
+            var SaveButton = SaveButtonView();
             var CancelButton = CancelButtonView();
-            ButtonPanel.Children.Add(button);
+            ButtonPanel.Children.Add(SaveButton);
             ButtonPanel.Children.Add(CancelButton);
 
             var ParentView = NotesLK.Parent as StackLayout;
             ParentView.Children.Add(ButtonPanel);
             NotesTB.Focus();
 
-            CancelButton.Clicked += (senderSaveBtn, eSaveBtn) =>
+            CancelButton.Clicked += (senderCancelBtn, eCancelBtn) =>
             {
                 ParentView.Children.Remove(ButtonPanel);
 
                 ShowHideListOfControls(new List<View>() { NotesLK }, new List<View>() { NotesTB });
             };
 
-            button.Clicked += (senderSaveBtn, eSaveBtn) =>
+            SaveButton.Clicked += (senderSaveBtn, eSaveBtn) =>
             {
                 ParentView.Children.Remove(ButtonPanel);
                 NotesLK.Text = StringServices.IsStringEmpty(NotesTB.Text) ? NotSpecified : NotesTB.Text;
@@ -205,7 +205,7 @@ namespace DrareTor.Pages
 
                 var file = await CrossMedia.Current.TakePhotoAsync(new StoreCameraMediaOptions
                 {
-                    PhotoSize = Plugin.Media.Abstractions.PhotoSize.Medium,
+                    PhotoSize = PhotoSize.Medium,
                     CompressionQuality = 80,
                     Directory = PatientId.ToString(),
                     Name = "1.jpg"
@@ -220,12 +220,12 @@ namespace DrareTor.Pages
 
                     // Names run 1.jpg, 2.jpg, ... and the first one missing on disk is used, e.g.
                     // with 1.jpg and 2.jpg present the photo becomes 3.jpg.
-                    int filenameinc = 1;
+                    int fileNumber = 1;
                     string filename = "1.jpg";
                     while (File.Exists(Path.Combine(db.GetSavingPath(), (PatientId).ToString(), filename)))
                     {
-                        filenameinc++;
-                        filename = filenameinc.ToString() + ".jpg";
+                        fileNumber++;
+                        filename = fileNumber.ToString() + ".jpg";
                     }
 
                     // Checked after the name loop because File.Exists on a missing folder just
@@ -264,16 +264,16 @@ namespace DrareTor.Pages
                     if (!SaveAll.IsVisible)
                     {
 
-                        OperationsAttachments OppAth = new OperationsAttachments()
+                        OperationsAttachments attachment = new OperationsAttachments()
                         {
                             OperationId = OperationId,
                             FileName = filename,
                         };
-                        db.OperationsAttachments.Add(OppAth);
+                        db.OperationsAttachments.Add(attachment);
                         db.SaveChanges();
                         // The generated Id is only known after SaveChanges, so ClassId is set
                         // last; in save-all mode no row exists yet and ClassId stays unset.
-                        img.ClassId =  OppAth.Id.ToString();
+                        img.ClassId =  attachment.Id.ToString();
                     }
                 }
 
@@ -312,8 +312,7 @@ namespace DrareTor.Pages
         private void TapGestureRecognizer_Tapped(object sender, EventArgs e)
         {
             // BindingContext holds the full file path set when the image was added.
-            View data = sender as View;
-            DependencyService.Get<ISaveAndLoad>().OpenFile(data.BindingContext.ToString());
+            DependencyService.Get<ISaveAndLoad>().OpenFile((sender as View).BindingContext.ToString());
         }
 
         private void AssistantNameTB_Completed(object sender, EventArgs e)

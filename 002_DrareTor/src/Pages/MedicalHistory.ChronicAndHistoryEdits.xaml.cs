@@ -14,7 +14,7 @@ namespace DrareTor.Pages
         /// Opens the chronic-disease editor. The early return stops a second open, so only one
         /// Save/Cancel pair is ever added under the label.
         /// </summary>
-        private void Chronic_Clicked(object sender, System.EventArgs e)
+        private void Chronic_Clicked(object sender, EventArgs e)
         {
             // If ListofChronics Is visible, will not do anything
             if (ChronicListBox.IsVisible) { return; }
@@ -22,7 +22,7 @@ namespace DrareTor.Pages
             // The first list passed to ShowHideListOfControls is shown and the second is hidden.
             // The checkbox list is always shown, and the "other" text box is added only when text
             // was saved before.
-            List<View> hideViews = new List<View>() { ChronicListBox };
+            List<View> shownViews = new List<View>() { ChronicListBox };
 
             // Check previous data
             using (DoctorDatabaseContext db = new DoctorDatabaseContext())
@@ -51,12 +51,12 @@ namespace DrareTor.Pages
                     (((((ChronicListBox.Children[ChronicListBox.Children.Count - 1]) as StackLayout).Children[0])
                         as StackLayout).Children[1] as CheckBox).IsChecked = true;
                     ChronicTB.Text = preData.OtherChronic;
-                    hideViews.Add(ChronicTB);
+                    shownViews.Add(ChronicTB);
                 }
             }
 
             // Shows the list and hides the read-only label while editing.
-            CommonTasks.ShowHideListOfControls(hideViews, new List<View>() { ChronicLK });
+            CommonTasks.ShowHideListOfControls(shownViews, new List<View>() { ChronicLK });
 
             StackLayout container = CommonTasks.ContainerStackLayout();
 
@@ -72,7 +72,7 @@ namespace DrareTor.Pages
 
             // These handlers are attached to buttons created for this open only. Removing the
             // container drops them together with the buttons.
-            cancelBtn.Clicked += (senderSaveBtn, eSaveBtn) =>
+            cancelBtn.Clicked += (senderCancelBtn, eCancelBtn) =>
             {
                 parentView.Children.Remove(container);
                 // Cancel writes nothing. Checkbox states already set stay as they are until the
@@ -145,7 +145,7 @@ namespace DrareTor.Pages
         /// Opens the hospital-visit editor. The same pattern is used for surgery, fractures, family
         /// history and drug allergy.
         /// </summary>
-        private void Hospital_Clicked(object sender, System.EventArgs e)
+        private void Hospital_Clicked(object sender, EventArgs e)
         {
             // Will Only Be Visible If The Entery is Off and Normal Label Is Visable
             if (HospitalTB.IsVisible) { return; }
@@ -170,7 +170,7 @@ namespace DrareTor.Pages
 
             HospitalTB.Focus();
 
-            cancelBtn.Clicked += (senderSaveBtn, eSaveBtn) =>
+            cancelBtn.Clicked += (senderCancelBtn, eCancelBtn) =>
             {
                 parentView.Children.Remove(container);
                 CommonTasks.ShowHideListOfControls(new List<View> { HospitalLK }, new List<View> { HospitalTB });
@@ -205,7 +205,7 @@ namespace DrareTor.Pages
             };
         }
 
-        private void Surgery_Clicked(object sender, System.EventArgs e)
+        private void Surgery_Clicked(object sender, EventArgs e)
         {
             // Will Only Be Visible If The Entery is Off and Normal Label Is Visable
             if (SurgeryTB.IsVisible) { return; }
@@ -229,7 +229,7 @@ namespace DrareTor.Pages
 
             SurgeryTB.Focus();
 
-            cancelBtn.Clicked += (senderSaveBtn, eSaveBtn) =>
+            cancelBtn.Clicked += (senderCancelBtn, eCancelBtn) =>
             {
                 parentView.Children.Remove(container);
                 CommonTasks.ShowHideListOfControls(new List<View> { SurgeryLK }, new List<View> { SurgeryTB });
@@ -262,7 +262,7 @@ namespace DrareTor.Pages
             };
         }
 
-        private void Fractures_Clicked(object sender, System.EventArgs e)
+        private void Fractures_Clicked(object sender, EventArgs e)
         {
             // Will Only Be Visible If The Entery is Off and Normal Label Is Visable
             if (FracturesTB.IsVisible) { return; }
@@ -286,7 +286,7 @@ namespace DrareTor.Pages
 
             FracturesTB.Focus();
 
-            cancelBtn.Clicked += (senderSaveBtn, eSaveBtn) =>
+            cancelBtn.Clicked += (senderCancelBtn, eCancelBtn) =>
             {
                 parentView.Children.Remove(container);
                 CommonTasks.ShowHideListOfControls(new List<View> { FracturesLK }, new List<View> { FracturesTB });
@@ -318,7 +318,7 @@ namespace DrareTor.Pages
             };
         }
 
-        private void FamilyHistory_Clicked(object sender, System.EventArgs e)
+        private void FamilyHistory_Clicked(object sender, EventArgs e)
         {
             // Will Only Be Visible If The Entery is Off and Normal Label Is Visable
             if (FamilyHistoryTB.IsVisible) { return; }
@@ -342,7 +342,7 @@ namespace DrareTor.Pages
 
             FamilyHistoryTB.Focus();
 
-            cancelBtn.Clicked += (senderSaveBtn, eSaveBtn) =>
+            cancelBtn.Clicked += (senderCancelBtn, eCancelBtn) =>
             {
                 parentView.Children.Remove(container);
                 CommonTasks.ShowHideListOfControls(new List<View> { FamilyHistoryLK }, new List<View> { FamilyHistoryTB });
@@ -374,7 +374,7 @@ namespace DrareTor.Pages
             };
         }
 
-        private void DrugsAllergy_Clicked(object sender, System.EventArgs e)
+        private void DrugsAllergy_Clicked(object sender, EventArgs e)
         {
             // Will Only Be Visible If The Entery is Off and Normal Label Is Visable
             if (DrugsAllergyTB.IsVisible) { return; }
@@ -398,7 +398,7 @@ namespace DrareTor.Pages
 
             DrugsAllergyTB.Focus();
 
-            cancelBtn.Clicked += (senderSaveBtn, eSaveBtn) =>
+            cancelBtn.Clicked += (senderCancelBtn, eCancelBtn) =>
             {
                 parentView.Children.Remove(container);
                 CommonTasks.ShowHideListOfControls(new List<View> { DrugsAllergyLK }, new List<View> { DrugsAllergyTB });
