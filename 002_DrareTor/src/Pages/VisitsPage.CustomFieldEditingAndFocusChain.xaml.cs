@@ -189,7 +189,7 @@ namespace DrareTor.Pages
                     TBs.ForEach(x => x.IsVisible = false);
                     ZalritoTools.RefreshPage(this);
                 };
-                // Save (VisitsPage.9) writes the group to the visit and removes this button row.
+                // Save (VisitsPage.GroupedCustomFieldSave) writes the group to the visit and removes this button row.
                 btsaveit.Clicked += (s1, s2) =>
                 {
                     Save(frame, LKs, TBs, s);
