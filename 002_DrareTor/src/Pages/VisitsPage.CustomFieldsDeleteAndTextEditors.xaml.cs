@@ -30,7 +30,7 @@ namespace DrareTor.Pages
         {
             // Adding is idempotent: a second request for the same field returns before any control
             // is built or any toolbar text changes.
-            if (CheckIfFieldExits(Field.Name.LocalName + "Frame"))
+            if (CheckIfFieldExists(Field.Name.LocalName + "Frame"))
                 return;
 
             // ClassId holds the number of sub-fields, so it is "0" for a single field.
@@ -44,11 +44,11 @@ namespace DrareTor.Pages
             // With no visit loaded (VisitId 0), only the input controls are shown and the
             // stored-value labels stay hidden; with a visit, the labels are shown and the inputs
             // hidden.
-            bool IsViewModelOnly = true;
-            XElement field = null;
+            bool IsInputOnly = true;
+            XElement storedField = null;
             if (VisitId != 0)
             {
-                IsViewModelOnly = false;
+                IsInputOnly = false;
 
                 using (var Context = new DoctorDatabaseContext())
                 {
@@ -56,10 +56,10 @@ namespace DrareTor.Pages
                     // existing row when it is not 0.
                     var VisitCustomFields = Context.Visitors.Where(x => x.Id == VisitId).First().CutomFields;
                     // The stored value is looked up by the same element name as the field
-                    // definition; if the visit has no XML or lacks that element, field stays null
+                    // definition; if the visit has no XML or lacks that element, storedField stays null
                     // and every label falls back to NotSpecified.
                     if (!string.IsNullOrEmpty(VisitCustomFields) && !string.IsNullOrWhiteSpace(VisitCustomFields))
-                        field = XElement.Parse(VisitCustomFields).Element(Field.Name.LocalName);
+                        storedField = XElement.Parse(VisitCustomFields).Element(Field.Name.LocalName);
                 }
             }
 
@@ -72,7 +72,7 @@ namespace DrareTor.Pages
                 FieldStack.Resources = new ResourceDictionary() { { "StackStyle", StackStyle }, { "LabelStyle", LabelStyle } };
 
 
-                // The group title is a label in the outer stack, above the sub-field rows.
+                // The group title is a label in the outer stack, above the sub-storedField rows.
                 MainContainerStack.Children.Add(new Label() { Style = (Style)Xamarin.Forms.Application.Current.Resources["LabelInfo"], Text = Field.Attribute("Name").Value, Margin = new Thickness(0, 0, 0, 0) });
                 foreach (var subField in Field.Elements())
                 {
@@ -82,11 +82,11 @@ namespace DrareTor.Pages
                     FieldStack.Children.Add(subFieldStack);
                     subFieldStack.Children.Add(new Label() { Style = (Style)Xamarin.Forms.Application.Current.Resources["LabelInfo"], Text = subField.Attribute("Name").Value, HorizontalOptions = LayoutOptions.Start });
 
-                    // Any of no visit, no stored field, no stored sub-field or an empty stored
+                    // Any of no visit, no stored storedField, no stored sub-storedField or an empty stored
                     // value shows NotSpecified. TextField_Clicked later compares against
                     // NotSpecified, so the placeholder must stay distinct from real values.
-                    Label TextLabel = new Label() { Text = (VisitId == 0 || field == null || field.Element(subField.Name.LocalName) == null || field.Element(subField.Name.LocalName).Value.IsStringEmpty()) ? NotSpecified : field.Element(subField.Name.LocalName).Value,
-                                                    Margin = new Thickness(0, 10, 0, 10), IsVisible = !IsViewModelOnly, BindingContext = subField.Name.LocalName};
+                    Label TextLabel = new Label() { Text = (VisitId == 0 || storedField == null || storedField.Element(subField.Name.LocalName) == null || storedField.Element(subField.Name.LocalName).Value.IsStringEmpty()) ? NotSpecified : storedField.Element(subField.Name.LocalName).Value,
+                                                    Margin = new Thickness(0, 10, 0, 10), IsVisible = !IsInputOnly, BindingContext = subField.Name.LocalName};
                     SetLabelColor(TextLabel);
                     TextLabel.SetDynamicResource(VisualElement.StyleProperty, "InfoLabelsHidden");
                     TextLabel.PropertyChanged += LabelInfo_PropertyChanged;
@@ -94,7 +94,7 @@ namespace DrareTor.Pages
                     int FieldType = int.Parse(subField.Attribute("Type").Value);
                     // BindingContext holds the numeric type so handlers can tell how to read and
                     // check the input.
-                    CustomNumericEntry ValueEntry = new CustomNumericEntry() { Keyboard = Keyboard.Numeric, HorizontalOptions = LayoutOptions.FillAndExpand, IsVisible = IsViewModelOnly, BindingContext = FieldType };
+                    CustomNumericEntry ValueEntry = new CustomNumericEntry() { Keyboard = Keyboard.Numeric, HorizontalOptions = LayoutOptions.FillAndExpand, IsVisible = IsInputOnly, BindingContext = FieldType };
                     switch (FieldType)
                     {
                         case (int)E_ClinicCommonFiles.Invariables.CustomFieldsDataType.Integer:
@@ -108,7 +108,7 @@ namespace DrareTor.Pages
                             ValueEntry.Keyboard = Keyboard.Text; 
                                 subFieldStack.Children.Add(ValueEntry); subFieldStack.Children.Add(TextLabel); break;
                         case (int)E_ClinicCommonFiles.Invariables.CustomFieldsDataType.Text:
-                            Picker TypePicker = new Picker { IsVisible = IsViewModelOnly, BindingContext = FieldType};
+                            Picker TypePicker = new Picker { IsVisible = IsInputOnly, BindingContext = FieldType};
                             TypePicker.SetDynamicResource(VisualElement.StyleProperty, "PickersShown");
                             // For a list type, the element text holds one choice per line. A
                             // trailing newline yields an empty last item.
@@ -125,15 +125,15 @@ namespace DrareTor.Pages
                 FieldStack.Orientation = StackOrientation.Horizontal;
                 MainContainerStack.Children.Add(FieldStack);
 
-                // A single field carries its own Type and, for a list type, its choices in its own
+                // A single storedField carries its own Type and, for a list type, its choices in its own
                 // text.
                 int FieldType = int.Parse(Field.Attribute("Type").Value);
                 Label OneFieldName = new Label { Text = Field.Attribute("Name").Value, HorizontalOptions = LayoutOptions.Start, Style = (Style)Xamarin.Forms.Application.Current.Resources["LabelInfo"] };
-                CustomNumericEntry ValueEntry = new CustomNumericEntry() { Keyboard = Keyboard.Numeric, HorizontalOptions = LayoutOptions.FillAndExpand, IsVisible = IsViewModelOnly, BindingContext = FieldType};
+                CustomNumericEntry ValueEntry = new CustomNumericEntry() { Keyboard = Keyboard.Numeric, HorizontalOptions = LayoutOptions.FillAndExpand, IsVisible = IsInputOnly, BindingContext = FieldType};
                 var OneFieldLabelValue = new Label
                 {
-                    IsVisible = !IsViewModelOnly,
-                    Text = (VisitId == 0 || field == null || field.Value.IsStringEmpty()) ? NotSpecified : field.Value
+                    IsVisible = !IsInputOnly,
+                    Text = (VisitId == 0 || storedField == null || storedField.Value.IsStringEmpty()) ? NotSpecified : storedField.Value
                 };
                 OneFieldLabelValue.SetDynamicResource(VisualElement.StyleProperty, "InfoLabelsHidden");
                 OneFieldLabelValue.PropertyChanged += LabelInfo_PropertyChanged;
@@ -156,10 +156,10 @@ namespace DrareTor.Pages
                         // it.
                         ValueEntry.Keyboard = Keyboard.Text; FieldStack.Children.Add(ValueEntry); MainContainerStack.Children.Add(OneFieldLabelValue); break;
                     case (int)E_ClinicCommonFiles.Invariables.CustomFieldsDataType.Text:
-                        FieldStack.Children.Add(new Editor() { HorizontalOptions = LayoutOptions.FillAndExpand, HeightRequest = 100, IsVisible = IsViewModelOnly, BindingContext = FieldType });
+                        FieldStack.Children.Add(new Editor() { HorizontalOptions = LayoutOptions.FillAndExpand, HeightRequest = 100, IsVisible = IsInputOnly, BindingContext = FieldType });
                         MainContainerStack.Children.Add(OneFieldLabelValue); break;
                     case (int)E_ClinicCommonFiles.Invariables.CustomFieldsDataType.TListOfValuesOfOneType:
-                        Picker TypePicker = new Picker { IsVisible = IsViewModelOnly, BindingContext = FieldType };
+                        Picker TypePicker = new Picker { IsVisible = IsInputOnly, BindingContext = FieldType };
                         TypePicker.SetDynamicResource(VisualElement.StyleProperty, "PickersShown");
                         foreach (string oneValue in Field.Value.Split('\n'))
                             TypePicker.Items.Add(oneValue);
@@ -191,7 +191,7 @@ namespace DrareTor.Pages
         /// Matches a frame by the BindingContext key set when it was added. Every child of
         /// CustomFieldsStack must have a non-null BindingContext, or ToString throws.
         /// </summary>
-        private bool CheckIfFieldExits(string FieldName)
+        private bool CheckIfFieldExists(string FieldName)
         {
             for (int i = 0; i < CustomFieldsStack.Children.Count; i++)
             {
@@ -202,7 +202,7 @@ namespace DrareTor.Pages
             return false;
         }
 
-        private int CheckIfFieldExitsAndGetIndex(string FieldName)
+        private int CheckIfFieldExistsAndGetIndex(string FieldName)
         {
             for (int i = 0; i < CustomFieldsStack.Children.Count; i++)
             {
@@ -221,7 +221,7 @@ namespace DrareTor.Pages
         {
             XElement Field = ((ToolbarItem)sender).BindingContext as XElement;
 
-            if (RemoveOneCustomFieldIfExsit(Field)) return;
+            if (RemoveOneCustomFieldIfExists(Field)) return;
 
             using (var Context = new DoctorDatabaseContext())
             {
@@ -233,15 +233,15 @@ namespace DrareTor.Pages
             }
         }
 
-        private bool RemoveOneCustomFieldIfExsit(XElement Field)
+        private bool RemoveOneCustomFieldIfExists(XElement Field)
         {
 
             // Uses the same key format as AddOneCustomFieldInMainTable.
-            int FieldExist = CheckIfFieldExitsAndGetIndex(Field.Name.LocalName + "Frame");
+            int fieldIndex = CheckIfFieldExistsAndGetIndex(Field.Name.LocalName + "Frame");
 
-            if (FieldExist != -1)
+            if (fieldIndex != -1)
             {
-                CustomFieldsStack.Children.Remove(CustomFieldsStack.Children[FieldExist]);
+                CustomFieldsStack.Children.Remove(CustomFieldsStack.Children[fieldIndex]);
 
                 foreach (var toolBarItem in ToolbarItems)
                     if (toolBarItem.Text.Replace("✓", "").Trim() == Field.Attribute("Name").Value)

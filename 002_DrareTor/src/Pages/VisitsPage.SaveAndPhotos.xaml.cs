@@ -177,7 +177,7 @@ namespace DrareTor.Pages
                     {
                         // A field is read only if a view named after it plus "Frame" exists in
                         // CustomFieldsStack. Otherwise it is skipped and nothing is stored for it.
-                        int index = CheckIfFieldExitsAndGetIndex(element.Name.LocalName + "Frame");
+                        int index = CheckIfFieldExistsAndGetIndex(element.Name.LocalName + "Frame");
 
                         if (index != -1)
                         {

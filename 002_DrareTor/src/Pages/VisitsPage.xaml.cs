@@ -252,7 +252,7 @@ namespace DrareTor.Pages
             // Custom fields on the page are built again, so they show this visit's values.
             foreach (XElement field in ToolbarItems.Select(x => x.BindingContext).OfType<XElement>().ToList())
             {
-                if (RemoveOneCustomFieldIfExsit(field))
+                if (RemoveOneCustomFieldIfExists(field))
                     AddOneCustomFieldInMainTable(field);
             }
         }
