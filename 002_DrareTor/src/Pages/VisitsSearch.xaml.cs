@@ -73,7 +73,7 @@ namespace DrareTor.Pages
             int TotalVisitsCount = 0;
             // The search text is read here, on the UI thread, before the query runs in the
             // background task below.
-            string SerachText = SearchInVisitsTB.Text;
+            string SearchText = SearchInVisitsTB.Text;
             // If the range is reversed, the two pickers are swapped so the query and the screen
             // both show an ordered range.
             if(FromDate.Date > ToDate.Date)
@@ -106,7 +106,7 @@ namespace DrareTor.Pages
 
                     // With no search text, every visit in the range is returned and the "Search
                     // by" picker is ignored.
-                    if (!StringServices.IsStringEmpty(SerachText))
+                    if (!StringServices.IsStringEmpty(SearchText))
                     {
                         switch (SearchByCB.SelectedIndex)
                         {
@@ -119,7 +119,7 @@ namespace DrareTor.Pages
                                     // case. Results are ordered by visit id, highest first, so the
                                     // scroll after loading starts at the highest id.
                                     visits = dcontext.Visitors.Where(x => x.DateOfVisiting >= FromDateTemp
-                                    && x.DateOfVisiting < ToDateTemp.Date && x.PatientInformation.Name.ToLower().Contains(SerachText.ToLower())).Select(x => new GetVisitsModel()
+                                    && x.DateOfVisiting < ToDateTemp.Date && x.PatientInformation.Name.ToLower().Contains(SearchText.ToLower())).Select(x => new GetVisitsModel()
                                     {
                                         VisitId = x.Id,
                                         PatientId = x.PatientId,
@@ -141,7 +141,7 @@ namespace DrareTor.Pages
                             case 1:
                                 {
                                     visits = dcontext.Visitors.Where(x => x.DateOfVisiting >= FromDateTemp
-                                    && x.DateOfVisiting < ToDateTemp.Date && x.ChiefComplaint.ToLower().Contains(SerachText.ToLower())).Select(x => new GetVisitsModel()
+                                    && x.DateOfVisiting < ToDateTemp.Date && x.ChiefComplaint.ToLower().Contains(SearchText.ToLower())).Select(x => new GetVisitsModel()
                                     {
                                         VisitId = x.Id,
                                         PatientId = x.PatientId,
@@ -163,7 +163,7 @@ namespace DrareTor.Pages
                             case 2:
                                 {
                                     visits = dcontext.Visitors.Where(x => x.DateOfVisiting >= FromDateTemp
-                                    && x.DateOfVisiting < ToDateTemp.Date && x.Diagnosis.ToLower().Contains(SerachText.ToLower())).Select(x => new GetVisitsModel()
+                                    && x.DateOfVisiting < ToDateTemp.Date && x.Diagnosis.ToLower().Contains(SearchText.ToLower())).Select(x => new GetVisitsModel()
                                     {
                                         VisitId = x.Id,
                                         PatientId = x.PatientId,
@@ -184,7 +184,7 @@ namespace DrareTor.Pages
                             case 3:
                                 {
                                     visits = dcontext.Visitors.Where(x => x.DateOfVisiting >= FromDateTemp
-                                    && x.DateOfVisiting < ToDateTemp.Date && x.Treatment.ToLower().Contains(SerachText.ToLower())).Select(x => new GetVisitsModel()
+                                    && x.DateOfVisiting < ToDateTemp.Date && x.Treatment.ToLower().Contains(SearchText.ToLower())).Select(x => new GetVisitsModel()
                                     {
                                         VisitId = x.Id,
                                         PatientId = x.PatientId,
