@@ -223,14 +223,7 @@ namespace DrareTor.Pages
 
             if (RemoveOneCustomFieldIfExists(Field)) return;
 
-            using (var Context = new DoctorDatabaseContext())
-            {
-                // Throws if the database-information table is empty or its stored XML does not
-                // parse.
-                XElement CustomFields = XElement.Parse(Context.DatabaseInforamtion.First().CutomFields);
-
-                AddOneCustomFieldInMainTable(Field);
-            }
+            AddOneCustomFieldInMainTable(Field);
         }
 
         private bool RemoveOneCustomFieldIfExists(XElement Field)

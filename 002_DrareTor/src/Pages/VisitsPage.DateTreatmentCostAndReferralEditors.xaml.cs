@@ -23,8 +23,7 @@ namespace DrareTor.Pages
 
                 // First throws if no visit row has VisitId. The picker starts from the stored
                 // date, not from the label text.
-                DateTime VisitingDate = db.Visitors.Where(x => x.Id == VisitId).Select(x => x.DateOfVisiting).First();
-                VisitDateDP.Date = VisitingDate.Date;
+                VisitDateDP.Date = db.Visitors.Where(x => x.Id == VisitId).Select(x => x.DateOfVisiting).First().Date;
             }
             CommonTasks.ShowHideListOfControls(new List<View> { VisitDateDP}, new List<View> { VisitDateLK});
             StackLayout container = CommonTasks.ContainerStackLayout();

@@ -73,9 +73,7 @@ namespace DrareTor.Pages
                     // branches looks up this patient's birth date.
                     this.PatientId = Id;
 
-                    string PatientName = ddc.PatientInformation.Where(x => x.Id == PatientId).Select(x => x.Name).FirstOrDefault();
-
-                    this.Title = "Add visit for " + PatientName;
+                    this.Title = "Add visit for " + ddc.PatientInformation.Where(x => x.Id == PatientId).Select(x => x.Name).FirstOrDefault();
                     // A new visit has no earlier visits to browse, so the visit picker is hidden.
                     VisitsStackLayout.IsVisible = false;
 
@@ -102,8 +100,7 @@ namespace DrareTor.Pages
                 {
                     this.PatientId = Id;
 
-                    var all = ddc.Visitors.Where(x => x.PatientId == Id);
-                    var res = all.Select(x => new { x.Id, x.DateOfVisiting }).ToList();
+                    var res = ddc.Visitors.Where(x => x.PatientId == Id).Select(x => new { x.Id, x.DateOfVisiting }).ToList();
                     AllVisitsIds = res.Select(x => x.Id).ToList();
 
                     for (int i = 0; i < res.Count(); i++)
@@ -136,8 +133,7 @@ namespace DrareTor.Pages
                     // for the name in Add mode.
                     this.Title = "Visit Details of " + ddc.PatientInformation.Where(x => x.Id == PatientId).Select(x => x.Name).First();
 
-                    var all = ddc.Visitors.Where(x => x.PatientId == PatientId);
-                    var res = all.Select(x => new { x.Id, x.DateOfVisiting }).ToList();
+                    var res = ddc.Visitors.Where(x => x.PatientId == PatientId).Select(x => new { x.Id, x.DateOfVisiting }).ToList();
                     AllVisitsIds = res.Select(x => x.Id).ToList();
                     // Stays 0 if the requested visit id is not among this patient's visits, so the
                     // first visit is shown.
@@ -163,9 +159,9 @@ namespace DrareTor.Pages
                     this.ToolbarItems.Add(tb);
                 }
                 //birth date to check hydration
-                DateTime st = ddc.PatientInformation.Where(x => x.Id == PatientId).Select(x => x.BirthDate).First();
+                DateTime birthDate = ddc.PatientInformation.Where(x => x.Id == PatientId).Select(x => x.BirthDate).First();
                 //Check if hydration is shown
-                HydrationFrame.IsVisible = ApplicatoinProperties.IsPropertyChecked("NeedHydration") && DateTime.Now.Subtract(st).TotalDays / 365.242199 < 7;
+                HydrationFrame.IsVisible = ApplicatoinProperties.IsPropertyChecked("NeedHydration") && DateTime.Now.Subtract(birthDate).TotalDays / 365.242199 < 7;
             }
         }
 
