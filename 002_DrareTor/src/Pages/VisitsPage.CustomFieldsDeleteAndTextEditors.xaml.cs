@@ -73,14 +73,14 @@ namespace DrareTor.Pages
 
 
                 // The group title is a label in the outer stack, above the sub-storedField rows.
-                MainContainerStack.Children.Add(new Label() { Style = (Style)Xamarin.Forms.Application.Current.Resources["LabelInfo"], Text = Field.Attribute("Name").Value, Margin = new Thickness(0, 0, 0, 0) });
+                MainContainerStack.Children.Add(new Label() { Style = (Style)Application.Current.Resources["LabelInfo"], Text = Field.Attribute("Name").Value, Margin = new Thickness(0, 0, 0, 0) });
                 foreach (var subField in Field.Elements())
                 {
                     StackLayout subFieldStack = new StackLayout() { Orientation = StackOrientation.Horizontal};
 
 
                     FieldStack.Children.Add(subFieldStack);
-                    subFieldStack.Children.Add(new Label() { Style = (Style)Xamarin.Forms.Application.Current.Resources["LabelInfo"], Text = subField.Attribute("Name").Value, HorizontalOptions = LayoutOptions.Start });
+                    subFieldStack.Children.Add(new Label() { Style = (Style)Application.Current.Resources["LabelInfo"], Text = subField.Attribute("Name").Value, HorizontalOptions = LayoutOptions.Start });
 
                     // Any of no visit, no stored storedField, no stored sub-storedField or an empty stored
                     // value shows NotSpecified. TextField_Clicked later compares against
@@ -102,7 +102,7 @@ namespace DrareTor.Pages
                             subFieldStack.Children.Add(ValueEntry);
                             subFieldStack.Children.Add(TextLabel);
                             // The error label sits last in the row.
-                            subFieldStack.Children.Add(new Label { Text = "Incorrect value.", Style = (Style)Xamarin.Forms.Application.Current.Resources["ErrorLabel"], HorizontalOptions = LayoutOptions.End });
+                            subFieldStack.Children.Add(new Label { Text = "Incorrect value.", Style = (Style)Application.Current.Resources["ErrorLabel"], HorizontalOptions = LayoutOptions.End });
                             break;
                         case (int)E_ClinicCommonFiles.Invariables.CustomFieldsDataType.String:
                             ValueEntry.Keyboard = Keyboard.Text; 
@@ -128,7 +128,7 @@ namespace DrareTor.Pages
                 // A single storedField carries its own Type and, for a list type, its choices in its own
                 // text.
                 int FieldType = int.Parse(Field.Attribute("Type").Value);
-                Label OneFieldName = new Label { Text = Field.Attribute("Name").Value, HorizontalOptions = LayoutOptions.Start, Style = (Style)Xamarin.Forms.Application.Current.Resources["LabelInfo"] };
+                Label OneFieldName = new Label { Text = Field.Attribute("Name").Value, HorizontalOptions = LayoutOptions.Start, Style = (Style)Application.Current.Resources["LabelInfo"] };
                 CustomNumericEntry ValueEntry = new CustomNumericEntry() { Keyboard = Keyboard.Numeric, HorizontalOptions = LayoutOptions.FillAndExpand, IsVisible = IsInputOnly, BindingContext = FieldType};
                 var OneFieldLabelValue = new Label
                 {
@@ -149,7 +149,7 @@ namespace DrareTor.Pages
                         OneFieldLabelValue.Margin = new Thickness(0, 10, 0, 10);
                         // Here the error label goes under the row in the outer stack, unlike the
                         // grouped case, where it stays in the row.
-                        MainContainerStack.Children.Add(new Label { Text = "Incorrect value.", Style = (Style)Xamarin.Forms.Application.Current.Resources["ErrorLabel"] });
+                        MainContainerStack.Children.Add(new Label { Text = "Incorrect value.", Style = (Style)Application.Current.Resources["ErrorLabel"] });
                         break;
                     case (int)E_ClinicCommonFiles.Invariables.CustomFieldsDataType.String:
                         // String and Text place the value label under the input row, not beside

@@ -429,7 +429,7 @@ namespace DrareTor.Pages
                 {
                     foreach (var child in ImgsGrid2.Children)
                     {
-                        System.IO.File.Delete(child.BindingContext.ToString());
+                        File.Delete(child.BindingContext.ToString());
                     }
                 }
             }

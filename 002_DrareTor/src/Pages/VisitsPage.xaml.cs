@@ -252,7 +252,7 @@ namespace DrareTor.Pages
                     AddOneCustomFieldInMainTable(field);
             }
         }
-        private void LabelInfo_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+        private void LabelInfo_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             if (e.PropertyName == "Text")
             {
