@@ -19,9 +19,9 @@ namespace DrareTor.Pages
             Frame frame = sender as Frame;
             // ClassId holds the number of grouped fields in this frame; 0 means a single field, so
             // it must parse as an int or this throws.
-            int Fields = int.Parse(frame.ClassId);
+            int subFieldCount = int.Parse(frame.ClassId);
             //***************************
-            if (Fields == 0)
+            if (subFieldCount == 0)
             {
                 //***************************
                 Entry entry = new Entry();
@@ -72,14 +72,14 @@ namespace DrareTor.Pages
                         break;
                 }
                 //***************************
-                StackLayout s = CommonTasks.ContainerStackLayout();
-                Button btsaveit = CommonTasks.SaveButtonView();
-                Button btcancel = CommonTasks.CancelButtonView();
+                StackLayout buttonsRow = CommonTasks.ContainerStackLayout();
+                Button saveButton = CommonTasks.SaveButtonView();
+                Button cancelButton = CommonTasks.CancelButtonView();
                 // A fresh button row is added on every open and removed again when the edit ends.
-                s.Children.Add(btsaveit);
-                s.Children.Add(btcancel);
+                buttonsRow.Children.Add(saveButton);
+                buttonsRow.Children.Add(cancelButton);
                 //***************************
-                (frame.Children[0] as StackLayout).Children.Add(s);
+                (frame.Children[0] as StackLayout).Children.Add(buttonsRow);
                 //***************************
                 TB.IsVisible = true;
                 LK.IsVisible = false;
@@ -87,15 +87,15 @@ namespace DrareTor.Pages
                 TB.Focus();
                 // Cancel removes the row and restores visibility; the label keeps its old text
                 // because nothing is copied back.
-                btcancel.Clicked += (s1, s2) =>
+                cancelButton.Clicked += (s1, s2) =>
                 {
-                    s.IsVisible = false;
-                    (frame.Children[0] as StackLayout).Children.Remove(s);
+                    buttonsRow.IsVisible = false;
+                    (frame.Children[0] as StackLayout).Children.Remove(buttonsRow);
                     LK.IsVisible = true;
                     TB.IsVisible = false;
                     ZalritoTools.RefreshPage(this);
                 };
-                btsaveit.Clicked += (s1, s2) =>
+                saveButton.Clicked += (s1, s2) =>
                 {
                     switch (FieldType)
                     {
@@ -119,15 +119,15 @@ namespace DrareTor.Pages
                     using (DoctorDatabaseContext DC = new DoctorDatabaseContext())
                     {
                         string VisitorFields = DC.Visitors.Where(x => x.Id == VisitId).First().CutomFields;
-                        XElement Visitor = XElement.Parse(string.IsNullOrEmpty(VisitorFields) ? "<C></C>" : VisitorFields);
-                        string TableName = frame.BindingContext.ToString().Remove(frame.BindingContext.ToString().Length - 5);
-                        Visitor.Element(TableName)?.Remove();
+                        XElement visitFieldsXml = XElement.Parse(string.IsNullOrEmpty(VisitorFields) ? "<C></C>" : VisitorFields);
+                        string fieldName = frame.BindingContext.ToString().Remove(frame.BindingContext.ToString().Length - 5);
+                        visitFieldsXml.Element(fieldName)?.Remove();
                         if (!LK.Text.IsStringEmpty() && LK.Text != NotSpecified)
-                            Visitor.Add(new XElement(TableName, LK.Text));
-                        DC.Database.ExecuteSqlCommand("UPDATE Visitors set CutomFields = {0} where Id = {1}", Visitor.ToString(), VisitId);
+                            visitFieldsXml.Add(new XElement(fieldName, LK.Text));
+                        DC.Database.ExecuteSqlCommand("UPDATE Visitors set CutomFields = {0} where Id = {1}", visitFieldsXml.ToString(), VisitId);
                     }
-                    s.IsVisible = false;
-                    (frame.Children[0] as StackLayout).Children.Remove(s);
+                    buttonsRow.IsVisible = false;
+                    (frame.Children[0] as StackLayout).Children.Remove(buttonsRow);
                     LK.IsVisible = true;
                     TB.IsVisible = false;
                     ZalritoTools.RefreshPage(this);
@@ -138,10 +138,10 @@ namespace DrareTor.Pages
                 //***************************
                 List<Label> LKs = new List<Label>();
                 List<View> TBs = new List<View>();
-                for (int i = 0; i < Fields; i++)
+                for (int i = 0; i < subFieldCount; i++)
                 {
                     // Grouped layout: child 1 of the frame's stack holds one row per field, each
-                    // with the input at index 1 and the label at index 2; Fields must not exceed
+                    // with the input at index 1 and the label at index 2; subFieldCount must not exceed
                     // the row count.
                     Label LK = (((frame.Children[0] as StackLayout).Children[1] as StackLayout).Children[i] as StackLayout).Children[2] as Label;
                     View TB = (((frame.Children[0] as StackLayout).Children[1] as StackLayout).Children[i] as StackLayout).Children[1];
@@ -170,29 +170,29 @@ namespace DrareTor.Pages
                     }
                 }
                 //***************************
-                StackLayout s = CommonTasks.ContainerStackLayout();
-                Button btsaveit = CommonTasks.SaveButtonView();
-                Button btcancel = CommonTasks.CancelButtonView();
-                s.Children.Add(btsaveit);
-                s.Children.Add(btcancel);
+                StackLayout buttonsRow = CommonTasks.ContainerStackLayout();
+                Button saveButton = CommonTasks.SaveButtonView();
+                Button cancelButton = CommonTasks.CancelButtonView();
+                buttonsRow.Children.Add(saveButton);
+                buttonsRow.Children.Add(cancelButton);
                 //***************************
-                (frame.Children[0] as StackLayout).Children.Add(s);
+                (frame.Children[0] as StackLayout).Children.Add(buttonsRow);
                 //***************************
                 LKs.ForEach(x => x.IsVisible = false);
                 TBs.ForEach(x => x.IsVisible = true);
                 //***************************
-                btcancel.Clicked += (s1, s2) =>
+                cancelButton.Clicked += (s1, s2) =>
                 {
-                    s.IsVisible = false;
-                    (frame.Children[0] as StackLayout).Children.Remove(s);
+                    buttonsRow.IsVisible = false;
+                    (frame.Children[0] as StackLayout).Children.Remove(buttonsRow);
                     LKs.ForEach(x => x.IsVisible = true);
                     TBs.ForEach(x => x.IsVisible = false);
                     ZalritoTools.RefreshPage(this);
                 };
                 // Save (VisitsPage.GroupedCustomFieldSave) writes the group to the visit and removes this button row.
-                btsaveit.Clicked += (s1, s2) =>
+                saveButton.Clicked += (s1, s2) =>
                 {
-                    Save(frame, LKs, TBs, s);
+                    Save(frame, LKs, TBs, buttonsRow);
                     ZalritoTools.RefreshPage(this);
                 };
             }

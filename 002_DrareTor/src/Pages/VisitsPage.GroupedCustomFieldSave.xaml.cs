@@ -14,20 +14,20 @@ using Xamarin.Forms.Xaml;
 namespace DrareTor.Pages {
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class VisitsPage : ContentPage {
-        void Save(Frame frame, List<Label> LKs, List<View> TBs, StackLayout Stack) {
+        void Save(Frame frame, List<Label> LKs, List<View> TBs, StackLayout buttonsRow) {
             using (DoctorDatabaseContext DC = new DoctorDatabaseContext()) {
                 string VisitorFields = DC.Visitors.Where(x => x.Id == VisitId).First().CutomFields;
                 if (string.IsNullOrEmpty(VisitorFields)) {
                     // An empty root lets a visitor without saved fields still parse.
                     VisitorFields = "<C></C>";
                 }
-                XElement Visitor = XElement.Parse(VisitorFields);
+                XElement visitFieldsXml = XElement.Parse(VisitorFields);
                 // Drops the last five characters of the binding context text to get the section
                 // name; for example, "Notes12345" becomes "Notes".
-                string TableName = frame.BindingContext.ToString().Remove(frame.BindingContext.ToString().Length - 5);
-                // Element(TableName) below always returns the first child with this name, so edits
+                string fieldName = frame.BindingContext.ToString().Remove(frame.BindingContext.ToString().Length - 5);
+                // Element(fieldName) below always returns the first child with this name, so edits
                 // go to that section.
-                Visitor.Add(new XElement(TableName));
+                visitFieldsXml.Add(new XElement(fieldName));
                 for (int i = 0; i < TBs.Count; i++) {
                     string value = string.Empty;
                     string name = LKs[i].BindingContext.ToString();
@@ -83,27 +83,27 @@ namespace DrareTor.Pages {
                     // An emptied field removes its element rather than storing an empty value.
                     if (value.IsStringEmpty())
                     {
-                        if (Visitor.Element(TableName).Element(name) != null)
+                        if (visitFieldsXml.Element(fieldName).Element(name) != null)
                         {
-                            Visitor.Element(TableName).Element(name).Remove();
+                            visitFieldsXml.Element(fieldName).Element(name).Remove();
                         }
                     }
                     else
                     {
-                        if (Visitor.Element(TableName).Element(name) != null)
+                        if (visitFieldsXml.Element(fieldName).Element(name) != null)
                         {
-                            Visitor.Element(TableName).Element(name).SetValue(value);
+                            visitFieldsXml.Element(fieldName).Element(name).SetValue(value);
                         }
                         else
                         {
-                            Visitor.Element(TableName).Add(new XElement(name, value));
+                            visitFieldsXml.Element(fieldName).Add(new XElement(name, value));
                         }
                     }
                 }
                 // The {0} and {1} placeholders are sent as SQL parameters, not pasted into the
                 // command text.
-                DC.Database.ExecuteSqlCommand("UPDATE Visitors set CutomFields = {0} where Id = {1}", Visitor.ToString(), VisitId);
-                (frame.Children[0] as StackLayout).Children.Remove(Stack);
+                DC.Database.ExecuteSqlCommand("UPDATE Visitors set CutomFields = {0} where Id = {1}", visitFieldsXml.ToString(), VisitId);
+                (frame.Children[0] as StackLayout).Children.Remove(buttonsRow);
                 LKs.ForEach(x => x.IsVisible = true);
                 TBs.ForEach(x => x.IsVisible = false);
             }
