@@ -1,4 +1,5 @@
 using E_ClinicCommonFiles;
+using E_ClinicCommonFiles.Invariables;
 using DrareTor.CustomControls;
 using DrareTor.Database;
 using DrareTor.Services;
@@ -45,25 +46,25 @@ namespace DrareTor.Pages
                 //***************************
                 switch (FieldType)
                 {
-                    case 0:
-                    case 1:
+                    case (int)CustomFieldsDataType.Integer:
+                    case (int)CustomFieldsDataType.Decimal:
                         LK = (((frame.Children[0] as StackLayout).Children[0] as StackLayout).Children[2]) as Label;
                         entry = TB as Entry;
                         // The NotSpecified placeholder is shown as an empty box so it is not saved
                         // back as real text.
                         entry.Text = LK.Text == NotSpecified ? "" : LK.Text;
                         break;
-                    case 2:
+                    case (int)CustomFieldsDataType.String:
                         LK = ((frame.Children[0] as StackLayout).Children[1] as Label);
                         entry = TB as Entry;
                         entry.Text = LK.Text == NotSpecified ? "" : LK.Text;
                         break;
-                    case 3:
+                    case (int)CustomFieldsDataType.Text:
                         LK = ((frame.Children[0] as StackLayout).Children[1] as Label);
                         editor = TB as Editor;
                         editor.Text = LK.Text == NotSpecified ? "" : LK.Text;
                         break;
-                    case 4:
+                    case (int)CustomFieldsDataType.TListOfValuesOfOneType:
                         LK = ((frame.Children[0] as StackLayout).Children[0] as StackLayout).Children[2] as Label;
                         picker = TB as Picker;
                         // Unlike the other types, the picker gets the label text as is, so
@@ -99,17 +100,17 @@ namespace DrareTor.Pages
                 {
                     switch (FieldType)
                     {
-                        case 0:
-                        case 1:
+                        case (int)CustomFieldsDataType.Integer:
+                        case (int)CustomFieldsDataType.Decimal:
                             LK.Text = entry.Text;
                             break;
-                        case 2:
+                        case (int)CustomFieldsDataType.String:
                             LK.Text = entry.Text;
                             break;
-                        case 3:
+                        case (int)CustomFieldsDataType.Text:
                             LK.Text = editor.Text;
                             break;
-                        case 4:
+                        case (int)CustomFieldsDataType.TListOfValuesOfOneType:
                             // Nothing selected leaves the field unset.
                             LK.Text = picker.SelectedItem?.ToString() ?? NotSpecified;
                             break;
@@ -157,14 +158,14 @@ namespace DrareTor.Pages
                     }
                     switch (FieldType)
                     {
-                        case 0:
-                        case 1:
-                        case 2:
+                        case (int)CustomFieldsDataType.Integer:
+                        case (int)CustomFieldsDataType.Decimal:
+                        case (int)CustomFieldsDataType.String:
                             (TB as Entry).Text = LK.Text == NotSpecified ? "" : LK.Text;
                             break;
                         // In the grouped case type 3 is handled as a picker, and Save reads
                         // pickers under type 3 too.
-                        case 3:
+                        case (int)CustomFieldsDataType.Text:
                             (TB as Picker).SelectedItem = LK.Text == NotSpecified ? "" : LK.Text;
                             break;
                     }

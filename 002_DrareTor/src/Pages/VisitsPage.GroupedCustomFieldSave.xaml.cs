@@ -1,5 +1,6 @@
 using DrareTor.Database;
 using DrareTor.Services;
+using E_ClinicCommonFiles.Invariables;
 
 using Microsoft.EntityFrameworkCore;
 
@@ -32,13 +33,13 @@ namespace DrareTor.Pages {
                     string value = string.Empty;
                     string name = LKs[i].BindingContext.ToString();
                     switch (int.Parse(TBs[i].BindingContext.ToString())) {
-                        case 0:
-                        case 1:
-                        case 2: {
+                        case (int)CustomFieldsDataType.Integer:
+                        case (int)CustomFieldsDataType.Decimal:
+                        case (int)CustomFieldsDataType.String: {
                                 value = (TBs[i] as Entry).Text;
                                 LKs[i].Text = (TBs[i] as Entry).Text.IsStringEmpty() ? NotSpecified : (TBs[i] as Entry).Text;
                                 // Type 2 is free text and skips the number checks.
-                                if (int.Parse(TBs[i].BindingContext.ToString()) == 2)
+                                if (int.Parse(TBs[i].BindingContext.ToString()) == (int)CustomFieldsDataType.String)
                                     break;
 
                                 // The warning label is the fourth child of the i-th row, which
@@ -51,7 +52,7 @@ namespace DrareTor.Pages {
                                     switch (int.Parse(TBs[i].BindingContext.ToString())) {
                                         // Type 0 must parse as an int, type 1 as a double; an
                                         // empty value passes both.
-                                        case 0: {
+                                        case (int)CustomFieldsDataType.Integer: {
                                                 if (!int.TryParse(value, out _)) {
                                                     Warning.IsVisible = true;
                                                     // Returning here stops the save before the database
@@ -61,7 +62,7 @@ namespace DrareTor.Pages {
                                                 }
                                                 break;
                                             }
-                                        case 1: {
+                                        case (int)CustomFieldsDataType.Decimal: {
                                                 if (!double.TryParse(value, out _)) {
                                                     Warning.IsVisible = true;
                                                     return;
@@ -73,7 +74,7 @@ namespace DrareTor.Pages {
                                 }
                                 break;
                             }
-                        case 3: {
+                        case (int)CustomFieldsDataType.Text: {
                                 // Nothing selected leaves the sub-field unset.
                                 value = ((TBs[i] as Picker).SelectedItem)?.ToString();
                                 LKs[i].Text = value ?? NotSpecified;
