@@ -262,8 +262,8 @@ namespace DrareTor.Pages
 
                     // Attachment files are deleted from disk before the row, since their names are
                     // read from that row. A file already gone is skipped.
-                    var VisitsAttachments = Context.Visitors.Where(x => x.Id == this.VisitId).Select(x => x.VisitsAttachments).First();
-                    foreach (var oneFile in VisitsAttachments)
+                    var attachments = Context.Visitors.Where(x => x.Id == this.VisitId).Select(x => x.VisitsAttachments).First();
+                    foreach (var oneFile in attachments)
                     {
                         var FileToDelete = Path.Combine(Context.GetSavingPath(), PatientId.ToString(), oneFile.FileName);
                         if (File.Exists(FileToDelete)) File.Delete(FileToDelete);

@@ -338,11 +338,11 @@ namespace DrareTor.Pages
             };
             SaveBtn.Clicked += (senderSaveBtn, eSaveBtn) =>
             {
-                double d = 0;
+                double cost = 0;
                 // Empty input is allowed and clears Cost to null. Non-empty input must parse as a
                 // double. Otherwise the error is shown and the editor stays open, because the
                 // return comes before the container is removed.
-                if (!CostTB.Text.IsStringEmpty() && !double.TryParse(CostTB.Text, out d))
+                if (!CostTB.Text.IsStringEmpty() && !double.TryParse(CostTB.Text, out cost))
                 {
                     CostError.IsVisible = true;
                     return;
@@ -351,12 +351,12 @@ namespace DrareTor.Pages
                 CostLK.Text = CostTB.Text.IsStringEmpty() ? NotSpecified : CostTB.Text;
                 using (var db = new DoctorDatabaseContext())
                 {
-                    // d stays 0 when the text is empty but is not used then. Null is stored
+                    // cost stays 0 when the text is empty but is not used then. Null is stored
                     // instead.
-                    Visitors Cost = new Visitors() { Id = VisitId, Cost = CostTB.Text.IsStringEmpty() ? null : (double?)(d) };
-                    db.Visitors.Attach(Cost);
+                    Visitors Visitor = new Visitors() { Id = VisitId, Cost = CostTB.Text.IsStringEmpty() ? null : (double?)(cost) };
+                    db.Visitors.Attach(Visitor);
 
-                    db.Entry(Cost).Property(x => x.Cost).IsModified = true;
+                    db.Entry(Visitor).Property(x => x.Cost).IsModified = true;
 
                     db.SaveChanges();
 
@@ -431,7 +431,7 @@ namespace DrareTor.Pages
 
                     // Null is shown as NotSpecified. Any other stored text is shown as is, except
                     // "$$$", which shows picker item 1.
-                    ReferredFromLK.Text = Visitor.ReferredFrom != null? (Visitor.ReferredFrom == "$$$" ? ReferredFromCB.Items[1].ToString():Visitor.ReferredFrom): NotSpecified;
+                    ReferredFromLK.Text = Visitor.ReferredFrom != null? (Visitor.ReferredFrom == "$$$" ? ReferredFromCB.Items[1]:Visitor.ReferredFrom): NotSpecified;
                 }
 
 

@@ -148,9 +148,9 @@ namespace DrareTor.Pages
             {
                 // The rule is the same as for blood pressure: empty means null, and non-integer
                 // text is an error. For example, "72" is saved as 72 and "" is saved as NULL.
-                int y = 0;
+                int pulseRate = 0;
                 //Check if the value is unacceptable
-                if (!StringServices.IsStringEmpty(PulseRateTB.Text) && !int.TryParse(PulseRateTB.Text, out y))
+                if (!StringServices.IsStringEmpty(PulseRateTB.Text) && !int.TryParse(PulseRateTB.Text, out pulseRate))
                 {
                     PulseRateError.IsVisible = true;
                     return;
@@ -165,7 +165,7 @@ namespace DrareTor.Pages
                     var v = new Visitors()
                     {
                         Id = VisitId,
-                        PulseRate = StringServices.IsStringEmpty(PulseRateTB.Text) ? (int?)null : y
+                        PulseRate = StringServices.IsStringEmpty(PulseRateTB.Text) ? (int?)null : pulseRate
                     };
                     context.Visitors.Attach(v);
                     context.Entry(v).Property(x => x.PulseRate).IsModified = true;
@@ -215,9 +215,9 @@ namespace DrareTor.Pages
                 // Temperature alone uses double, so "37.5" is accepted here while every other
                 // field needs whole numbers. double.TryParse follows the current culture, so the
                 // decimal separator depends on device settings.
-                double y = 0;
+                double temperature = 0;
                 //Check if the value is unacceptable
-                if (!StringServices.IsStringEmpty(TemperatureTB.Text) && !double.TryParse(TemperatureTB.Text, out y))
+                if (!StringServices.IsStringEmpty(TemperatureTB.Text) && !double.TryParse(TemperatureTB.Text, out temperature))
                 {
                     TemperatureError.IsVisible = true;
                     return;
@@ -232,7 +232,7 @@ namespace DrareTor.Pages
                     var v = new Visitors()
                     {
                         Id = VisitId,
-                        BodyTemperature = StringServices.IsStringEmpty(TemperatureTB.Text) ? (double?)null : y
+                        BodyTemperature = StringServices.IsStringEmpty(TemperatureTB.Text) ? (double?)null : temperature
                     };
                     context.Visitors.Attach(v);
                     context.Entry(v).Property(x => x.BodyTemperature).IsModified = true;
@@ -282,9 +282,9 @@ namespace DrareTor.Pages
                 // This uses the same empty-or-integer rule as the pulse field. Only the
                 // RespiratoryRate column is marked modified, which leaves the other vitals
                 // untouched.
-                int y = 0;
+                int respiratoryRate = 0;
                 //Check if the value is unacceptable
-                if (!StringServices.IsStringEmpty(RespiratoryRateTB.Text) && !int.TryParse(RespiratoryRateTB.Text, out y))
+                if (!StringServices.IsStringEmpty(RespiratoryRateTB.Text) && !int.TryParse(RespiratoryRateTB.Text, out respiratoryRate))
                 {
                     RespiratoryRateError.IsVisible = true;
                     return;
@@ -299,7 +299,7 @@ namespace DrareTor.Pages
                     var v = new Visitors()
                     {
                         Id = VisitId,
-                        RespiratoryRate = StringServices.IsStringEmpty(RespiratoryRateTB.Text) ? (int?)null : y
+                        RespiratoryRate = StringServices.IsStringEmpty(RespiratoryRateTB.Text) ? (int?)null : respiratoryRate
                     };
                     context.Visitors.Attach(v);
                     context.Entry(v).Property(x => x.RespiratoryRate).IsModified = true;
@@ -372,7 +372,7 @@ namespace DrareTor.Pages
                     // The label is rebuilt from the saved index rather than from the picker text,
                     // so it shows the same item that was written. Reordering Items changes what
                     // stored indexes display.
-                    HydrationLK.Text = v.HydrationStatus != null ? HydrationCB.Items[int.Parse(v.HydrationStatus)].ToString() : NotSpecified;
+                    HydrationLK.Text = v.HydrationStatus != null ? HydrationCB.Items[int.Parse(v.HydrationStatus)] : NotSpecified;
                 }
 
                 CommonTasks.ShowHideListOfControls(new List<View>() { HydrationLK }, new List<View> { HydrationCB });
@@ -417,9 +417,9 @@ namespace DrareTor.Pages
             {
                 // This uses the same empty-or-integer rule as the other fields. No 0–100 range is
                 // enforced, so "150" is saved as entered.
-                int y = 0;
+                int spo2 = 0;
                 //Check if the value is unacceptable
-                if (!StringServices.IsStringEmpty(Spo2TB.Text) && !int.TryParse(Spo2TB.Text, out y))
+                if (!StringServices.IsStringEmpty(Spo2TB.Text) && !int.TryParse(Spo2TB.Text, out spo2))
                 {
                     Spo2Error.IsVisible = true;
                     return;
@@ -434,7 +434,7 @@ namespace DrareTor.Pages
                     var v = new Visitors()
                     {
                         Id = VisitId,
-                        Spo2 = StringServices.IsStringEmpty(Spo2TB.Text) ? (int?)null : y
+                        Spo2 = StringServices.IsStringEmpty(Spo2TB.Text) ? (int?)null : spo2
                     };
                     // The stub-attach pattern here matches the other vitals: only the Spo2 column
                     // is updated for VisitId.

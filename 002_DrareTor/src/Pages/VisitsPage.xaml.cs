@@ -175,8 +175,8 @@ namespace DrareTor.Pages
                     return;
                 // Picker items and AllVisitsIds come from the same list in the same order, so a
                 // picker index is also an index into AllVisitsIds.
-                long ViId = AllVisitsIds[(sender as Picker).SelectedIndex];
-                ShowVisit(context.Visitors.Where(x => x.Id == ViId).Include(x => x.VisitsAttachments).First());
+                long selectedVisitId = AllVisitsIds[(sender as Picker).SelectedIndex];
+                ShowVisit(context.Visitors.Where(x => x.Id == selectedVisitId).Include(x => x.VisitsAttachments).First());
             }
         }
 
@@ -289,11 +289,11 @@ namespace DrareTor.Pages
             Picker pick = sender as Picker;
             // This assumes the picker sits two levels below a StackLayout whose second child is
             // the dependent view.
-            View st = (pick.Parent.Parent as StackLayout)?.Children[1];
+            View dependentView = (pick.Parent.Parent as StackLayout)?.Children[1];
             // The picker's BindingContext holds a threshold index as text. The second child of the
             // enclosing StackLayout is shown only when the selection reaches it. For example, with
             // "2", indices 2 and above show it and 0 and 1 hide it.
-            st.IsVisible = pick.SelectedIndex >= int.Parse(pick.BindingContext.ToString());
+            dependentView.IsVisible = pick.SelectedIndex >= int.Parse(pick.BindingContext.ToString());
         }
     }
 }
