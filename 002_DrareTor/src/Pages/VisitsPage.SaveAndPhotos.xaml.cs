@@ -186,11 +186,11 @@ namespace DrareTor.Pages
                             // stack.
                             if (element.Elements().Count() == 0)
                             {
-                                int eletype = int.Parse(element.Attribute("Type").Value);
+                                int elementType = int.Parse(element.Attribute("Type").Value);
                                 View view = ((((CustomFieldsStack.Children[index] as Frame).Children[0] as StackLayout).Children[0] as StackLayout).Children[1]);
                                 Label label = new Label();
                                 string value = string.Empty;
-                                switch (eletype)
+                                switch (elementType)
                                 {
                                     case (int)XmlViewTypes.EntryWithIntegerKeyboard:
                                     case 1:
@@ -198,7 +198,7 @@ namespace DrareTor.Pages
                                         // Types 0 and 1 are numeric entries. Their error label is
                                         // hidden before the check, so an earlier error does not
                                         // linger.
-                                        if (eletype <= 1)
+                                        if (elementType <= 1)
                                         {
                                             label = (((CustomFieldsStack.Children[index] as Frame).Children[0] as StackLayout).Children[1] as Label);
                                             label.IsVisible = false;
@@ -228,7 +228,7 @@ namespace DrareTor.Pages
                                     double dvalue;
                                     // The integer-keyboard type must parse as int, and type 1 as
                                     // double. Other types are stored as typed.
-                                    if ((eletype == (int)XmlViewTypes.EntryWithIntegerKeyboard && !int.TryParse(value, out ivalue)) || (eletype == 1 && !double.TryParse(value, out dvalue)))
+                                    if ((elementType == (int)XmlViewTypes.EntryWithIntegerKeyboard && !int.TryParse(value, out ivalue)) || (elementType == 1 && !double.TryParse(value, out dvalue)))
                                     {
                                         label.IsVisible = true;
                                         return;
@@ -251,17 +251,17 @@ namespace DrareTor.Pages
                                 // child 3.
                                 for (int i = 0; i < element.Elements().Count(); i++)
                                 {
-                                    XElement element2 = element.Elements().ElementAt(i);
-                                    int eletype = int.Parse(element2.Attribute("Type").Value);
+                                    XElement subElement = element.Elements().ElementAt(i);
+                                    int elementType = int.Parse(subElement.Attribute("Type").Value);
                                     View view = ((((((CustomFieldsStack.Children[index] as Frame).Children[0] as StackLayout).Children[1] as StackLayout).Children[i] as StackLayout).Children[1]));
                                     Label label = new Label();
                                     string value = string.Empty;
-                                    switch (eletype)
+                                    switch (elementType)
                                     {
                                         case (int)XmlViewTypes.EntryWithIntegerKeyboard:
                                         case 1:
                                         case 2:
-                                            if (eletype <= 1)
+                                            if (elementType <= 1)
                                             {
                                                 label = (((((CustomFieldsStack.Children[index] as Frame).Children[0] as StackLayout).Children[1] as StackLayout).Children[i] as StackLayout).Children[3] as Label);
                                                 label.IsVisible = false;
@@ -282,13 +282,13 @@ namespace DrareTor.Pages
                                     {
                                         int ivalue;
                                         double dvalue;
-                                        if ((eletype == (int)XmlViewTypes.EntryWithIntegerKeyboard && !int.TryParse(value, out ivalue)) || (eletype == 1 && !double.TryParse(value, out dvalue)))
+                                        if ((elementType == (int)XmlViewTypes.EntryWithIntegerKeyboard && !int.TryParse(value, out ivalue)) || (elementType == 1 && !double.TryParse(value, out dvalue)))
                                         {
                                             label.IsVisible = true;
                                             return;
                                         }
 
-                                        customFieldsValues.Element(element.Name.LocalName).Add(new XElement(element2.Name.LocalName, value));
+                                        customFieldsValues.Element(element.Name.LocalName).Add(new XElement(subElement.Name.LocalName, value));
                                     }
                                 }
                             }
