@@ -73,9 +73,7 @@ namespace DrareTor.Pages
                     // branches looks up this patient's birth date.
                     this.PatientId = Id;
 
-                    string PatientName = ddc.PatientInformation.Where(x => x.Id == PatientId).Select(x => x.Name).FirstOrDefault();
-
-                    this.Title = "Add visit for " + PatientName;
+                    this.Title = "Add visit for " + ddc.PatientInformation.Where(x => x.Id == PatientId).Select(x => x.Name).FirstOrDefault();
                     // A new visit has no earlier visits to browse, so the visit picker is hidden.
                     VisitsStackLayout.IsVisible = false;
 
@@ -102,8 +100,7 @@ namespace DrareTor.Pages
                 {
                     this.PatientId = Id;
 
-                    var all = ddc.Visitors.Where(x => x.PatientId == Id);
-                    var res = all.Select(x => new { x.Id, x.DateOfVisiting }).ToList();
+                    var res = ddc.Visitors.Where(x => x.PatientId == Id).Select(x => new { x.Id, x.DateOfVisiting }).ToList();
                     AllVisitsIds = res.Select(x => x.Id).ToList();
 
                     for (int i = 0; i < res.Count(); i++)
@@ -136,8 +133,7 @@ namespace DrareTor.Pages
                     // for the name in Add mode.
                     this.Title = "Visit Details of " + ddc.PatientInformation.Where(x => x.Id == PatientId).Select(x => x.Name).First();
 
-                    var all = ddc.Visitors.Where(x => x.PatientId == PatientId);
-                    var res = all.Select(x => new { x.Id, x.DateOfVisiting }).ToList();
+                    var res = ddc.Visitors.Where(x => x.PatientId == PatientId).Select(x => new { x.Id, x.DateOfVisiting }).ToList();
                     AllVisitsIds = res.Select(x => x.Id).ToList();
                     // Stays 0 if the requested visit id is not among this patient's visits, so the
                     // first visit is shown.
@@ -163,9 +159,9 @@ namespace DrareTor.Pages
                     this.ToolbarItems.Add(tb);
                 }
                 //birth date to check hydration
-                DateTime st = ddc.PatientInformation.Where(x => x.Id == PatientId).Select(x => x.BirthDate).First();
+                DateTime birthDate = ddc.PatientInformation.Where(x => x.Id == PatientId).Select(x => x.BirthDate).First();
                 //Check if hydration is shown
-                HydrationFrame.IsVisible = ApplicatoinProperties.IsPropertyChecked("NeedHydration") && DateTime.Now.Subtract(st).TotalDays / 365.242199 < 7;
+                HydrationFrame.IsVisible = ApplicatoinProperties.IsPropertyChecked("NeedHydration") && DateTime.Now.Subtract(birthDate).TotalDays / 365.242199 < 7;
             }
         }
 
@@ -179,8 +175,8 @@ namespace DrareTor.Pages
                     return;
                 // Picker items and AllVisitsIds come from the same list in the same order, so a
                 // picker index is also an index into AllVisitsIds.
-                long ViId = AllVisitsIds[(sender as Picker).SelectedIndex];
-                ShowVisit(context.Visitors.Where(x => x.Id == ViId).Include(x => x.VisitsAttachments).First());
+                long selectedVisitId = AllVisitsIds[(sender as Picker).SelectedIndex];
+                ShowVisit(context.Visitors.Where(x => x.Id == selectedVisitId).Include(x => x.VisitsAttachments).First());
             }
         }
 
@@ -252,11 +248,11 @@ namespace DrareTor.Pages
             // Custom fields on the page are built again, so they show this visit's values.
             foreach (XElement field in ToolbarItems.Select(x => x.BindingContext).OfType<XElement>().ToList())
             {
-                if (RemoveOneCustomFieldIfExsit(field))
+                if (RemoveOneCustomFieldIfExists(field))
                     AddOneCustomFieldInMainTable(field);
             }
         }
-        private void LabelInfo_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+        private void LabelInfo_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             if (e.PropertyName == "Text")
             {
@@ -293,11 +289,11 @@ namespace DrareTor.Pages
             Picker pick = sender as Picker;
             // This assumes the picker sits two levels below a StackLayout whose second child is
             // the dependent view.
-            View st = (pick.Parent.Parent as StackLayout)?.Children[1];
+            View dependentView = (pick.Parent.Parent as StackLayout)?.Children[1];
             // The picker's BindingContext holds a threshold index as text. The second child of the
             // enclosing StackLayout is shown only when the selection reaches it. For example, with
             // "2", indices 2 and above show it and 0 and 1 hide it.
-            st.IsVisible = pick.SelectedIndex >= int.Parse(pick.BindingContext.ToString());
+            dependentView.IsVisible = pick.SelectedIndex >= int.Parse(pick.BindingContext.ToString());
         }
     }
 }
