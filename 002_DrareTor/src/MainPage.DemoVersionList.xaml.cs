@@ -52,7 +52,7 @@ namespace DrareTor
                                 Id = x.Id,
                                 Name = x.Name,
                                 BirthDate = x.BirthDate,
-                                Gender = x.Gender == 1 ? "Male" : "Female",
+                                Gender = x.Gender == (int)Gender.Male ? "Male" : "Female",
                                 MaritalStatusShort = x.MaritalStatus,
                                 Address = x.Address,
                                 PhoneNumber = x.PhoneNumber,
@@ -68,10 +68,10 @@ namespace DrareTor
                             // The count runs as its own query without Take, so the label shows
                             // every match while the grid holds at most 10. For example, 25
                             // matching names give "Matches: 25" above 10 rows.
-                            var LengthOfList = db.PatientInformation.Where(x => x.Name.Contains(SearchNameTB.Text)).Count();
+                            var TotalMatchesCount = db.PatientInformation.Where(x => x.Name.Contains(SearchNameTB.Text)).Count();
                             InLabel.IsVisible = false;
                             TotalMatches.IsVisible = true;
-                            TotalMatches.Text = "Matches: " + LengthOfList.ToString();
+                            TotalMatches.Text = "Matches: " + TotalMatchesCount.ToString();
 
                             Patients =
                             db.PatientInformation.Where(x => x.Name.Contains(SearchNameTB.Text))
@@ -80,7 +80,7 @@ namespace DrareTor
                                 Id = x.Id,
                                 Name = x.Name,
                                 BirthDate = x.BirthDate,
-                                Gender = x.Gender == 1 ? "Male" : "Female",
+                                Gender = x.Gender == (int)Gender.Male ? "Male" : "Female",
                                 MaritalStatusShort = x.MaritalStatus,
                                 Address = x.Address,
                                 PhoneNumber = x.PhoneNumber,
@@ -153,7 +153,7 @@ namespace DrareTor
 
                                       Name = x.PatientInformation.Name,
                                       BirthDate = x.PatientInformation.BirthDate,
-                                      Gender = x.PatientInformation.Gender == 1 ? "Male" : "Female",
+                                      Gender = x.PatientInformation.Gender == (int)Gender.Male ? "Male" : "Female",
                                       MaritalStatusShort = x.PatientInformation.MaritalStatus,
                                       Address = x.PatientInformation.Address,
                                       PhoneNumber = x.PatientInformation.PhoneNumber,
@@ -186,7 +186,7 @@ namespace DrareTor
 
                                Name = x.PatientInformation.Name,
                                BirthDate = x.PatientInformation.BirthDate,
-                               Gender = x.PatientInformation.Gender == 1 ? "Male" : "Female",
+                               Gender = x.PatientInformation.Gender == (int)Gender.Male ? "Male" : "Female",
                                MaritalStatusShort = x.PatientInformation.MaritalStatus,
                                Address = x.PatientInformation.Address,
                                PhoneNumber = x.PatientInformation.PhoneNumber,
@@ -233,9 +233,9 @@ namespace DrareTor
                         {
                             // Operations are matched by day in the same way as visits. Only the
                             // date part of OperationDate is compared.
-                            var VisitorsCount = db.Operations.Where(x => x.OperationDate.Date == ShowWhichDate.Date).Count();
+                            var TotalMatchesCount = db.Operations.Where(x => x.OperationDate.Date == ShowWhichDate.Date).Count();
                             InLabel.IsVisible = TotalMatches.IsVisible = true;
-                            TotalMatches.Text = "Matches: " + VisitorsCount;
+                            TotalMatches.Text = "Matches: " + TotalMatchesCount;
 
                             Operations = db.Operations.Where(x => x.OperationDate.Date == ShowWhichDate.Date)
                                   .Select(x => new OperationsBasicInfo()
@@ -246,7 +246,7 @@ namespace DrareTor
 
                                       Name = x.PatientInformation.Name,
                                       BirthDate = x.PatientInformation.BirthDate,
-                                      Gender = x.PatientInformation.Gender == 1 ? "Male" : "Female",
+                                      Gender = x.PatientInformation.Gender == (int)Gender.Male ? "Male" : "Female",
                                       MaritalStatusShort = x.PatientInformation.MaritalStatus,
                                       Address = x.PatientInformation.Address,
                                       PhoneNumber = x.PatientInformation.PhoneNumber,
@@ -263,10 +263,10 @@ namespace DrareTor
                             // The count filters on the operation date and the patient name,
                             // exactly as the list does, so the label and the rows describe the
                             // same set. The label is not capped at 30.
-                            var VisitorsCount = db.Operations.Where(x => x.OperationDate.Date == ShowWhichDate.Date
+                            var TotalMatchesCount = db.Operations.Where(x => x.OperationDate.Date == ShowWhichDate.Date
                             && x.PatientInformation.Name.Contains(SearchNameTB.Text)).Count();
                             InLabel.IsVisible = TotalMatches.IsVisible = true;
-                            TotalMatches.Text = "Matches: " + VisitorsCount;
+                            TotalMatches.Text = "Matches: " + TotalMatchesCount;
 
                             Operations =
                            db.Operations.Where(x => x.OperationDate.Date == ShowWhichDate.Date
@@ -279,7 +279,7 @@ namespace DrareTor
 
                                Name = x.PatientInformation.Name,
                                BirthDate = x.PatientInformation.BirthDate,
-                               Gender = x.PatientInformation.Gender == 1 ? "Male" : "Female",
+                               Gender = x.PatientInformation.Gender == (int)Gender.Male ? "Male" : "Female",
                                MaritalStatusShort = x.PatientInformation.MaritalStatus,
                                Address = x.PatientInformation.Address,
                                PhoneNumber = x.PatientInformation.PhoneNumber,

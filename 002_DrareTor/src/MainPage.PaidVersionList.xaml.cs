@@ -19,7 +19,7 @@ namespace DrareTor
         /// TableShowOptions. Offset is a zero-based page number. Offset 0 replaces the grid's
         /// items, and a higher offset appends to what is already shown.
         /// </summary>
-        public void FillGridViewForPaiedVersion(int Offset)
+        public void FillGridViewForPaidVersion(int Offset)
         {
             PageOffset = Offset;
             // Read once, before the query, so every row on this page gets the same flag.

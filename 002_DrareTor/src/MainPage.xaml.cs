@@ -170,8 +170,7 @@ namespace DrareTor
             // Reaching the last row of the current source requests the next page. The item is
             // compared by reference, so the source must hold the same instances the ListView
             // shows.
-            var ViewItem = (PatientsGridView.ItemsSource as List<PatientBasicInfo>).Last();
-            if (item == ViewItem)
+            if (item == (PatientsGridView.ItemsSource as List<PatientBasicInfo>).Last())
             {
                 FillGridView(PageOffset + 1);
             }
@@ -180,8 +179,7 @@ namespace DrareTor
         private void VisitsGrid_ItemAppearing(object sender, ItemVisibilityEventArgs e)
         {
             var item = e.Item as VisitsBasicInfo;
-            var ViewItem = (VisitsGrid.ItemsSource as List<VisitsBasicInfo>).Last();
-            if (item == ViewItem)
+            if (item == (VisitsGrid.ItemsSource as List<VisitsBasicInfo>).Last())
             {
                 FillGridView(PageOffset + 1);
             }
@@ -190,8 +188,7 @@ namespace DrareTor
         private void OperationsGrid_ItemAppearing(object sender, ItemVisibilityEventArgs e)
         {
             var item = e.Item as OperationsBasicInfo;
-            var ViewItem = (OperationsGrid.ItemsSource as List<OperationsBasicInfo>).Last();
-            if (item == ViewItem)
+            if (item == (OperationsGrid.ItemsSource as List<OperationsBasicInfo>).Last())
             {
                 FillGridView(PageOffset + 1);
             }
@@ -434,7 +431,7 @@ namespace DrareTor
             }
             else
             {
-                FillGridViewForPaiedVersion(Offset);
+                FillGridViewForPaidVersion(Offset);
             }
         }
     }
