@@ -70,7 +70,7 @@ namespace DrareTor.Menus
             await Navigation.PushAsync(new RestoreBackupFromCloud());
         }
 
-        public async void GoToAddStatisticsPage(object sender, EventArgs e)
+        public async void GoToStatisticsPage(object sender, EventArgs e)
         {
             await Navigation.PushAsync(new Statistics());
         }

@@ -23,7 +23,7 @@ namespace DrareTor.Menus
             // Local backup and restore rows are the reverse of the activation row: shown only in
             // the paid version. The cloud and attachment rows are not toggled, so they stay
             // visible in both.
-            CreateBakupStack.IsVisible = RestoreBackupStack.IsVisible = !Services.ApplicationSettings.IsFreeVersion();
+            CreateBackupStack.IsVisible = RestoreBackupStack.IsVisible = !Services.ApplicationSettings.IsFreeVersion();
         }
         /// <summary>
         /// Handlers are async void because they are bound to TapGestureRecognizer.Tapped in XAML;
@@ -46,7 +46,7 @@ namespace DrareTor.Menus
         {
             await Services.ApplicationSettings.MainPage.Detail.Navigation.PushAsync(new OperationsSettings());
         }
-        public async void GoToVisitsSerachPage(object sender, EventArgs e)
+        public async void GoToVisitsSearchPage(object sender, EventArgs e)
         {
             await Services.ApplicationSettings.MainPage.Detail.Navigation.PushAsync(new VisitsSearch());
         }
