@@ -1,4 +1,5 @@
 using DrareTor.Database;
+using DrareTor.Models;
 using DrareTor.Services;
 using System;
 using System.Linq;
@@ -55,7 +56,7 @@ namespace DrareTor.SettingsPages
                     ResultTypeCB.SelectedIndex = int.Parse(element.Element(FieldName).Attribute("Type").Value);
                     ResultTypeFrame.IsVisible = true;
 
-                    if (ResultTypeCB.SelectedIndex == 4)
+                    if (ResultTypeCB.SelectedIndex == (int)XmlViewTypes.Picker)
                     {
                         // Menu items are stored separated by "\n" and are turned back into
                         // platform line breaks for the editor.
@@ -104,7 +105,7 @@ namespace DrareTor.SettingsPages
 
             if (MenuItemsFrame.IsVisible)
             {
-                MenuItemsFrame.IsVisible = ResultTypeCB.SelectedIndex == 4 && NoResultsCB.SelectedIndex == 0;
+                MenuItemsFrame.IsVisible = ResultTypeCB.SelectedIndex == (int)XmlViewTypes.Picker && NoResultsCB.SelectedIndex == 0;
             }
 
             if (!ResultTypeFrame.IsVisible)
@@ -123,7 +124,7 @@ namespace DrareTor.SettingsPages
 
         private void ResultTypeCB_SelectedIndexChanged(object sender, EventArgs e)
         {
-            MenuItemsFrame.IsVisible = ResultTypeCB.SelectedIndex == 4;
+            MenuItemsFrame.IsVisible = ResultTypeCB.SelectedIndex == (int)XmlViewTypes.Picker;
         }
 
         private void SubFieldType_Changed(object sender, EventArgs e)
@@ -134,15 +135,15 @@ namespace DrareTor.SettingsPages
             (((((picker.Parent.Parent as StackLayout)).Children[2]))).IsVisible = picker.SelectedIndex == 3;
         }
 
-        private async void SaveCutomField_Click(object sender, EventArgs e)
+        private async void SaveCustomField_Click(object sender, EventArgs e)
         {
             using(DoctorDatabaseContext db = new DoctorDatabaseContext())
             {
-                string CutomFields = db.DatabaseInforamtion.First().CutomFields;
+                string CustomFields = db.DatabaseInforamtion.First().CutomFields;
 
                 // The limit of 7 applies only when adding. An edit replaces an existing element,
                 // so the count does not grow. A blank or empty store counts as zero fields.
-                if (SaveCustomFields.BindingContext?.ToString() != "Edit" && !string.IsNullOrEmpty(CutomFields) && !string.IsNullOrWhiteSpace(CutomFields) && XElement.Parse(CutomFields).Elements().Count() >= 7)
+                if (SaveCustomFields.BindingContext?.ToString() != "Edit" && !string.IsNullOrEmpty(CustomFields) && !string.IsNullOrWhiteSpace(CustomFields) && XElement.Parse(CustomFields).Elements().Count() >= 7)
                 {
                     await DisplayAlert("Error !", "You can't add more than 7 custom fields", "Ok");
                     return;
@@ -152,16 +153,16 @@ namespace DrareTor.SettingsPages
             // Index -1 goes to the single-field path, which shows the "no results" error.
             if (NoResultsCB.SelectedIndex == -1 || NoResultsCB.SelectedIndex == 0)
             {
-                 SaveOneCutomField();
+                 SaveOneCustomField();
             }
 
             else
             {
-               SaveMultiCutomField();
+               SaveMultiCustomField();
             }          
         }
 
-        private async void SaveMultiCutomField()
+        private async void SaveMultiCustomField()
         {
             bool Edit = SaveCustomFields.BindingContext != null && SaveCustomFields.BindingContext.ToString() == "Edit";
 
@@ -317,8 +318,7 @@ namespace DrareTor.SettingsPages
                         return;
                     }
 
-                    ReservedCustomFields reservedCustomFields = new ReservedCustomFields { Name = CustomFieldName};
-                    db.ReservedCustomFields.Add(reservedCustomFields);
+                    db.ReservedCustomFields.Add(new ReservedCustomFields { Name = CustomFieldName });
                     // The reserved name is committed before the field itself, in a separate
                     // SaveChanges.
                     db.SaveChanges();
@@ -355,7 +355,7 @@ namespace DrareTor.SettingsPages
         /// Saves a field with one typed value or a menu, stored as an element with a Type attribute
         /// and, for menus, the items as its text.
         /// </summary>
-        private async void SaveOneCutomField()
+        private async void SaveOneCustomField()
         {
            bool Edit = (SaveCustomFields.BindingContext != null && (SaveCustomFields.BindingContext.ToString() == "Edit"));
 
@@ -368,7 +368,7 @@ namespace DrareTor.SettingsPages
             }
 
             // Menu items are checked first, so their error shows before the count and type errors.
-            if (ResultTypeCB.SelectedIndex == 4)
+            if (ResultTypeCB.SelectedIndex == (int)XmlViewTypes.Picker)
             {
                 if (StringServices.IsStringEmpty(MenuItemsTB.Text))
                 {
@@ -436,7 +436,7 @@ namespace DrareTor.SettingsPages
                         Parent.Element(CutomFieldNameTB.Text.Replace(" ", "").Trim()).Add(new XAttribute("Shown", ""));
                     }
 
-                    if (ResultTypeCB.SelectedIndex == 4)
+                    if (ResultTypeCB.SelectedIndex == (int)XmlViewTypes.Picker)
                     {
                         Parent.Element(CutomFieldNameTB.Text.Replace(" ", "").Trim()).SetValue(MenuItemsTB.Text);
                     }                   
@@ -458,14 +458,13 @@ namespace DrareTor.SettingsPages
                         Parent.Element(CutomFieldNameTB.Text.Replace(" ", "").Trim()).Add(new XAttribute("Shown", ""));
                     }
 
-                    if (ResultTypeCB.SelectedIndex == 4)
+                    if (ResultTypeCB.SelectedIndex == (int)XmlViewTypes.Picker)
                     {
                         // Single-field menu text is stored untrimmed, unlike sub-field menus.
                         Parent.Element(CutomFieldNameTB.Text.Replace(" ", "").Trim()).SetValue(MenuItemsTB.Text);
                     }
 
-                    ReservedCustomFields reservedCustomFields = new ReservedCustomFields { Name = CustomFieldName };
-                    db.ReservedCustomFields.Add(reservedCustomFields);
+                    db.ReservedCustomFields.Add(new ReservedCustomFields { Name = CustomFieldName });
                     // The reserved name is saved before CutomFields is updated by the second
                     // SaveChanges below.
                     db.SaveChanges();

@@ -48,12 +48,12 @@ namespace DrareTor.SettingsPages
             
             // Text that is not an integer leaves the stored port unchanged; when it parses, the
             // text is stored, not the parsed number.
-            if (int.TryParse(BrodcastPortTB.Text , out int broadcastPort))
+            if (int.TryParse(BrodcastPortTB.Text , out _))
             {
                 Application.Current.Properties["BrodcastPort"] = BrodcastPortTB.Text;             
             }
             
-            if (int.TryParse(ConnectionPortTB.Text, out int connectionPort))
+            if (int.TryParse(ConnectionPortTB.Text, out _))
             {
                 Application.Current.Properties["ConnectionPort"] = ConnectionPortTB.Text;
             }

@@ -43,8 +43,8 @@ namespace DrareTor.SettingsPages
         {
             using (DoctorDatabaseContext db = new DoctorDatabaseContext())
             {
-                string CutomFields = db.DatabaseInforamtion.First().CutomFields;
-                XElement Parent = XElement.Parse(string.IsNullOrEmpty(CutomFields) ? "<C></C>" : CutomFields);
+                string CustomFields = db.DatabaseInforamtion.First().CutomFields;
+                XElement Parent = XElement.Parse(string.IsNullOrEmpty(CustomFields) ? "<C></C>" : CustomFields);
                 CustomFieldsList.ItemsSource = Parent.Elements().Select(x => new CustomFieldInfo
                 {
                     Tag = x.Name.LocalName,
