@@ -64,7 +64,7 @@ namespace DrareTor.Pages
                 BirthDate.Date = patientInfo.BirthDate.Date;
                 // Stored gender is 1 for Male and 2 for Female, while the picker uses 0 for Male
                 // and 1 for Female; any stored value other than 1 shows as Female.
-                Gender.SelectedIndex = patientInfo.Gender == 1 ? 0 : 1;
+                Gender.SelectedIndex = patientInfo.Gender == (int)Models.Gender.Male ? 0 : 1;
                 if(patientInfo.MaritalStatus != null)
                     MaritalStatus.SelectedIndex = patientInfo.MaritalStatus.Value;
                 Job.Text = patientInfo.Job;
@@ -107,7 +107,7 @@ namespace DrareTor.Pages
             }
             if (HasError)
                 return;
-            // SetPatientAge reads the age as a number, so an age such as a lone "." is refused here.
+            // GetBirthDateFromAge reads the age as a number, so an age such as a lone "." is refused here.
             if (!StringServices.IsStringEmpty(AgeTB.Text) && !double.TryParse(AgeTB.Text, out _))
             {
                 await DisplayAlert("Incorrect age", "The age should be a number.", "Ok");
@@ -129,8 +129,8 @@ namespace DrareTor.Pages
                     PatientInformation patient = new PatientInformation()
                     {
                         Name = PatientName.Text,
-                        BirthDate = SetPatientAge(),
-                        Gender = (short)(Gender.SelectedIndex == 0 ? 1 : 2),
+                        BirthDate = GetBirthDateFromAge(),
+                        Gender = (short)(Gender.SelectedIndex == 0 ? Models.Gender.Male : Models.Gender.Female),
                         MaritalStatus = MaritalStatus.SelectedIndex != -1 ? (short?)MaritalStatus.SelectedIndex : null,
                         Job = Job.Text,
                         Address = Address.Text,
@@ -183,8 +183,8 @@ namespace DrareTor.Pages
                     {
                         Id = (long)AddOrSavePatientBtn.CommandParameter, //patient ID
                         Name = PatientName.Text,
-                        BirthDate = SetPatientAge(),
-                        Gender = (short)(Gender.SelectedIndex == 0 ? 1 : 2),
+                        BirthDate = GetBirthDateFromAge(),
+                        Gender = (short)(Gender.SelectedIndex == 0 ? Models.Gender.Male : Models.Gender.Female),
                         MaritalStatus = MaritalStatus.SelectedIndex != -1 ? (short?)MaritalStatus.SelectedIndex : null,
                         Job = Job.Text,
                         Address = Address.Text,
@@ -210,7 +210,7 @@ namespace DrareTor.Pages
         /// value is used as is. Example: age "2.5" in years on 10 Jun 2024 gives 10 Jun 2022 minus
         /// 182.625 days.
         /// </summary>
-        DateTime SetPatientAge()
+        DateTime GetBirthDateFromAge()
         {
             if (StringServices.IsStringEmpty(AgeTB.Text))
                 return BirthDate.Date;

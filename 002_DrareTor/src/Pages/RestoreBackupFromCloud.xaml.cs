@@ -102,7 +102,7 @@ namespace DrareTor.Pages
             DownloadBackupFileBtn.Text = "Waiting..";
             DownloadBackupFileBtn.IsEnabled = false;
             RestoreBackupProgress.IsVisible = true;
-            string TargetPath = System.IO.Path.Combine(DependencyService.Get<ISaveAndLoad>().GetSavingPath(), "E-Clinic");
+            string TargetPath = Path.Combine(DependencyService.Get<ISaveAndLoad>().GetSavingPath(), "E-Clinic");
             if (Directory.Exists(TargetPath))
             {
                 Directory.Delete(TargetPath, true);
@@ -112,7 +112,7 @@ namespace DrareTor.Pages
                 }
             }
             Directory.CreateDirectory(TargetPath);
-            CopyFileWithProgress(FileUrl, System.IO.Path.Combine(TargetPath, "BackupFile.zip"));
+            CopyFileWithProgress(FileUrl, Path.Combine(TargetPath, "BackupFile.zip"));
         }
         public void CopyFileWithProgress(string source, string destination)
         {
@@ -125,27 +125,27 @@ namespace DrareTor.Pages
                 client.DownloadFileCompleted += CopyCompleted;
             } catch { }
         }
-        private async void CopyCompleted(object sender2, AsyncCompletedEventArgs e2)
+        private async void CopyCompleted(object sender, AsyncCompletedEventArgs e)
         {
 
             try
             {
                 // A failed or cancelled download leaves no backup to restore.
-                if (e2.Error != null || e2.Cancelled)
-                    throw e2.Error ?? new OperationCanceledException();
-                string TargetPath = System.IO.Path.Combine(DependencyService.Get<ISaveAndLoad>().GetSavingPath(), "E-Clinic");
+                if (e.Error != null || e.Cancelled)
+                    throw e.Error ?? new OperationCanceledException();
+                string TargetPath = Path.Combine(DependencyService.Get<ISaveAndLoad>().GetSavingPath(), "E-Clinic");
                 NeedToShowMenu = false;
                 RestoreBackupProgress.IsVisible = ProgressText.IsVisible = true;
                 WebClient client = new WebClient();
-                var data = client.OpenRead(System.IO.Path.Combine(TargetPath, "BackupFile.zip"));
-                Task Task1 = new Task(CheckProgressbar);
-                Task1.Start();
+                var data = client.OpenRead(Path.Combine(TargetPath, "BackupFile.zip"));
+                Task ProgressTask = new Task(CheckProgressbar);
+                ProgressTask.Start();
                 Task CopyTask = new Task(() => {
                     UnzipFromStream(data, TargetPath);
                 });
                 CopyTask.Start();
 
-                await Task1;
+                await ProgressTask;
                 await CopyTask;
                 Directory.Delete(TargetPath, true);
                 while (Directory.Exists(TargetPath))
@@ -234,11 +234,11 @@ namespace DrareTor.Pages
             // Closing the zip stream closes the downloaded file too, before its folder is deleted.
             zipInputStream.Close();
             // Updating the database
-            string PathOfDoctorDatabase = System.IO.Path.Combine(outFolder, "DoctorDatabase.db");
+            string PathOfDoctorDatabase = Path.Combine(outFolder, "DoctorDatabase.db");
 
-            if (System.IO.File.Exists(PathOfDoctorDatabase))
+            if (File.Exists(PathOfDoctorDatabase))
             {
-                byte[] DoctorDatabase = System.IO.File.ReadAllBytes(Path.Combine(outFolder, "DoctorDatabase.db"));
+                byte[] DoctorDatabase = File.ReadAllBytes(Path.Combine(outFolder, "DoctorDatabase.db"));
                 string CurrentPath = string.Empty;
                 using (DoctorDatabaseContext DbContext = new DoctorDatabaseContext())
                 {

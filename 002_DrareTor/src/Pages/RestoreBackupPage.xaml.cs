@@ -87,17 +87,16 @@ namespace DrareTor.Pages
             await DisplayAlert("Restoring backup",
                 "Please ensure that there is a backup in the following path:\n" + BackupPath, "Ok");
             DirectoryInfo info = new DirectoryInfo(BackupPath);
-            var files = info.GetFiles();
-            var files2 = info.GetFiles().Where(x => x.Extension == ".zip").ToList();
+            var zipFiles = info.GetFiles().Where(x => x.Extension == ".zip").ToList();
             // With no .zip present the user is told and nothing is deleted or extracted.
-            if (files2.Count() == 0)
+            if (zipFiles.Count() == 0)
             {
                 await DisplayAlert("No backup",
                     "No backup found in the path:\n" + BackupPath, "Ok");
                 return;
             }
             // Takes the most recently written .zip in the backup folder.
-            var last = files2.OrderByDescending(f => f.LastWriteTime).FirstOrDefault();
+            var last = zipFiles.OrderByDescending(f => f.LastWriteTime).FirstOrDefault();
             try
             {
                 using (DoctorDatabaseContext db = new DoctorDatabaseContext())
@@ -215,12 +214,12 @@ namespace DrareTor.Pages
             zipInputStream.Close();
             using (DoctorDatabaseContext db = new DoctorDatabaseContext())
             {
-                var version = db.DatabaseInforamtion.FirstOrDefault();
+                var databaseInfo = db.DatabaseInforamtion.FirstOrDefault();
                 // Only a backup from an older version is upgraded; the stored version is then set
                 // to the current one so the upgrade is not repeated.
-                if (version.Version < ApplicatoinProperties.ApplicationVersion())
+                if (databaseInfo.Version < ApplicatoinProperties.ApplicationVersion())
                 {
-                    UpgradeDatabase(db, version.Version);
+                    UpgradeDatabase(db, databaseInfo.Version);
                 }
             }
             // Making the counters equal ends the loop in CheckProgressbar, which then fills the

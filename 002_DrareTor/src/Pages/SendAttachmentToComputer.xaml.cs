@@ -30,13 +30,13 @@ namespace DrareTor.Pages {
 		/// </summary>
 		bool NeedToBeginConnection = true;
 
-		readonly int BrodcastingPortNumber = ApplicatoinProperties.BrodcastPort ();
+		readonly int BroadcastingPortNumber = ApplicatoinProperties.BrodcastPort ();
 		readonly int ConnectionPortNumber = ApplicatoinProperties.ConnectionPort ();
 
 		public SendAttachmentToComputer () {
 			InitializeComponent ();
 			ApplicationSettings.MainPage.IsPresented = false;
-			PhoneConnection = new TcpConnectionServices (NetworkStatusLabel, PhotoStatusLabel, TakePhotoBtn, SendingProgress, ConnectionPortNumber, BrodcastingPortNumber, 1000000);
+			PhoneConnection = new TcpConnectionServices (NetworkStatusLabel, PhotoStatusLabel, TakePhotoBtn, SendingProgress, ConnectionPortNumber, BroadcastingPortNumber, 1000000);
 			PhotoSizeCB.SelectedIndex = ApplicatoinProperties.PhotoSize ();
 		}
 
@@ -132,8 +132,7 @@ namespace DrareTor.Pages {
 				PhoneConnection.SendingCount = 0;
 				// The photo is shrunk with quality 80 before sending, which is smaller than the 90
 				// used when it was saved.
-				var d = DependencyService.Get<PhotoResizer> ().ResizeImage (file.Path, 80);
-				PhoneConnection.SendFileBytes (d);
+				PhoneConnection.SendFileBytes (DependencyService.Get<PhotoResizer> ().ResizeImage (file.Path, 80));
 			} catch (Exception ex) {
 				await DisplayAlert ("Error", "The following problem is happend during the process of taking photo and sending: " + ex.Message + " Please close the application and open it agin.", "Ok");
 				// Enables the button again after a failure so the user can retry.

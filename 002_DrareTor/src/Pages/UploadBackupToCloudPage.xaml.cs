@@ -14,8 +14,8 @@ namespace DrareTor.Pages
         private string ZipFileName;
         private bool BackupCreated;
         private long FileLength = 1;
-        private double ReadedBytes;
-        int byterReads;
+        private double BufferedBytes;
+        int bytesRead;
         private bool UploadingFinished;
 
         public UploadBackupToCloudPage()
@@ -119,7 +119,7 @@ namespace DrareTor.Pages
 
                     // The zip is written to the app's save path under a time-stamped name, so
                     // repeated backups do not overwrite each other within a second.
-                    CreateSample(System.IO.Path.Combine(DependencyService.Get<Services.ISaveAndLoad>().GetSavingPath(), "Mobile" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".zip"),
+                    CreateAndUploadBackup(System.IO.Path.Combine(DependencyService.Get<Services.ISaveAndLoad>().GetSavingPath(), "Mobile" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".zip"),
                                  MyFolderToZip);
                 }
                 catch
@@ -128,7 +128,7 @@ namespace DrareTor.Pages
             }
         }
 
-       public async void CreateSample(string outPathname, string folderName)
+       public async void CreateAndUploadBackup(string outPathname, string folderName)
         {
 
             // The upload button is disabled for the whole zip-and-upload run so a second run
@@ -155,9 +155,9 @@ namespace DrareTor.Pages
 
 
 
-           // CompressFolderAsync is synchronous, so awaiting newTask waits for the zip entry to be
+           // ZipDatabaseFile is synchronous, so awaiting newTask waits for the zip entry to be
            // fully written before the stream is closed.
-           Task newTask= new Task(() => CompressFolderAsync(outPathname, folderName, zipStream, folderOffset));
+           Task newTask= new Task(() => ZipDatabaseFile(outPathname, folderName, zipStream, folderOffset));
             newTask.Start();
 
             await progressBarTask;
@@ -170,10 +170,10 @@ namespace DrareTor.Pages
 
             // Both bars and loops stop once CopyCount equals FilesCount. FilesCount stays 1, so
             // copying it here ends the compression loop in CheckProgressbar even if
-            // CompressFolderAsync never set CopyCount.
+            // ZipDatabaseFile never set CopyCount.
             CopyCount = FilesCount;
 
-            // Polls every 100 ms until CompressFolderAsync has stored ZipFileName, because the
+            // Polls every 100 ms until ZipDatabaseFile has stored ZipFileName, because the
             // upload step reads it.
             while (!BackupCreated)
                 await Task.Run(() => { System.Threading.Thread.Sleep(100); });
@@ -198,7 +198,7 @@ namespace DrareTor.Pages
             await Services.ApplicationSettings.MainPage.Detail.Navigation.PopToRootAsync();
         }
 
-        private void CompressFolderAsync(string ZipFileName, string path, ICSharpCode.SharpZipLib.Zip.ZipOutputStream zipStream, int folderOffset)
+        private void ZipDatabaseFile(string ZipFileName, string path, ICSharpCode.SharpZipLib.Zip.ZipOutputStream zipStream, int folderOffset)
         {
             string entryName = System.IO.Path.Combine(path, "DoctorDatabase.db");
 
@@ -267,14 +267,14 @@ namespace DrareTor.Pages
           
                     // UploadBackup runs on a worker Task, so the alert is marshalled to the UI
                     // thread.
-                    Xamarin.Forms.Device.BeginInvokeOnMainThread(async () => {
+                    Device.BeginInvokeOnMainThread(async () => {
                         await DisplayAlert("Upload backup", "Uploading backup to cloud is completed successfully.", "Ok");
                     });
              
             }
             else
             {
-                Xamarin.Forms.Device.BeginInvokeOnMainThread(async () => {
+                Device.BeginInvokeOnMainThread(async () => {
                     await DisplayAlert("Upload backup", "An error has occured while uploading backup.\nThe error message is:" + Result, "Ok");
                 });
             }
@@ -285,8 +285,8 @@ namespace DrareTor.Pages
 
         public string UploadFilesToRemoteUrl(string url, string file, System.Collections.Specialized.NameValueCollection formFields = null)
         {
-            ReadedBytes = 0;
-            byterReads = 0;
+            BufferedBytes = 0;
+            bytesRead = 0;
             // The first line of the body must begin with a '--' then the boundary value
             string boundary = "----------------------------" + DateTime.Now.Ticks.ToString("x");
 
@@ -299,12 +299,12 @@ namespace DrareTor.Pages
 
             // 1st boundary
             // CRLF+'--boundary'+CRLF
-            byte[] boundarybytes = System.Text.Encoding.ASCII.GetBytes((
+            byte[] boundarybytes = Encoding.ASCII.GetBytes((
                                                         "\r\n--"
                                                         + boundary + "\r\n"));
             // last boundary
             // CRLF + '--boundary' + "--"
-            byte[] trailer = System.Text.Encoding.ASCII.GetBytes("\r\n--"
+            byte[] trailer = Encoding.ASCII.GetBytes("\r\n--"
                                                     + boundary + "--");
             // the Content-Disposition header format is constant
             string dispositionHeader =
@@ -318,7 +318,7 @@ namespace DrareTor.Pages
                     // Each field is written as its own part, starting with CRLF and a boundary
                     // line and followed by a blank line and then the value.
                     string postData = string.Format(dispositionHeader, key, formFields[key]);
-                    byte[] postBytes = System.Text.Encoding.UTF8.GetBytes(postData);
+                    byte[] postBytes = Encoding.UTF8.GetBytes(postData);
                     memStream.Write(postBytes, 0, postBytes.Length);
                 }
             }
@@ -331,7 +331,7 @@ namespace DrareTor.Pages
             string fileHeader = "Content-Disposition: form-data; name=\"{0}\"; filename=\"{1}\"\r\nContent-Type: application/octet-stream\r\n\r\n";
             memStream.Write(boundarybytes, 0, boundarybytes.Length);
             string header = string.Format(fileHeader, "uplTheFile", file);
-            byte[] headerbytes = System.Text.Encoding.UTF8.GetBytes(header);
+            byte[] headerbytes = Encoding.UTF8.GetBytes(header);
             memStream.Write(headerbytes, 0, headerbytes.Length);
             // Selected File
             using (System.IO.FileStream fileStream = new System.IO.FileStream(file, System.IO.FileMode.Open, System.IO.FileAccess.Read))
@@ -345,14 +345,14 @@ namespace DrareTor.Pages
 
                 do
                 {
-                    byterReads = fileStream.Read(buffer, 0, buffer.Length);
-                    memStream.Write(buffer, 0, byterReads);
+                    bytesRead = fileStream.Read(buffer, 0, buffer.Length);
+                    memStream.Write(buffer, 0, bytesRead);
                     // Counts bytes copied into memStream, not bytes sent on the network. The
                     // second bar therefore tracks buffering of the file.
-                    ReadedBytes += byterReads;
+                    BufferedBytes += bytesRead;
                     
                 }
-                while (byterReads != 0);
+                while (bytesRead != 0);
             }
 
             // Trailing Boundary
@@ -393,13 +393,13 @@ namespace DrareTor.Pages
         }
         private async void CheckProgressbar2()
         {
-            // Ends once the whole file has been buffered, when ReadedBytes equals FileLength. A
+            // Ends once the whole file has been buffered, when BufferedBytes equals FileLength. A
             // double divided by a long gives a fractional ratio. For example, 512000 / 2048000
             // gives 0.25.
-            while (ReadedBytes != FileLength)
+            while (BufferedBytes != FileLength)
             {
                 await Task.Run(() => { System.Threading.Thread.Sleep(100); });
-                await CreateBackupProgress2.ProgressTo(ReadedBytes / FileLength, 100, Easing.Linear);
+                await CreateBackupProgress2.ProgressTo(BufferedBytes / FileLength, 100, Easing.Linear);
             }
             await CreateBackupProgress2.ProgressTo(1, 100, Easing.Linear);
 
@@ -410,7 +410,7 @@ namespace DrareTor.Pages
         {
 
             // Shown as a whole percent. For example, 0.25 shows "25%".
-            ProgressText.Text = ((int)((ReadedBytes / FileLength) * 100)).ToString() + "%";
+            ProgressText.Text = ((int)((BufferedBytes / FileLength) * 100)).ToString() + "%";
 
         }
     }
