@@ -112,9 +112,9 @@ namespace DrareTor.Pages
                 }
             }
             Directory.CreateDirectory(TargetPath);
-            CopyFileWithProgress(FileUrl, Path.Combine(TargetPath, "BackupFile.zip"));
+            DownloadFileWithProgress(FileUrl, Path.Combine(TargetPath, "BackupFile.zip"));
         }
-        public void CopyFileWithProgress(string source, string destination)
+        public void DownloadFileWithProgress(string source, string destination)
         {
             try
             {
@@ -122,10 +122,10 @@ namespace DrareTor.Pages
                 //Specify here your event handlers   
                 client.DownloadProgressChanged += new DownloadProgressChangedEventHandler(DownloadProgress);
                 client.DownloadFileAsync(new Uri(source), destination);
-                client.DownloadFileCompleted += CopyCompleted;
+                client.DownloadFileCompleted += DownloadCompleted;
             } catch { }
         }
-        private async void CopyCompleted(object sender, AsyncCompletedEventArgs e)
+        private async void DownloadCompleted(object sender, AsyncCompletedEventArgs e)
         {
 
             try
@@ -140,13 +140,13 @@ namespace DrareTor.Pages
                 var data = client.OpenRead(Path.Combine(TargetPath, "BackupFile.zip"));
                 Task ProgressTask = new Task(CheckProgressbar);
                 ProgressTask.Start();
-                Task CopyTask = new Task(() => {
+                Task UnzipTask = new Task(() => {
                     UnzipFromStream(data, TargetPath);
                 });
-                CopyTask.Start();
+                UnzipTask.Start();
 
                 await ProgressTask;
-                await CopyTask;
+                await UnzipTask;
                 Directory.Delete(TargetPath, true);
                 while (Directory.Exists(TargetPath))
                 {

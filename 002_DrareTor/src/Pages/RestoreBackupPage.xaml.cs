@@ -57,8 +57,7 @@ namespace DrareTor.Pages
                 {
                     RestoreBackupProgress.IsVisible = ProgressText.IsVisible= true;
                     RestoreBackupButton.IsVisible = false;
-                    var x=new System.Net.WebClient();
-                    data = x.OpenRead(file.FilePath);
+                    data = new System.Net.WebClient().OpenRead(file.FilePath);
 
                     // Progress polling and extraction run as separate tasks; both are awaited
                     // before success is reported.
@@ -106,8 +105,7 @@ namespace DrareTor.Pages
                 NeedToShowMenu = false;
                 RestoreBackupProgress.IsVisible = ProgressText.IsVisible = true;
                 RestoreBackupButton.IsVisible = false;
-                var x = new System.Net.WebClient();
-                data = x.OpenRead(Path.Combine(BackupPath,last.Name));
+                data = new System.Net.WebClient().OpenRead(Path.Combine(BackupPath,last.Name));
 
                 Task Check = new Task(CheckProgressbar);
                 Check.Start();

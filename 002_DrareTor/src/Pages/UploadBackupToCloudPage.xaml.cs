@@ -155,13 +155,13 @@ namespace DrareTor.Pages
 
 
 
-           // ZipDatabaseFile is synchronous, so awaiting newTask waits for the zip entry to be
+           // ZipDatabaseFile is synchronous, so awaiting zipTask waits for the zip entry to be
            // fully written before the stream is closed.
-           Task newTask= new Task(() => ZipDatabaseFile(outPathname, folderName, zipStream, folderOffset));
-            newTask.Start();
+           Task zipTask= new Task(() => ZipDatabaseFile(outPathname, folderName, zipStream, folderOffset));
+            zipTask.Start();
 
             await progressBarTask;
-            await newTask;
+            await zipTask;
 
             // With IsStreamOwner set, closing the zip stream also closes fsOut. That flushes the
             // archive to disk before UploadBackup opens the same path for reading.
@@ -183,11 +183,11 @@ namespace DrareTor.Pages
             Task progressBarTask2 = new Task(CheckProgressbar2);
             progressBarTask2.Start();
 
-            Task newTask2 = new Task(() => UploadBackup(ZipFileName));
-            newTask2.Start();
+            Task uploadTask = new Task(() => UploadBackup(ZipFileName));
+            uploadTask.Start();
 
             await progressBarTask2;
-            await newTask2;
+            await uploadTask;
 
             // Holds the page until UploadBackup has queued its alert. Only then does it pop back
             // to the root page.
