@@ -250,14 +250,14 @@ namespace DrareTor
                 case "Delete":
                     if (await DisplayAlert("Confirm Delete !", "Are you sure you want to delete the information of " + (Stack.BindingContext as PatientBasicInfo).Name + "?", "Yes", "No"))
                     {
-                        using (var pdc = new DoctorDatabaseContext())
+                        using (var db = new DoctorDatabaseContext())
                         {
                             // The patient is deleted through an attached stub with only the key
                             // set, so the row is removed without loading it first.
                             var p = new PatientInformation { Id = PatientId };
-                            pdc.PatientInformation.Attach(p);
-                            pdc.PatientInformation.Remove(p);
-                            pdc.SaveChanges();
+                            db.PatientInformation.Attach(p);
+                            db.PatientInformation.Remove(p);
+                            db.SaveChanges();
                         }
 
                         if (Application.Current.Properties.ContainsKey("AttachmentPath"))

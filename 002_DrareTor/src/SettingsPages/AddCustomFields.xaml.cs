@@ -78,12 +78,12 @@ namespace DrareTor.SettingsPages
                         SubFieldNameEntry.Text = element.Element(FieldName).Elements().ToList()[i].Attribute("Name").Value;
                         SubFieldNameEntry.IsEnabled = false;
 
-                        int Type = int.Parse(element.Element(FieldName).Elements().ToList()[i].Attribute("Type").Value);
-                        (((((MultiCustomFiledStack.Children[i] as Frame).Children[0] as StackLayout).Children[1] as StackLayout)).Children[1] as Picker).SelectedIndex = Type;
+                        int SubFieldType = int.Parse(element.Element(FieldName).Elements().ToList()[i].Attribute("Type").Value);
+                        (((((MultiCustomFiledStack.Children[i] as Frame).Children[0] as StackLayout).Children[1] as StackLayout)).Children[1] as Picker).SelectedIndex = SubFieldType;
 
                         // For sub-fields, type 3 is the menu type, while for a single field the
                         // menu type is 4.
-                        if (Type == 3)
+                        if (SubFieldType == 3)
                         {
                             ((((((MultiCustomFiledStack.Children[i] as Frame).Children[0] as StackLayout).Children[2] as StackLayout)).Children[1] as Editor)).Text = element.Element(FieldName).Elements().ToList()[i].Value.Replace("\n", Environment.NewLine);
                         }
