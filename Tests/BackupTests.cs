@@ -101,7 +101,7 @@ namespace Tests
             {
                 db.PatientInformation.Add(new PatientInformation { Name = name, Gender = 2 });
                 db.SaveChanges();
-                db.Database.ExecuteSqlRaw("UPDATE DatabaseInforamtion SET Version = {0}", ApplicatoinProperties.ApplicationVersion());
+                db.Database.ExecuteSqlRaw("UPDATE DatabaseInforamtion SET Version = {0}", ApplicationProperties.ApplicationVersion());
             }
         }
 
@@ -119,7 +119,7 @@ namespace Tests
         {
             using (var db = new DoctorDatabaseContext())
             {
-                Assert.Equal(ApplicatoinProperties.ApplicationVersion(), db.DatabaseInforamtion.First().Version);
+                Assert.Equal(ApplicationProperties.ApplicationVersion(), db.DatabaseInforamtion.First().Version);
                 Assert.Equal("Does not need any investigation", db.Visitors.Single().RequiredCheck);
             }
         }

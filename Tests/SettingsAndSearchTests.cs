@@ -56,7 +56,7 @@ namespace Tests
 
             var properties = Application.Current.Properties;
             Assert.Equal(("Dr Lina Haddad", "dd/MM/yyyy", false, true), (properties["DoctorName"], properties["DateFormat"], properties["NeedOperations"], properties["NeedFullAge"]));
-            Assert.Equal((12000, 9010), (ApplicatoinProperties.BrodcastPort(), ApplicatoinProperties.ConnectionPort()));
+            Assert.Equal((12000, 9010), (ApplicationProperties.BroadcastPort(), ApplicationProperties.ConnectionPort()));
             TestDevice.OpenFromMenu("Application Settings");
             Assert.Equal(new object[] { "Dr Lina Haddad", false, true, "day/month/year", "12000", "9010" }, new object[] { Named<Entry>("NameTB").Text,
                 Named<CheckBox>("NeedOperationsCheckBox").IsChecked, Named<CheckBox>("NeedFullAgeCeckBox").IsChecked, Named<Picker>("DateFormatCB").SelectedItem,
@@ -103,7 +103,7 @@ namespace Tests
                 screen.Tap("SaveAll");
                 Home();
             }
-            Assert.False(ApplicatoinProperties.IsPropertyChecked("NeedHospital") || ApplicatoinProperties.IsPropertyChecked("NeedPulseRate") || ApplicatoinProperties.IsPropertyChecked("NeedAssistantName"));
+            Assert.False(ApplicationProperties.IsPropertyChecked("NeedHospital") || ApplicationProperties.IsPropertyChecked("NeedPulseRate") || ApplicationProperties.IsPropertyChecked("NeedAssistantName"));
 
             foreach (var (option, hidden, shown) in new[] { ("Open Medical History", "HospitalFrame", "SurgeryFrame"), ("Add Visit", "PulseRateFrame", "TemperatureFrame"), ("Add Operation", "AssistantNameFrame", "AnesthetistNameFrame") })
             {

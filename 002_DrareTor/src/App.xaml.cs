@@ -26,11 +26,11 @@ namespace DrareTor
                     {
                         DB.AddingCommonChronicDiseases();
                         DB.CreateIndexesAndTriggers();
-                        dbInfo = new DatabaseInforamtion() { Version = ApplicatoinProperties.ApplicationVersion(),CutomFields = "<C></C>" };
+                        dbInfo = new DatabaseInforamtion() { Version = ApplicationProperties.ApplicationVersion(),CutomFields = "<C></C>" };
                         DB.DatabaseInforamtion.Add(dbInfo);
                         DB.SaveChanges();
                     }
-                    else if(dbInfo.Version<ApplicatoinProperties.ApplicationVersion())
+                    else if(dbInfo.Version<ApplicationProperties.ApplicationVersion())
                     {
                         // Upgrading goes from the stored version; the new version is written only
                         // after this returns, so a throw here leaves the old number stored.
@@ -38,7 +38,7 @@ namespace DrareTor
                         // Only the Version column is rewritten, so the update affects every row;
                         // startup reads only the first row, and other rows may keep the old
                         // number.
-                        DB.Database.ExecuteSqlCommand("update DatabaseInforamtion set Version=" + ApplicatoinProperties.ApplicationVersion());
+                        DB.Database.ExecuteSqlCommand("update DatabaseInforamtion set Version=" + ApplicationProperties.ApplicationVersion());
                     }
 
                 }
@@ -51,7 +51,7 @@ namespace DrareTor
                     {
                         DB.AddingCommonChronicDiseases();
                         DB.CreateIndexesAndTriggers();
-                        DatabaseInforamtion dbInfo = new DatabaseInforamtion() { Version = ApplicatoinProperties.ApplicationVersion(), CutomFields = "<C></C>" };
+                        DatabaseInforamtion dbInfo = new DatabaseInforamtion() { Version = ApplicationProperties.ApplicationVersion(), CutomFields = "<C></C>" };
                         DB.DatabaseInforamtion.Add(dbInfo);
                         DB.SaveChanges();
                     }

@@ -17,7 +17,7 @@ namespace DrareTor
         {
             // This setting is read once, before the query, and the same value is copied onto every
             // row in whichever view is built.
-            var NeedOperations = ApplicatoinProperties.IsPropertyChecked("NeedOperations");
+            var NeedOperations = ApplicationProperties.IsPropertyChecked("NeedOperations");
 
             // The context is disposed at the end of this block. Every query must call ToList
             // inside it, because the grids bind to plain lists after the data is loaded.
@@ -110,7 +110,7 @@ namespace DrareTor
 
                         // The age format is read from the setting on each refresh, so changing the
                         // setting takes effect on the next fill without reloading data.
-                        if (ApplicatoinProperties.IsPropertyChecked("NeedFullAge"))
+                        if (ApplicationProperties.IsPropertyChecked("NeedFullAge"))
                             Patients.ForEach(x => x.BirthDateString = TimeServices.GetDateAsFullAge(x.BirthDate));
                         else
                             Patients.ForEach(x => x.BirthDateString = TimeServices.GetDateAsAge(x.BirthDate));
@@ -198,7 +198,7 @@ namespace DrareTor
                             .OrderByDescending(x => x.VisitId).Skip(0).Take(30).ToList();
 
                         }
-                        if (ApplicatoinProperties.IsPropertyChecked("NeedFullAge"))
+                        if (ApplicationProperties.IsPropertyChecked("NeedFullAge"))
                             Visitors.ForEach(x => x.BirthDateString = TimeServices.GetDateAsFullAge(x.BirthDate));
                         else
                             Visitors.ForEach(x => x.BirthDateString = TimeServices.GetDateAsAge(x.BirthDate));
@@ -291,7 +291,7 @@ namespace DrareTor
                             .OrderByDescending(x => x.OperationId).Skip(0).Take(30).ToList();
 
                         }
-                        if (ApplicatoinProperties.IsPropertyChecked("NeedFullAge"))
+                        if (ApplicationProperties.IsPropertyChecked("NeedFullAge"))
                             Operations.ForEach(x => x.BirthDateString = TimeServices.GetDateAsFullAge(x.BirthDate));
                         else
                             Operations.ForEach(x => x.BirthDateString = TimeServices.GetDateAsAge(x.BirthDate));

@@ -23,7 +23,7 @@ namespace DrareTor
         {
             PageOffset = Offset;
             // Read once, before the query, so every row on this page gets the same flag.
-            var NeedOperations = ApplicatoinProperties.IsPropertyChecked("NeedOperations");
+            var NeedOperations = ApplicationProperties.IsPropertyChecked("NeedOperations");
             using (var db = new DoctorDatabaseContext())
             {
                 // Index -1 means nothing is selected yet, and it falls back to the patients list.
@@ -90,7 +90,7 @@ namespace DrareTor
                         }
                         // The age wording is applied after the query rather than inside it, so the
                         // TimeServices formatting runs in memory on each loaded row.
-                        if (ApplicatoinProperties.IsPropertyChecked("NeedFullAge"))
+                        if (ApplicationProperties.IsPropertyChecked("NeedFullAge"))
                         {
                             Patients.ForEach(x => x.BirthDateString = TimeServices.GetDateAsFullAge(x.BirthDate));
                         }
@@ -197,7 +197,7 @@ namespace DrareTor
                             .OrderByDescending(x => x.VisitId).Skip(Offset * PageSize).Take(PageSize)
                             .ToList();
                         }
-                        if (ApplicatoinProperties.IsPropertyChecked("NeedFullAge"))
+                        if (ApplicationProperties.IsPropertyChecked("NeedFullAge"))
                         {
                             Visits.ForEach(x => x.BirthDateString = TimeServices.GetDateAsFullAge(x.BirthDate));
                         }
@@ -284,7 +284,7 @@ namespace DrareTor
                             .OrderByDescending(x => x.OperationId).Skip(Offset * PageSize).Take(PageSize)
                             .ToList();
                         }
-                        if (ApplicatoinProperties.IsPropertyChecked("NeedFullAge"))
+                        if (ApplicationProperties.IsPropertyChecked("NeedFullAge"))
                         {
                             Operations.ForEach(x => x.BirthDateString = TimeServices.GetDateAsFullAge(x.BirthDate));
                         }

@@ -412,7 +412,7 @@ namespace DrareTor
 
                 // When operations are turned off, both operation entries are removed, even for
                 // patients who already have operations.
-                if (!ApplicatoinProperties.IsPropertyChecked("NeedOperations"))
+                if (!ApplicationProperties.IsPropertyChecked("NeedOperations"))
                 {
                     MenuOptions.Remove("Add Operation");
                     MenuOptions.Remove("Open Previous Operations");

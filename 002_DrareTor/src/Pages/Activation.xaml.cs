@@ -24,10 +24,10 @@ namespace DrareTor.Pages
             InitializeComponent();
             UsingFreeVersionStack.IsVisible = !ShowOnlyActivation;
             if (ApplicationSettings.MainPage != null) { ApplicationSettings.MainPage.IsPresented = false; }
-            if (ApplicatoinProperties.IsProertyExist("DoctorName")) { NameTB.Text = Application.Current.Properties["DoctorName"].ToString(); }
-            if (ApplicatoinProperties.IsProertyExist("Specialization")) { SpecialtyTB.Text = Application.Current.Properties["Specialization"].ToString(); }
-            if (ApplicatoinProperties.IsProertyExist("Address")) { AddressTB.Text = Application.Current.Properties["Address"].ToString(); }
-            if (ApplicatoinProperties.IsProertyExist("PhoneNumber")) { PhoneTB.Text = Application.Current.Properties["PhoneNumber"].ToString(); }
+            if (ApplicationProperties.IsPropertyExist("DoctorName")) { NameTB.Text = Application.Current.Properties["DoctorName"].ToString(); }
+            if (ApplicationProperties.IsPropertyExist("Specialization")) { SpecialtyTB.Text = Application.Current.Properties["Specialization"].ToString(); }
+            if (ApplicationProperties.IsPropertyExist("Address")) { AddressTB.Text = Application.Current.Properties["Address"].ToString(); }
+            if (ApplicationProperties.IsPropertyExist("PhoneNumber")) { PhoneTB.Text = Application.Current.Properties["PhoneNumber"].ToString(); }
         }
 
         protected override void OnDisappearing()

@@ -151,7 +151,7 @@ namespace DrareTor.Pages
                     // Follow-up actions are offered after the save so the new patient Id can be
                     // passed to the next page.
                     var actions = new List<string>() { "Open Medical History", "Add Visit", "Add Operation" };
-                    if (!ApplicatoinProperties.IsPropertyChecked("NeedOperations")) //Check if the operations are enabled or not
+                    if (!ApplicationProperties.IsPropertyChecked("NeedOperations")) //Check if the operations are enabled or not
                         actions.Remove("Add Operation");
                     switch (await DisplayActionSheet("Choose what you want to do for "+patient.Name+"?", "No action", null, actions.ToArray())) //Some actions may be taken after adding the new patient
                     {

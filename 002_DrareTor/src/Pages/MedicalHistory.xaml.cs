@@ -4,7 +4,7 @@ using DrareTor.Services;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static DrareTor.Services.ApplicatoinProperties;
+using static DrareTor.Services.ApplicationProperties;
 using static DrareTor.Services.CommonTasks;
 using static DrareTor.Services.StringServices;
 using Xamarin.Forms;

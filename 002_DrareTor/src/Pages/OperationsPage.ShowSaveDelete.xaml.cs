@@ -28,7 +28,7 @@ namespace DrareTor.Pages
             AnesthetistNameLK.Text = StringServices.IsStringEmpty(operation.AnesthetistName) ? NotSpecified : operation.AnesthetistName;
             DiagnosisLK.Text = operation.Dignosis;
             OperationNameLK.Text = operation.OperationName;
-            OperationDateLK.Text = operation.OperationDate.ToString(ApplicatoinProperties.DateFormat() + " hh:mm tt", CultureInfo.InvariantCulture);
+            OperationDateLK.Text = operation.OperationDate.ToString(ApplicationProperties.DateFormat() + " hh:mm tt", CultureInfo.InvariantCulture);
             // The raw DateTime string is kept apart from the formatted display text in
             // OperationDateLK.Text.
             OperationDateLK.BindingContext = operation.OperationDate.ToString();
@@ -66,7 +66,7 @@ namespace DrareTor.Pages
 
                 if (File.Exists(OriginalImage))
                 {
-                    if (FileServies.IsFileImage(OriginalImage))
+                    if (FileServices.IsFileImage(OriginalImage))
                     {
                         // An 80x80 thumbnail, prefixed "Min", is made once and reused on later
                         // views. If the original is replaced under the same name, the old

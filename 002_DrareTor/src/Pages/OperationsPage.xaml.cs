@@ -27,16 +27,16 @@ namespace DrareTor.Pages
         {
             InitializeComponent();
 
-            AssistantNameFrame.IsVisible = ApplicatoinProperties.IsPropertyChecked("NeedAssistantName");
-            AnesthetistNameFrame.IsVisible = ApplicatoinProperties.IsPropertyChecked("NeedAnesthetistName");
-            SurgeryTypeFrame.IsVisible = ApplicatoinProperties.IsPropertyChecked("NeedSurgeryType");
-            SurgerySiteFrame.IsVisible = ApplicatoinProperties.IsPropertyChecked("NeedSurgerySite");
-            SurgeryLocationFrame.IsVisible = ApplicatoinProperties.IsPropertyChecked("NeedSurgeryLocation");
-            AnesthesiaTypeFrame.IsVisible = ApplicatoinProperties.IsPropertyChecked("NeedAnesthesiaType");
-            OperationPlaceFrame.IsVisible = ApplicatoinProperties.IsPropertyChecked("NeedOperationPlace");
-            HPExamFrame.IsVisible = ApplicatoinProperties.IsPropertyChecked("NeedHPExam");
-            FollowUpFrame.IsVisible = ApplicatoinProperties.IsPropertyChecked("NeedOperationFollowUp");
-            CostFrame.IsVisible = ApplicatoinProperties.IsPropertyChecked("NeedOperationCost");
+            AssistantNameFrame.IsVisible = ApplicationProperties.IsPropertyChecked("NeedAssistantName");
+            AnesthetistNameFrame.IsVisible = ApplicationProperties.IsPropertyChecked("NeedAnesthetistName");
+            SurgeryTypeFrame.IsVisible = ApplicationProperties.IsPropertyChecked("NeedSurgeryType");
+            SurgerySiteFrame.IsVisible = ApplicationProperties.IsPropertyChecked("NeedSurgerySite");
+            SurgeryLocationFrame.IsVisible = ApplicationProperties.IsPropertyChecked("NeedSurgeryLocation");
+            AnesthesiaTypeFrame.IsVisible = ApplicationProperties.IsPropertyChecked("NeedAnesthesiaType");
+            OperationPlaceFrame.IsVisible = ApplicationProperties.IsPropertyChecked("NeedOperationPlace");
+            HPExamFrame.IsVisible = ApplicationProperties.IsPropertyChecked("NeedHPExam");
+            FollowUpFrame.IsVisible = ApplicationProperties.IsPropertyChecked("NeedOperationFollowUp");
+            CostFrame.IsVisible = ApplicationProperties.IsPropertyChecked("NeedOperationCost");
 
             using (DoctorDatabaseContext ddc = new DoctorDatabaseContext())
             {
@@ -57,7 +57,7 @@ namespace DrareTor.Pages
                 int selectedindex = 0;
                 for (int i = 0; i < res.Count; i++)
                 {
-                    OperationsCB.Items.Add("Operation " + (i + 1).ToString() + " (" + res[i].OperationDate.Date.ToString(ApplicatoinProperties.DateFormat()) + ")");
+                    OperationsCB.Items.Add("Operation " + (i + 1).ToString() + " (" + res[i].OperationDate.Date.ToString(ApplicationProperties.DateFormat()) + ")");
                     if (DisplayMode == DisplayMode.Details && res[i].Id == Id)
                         selectedindex = i;
                 }
@@ -433,7 +433,7 @@ namespace DrareTor.Pages
 
                     // The label is formatted with the invariant culture, so the AM/PM marker and
                     // the digits stay the same whatever the device locale.
-                    OperationDateLK.Text = operation.OperationDate.ToString(ApplicatoinProperties.DateFormat() + " hh:mm tt",
+                    OperationDateLK.Text = operation.OperationDate.ToString(ApplicationProperties.DateFormat() + " hh:mm tt",
                         System.Globalization.CultureInfo.InvariantCulture);
                 }
 

@@ -112,7 +112,7 @@ namespace DrareTor.Pages
                         Job = x.PatientInformation.Job,
                         OperationName = x.OperationName,
                         Diagnosis = x.Dignosis,
-                        DateOfOperation = x.OperationDate.ToString(ApplicatoinProperties.DateFormat()),
+                        DateOfOperation = x.OperationDate.ToString(ApplicationProperties.DateFormat()),
                         ContactInfo = !(string.IsNullOrEmpty(x.PatientInformation.Job) && string.IsNullOrEmpty(x.PatientInformation.Address) && string.IsNullOrEmpty(x.PatientInformation.PhoneNumber))
                     }).OrderByDescending(x => x.OperationId).ToList();
                 }
@@ -124,7 +124,7 @@ namespace DrareTor.Pages
                     operations[i].MaritalStatus = operations[i].MaritalStatusShort == null ? "" : operations[i].Gender == "Male" ? MaritalStatusArray[(int)operations[i].MaritalStatusShort] : MaritalStatusArrayForFemale[(int)operations[i].MaritalStatusShort];
                 }
 
-                if (ApplicatoinProperties.IsPropertyChecked("NeedFullAge"))
+                if (ApplicationProperties.IsPropertyChecked("NeedFullAge"))
                 {
                     operations.ForEach(x => x.BirthDateString = TimeServices.GetDateAsFullAge(x.BirthDate));
                 }

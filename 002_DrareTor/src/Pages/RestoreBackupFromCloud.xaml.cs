@@ -249,7 +249,7 @@ namespace DrareTor.Pages
                 File.WriteAllBytes(CurrentPath, DoctorDatabase);
                 using (DoctorDatabaseContext doctorDatabaseContext = new DoctorDatabaseContext())
                 {
-                    long DatabaseVersion = doctorDatabaseContext.DatabaseInforamtion.FirstOrDefault().Version, AppVersion = ApplicatoinProperties.ApplicationVersion();
+                    long DatabaseVersion = doctorDatabaseContext.DatabaseInforamtion.FirstOrDefault().Version, AppVersion = ApplicationProperties.ApplicationVersion();
                     if (DatabaseVersion < AppVersion)
                         RestoreBackupPage.UpgradeDatabase(doctorDatabaseContext, DatabaseVersion);
                 }

@@ -215,7 +215,7 @@ namespace DrareTor.Pages
                 var databaseInfo = db.DatabaseInforamtion.FirstOrDefault();
                 // Only a backup from an older version is upgraded; the stored version is then set
                 // to the current one so the upgrade is not repeated.
-                if (databaseInfo.Version < ApplicatoinProperties.ApplicationVersion())
+                if (databaseInfo.Version < ApplicationProperties.ApplicationVersion())
                 {
                     UpgradeDatabase(db, databaseInfo.Version);
                 }
@@ -229,7 +229,7 @@ namespace DrareTor.Pages
         public static void UpgradeDatabase(DoctorDatabaseContext db, long version)
         {
             db.UpdateDatabase(version);
-            db.Database.ExecuteSqlCommand("update DatabaseInforamtion set Version={0}", ApplicatoinProperties.ApplicationVersion());
+            db.Database.ExecuteSqlCommand("update DatabaseInforamtion set Version={0}", ApplicationProperties.ApplicationVersion());
         }
 
         private static bool IsInsideFolder(string path, string folder)

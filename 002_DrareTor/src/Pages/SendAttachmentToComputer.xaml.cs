@@ -30,14 +30,14 @@ namespace DrareTor.Pages {
 		/// </summary>
 		bool NeedToBeginConnection = true;
 
-		readonly int BroadcastingPortNumber = ApplicatoinProperties.BrodcastPort ();
-		readonly int ConnectionPortNumber = ApplicatoinProperties.ConnectionPort ();
+		readonly int BroadcastingPortNumber = ApplicationProperties.BroadcastPort ();
+		readonly int ConnectionPortNumber = ApplicationProperties.ConnectionPort ();
 
 		public SendAttachmentToComputer () {
 			InitializeComponent ();
 			ApplicationSettings.MainPage.IsPresented = false;
 			PhoneConnection = new TcpConnectionServices (NetworkStatusLabel, PhotoStatusLabel, TakePhotoBtn, SendingProgress, ConnectionPortNumber, BroadcastingPortNumber, 1000000);
-			PhotoSizeCB.SelectedIndex = ApplicatoinProperties.PhotoSize ();
+			PhotoSizeCB.SelectedIndex = ApplicationProperties.PhotoSize ();
 		}
 
 		void SendingImg_PropertyChanged (object sender, PropertyChangedEventArgs e) {
@@ -73,7 +73,7 @@ namespace DrareTor.Pages {
 			PhoneConnection.UserWantToClose = false;
 			// Runs the blocking broadcast listener off the UI thread; awaiting it keeps the page
 			// responsive until it ends.
-			var task = new Task (PhoneConnection.ListenToRemoteBrodcasting);
+			var task = new Task (PhoneConnection.ListenToRemoteBroadcasting);
 			task.Start ();
 			await task;
 		}
@@ -156,7 +156,7 @@ namespace DrareTor.Pages {
 
 		void PhotoSizeCB_SelectedIndexChanged (object sender, EventArgs e) {
 			// Saved so the next session restores the choice through
-			// ApplicatoinProperties.PhotoSize.
+			// ApplicationProperties.PhotoSize.
 			Application.Current.Properties["PhotoSize"] = PhotoSizeCB.SelectedIndex;
 			Application.Current.SavePropertiesAsync ();
 		}

@@ -14,7 +14,7 @@ namespace DrareTor.Pages
         public Statistics()
         {
             InitializeComponent();
-            OperationsStack.IsVisible = ApplicatoinProperties.IsPropertyChecked("NeedOperations");
+            OperationsStack.IsVisible = ApplicationProperties.IsPropertyChecked("NeedOperations");
             ApplicationSettings.MainPage.IsPresented = false;
         }
 

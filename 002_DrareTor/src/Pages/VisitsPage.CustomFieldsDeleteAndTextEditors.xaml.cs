@@ -328,7 +328,7 @@ namespace DrareTor.Pages
 
             TB.Focus();
 
-            CancelBtn.Clicked += (object senderSaveBtn, EventArgs eSaveBtn) => { ParentView.Children.Remove(ChoiceBtns); CommonTasks.ShowHideListOfControls(new List<View> { LK }, new List<View> { TB }); };
+            CancelBtn.Clicked += (object senderCancelBtn, EventArgs eCancelBtn) => { ParentView.Children.Remove(ChoiceBtns); CommonTasks.ShowHideListOfControls(new List<View> { LK }, new List<View> { TB }); };
             OkBtn.Clicked += (object senderSaveBtn, EventArgs eSaveBtn) =>
                 {
                     ParentView.Children.Remove(ChoiceBtns);
@@ -373,7 +373,7 @@ namespace DrareTor.Pages
 
             CCTB.Focus();
 
-            CancelBtn.Clicked += (object senderSaveBtn, EventArgs eSaveBtn) => { ParentView.Children.Remove(ChoiceBtns); CommonTasks.ShowHideListOfControls(new List<View> { CCLK }, new List<View> { CCTB }); };
+            CancelBtn.Clicked += (object senderCancelBtn, EventArgs eCancelBtn) => { ParentView.Children.Remove(ChoiceBtns); CommonTasks.ShowHideListOfControls(new List<View> { CCLK }, new List<View> { CCTB }); };
             OkBtn.Clicked += (object senderSaveBtn, EventArgs eSaveBtn) =>
             {
                 ParentView.Children.Remove(ChoiceBtns);

@@ -33,7 +33,7 @@ namespace DrareTor.Pages
             container.Children.Add(CancelBtn);
             StackLayout ParentView = VisitDateLK.Parent as StackLayout;
             ParentView.Children.Add(container);
-            CancelBtn.Clicked += (senderSaveBtn, eSaveBtn) =>
+            CancelBtn.Clicked += (senderCancelBtn, eCancelBtn) =>
             {
                 ParentView.Children.Remove(container); 
                 CommonTasks.ShowHideListOfControls(new List<View> { VisitDateLK }, new List<View> { VisitDateDP}); 
@@ -58,7 +58,7 @@ namespace DrareTor.Pages
                     db.SaveChanges();
                     // The label shows the app date format followed by the full weekday name, e.g.
                     // the date then "Monday".
-                    VisitDateLK.Text = Visitor.DateOfVisiting.Date.ToString(ApplicatoinProperties.DateFormat() + " dddd");
+                    VisitDateLK.Text = Visitor.DateOfVisiting.Date.ToString(ApplicationProperties.DateFormat() + " dddd");
                 }
 
 
@@ -89,7 +89,7 @@ namespace DrareTor.Pages
             container.Children.Add(CancelBtn);
             ParentView.Children.Add(container);
             TreatmentTB.Focus();
-            CancelBtn.Clicked += (senderSaveBtn, eSaveBtn) =>
+            CancelBtn.Clicked += (senderCancelBtn, eCancelBtn) =>
             {
                 // Cancel also hides AddTreatmentBtn, which may have been shown while typing.
                 ParentView.Children.Remove(container); CommonTasks.ShowHideListOfControls(new List<View> { TreatmentLK }, new List<View> { TreatmentTB, AddTreatmentBtn });
@@ -244,7 +244,7 @@ namespace DrareTor.Pages
             StackLayout ParentView = VisitFreeLK.Parent as StackLayout;
             ParentView.Children.Add(container);
             VisitFreeCB.Focus();
-            CancelBtn.Clicked += (senderSaveBtn, eSaveBtn) =>
+            CancelBtn.Clicked += (senderCancelBtn, eCancelBtn) =>
             {
                 ParentView.Children.Remove(container); CommonTasks.ShowHideListOfControls(new List<View> { VisitFreeLK }, new List<View> { VisitFreeCB});
             };
@@ -290,7 +290,7 @@ namespace DrareTor.Pages
             StackLayout ParentView = VisitReviewLK.Parent as StackLayout;
             ParentView.Children.Add(container);
             VisitReviewCB.Focus();
-            CancelBtn.Clicked += (senderSaveBtn, eSaveBtn) =>
+            CancelBtn.Clicked += (senderCancelBtn, eCancelBtn) =>
             {
                 ParentView.Children.Remove(container); CommonTasks.ShowHideListOfControls(new List<View> { VisitReviewLK }, new List<View> { VisitReviewCB});
             };
@@ -332,7 +332,7 @@ namespace DrareTor.Pages
             StackLayout ParentView = CostLK.Parent.Parent as StackLayout;
             ParentView.Children.Add(container);
             CostTB.Focus();
-            CancelBtn.Clicked += (senderSaveBtn, eSaveBtn) =>
+            CancelBtn.Clicked += (senderCancelBtn, eCancelBtn) =>
             {
                 ParentView.Children.Remove(container); CommonTasks.ShowHideListOfControls(new List<View> { CostLK }, new List<View> { CostTB, CostError});
             };
@@ -407,7 +407,7 @@ namespace DrareTor.Pages
             container.Children.Add(CancelBtn);
             StackLayout ParentView = ReferredFromLK.Parent as StackLayout;
             ParentView.Children.Add(container);
-            CancelBtn.Clicked += (senderSaveBtn, eSaveBtn) =>
+            CancelBtn.Clicked += (senderCancelBtn, eCancelBtn) =>
             {
                 // Both the picker and the name box are hidden, whichever of them was shown.
                 ParentView.Children.Remove(container); CommonTasks.ShowHideListOfControls(new List<View> { ReferredFromLK }, new List<View> { ReferredFromCB, ReferredFromTB });

@@ -36,7 +36,7 @@ namespace DrareTor.Pages
 
             // These handlers close over this call's SaveCancel and ParentView. Each edit builds
             // new buttons, so handlers never pile up on one button.
-            CancelButton.Clicked += (object senderSaveBtn, EventArgs eSaveBtn) =>
+            CancelButton.Clicked += (object senderCancelBtn, EventArgs eCancelBtn) =>
             {
                 ParentView.Children.Remove(SaveCancel);
                 CommonTasks.ShowHideListOfControls(new List<View>() { WeightLK }, new List<View>() { WeightTB, WeightError });
@@ -93,7 +93,7 @@ namespace DrareTor.Pages
             ParentView.Children.Add(SaveCancel);
             HeightTB.Focus();
 
-            CancelButton.Clicked += (object senderSaveBtn, EventArgs eSaveBtn) =>
+            CancelButton.Clicked += (object senderCancelBtn, EventArgs eCancelBtn) =>
             {
                 ParentView.Children.Remove(SaveCancel);
                 CommonTasks.ShowHideListOfControls(new List<View>() { HeightLK }, new List<View>() { HeightTB, HeightError });
@@ -140,7 +140,7 @@ namespace DrareTor.Pages
             ParentView.Children.Add(SaveCancel);
             BMITB.Focus();
 
-            CancelButton.Clicked += (object senderSaveBtn, EventArgs eSaveBtn) =>
+            CancelButton.Clicked += (object senderCancelBtn, EventArgs eCancelBtn) =>
             {
                 ParentView.Children.Remove(SaveCancel);
                 CommonTasks.ShowHideListOfControls(new List<View>() { BMILK }, new List<View>() { BMITB, BMIError });
@@ -211,7 +211,7 @@ namespace DrareTor.Pages
             ParentView.Children.Add(SaveCancel);
             RequiredCheckTB.Focus();
 
-            CancelButton.Clicked += (object senderSaveBtn, EventArgs eSaveBtn) =>
+            CancelButton.Clicked += (object senderCancelBtn, EventArgs eCancelBtn) =>
             {
                 ParentView.Children.Remove(SaveCancel);
                 CommonTasks.ShowHideListOfControls(new List<View>() { RequiredCheckLK }, new List<View>() { RequiredCheckTB });
@@ -253,7 +253,7 @@ namespace DrareTor.Pages
             ParentView.Children.Add(SaveCancel);
             ImagingTestsTB.Focus();
 
-            CancelButton.Clicked += (object senderSaveBtn, EventArgs eSaveBtn) =>
+            CancelButton.Clicked += (object senderCancelBtn, EventArgs eCancelBtn) =>
             {
                 ParentView.Children.Remove(SaveCancel);
                 CommonTasks.ShowHideListOfControls(new List<View>() { ImagingTestsLK }, new List<View>() { ImagingTestsTB });
@@ -292,7 +292,7 @@ namespace DrareTor.Pages
             ParentView.Children.Add(SaveCancel);
             ResultOfRequiredCheckTB.Focus();
 
-            CancelButton.Clicked += (object senderSaveBtn, EventArgs eSaveBtn) =>
+            CancelButton.Clicked += (object senderCancelBtn, EventArgs eCancelBtn) =>
             {
                 ParentView.Children.Remove(SaveCancel);
                 CommonTasks.ShowHideListOfControls(new List<View>() { ResultOfRequiredCheckLK }, new List<View>() { ResultOfRequiredCheckTB });
@@ -333,7 +333,7 @@ namespace DrareTor.Pages
             ParentView.Children.Add(SaveCancel);
             DiagnosisTB.Focus();
 
-            CancelButton.Clicked += (object senderSaveBtn, EventArgs eSaveBtn) =>
+            CancelButton.Clicked += (object senderCancelBtn, EventArgs eCancelBtn) =>
             {
                 ParentView.Children.Remove(SaveCancel);
                 // The add-diagnosis button is hidden along with the box when editing ends.

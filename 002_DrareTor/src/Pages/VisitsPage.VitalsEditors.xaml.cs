@@ -48,7 +48,7 @@ namespace DrareTor.Pages
 
             // Each open of the editor makes new buttons and handlers. They are not shared with
             // earlier opens, because the whole row is discarded when the edit ends.
-            ControlViewCancelBtn.Clicked += delegate (object senderSaveBtn, EventArgs eSaveBtn)
+            ControlViewCancelBtn.Clicked += delegate (object senderCancelBtn, EventArgs eCancelBtn)
             {
                 ParentView.Children.Remove(ContainerViewSaveCancel);
 
@@ -137,7 +137,7 @@ namespace DrareTor.Pages
 
             PulseRateTB.Focus();
 
-            ControlViewCancelBtn.Clicked += delegate (object senderSaveBtn, EventArgs eSaveBtn)
+            ControlViewCancelBtn.Clicked += delegate (object senderCancelBtn, EventArgs eCancelBtn)
             {
                 ParentView.Children.Remove(ContainerViewSaveCancel);
 
@@ -203,7 +203,7 @@ namespace DrareTor.Pages
 
             TemperatureTB.Focus();
 
-            ControlViewCancelBtn.Clicked += delegate (object senderSaveBtn, EventArgs eSaveBtn)
+            ControlViewCancelBtn.Clicked += delegate (object senderCancelBtn, EventArgs eCancelBtn)
             {
                 ParentView.Children.Remove(ContainerViewSaveCancel);
 
@@ -270,7 +270,7 @@ namespace DrareTor.Pages
 
             RespiratoryRateTB.Focus();
 
-            ControlViewCancelBtn.Clicked += delegate (object senderSaveBtn, EventArgs eSaveBtn)
+            ControlViewCancelBtn.Clicked += delegate (object senderCancelBtn, EventArgs eCancelBtn)
             {
                 ParentView.Children.Remove(ContainerViewSaveCancel);
 
@@ -344,7 +344,7 @@ namespace DrareTor.Pages
 
             HydrationCB.Focus();
 
-            ControlViewCancelBtn.Clicked += delegate (object senderSaveBtn, EventArgs eSaveBtn)
+            ControlViewCancelBtn.Clicked += delegate (object senderCancelBtn, EventArgs eCancelBtn)
             {
                 ParentView.Children.Remove(ContainerViewSaveCancel);
 
@@ -406,7 +406,7 @@ namespace DrareTor.Pages
 
             Spo2TB.Focus();
 
-            ControlViewCancelBtn.Clicked += delegate (object senderSaveBtn, EventArgs eSaveBtn)
+            ControlViewCancelBtn.Clicked += delegate (object senderCancelBtn, EventArgs eCancelBtn)
             {
                 ParentView.Children.Remove(ContainerViewSaveCancel);
 

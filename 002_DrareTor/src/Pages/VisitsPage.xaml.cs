@@ -29,22 +29,22 @@ namespace DrareTor.Pages
         {
             // Set before InitializeComponent because the label handlers below read
             // ApplicationColor, and they can fire while XAML assigns the initial label text.
-            ApplicationColor = ApplicatoinProperties.ApplicationColor();
+            ApplicationColor = ApplicationProperties.ApplicationColor();
             InitializeComponent();
 
-            OSystemsFrame.IsVisible = ApplicatoinProperties.IsPropertyChecked("NeedOSystems");
-            BloodPressureFrame.IsVisible = ApplicatoinProperties.IsPropertyChecked("NeedPresure");
-            PulseRateFrame.IsVisible = ApplicatoinProperties.IsPropertyChecked("NeedPulseRate");
-            TemperatureFrame.IsVisible = ApplicatoinProperties.IsPropertyChecked("NeedTemperature");
-            RespiratoryRateFrame.IsVisible = ApplicatoinProperties.IsPropertyChecked("NeedRespiratoryRate");
-            Spo2Frame.IsVisible = ApplicatoinProperties.IsPropertyChecked("NeedSpo2");
-            WeightFrame.IsVisible = ApplicatoinProperties.IsPropertyChecked("NeedWeight");
-            HeightFrame.IsVisible = ApplicatoinProperties.IsPropertyChecked("NeedHeight");
-            BMIFrame.IsVisible = ApplicatoinProperties.IsPropertyChecked("NeedBodyMassIndex");
-            VisitFreeFrame.IsVisible = ApplicatoinProperties.IsPropertyChecked("NeedVisitFree");
-            VisitReviewFrame.IsVisible = ApplicatoinProperties.IsPropertyChecked("NeedVisitReview");
-            ReferredFromFrame.IsVisible = ApplicatoinProperties.IsPropertyChecked("NeedReferredFrom");
-            CostFrame.IsVisible = ApplicatoinProperties.IsPropertyChecked("NeedVisitCost");
+            OSystemsFrame.IsVisible = ApplicationProperties.IsPropertyChecked("NeedOSystems");
+            BloodPressureFrame.IsVisible = ApplicationProperties.IsPropertyChecked("NeedPresure");
+            PulseRateFrame.IsVisible = ApplicationProperties.IsPropertyChecked("NeedPulseRate");
+            TemperatureFrame.IsVisible = ApplicationProperties.IsPropertyChecked("NeedTemperature");
+            RespiratoryRateFrame.IsVisible = ApplicationProperties.IsPropertyChecked("NeedRespiratoryRate");
+            Spo2Frame.IsVisible = ApplicationProperties.IsPropertyChecked("NeedSpo2");
+            WeightFrame.IsVisible = ApplicationProperties.IsPropertyChecked("NeedWeight");
+            HeightFrame.IsVisible = ApplicationProperties.IsPropertyChecked("NeedHeight");
+            BMIFrame.IsVisible = ApplicationProperties.IsPropertyChecked("NeedBodyMassIndex");
+            VisitFreeFrame.IsVisible = ApplicationProperties.IsPropertyChecked("NeedVisitFree");
+            VisitReviewFrame.IsVisible = ApplicationProperties.IsPropertyChecked("NeedVisitReview");
+            ReferredFromFrame.IsVisible = ApplicationProperties.IsPropertyChecked("NeedReferredFrom");
+            CostFrame.IsVisible = ApplicationProperties.IsPropertyChecked("NeedVisitCost");
 
             using (DoctorDatabaseContext ddc = new DoctorDatabaseContext())
             {
@@ -107,7 +107,7 @@ namespace DrareTor.Pages
                     {
                         // Visit numbers are 1-based and follow the order the query returns the
                         // rows, not the visit ids.
-                        VisitsCB.Items.Add("Visit " + (i + 1).ToString() + " (" + res[i].DateOfVisiting.Date.ToString(ApplicatoinProperties.DateFormat()) + ")");
+                        VisitsCB.Items.Add("Visit " + (i + 1).ToString() + " (" + res[i].DateOfVisiting.Date.ToString(ApplicationProperties.DateFormat()) + ")");
                     }
                     this.Title = "Previous visits of " + ddc.PatientInformation.Where(x => x.Id == PatientId).Select(x => x.Name).First();
                     // Setting the index raises VisitsCB_SelectedIndexChanged, which loads the
@@ -140,7 +140,7 @@ namespace DrareTor.Pages
                     int selectedindex = 0;
                     for (int i = 0; i < res.Count(); i++)
                     {
-                        VisitsCB.Items.Add("Visit " + (i + 1).ToString() + " (" + res[i].DateOfVisiting.Date.ToString(ApplicatoinProperties.DateFormat()) + ")");
+                        VisitsCB.Items.Add("Visit " + (i + 1).ToString() + " (" + res[i].DateOfVisiting.Date.ToString(ApplicationProperties.DateFormat()) + ")");
                         // In Details mode Id is the visit id, so the matching entry becomes the
                         // initial selection.
                         if (res[i].Id == Id)
@@ -161,7 +161,7 @@ namespace DrareTor.Pages
                 //birth date to check hydration
                 DateTime birthDate = ddc.PatientInformation.Where(x => x.Id == PatientId).Select(x => x.BirthDate).First();
                 //Check if hydration is shown
-                HydrationFrame.IsVisible = ApplicatoinProperties.IsPropertyChecked("NeedHydration") && DateTime.Now.Subtract(birthDate).TotalDays / 365.242199 < 7;
+                HydrationFrame.IsVisible = ApplicationProperties.IsPropertyChecked("NeedHydration") && DateTime.Now.Subtract(birthDate).TotalDays / 365.242199 < 7;
             }
         }
 
@@ -208,7 +208,7 @@ namespace DrareTor.Pages
             ResultOfRequiredCheckLK.Text = StringServices.IsStringEmpty(visit.ResultOfRequiredCheck) ? NotSpecified : visit.ResultOfRequiredCheck;
             DiagnosisLK.Text = StringServices.IsStringEmpty(visit.Diagnosis) ? NotSpecified : visit.Diagnosis;
             TreatmentLK.Text = StringServices.IsStringEmpty(visit.Treatment) ? NotSpecified : visit.Treatment;
-            VisitDateLK.Text = visit.DateOfVisiting.Date.ToString(ApplicatoinProperties.DateFormat() + " dddd");
+            VisitDateLK.Text = visit.DateOfVisiting.Date.ToString(ApplicationProperties.DateFormat() + " dddd");
             VisitFreeLK.Text = (!visit.IsVisitFree.HasValue) ? NotSpecified : visit.IsVisitFree.Value ? "Yes" : "No";
             VisitReviewLK.Text = (!visit.IsVisitReview.HasValue) ? NotSpecified : visit.IsVisitReview.Value ? "Yes" : "No";
             ReferredFromLK.Text = visit.ReferredFrom == null ? NotSpecified : visit.ReferredFrom == "$$$" ? ReferredFromCB.Items[1] : visit.ReferredFrom;

@@ -133,7 +133,7 @@ namespace DrareTor.Pages
                                         ChiefComplaint = x.ChiefComplaint,
                                         Diagnosis = x.Diagnosis,
                                         Treatment = x.Treatment == null ? "" : x.Treatment.Trim(),
-                                        DateOfVisiting = x.DateOfVisiting.ToString(ApplicatoinProperties.DateFormat()),
+                                        DateOfVisiting = x.DateOfVisiting.ToString(ApplicationProperties.DateFormat()),
                                         ContactInfo = !(string.IsNullOrEmpty(x.PatientInformation.Job) && string.IsNullOrEmpty(x.PatientInformation.Address) && string.IsNullOrEmpty(x.PatientInformation.PhoneNumber))
                                     }).OrderByDescending(x => x.VisitId).ToList();
                                     break;
@@ -155,7 +155,7 @@ namespace DrareTor.Pages
                                         ChiefComplaint = x.ChiefComplaint,
                                         Diagnosis = x.Diagnosis,
                                         Treatment = x.Treatment == null ? "" : x.Treatment.Trim(),
-                                        DateOfVisiting = x.DateOfVisiting.ToString(ApplicatoinProperties.DateFormat()),
+                                        DateOfVisiting = x.DateOfVisiting.ToString(ApplicationProperties.DateFormat()),
                                         ContactInfo = !(string.IsNullOrEmpty(x.PatientInformation.Job) && string.IsNullOrEmpty(x.PatientInformation.Address) && string.IsNullOrEmpty(x.PatientInformation.PhoneNumber))
                                     }).OrderByDescending(x => x.VisitId).ToList();
                                     break;
@@ -176,7 +176,7 @@ namespace DrareTor.Pages
                                         Job = x.PatientInformation.Job,
                                         ChiefComplaint = x.ChiefComplaint,
                                         Diagnosis = x.Diagnosis, Treatment = x.Treatment == null ? "" : x.Treatment.Trim(),
-                                        DateOfVisiting = x.DateOfVisiting.ToString(ApplicatoinProperties.DateFormat()),
+                                        DateOfVisiting = x.DateOfVisiting.ToString(ApplicationProperties.DateFormat()),
                                         ContactInfo = !(string.IsNullOrEmpty(x.PatientInformation.Job) && string.IsNullOrEmpty(x.PatientInformation.Address) && string.IsNullOrEmpty(x.PatientInformation.PhoneNumber))
                                     }).OrderByDescending(x => x.VisitId).ToList();
                                     break;
@@ -198,7 +198,7 @@ namespace DrareTor.Pages
                                         ChiefComplaint = x.ChiefComplaint,
                                         Diagnosis = x.Diagnosis,
                                         Treatment = x.Treatment == null ? "" : x.Treatment.Trim(),
-                                        DateOfVisiting = x.DateOfVisiting.ToString(ApplicatoinProperties.DateFormat()),
+                                        DateOfVisiting = x.DateOfVisiting.ToString(ApplicationProperties.DateFormat()),
                                         ContactInfo = !(string.IsNullOrEmpty(x.PatientInformation.Job) && string.IsNullOrEmpty(x.PatientInformation.Address) && string.IsNullOrEmpty(x.PatientInformation.PhoneNumber))
                                     }).OrderByDescending(x => x.VisitId).ToList();
                                     break;
@@ -224,7 +224,7 @@ namespace DrareTor.Pages
                             ChiefComplaint = x.ChiefComplaint,
                             Diagnosis = x.Diagnosis,
                             Treatment = x.Treatment,
-                            DateOfVisiting = x.DateOfVisiting.ToString(ApplicatoinProperties.DateFormat()),
+                            DateOfVisiting = x.DateOfVisiting.ToString(ApplicationProperties.DateFormat()),
                             ContactInfo = !(string.IsNullOrEmpty(x.PatientInformation.Job) && string.IsNullOrEmpty(x.PatientInformation.Address) && string.IsNullOrEmpty(x.PatientInformation.PhoneNumber))
                         }).OrderByDescending(x => x.VisitId).ToList();
                     }
@@ -244,7 +244,7 @@ namespace DrareTor.Pages
 
                 // The "NeedFullAge" setting chooses between a full age and a plain age for the
                 // text shown in the birth date label.
-                if (ApplicatoinProperties.IsPropertyChecked("NeedFullAge"))
+                if (ApplicationProperties.IsPropertyChecked("NeedFullAge"))
                 {
                     visits.ForEach(x => x.BirthDateString = TimeServices.GetDateAsFullAge(x.BirthDate));
                 }

@@ -66,7 +66,7 @@ namespace DrareTor.Services
         // the activation function discovers if this version is a full version or a free version
         public static bool IsFreeVersion()
         {
-            return ApplicatoinProperties.IsPropertyChecked("IsFreeVersion");
+            return ApplicationProperties.IsPropertyChecked("IsFreeVersion");
         }
     }
 

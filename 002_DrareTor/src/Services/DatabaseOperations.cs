@@ -17,7 +17,7 @@ namespace DrareTor.Services
 
                     DatabaseInforamtion dbInfo = new DatabaseInforamtion
                     {
-                        Version = ApplicatoinProperties.ApplicationVersion(),
+                        Version = ApplicationProperties.ApplicationVersion(),
                         CutomFields = "<C></C>"
                     };
                     cxt.DatabaseInforamtion.Add(dbInfo);
@@ -28,13 +28,13 @@ namespace DrareTor.Services
                 }
                 else
                 {
-                    if (_database.Version == ApplicatoinProperties.ApplicationVersion())
+                    if (_database.Version == ApplicationProperties.ApplicationVersion())
                     {
                         // doing nothing.
                     }
                     else
                     {
-                        cxt.Database.ExecuteSqlCommand("update DatabaseInforamtion set Version={0}", ApplicatoinProperties.ApplicationVersion());
+                        cxt.Database.ExecuteSqlCommand("update DatabaseInforamtion set Version={0}", ApplicationProperties.ApplicationVersion());
                     }
                 }
             }
@@ -48,7 +48,7 @@ namespace DrareTor.Services
                 try
                 {
                     // then check the database and compare between the database version and application version
-                    if (cxt.DatabaseInforamtion.First().Version == ApplicatoinProperties.ApplicationVersion())
+                    if (cxt.DatabaseInforamtion.First().Version == ApplicationProperties.ApplicationVersion())
                     {
                         return false;
                     }

@@ -410,13 +410,13 @@ namespace DrareTor.Services
                 // the same loss then finds no client and returns.
                 Client.Close();
                 Client = null;
-                ListenToRemoteBrodcasting();
+                ListenToRemoteBroadcasting();
             }
         }
 
         private CancellationTokenSource cts;
 
-        public async void ListenToRemoteBrodcasting()
+        public async void ListenToRemoteBroadcasting()
         {
             TcpClient TcpClient = null;
             try
@@ -493,7 +493,7 @@ namespace DrareTor.Services
                 });
                 await Task.Run(() => { Thread.Sleep(3000); });
                 if (!UserWantToClose)
-                    ListenToRemoteBrodcasting();
+                    ListenToRemoteBroadcasting();
             }
         }
 

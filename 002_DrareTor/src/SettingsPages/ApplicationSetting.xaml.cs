@@ -11,14 +11,14 @@ namespace DrareTor.SettingsPages
         public ApplicationSetting()
         {
             InitializeComponent();
-            NameTB.Text = ApplicatoinProperties.DoctorName();
+            NameTB.Text = ApplicationProperties.DoctorName();
             // Only "yyyy/MM/dd" maps to the first picker entry; any other stored format, including
             // an unset one, shows as "day/month/year".
-            DateFormatCB.SelectedItem = ApplicatoinProperties.DateFormat() == "yyyy/MM/dd" ? "year/month/day" : "day/month/year";      
-            NeedFullAgeCeckBox.IsChecked = ApplicatoinProperties.IsPropertyChecked("NeedFullAge");
-            NeedOperationsCheckBox.IsChecked = ApplicatoinProperties.IsPropertyChecked("NeedOperations");
-            BrodcastPortTB.Text = ApplicatoinProperties.BrodcastPort().ToString();
-            ConnectionPortTB.Text = ApplicatoinProperties.ConnectionPort().ToString();
+            DateFormatCB.SelectedItem = ApplicationProperties.DateFormat() == "yyyy/MM/dd" ? "year/month/day" : "day/month/year";      
+            NeedFullAgeCeckBox.IsChecked = ApplicationProperties.IsPropertyChecked("NeedFullAge");
+            NeedOperationsCheckBox.IsChecked = ApplicationProperties.IsPropertyChecked("NeedOperations");
+            BrodcastPortTB.Text = ApplicationProperties.BroadcastPort().ToString();
+            ConnectionPortTB.Text = ApplicationProperties.ConnectionPort().ToString();
             ApplicationSettings.MainPage.IsPresented = false;
         }
 

@@ -12,11 +12,11 @@ namespace DrareTor.SettingsPages
 		public MedicalHistorySettings ()
 		{
 			this.InitializeComponent ();
-			HospitalCheckBox.IsChecked = ApplicatoinProperties.IsPropertyChecked ("NeedHospital");
-			SurgeryCheckBox.IsChecked = ApplicatoinProperties.IsPropertyChecked ("NeedSurgery");
-			FamilyHistoryCheckBox.IsChecked = ApplicatoinProperties.IsPropertyChecked ("NeedFamilyHistory");
-			FracturesCheckBox.IsChecked = ApplicatoinProperties.IsPropertyChecked ("NeedFractures");
-			BloodGroupCheckBox.IsChecked = ApplicatoinProperties.IsPropertyChecked ("NeedBloodGroup");
+			HospitalCheckBox.IsChecked = ApplicationProperties.IsPropertyChecked ("NeedHospital");
+			SurgeryCheckBox.IsChecked = ApplicationProperties.IsPropertyChecked ("NeedSurgery");
+			FamilyHistoryCheckBox.IsChecked = ApplicationProperties.IsPropertyChecked ("NeedFamilyHistory");
+			FracturesCheckBox.IsChecked = ApplicationProperties.IsPropertyChecked ("NeedFractures");
+			BloodGroupCheckBox.IsChecked = ApplicationProperties.IsPropertyChecked ("NeedBloodGroup");
             // Hidden here and shown again in OnDisappearing, so the menu is closed only while this
             // page is visible.
             ApplicationSettings.MainPage.IsPresented = false;

@@ -12,16 +12,16 @@ namespace DrareTor.SettingsPages
 		{
 			InitializeComponent ();
 
-            AssistantNameCB.IsChecked = ApplicatoinProperties.IsPropertyChecked("NeedAssistantName");
-            AnesthetistNameCB.IsChecked = ApplicatoinProperties.IsPropertyChecked("NeedAnesthetistName");
-            SurgeryTypeCB.IsChecked = ApplicatoinProperties.IsPropertyChecked("NeedSurgeryType");
-            SurgerySiteCB.IsChecked = ApplicatoinProperties.IsPropertyChecked("NeedSurgerySite");
-            SurgeryLocationCB.IsChecked = ApplicatoinProperties.IsPropertyChecked("NeedSurgeryLocation");
-            AnesthesiaTypeCB.IsChecked = ApplicatoinProperties.IsPropertyChecked("NeedAnesthesiaType");
-            OperationPlaceCB.IsChecked = ApplicatoinProperties.IsPropertyChecked("NeedOperationPlace");
-            HPExamCB.IsChecked = ApplicatoinProperties.IsPropertyChecked("NeedHPExam");
-            OperationFollowUpCB.IsChecked = ApplicatoinProperties.IsPropertyChecked("NeedOperationFollowUp");
-            OperationCostCB.IsChecked = ApplicatoinProperties.IsPropertyChecked("NeedOperationCost");
+            AssistantNameCB.IsChecked = ApplicationProperties.IsPropertyChecked("NeedAssistantName");
+            AnesthetistNameCB.IsChecked = ApplicationProperties.IsPropertyChecked("NeedAnesthetistName");
+            SurgeryTypeCB.IsChecked = ApplicationProperties.IsPropertyChecked("NeedSurgeryType");
+            SurgerySiteCB.IsChecked = ApplicationProperties.IsPropertyChecked("NeedSurgerySite");
+            SurgeryLocationCB.IsChecked = ApplicationProperties.IsPropertyChecked("NeedSurgeryLocation");
+            AnesthesiaTypeCB.IsChecked = ApplicationProperties.IsPropertyChecked("NeedAnesthesiaType");
+            OperationPlaceCB.IsChecked = ApplicationProperties.IsPropertyChecked("NeedOperationPlace");
+            HPExamCB.IsChecked = ApplicationProperties.IsPropertyChecked("NeedHPExam");
+            OperationFollowUpCB.IsChecked = ApplicationProperties.IsPropertyChecked("NeedOperationFollowUp");
+            OperationCostCB.IsChecked = ApplicationProperties.IsPropertyChecked("NeedOperationCost");
 
             // This hides the master menu while the page is shown, and OnDisappearing shows it
             // again.

@@ -15,20 +15,20 @@ namespace DrareTor.SettingsPages
             // Each key here must match the key written in SaveVisitsSettings_Click exactly,
             // including the spelling "NeedPresure"; a mismatch makes the box load from a key that
             // is never saved.
-            OSystemsCB.IsChecked = ApplicatoinProperties.IsPropertyChecked("NeedOSystems");
-            PresureCB.IsChecked = ApplicatoinProperties.IsPropertyChecked("NeedPresure");
-            PulseRateCB.IsChecked = ApplicatoinProperties.IsPropertyChecked("NeedPulseRate");
-            TemperatureCB.IsChecked = ApplicatoinProperties.IsPropertyChecked("NeedTemperature");
-            RespiratoryRateCB.IsChecked = ApplicatoinProperties.IsPropertyChecked("NeedRespiratoryRate");
-            HydrationCB.IsChecked = ApplicatoinProperties.IsPropertyChecked("NeedHydration");
-            Spo2CB.IsChecked = ApplicatoinProperties.IsPropertyChecked("NeedSpo2");
-            WeightCB.IsChecked = ApplicatoinProperties.IsPropertyChecked("NeedWeight");
-            HeightCB.IsChecked = ApplicatoinProperties.IsPropertyChecked("NeedHeight");
-            BMICB.IsChecked = ApplicatoinProperties.IsPropertyChecked("NeedBodyMassIndex");
-            FreeVisitCB.IsChecked = ApplicatoinProperties.IsPropertyChecked("NeedVisitFree");
-            VisitReviewCB.IsChecked = ApplicatoinProperties.IsPropertyChecked("NeedVisitReview");
-            ReferredFromCB.IsChecked = ApplicatoinProperties.IsPropertyChecked("NeedReferredFrom");
-            VisitCostCB.IsChecked = ApplicatoinProperties.IsPropertyChecked("NeedVisitCost");
+            OSystemsCB.IsChecked = ApplicationProperties.IsPropertyChecked("NeedOSystems");
+            PresureCB.IsChecked = ApplicationProperties.IsPropertyChecked("NeedPresure");
+            PulseRateCB.IsChecked = ApplicationProperties.IsPropertyChecked("NeedPulseRate");
+            TemperatureCB.IsChecked = ApplicationProperties.IsPropertyChecked("NeedTemperature");
+            RespiratoryRateCB.IsChecked = ApplicationProperties.IsPropertyChecked("NeedRespiratoryRate");
+            HydrationCB.IsChecked = ApplicationProperties.IsPropertyChecked("NeedHydration");
+            Spo2CB.IsChecked = ApplicationProperties.IsPropertyChecked("NeedSpo2");
+            WeightCB.IsChecked = ApplicationProperties.IsPropertyChecked("NeedWeight");
+            HeightCB.IsChecked = ApplicationProperties.IsPropertyChecked("NeedHeight");
+            BMICB.IsChecked = ApplicationProperties.IsPropertyChecked("NeedBodyMassIndex");
+            FreeVisitCB.IsChecked = ApplicationProperties.IsPropertyChecked("NeedVisitFree");
+            VisitReviewCB.IsChecked = ApplicationProperties.IsPropertyChecked("NeedVisitReview");
+            ReferredFromCB.IsChecked = ApplicationProperties.IsPropertyChecked("NeedReferredFrom");
+            VisitCostCB.IsChecked = ApplicationProperties.IsPropertyChecked("NeedVisitCost");
 
             // Closes the master-detail menu while this page is shown; OnDisappearing reopens it.
             ApplicationSettings.MainPage.IsPresented = false;

@@ -3,7 +3,7 @@ using System.Linq;
 
 namespace DrareTor.Services
 {
-    public static class FileServies
+    public static class FileServices
     {
         public static bool IsFileImage(string FilePath)
         {

@@ -2,7 +2,7 @@ using Xamarin.Forms;
 
 namespace DrareTor.Services
 {
-    public static class ApplicatoinProperties
+    public static class ApplicationProperties
     {
         // this group of static services are providing an easy method to access the application properties,
         // the default value are provided also here for developer to copy and past
@@ -18,9 +18,9 @@ namespace DrareTor.Services
 
 
         // this function is to discovery if this peroperty is exist in the applicatoin properites file (used when adding new roules after first publsihment) 
-        public static bool IsProertyExist(string ProertyName)
+        public static bool IsPropertyExist(string PropertyName)
         {
-            if (Application.Current.Properties.ContainsKey(ProertyName))                
+            if (Application.Current.Properties.ContainsKey(PropertyName))                
                 return true;
             else
                 return false;
@@ -35,7 +35,7 @@ namespace DrareTor.Services
 
         public static Color ApplicationColor()
         {
-            if (IsProertyExist("Color"))
+            if (IsPropertyExist("Color"))
             {
                 string[] ColorStrings = Application.Current.Properties["Color"].ToString().Split(',');
                 return Color.FromRgb(int.Parse(ColorStrings[0]), int.Parse(ColorStrings[1]), int.Parse(ColorStrings[2]));
@@ -78,7 +78,7 @@ namespace DrareTor.Services
             }
         }
 
-        public static int BrodcastPort()
+        public static int BroadcastPort()
         {
             if (Application.Current.Properties.ContainsKey("BrodcastPort") && Application.Current.Properties["BrodcastPort"] != null)
                 return int.Parse(Application.Current.Properties["BrodcastPort"].ToString());
