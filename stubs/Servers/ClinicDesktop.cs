@@ -1,6 +1,6 @@
 // Stands in for the clinic's desktop program that receives photos from the phone
-// (Pages/SendAttachmentToComputer.cs with Services/TcpConnectionServices.cs). It announces itself
-// by UDP datagrams to the phone's broadcast port, sent from a loopback address other than the
+// (Pages/SendAttachmentToComputer.xaml.cs with Services/TcpConnectionServices.cs). It announces
+// itself by UDP datagrams to the phone's broadcast port, sent from a loopback address other than the
 // phone's own, accepts the phone's TCP connection on the connection port, answers each
 // keep-alive [10] with [10], acknowledges each data chunk ([100,100] or [100,101] followed by up
 // to 450000 bytes) with [200] and the bytes received so far as a little-endian Int32, and on

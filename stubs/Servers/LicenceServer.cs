@@ -1,5 +1,5 @@
 // Stands in for the vendor's licence server (www.activation-server.example/MobileApplication),
-// called by Pages/Activation.xaml.cs and MainPage.4.xaml.cs. It always refuses: "KeyError" to an
+// called by Pages/Activation.xaml.cs and MainPage.LicenceSubmission.xaml.cs. It always refuses: "KeyError" to an
 // activation, "InvalidInfo" to a free-version registration. It makes and accepts no key.
 using System.Net;
 
