@@ -72,7 +72,7 @@ namespace DrareTor.Pages
                 FieldStack.Resources = new ResourceDictionary() { { "StackStyle", StackStyle }, { "LabelStyle", LabelStyle } };
 
 
-                // The group title is a label in the outer stack, above the sub-storedField rows.
+                // The group title is a label in the outer stack, above the sub-field rows.
                 MainContainerStack.Children.Add(new Label() { Style = (Style)Application.Current.Resources["LabelInfo"], Text = Field.Attribute("Name").Value, Margin = new Thickness(0, 0, 0, 0) });
                 foreach (var subField in Field.Elements())
                 {
@@ -82,7 +82,7 @@ namespace DrareTor.Pages
                     FieldStack.Children.Add(subFieldStack);
                     subFieldStack.Children.Add(new Label() { Style = (Style)Application.Current.Resources["LabelInfo"], Text = subField.Attribute("Name").Value, HorizontalOptions = LayoutOptions.Start });
 
-                    // Any of no visit, no stored storedField, no stored sub-storedField or an empty stored
+                    // Any of no visit, no stored field, no stored sub-field or an empty stored
                     // value shows NotSpecified. TextField_Clicked later compares against
                     // NotSpecified, so the placeholder must stay distinct from real values.
                     Label TextLabel = new Label() { Text = (VisitId == 0 || storedField == null || storedField.Element(subField.Name.LocalName) == null || storedField.Element(subField.Name.LocalName).Value.IsStringEmpty()) ? NotSpecified : storedField.Element(subField.Name.LocalName).Value,
@@ -125,7 +125,7 @@ namespace DrareTor.Pages
                 FieldStack.Orientation = StackOrientation.Horizontal;
                 MainContainerStack.Children.Add(FieldStack);
 
-                // A single storedField carries its own Type and, for a list type, its choices in its own
+                // A single field carries its own Type and, for a list type, its choices in its own
                 // text.
                 int FieldType = int.Parse(Field.Attribute("Type").Value);
                 Label OneFieldName = new Label { Text = Field.Attribute("Name").Value, HorizontalOptions = LayoutOptions.Start, Style = (Style)Application.Current.Resources["LabelInfo"] };
@@ -223,7 +223,14 @@ namespace DrareTor.Pages
 
             if (RemoveOneCustomFieldIfExists(Field)) return;
 
-            AddOneCustomFieldInMainTable(Field);
+            using (var Context = new DoctorDatabaseContext())
+            {
+                // Throws if the database-information table is empty or its stored XML does not
+                // parse.
+                XElement CustomFields = XElement.Parse(Context.DatabaseInforamtion.First().CutomFields);
+
+                AddOneCustomFieldInMainTable(Field);
+            }
         }
 
         private bool RemoveOneCustomFieldIfExists(XElement Field)

@@ -23,6 +23,7 @@ namespace DrareTor.Pages {
                     VisitorFields = "<C></C>";
                 }
                 XElement visitFieldsXml = XElement.Parse(VisitorFields);
+                XElement Format = XElement.Parse(DC.DatabaseInforamtion.First().CutomFields);
                 // Drops the last five characters of the binding context text to get the section
                 // name; for example, "Notes12345" becomes "Notes".
                 string fieldName = frame.BindingContext.ToString().Remove(frame.BindingContext.ToString().Length - 5);
