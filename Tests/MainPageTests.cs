@@ -176,11 +176,11 @@ namespace Tests
             var page = new DrareTor.SettingsPages.AddCustomFields();
             ApplicationSettings.MainPage.Detail.Navigation.PushAsync(page);
             StackLayout Row(DrareTor.SettingsPages.AddCustomFields p, int i, int part) =>
-                (StackLayout)((StackLayout)((Frame)p.FindByName<StackLayout>("MultiCustomFiledStack").Children[i]).Content).Children[part];
-            page.FindByName<Entry>("CutomFieldNameTB").Text = "Blood Test";
+                (StackLayout)((StackLayout)((Frame)p.FindByName<StackLayout>("MultiCustomFieldStack").Children[i]).Content).Children[part];
+            page.FindByName<Entry>("CustomFieldNameTB").Text = "Blood Test";
             page.FindByName<Picker>("NoResultsCB").SelectedIndex = 1;
             Assert.True(page.FindByName<Frame>("MultiCustomFieldFrame").IsVisible);
-            Assert.False(page.FindByName<StackLayout>("MultiCustomFiledStack").Children[2].IsVisible);
+            Assert.False(page.FindByName<StackLayout>("MultiCustomFieldStack").Children[2].IsVisible);
             ((Entry)Row(page, 0, 1).Children[0]).Text = "Sugar";
             ((Picker)Row(page, 0, 1).Children[1]).SelectedIndex = 1;
             ((Entry)Row(page, 1, 1).Children[0]).Text = "Result";
@@ -198,7 +198,7 @@ namespace Tests
             }
 
             var edit = new DrareTor.SettingsPages.AddCustomFields("BloodTest");
-            Assert.Equal("Blood Test", edit.FindByName<Entry>("CutomFieldNameTB").Text);
+            Assert.Equal("Blood Test", edit.FindByName<Entry>("CustomFieldNameTB").Text);
             Assert.Equal(new[] { "Sugar", "Result" }, new[] { 0, 1 }.Select(i => ((Entry)Row(edit, i, 1).Children[0]).Text));
             Assert.Equal(3, ((Picker)Row(edit, 1, 1).Children[1]).SelectedIndex);
             Assert.Equal("Normal" + Environment.NewLine + "High", ((Editor)Row(edit, 1, 2).Children[1]).Text);

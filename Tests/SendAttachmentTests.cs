@@ -44,7 +44,7 @@ namespace Tests
 
             var screen = new Screen();
             TestDevice.OpenFromMenu("Application Settings");
-            screen.Type("BrodcastPortTB", broadcastPort.ToString());
+            screen.Type("BroadcastPortTB", broadcastPort.ToString());
             screen.Type("ConnectionPortTB", connectionPort.ToString());
             screen.Tap("SaveAll");
             await TestDevice.UntilAsync(() => TestDevice.CurrentPage is DrareTor.MainPage, "the main page");

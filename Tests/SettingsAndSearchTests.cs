@@ -49,7 +49,7 @@ namespace Tests
             screen.Tap("Are you surgeon?");
             screen.Tap("Do you want to display full age?");
             screen.Pick("DateFormatCB", "day/month/year");
-            screen.Type("BrodcastPortTB", "12000");
+            screen.Type("BroadcastPortTB", "12000");
             screen.Type("ConnectionPortTB", "90x");
             screen.Tap("SaveAll");
             Home();
@@ -59,8 +59,8 @@ namespace Tests
             Assert.Equal((12000, 9010), (ApplicationProperties.BroadcastPort(), ApplicationProperties.ConnectionPort()));
             TestDevice.OpenFromMenu("Application Settings");
             Assert.Equal(new object[] { "Dr Lina Haddad", false, true, "day/month/year", "12000", "9010" }, new object[] { Named<Entry>("NameTB").Text,
-                Named<CheckBox>("NeedOperationsCheckBox").IsChecked, Named<CheckBox>("NeedFullAgeCeckBox").IsChecked, Named<Picker>("DateFormatCB").SelectedItem,
-                Named<Entry>("BrodcastPortTB").Text, Named<Entry>("ConnectionPortTB").Text });
+                Named<CheckBox>("NeedOperationsCheckBox").IsChecked, Named<CheckBox>("NeedFullAgeCheckBox").IsChecked, Named<Picker>("DateFormatCB").SelectedItem,
+                Named<Entry>("BroadcastPortTB").Text, Named<Entry>("ConnectionPortTB").Text });
             Screen.Back();
             Home();
 
@@ -124,7 +124,7 @@ namespace Tests
             screen.Tap("AddCustomFieldBtn");
             void Add(string name, string type, string menu = null)
             {
-                screen.Type("CutomFieldNameTB", name);
+                screen.Type("CustomFieldNameTB", name);
                 screen.Pick("NoResultsCB", "1");
                 screen.Pick("ResultTypeCB", type);
                 if (menu != null)
@@ -152,7 +152,7 @@ namespace Tests
             cell.BindingContext = ((IEnumerable<object>)list.ItemsSource).Last();
             Descendants(cell.View).OfType<Button>().Single(b => b.Text == "Edit").SendClicked();
             TestDevice.Until(() => TestDevice.CurrentPage is DrareTor.SettingsPages.AddCustomFields);
-            Assert.Equal(("Mood", false), (Named<Entry>("CutomFieldNameTB").Text, Named<Entry>("CutomFieldNameTB").IsEnabled));
+            Assert.Equal(("Mood", false), (Named<Entry>("CustomFieldNameTB").Text, Named<Entry>("CustomFieldNameTB").IsEnabled));
             screen.Check("AlwaysShownCheckBox", true);
             screen.Tap("SaveCustomFields");
             TestDevice.Until(() => TestDevice.CurrentPage is DrareTor.SettingsPages.DisplayCustomFields);

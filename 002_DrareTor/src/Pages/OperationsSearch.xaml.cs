@@ -144,7 +144,7 @@ namespace DrareTor.Pages
             }
         }
 
-        async void Operations_Tab(object sender, EventArgs e)
+        async void Operations_Tapped(object sender, EventArgs e)
         {
             // The sender is the tapped row's StackLayout, whose BindingContext is the row's
             // GetOperationsModel.

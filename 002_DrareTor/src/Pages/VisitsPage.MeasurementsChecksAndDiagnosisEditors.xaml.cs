@@ -170,7 +170,7 @@ namespace DrareTor.Pages
             };
         }
 
-        private void HeighWeightTB_TextChanged(object sender, TextChangedEventArgs e)
+        private void HeightWeightTB_TextChanged(object sender, TextChangedEventArgs e)
         {
             // This handler fires on every keystroke in either box, so it waits until both boxes
             // hold text before trying to compute anything.

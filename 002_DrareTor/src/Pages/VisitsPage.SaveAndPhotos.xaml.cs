@@ -35,7 +35,7 @@ namespace DrareTor.Pages
             // its out value stays 0. The object initializer below turns empty fields into null,
             // not 0. Every error label is set before any early return, so all bad fields show
             // their error at once.
-            PresureError.IsVisible = (!SYSTB.Text.IsStringEmpty() && !int.TryParse(SYSTB.Text, out sys)) || (!DIATB.Text.IsStringEmpty() && !int.TryParse(DIATB.Text, out dia));
+            PressureError.IsVisible = (!SYSTB.Text.IsStringEmpty() && !int.TryParse(SYSTB.Text, out sys)) || (!DIATB.Text.IsStringEmpty() && !int.TryParse(DIATB.Text, out dia));
             PulseRateError.IsVisible = !PulseRateTB.Text.IsStringEmpty() && !int.TryParse(PulseRateTB.Text, out pulseRate);
             TemperatureError.IsVisible = !TemperatureTB.Text.IsStringEmpty() && !double.TryParse(TemperatureTB.Text, out temperature);
             RespiratoryRateError.IsVisible = !RespiratoryRateTB.Text.IsStringEmpty() && !int.TryParse(RespiratoryRateTB.Text, out respiratoryRate);
@@ -47,7 +47,7 @@ namespace DrareTor.Pages
 
             // The checks run in form order, and only the first failing field is scrolled to.
             // Nothing is saved while any vital sign or the cost fails to parse.
-            if (PresureError.IsVisible)
+            if (PressureError.IsVisible)
             {
                 await MainScroller.ScrollToAsync(SYSTB, ScrollToPosition.Start, true);
                 return;

@@ -41,7 +41,7 @@ namespace DrareTor.Pages
             // The Save/Cancel row goes into the same StackLayout as the error label, so it appears
             // next to the pressure fields and is removed from that same parent on both Save and
             // Cancel.
-            var ParentView = PresureError.Parent as StackLayout;
+            var ParentView = PressureError.Parent as StackLayout;
             ParentView.Children.Add(ContainerViewSaveCancel);
 
             SYSTB.Focus();
@@ -54,7 +54,7 @@ namespace DrareTor.Pages
 
                 // Cancel hides the error label as well, so a failed attempt leaves no stale
                 // message when the editor is opened again.
-                CommonTasks.ShowHideListOfControls(new List<View>() { SYSLK, DIALK }, new List<View> { SYSTB, DIATB, PresureError });
+                CommonTasks.ShowHideListOfControls(new List<View>() { SYSLK, DIALK }, new List<View> { SYSTB, DIATB, PressureError });
             };
 
             ControlViewSaveBtn.Clicked += delegate (object senderSaveBtn, EventArgs eSaveBtn)
@@ -69,7 +69,7 @@ namespace DrareTor.Pages
                 {
                     // On invalid input the row stays attached and the boxes stay visible, so the
                     // user can correct the value and press Save again.
-                    PresureError.IsVisible = true;
+                    PressureError.IsVisible = true;
                     return;
                 }
 
@@ -103,7 +103,7 @@ namespace DrareTor.Pages
                     DIAUnit.IsVisible = (v.DIA != null);
                 }
 
-                CommonTasks.ShowHideListOfControls(new List<View>() { SYSLK, DIALK }, new List<View> { SYSTB, DIATB, PresureError });
+                CommonTasks.ShowHideListOfControls(new List<View>() { SYSLK, DIALK }, new List<View> { SYSTB, DIATB, PressureError });
             };
 
         }

@@ -269,7 +269,7 @@ namespace DrareTor.Pages
             }
         }
 
-        async void Visits_Tab(object sender, EventArgs e)
+        async void Visits_Tapped(object sender, EventArgs e)
         {
             // The sender is the tapped row's StackLayout, and its BindingContext is that row's
             // GetVisitsModel.

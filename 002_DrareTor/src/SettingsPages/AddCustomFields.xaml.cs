@@ -29,7 +29,7 @@ namespace DrareTor.SettingsPages
             {
                 XElement element = XElement.Parse(db.DatabaseInforamtion.First().CutomFields);
                
-                CutomFieldNameTB.Text = element.Element(FieldName).Attribute("Name").Value;
+                CustomFieldNameTB.Text = element.Element(FieldName).Attribute("Name").Value;
 
                 // Resetting to -1 first makes sure SelectedIndexChanged fires even when the new
                 // index equals the old one, so the visibility handlers always run for the loaded
@@ -44,7 +44,7 @@ namespace DrareTor.SettingsPages
 
                 // The field name becomes the XML tag used to find the field again, so the name and
                 // the sub-field count are locked while editing.
-                CutomFieldNameTB.IsEnabled = NoResultsCB.IsEnabled = false;
+                CustomFieldNameTB.IsEnabled = NoResultsCB.IsEnabled = false;
                
                 // The button's BindingContext acts as the mode flag; the save methods treat the
                 // text "Edit" as edit mode and anything else as add mode.
@@ -73,19 +73,19 @@ namespace DrareTor.SettingsPages
                         // the name Entry at [0] and the type Picker at [1]. A third StackLayout at
                         // [2] holds the menu Editor at [1]. Changing the XAML layout breaks these
                         // casts.
-                        Entry SubFieldNameEntry = ((((MultiCustomFiledStack.Children[i] as Frame).Content as StackLayout).Children[1] as StackLayout)).Children[0] as Entry;
+                        Entry SubFieldNameEntry = ((((MultiCustomFieldStack.Children[i] as Frame).Content as StackLayout).Children[1] as StackLayout)).Children[0] as Entry;
 
                         SubFieldNameEntry.Text = element.Element(FieldName).Elements().ToList()[i].Attribute("Name").Value;
                         SubFieldNameEntry.IsEnabled = false;
 
                         int SubFieldType = int.Parse(element.Element(FieldName).Elements().ToList()[i].Attribute("Type").Value);
-                        (((((MultiCustomFiledStack.Children[i] as Frame).Children[0] as StackLayout).Children[1] as StackLayout)).Children[1] as Picker).SelectedIndex = SubFieldType;
+                        (((((MultiCustomFieldStack.Children[i] as Frame).Children[0] as StackLayout).Children[1] as StackLayout)).Children[1] as Picker).SelectedIndex = SubFieldType;
 
                         // For sub-fields, type 3 is the menu type, while for a single field the
                         // menu type is 4.
                         if (SubFieldType == 3)
                         {
-                            ((((((MultiCustomFiledStack.Children[i] as Frame).Children[0] as StackLayout).Children[2] as StackLayout)).Children[1] as Editor)).Text = element.Element(FieldName).Elements().ToList()[i].Value.Replace("\n", Environment.NewLine);
+                            ((((((MultiCustomFieldStack.Children[i] as Frame).Children[0] as StackLayout).Children[2] as StackLayout)).Children[1] as Editor)).Text = element.Element(FieldName).Elements().ToList()[i].Value.Replace("\n", Environment.NewLine);
                         }
 
                     }
@@ -110,11 +110,11 @@ namespace DrareTor.SettingsPages
 
             if (!ResultTypeFrame.IsVisible)
             {
-                // Assumes MultiCustomFiledStack holds at least 10 rows; only the rows up to the
+                // Assumes MultiCustomFieldStack holds at least 10 rows; only the rows up to the
                 // selected index are shown.
                 for(int row = 0; row < 10; row++)
                 {
-                    MultiCustomFiledStack.Children[row].IsVisible = row <= NoResultsCB.SelectedIndex;
+                    MultiCustomFieldStack.Children[row].IsVisible = row <= NoResultsCB.SelectedIndex;
                 }
                 
             }
@@ -168,7 +168,7 @@ namespace DrareTor.SettingsPages
 
             FieldNameError.IsVisible = NoResultsError.IsVisible = false;
 
-            if (StringServices.IsStringEmpty(CutomFieldNameTB.Text))
+            if (StringServices.IsStringEmpty(CustomFieldNameTB.Text))
             {
                 FieldNameError.IsVisible = true;
                 return;
@@ -182,7 +182,7 @@ namespace DrareTor.SettingsPages
 
             Regex regex = new Regex(@"^[a-zA-Z0-9 ]*$");
 
-            if (!regex.IsMatch(CutomFieldNameTB.Text))
+            if (!regex.IsMatch(CustomFieldNameTB.Text))
             {
                 await DisplayAlert("Error", "Field name can't contain special characters like (!@#$%^&*(){}<>.[]). Use letters and numbers only.", "Ok");
                 return;
@@ -190,7 +190,7 @@ namespace DrareTor.SettingsPages
 
             // An XML element name cannot begin with a digit. Substring is safe here because an
             // empty name was rejected above.
-            if (int.TryParse((CutomFieldNameTB.Text.Trim().Substring(0, 1)), out _))
+            if (int.TryParse((CustomFieldNameTB.Text.Trim().Substring(0, 1)), out _))
             {
                 await DisplayAlert("Error", "Field name cannot begin with a number. Please use letter at the begining of the field name. ", "Ok");
 
@@ -199,7 +199,7 @@ namespace DrareTor.SettingsPages
 
             // The tag is the name with spaces removed, while the Name attribute keeps the display
             // text. For example, "Blood Test" becomes <BloodTest Name="Blood Test">.
-            XElement xElement = new XElement(CutomFieldNameTB.Text.Replace(" ", "").Trim(), new XAttribute("Name", CutomFieldNameTB.Text.Trim()));
+            XElement xElement = new XElement(CustomFieldNameTB.Text.Replace(" ", "").Trim(), new XAttribute("Name", CustomFieldNameTB.Text.Trim()));
 
             if (AlwaysShownCheckBox.IsChecked)
             {
@@ -210,7 +210,7 @@ namespace DrareTor.SettingsPages
 
             for (int i = 0; i < NoResultsCB.SelectedIndex + 1; i++)
             {
-                string SubFieldName = (((((MultiCustomFiledStack.Children[i] as Frame).Content as StackLayout).Children[1] as StackLayout)).Children[0] as Entry).Text;
+                string SubFieldName = (((((MultiCustomFieldStack.Children[i] as Frame).Content as StackLayout).Children[1] as StackLayout)).Children[0] as Entry).Text;
 
                 if (string.IsNullOrEmpty(SubFieldName) || string.IsNullOrWhiteSpace(SubFieldName))
                 {
@@ -239,7 +239,7 @@ namespace DrareTor.SettingsPages
                     return;
                 }
 
-                int SubFieldType = ((((((MultiCustomFiledStack.Children[i] as Frame).Children[0] as StackLayout).Children[1] as StackLayout)).Children[1] as Picker).SelectedIndex);
+                int SubFieldType = ((((((MultiCustomFieldStack.Children[i] as Frame).Children[0] as StackLayout).Children[1] as StackLayout)).Children[1] as Picker).SelectedIndex);
 
                 if (SubFieldType == -1)
                 {
@@ -263,7 +263,7 @@ namespace DrareTor.SettingsPages
 
                 if(SubFieldType == 3)
                 {
-                   string MenuData = ((((((MultiCustomFiledStack.Children[i] as Frame).Children[0] as StackLayout).Children[2] as StackLayout)).Children[1] as Editor)).Text;
+                   string MenuData = ((((((MultiCustomFieldStack.Children[i] as Frame).Children[0] as StackLayout).Children[2] as StackLayout)).Children[1] as Editor)).Text;
 
                     if (StringServices.IsStringEmpty(MenuData))
                     {
@@ -288,7 +288,7 @@ namespace DrareTor.SettingsPages
 
             using (DoctorDatabaseContext db = new DoctorDatabaseContext())
             {
-                string CustomFieldName = CutomFieldNameTB.Text.Replace(" ", "").Trim();
+                string CustomFieldName = CustomFieldNameTB.Text.Replace(" ", "").Trim();
 
                 var Database = db.DatabaseInforamtion.First();
                
@@ -305,7 +305,7 @@ namespace DrareTor.SettingsPages
                 {
                     // In edit mode the element with the same tag is replaced in place, which keeps
                     // the field's position among its siblings.
-                    Parent.Element(CutomFieldNameTB.Text.Replace(" ", "").Trim()).ReplaceWith(xElement);
+                    Parent.Element(CustomFieldNameTB.Text.Replace(" ", "").Trim()).ReplaceWith(xElement);
                 }
                 else
                 {
@@ -314,7 +314,7 @@ namespace DrareTor.SettingsPages
                     // refused.
                     if(db.ReservedCustomFields.Where(x => x.Name == CustomFieldName).Any())
                     {
-                        await DisplayAlert("Error", "The word " + CutomFieldNameTB.Text + " can't be used as a field name because it is already used earlier. Even if you delete the field " +  CutomFieldNameTB.Text + " you still can't use it. Please select another word", "Ok");
+                        await DisplayAlert("Error", "The word " + CustomFieldNameTB.Text + " can't be used as a field name because it is already used earlier. Even if you delete the field " +  CustomFieldNameTB.Text + " you still can't use it. Please select another word", "Ok");
                         return;
                     }
 
@@ -336,7 +336,7 @@ namespace DrareTor.SettingsPages
             
             // The form is cleared so that another field can be added right away; in edit mode the
             // page is popped afterwards.
-            CutomFieldNameTB.Text = "";
+            CustomFieldNameTB.Text = "";
             ResultTypeCB.SelectedIndex = NoResultsCB.SelectedIndex = -1;
             AlwaysShownCheckBox.IsChecked = false;
 
@@ -361,7 +361,7 @@ namespace DrareTor.SettingsPages
 
             FieldNameError.IsVisible = ResultTypeError.IsVisible = NoResultsError.IsVisible = MenuItemsError.IsVisible =false;
 
-            if (StringServices.IsStringEmpty(CutomFieldNameTB.Text))
+            if (StringServices.IsStringEmpty(CustomFieldNameTB.Text))
             {
                 FieldNameError.IsVisible = true;
                 return;
@@ -400,13 +400,13 @@ namespace DrareTor.SettingsPages
 
             Regex regex = new Regex(@"^[a-zA-Z0-9 ]*$");
 
-            if (!regex.IsMatch(CutomFieldNameTB.Text))
+            if (!regex.IsMatch(CustomFieldNameTB.Text))
             {
                  await DisplayAlert("Error", "Field name can't contain special characters like (!@#$%^&*(){}<>.[]). Use letters and numbers only.", "Ok");
                 return;
             }
 
-            if (int.TryParse((CutomFieldNameTB.Text.Trim().Substring(0, 1)), out _))
+            if (int.TryParse((CustomFieldNameTB.Text.Trim().Substring(0, 1)), out _))
             {
                 await DisplayAlert("Error", "Field name cannot begin with a number. Please use letter at the begining of the field name.", "Ok");
                 return;
@@ -414,7 +414,7 @@ namespace DrareTor.SettingsPages
 
             using (DoctorDatabaseContext db = new DoctorDatabaseContext())
             {
-                string CustomFieldName = CutomFieldNameTB.Text.Replace(" ", "").Trim();
+                string CustomFieldName = CustomFieldNameTB.Text.Replace(" ", "").Trim();
 
                 var Database = db.DatabaseInforamtion.First();
 
@@ -429,39 +429,39 @@ namespace DrareTor.SettingsPages
                 {
                     // The replacement element is built fresh, so Shown and the menu text are added
                     // again below only when they still apply.
-                    Parent.Element(CutomFieldNameTB.Text.Replace(" ", "").Trim()).ReplaceWith(new XElement(CutomFieldNameTB.Text.Replace(" ", "").Trim(), new XAttribute("Name", CutomFieldNameTB.Text.Trim()), new XAttribute("Type", ResultTypeCB.SelectedIndex)));
+                    Parent.Element(CustomFieldNameTB.Text.Replace(" ", "").Trim()).ReplaceWith(new XElement(CustomFieldNameTB.Text.Replace(" ", "").Trim(), new XAttribute("Name", CustomFieldNameTB.Text.Trim()), new XAttribute("Type", ResultTypeCB.SelectedIndex)));
 
                     if (AlwaysShownCheckBox.IsChecked)
                     {
-                        Parent.Element(CutomFieldNameTB.Text.Replace(" ", "").Trim()).Add(new XAttribute("Shown", ""));
+                        Parent.Element(CustomFieldNameTB.Text.Replace(" ", "").Trim()).Add(new XAttribute("Shown", ""));
                     }
 
                     if (ResultTypeCB.SelectedIndex == (int)XmlViewTypes.Picker)
                     {
-                        Parent.Element(CutomFieldNameTB.Text.Replace(" ", "").Trim()).SetValue(MenuItemsTB.Text);
+                        Parent.Element(CustomFieldNameTB.Text.Replace(" ", "").Trim()).SetValue(MenuItemsTB.Text);
                     }                   
                 }
                 else
                 {
                     if (db.ReservedCustomFields.Where(x => x.Name == CustomFieldName).Any())
                     {
-                        await DisplayAlert("Error", "The word " + CutomFieldNameTB.Text + " can't be used as a field name because it is already used earlier. Even if you delete the field " + CutomFieldNameTB.Text + " you still can't use it. Please select another word", "Ok");
+                        await DisplayAlert("Error", "The word " + CustomFieldNameTB.Text + " can't be used as a field name because it is already used earlier. Even if you delete the field " + CustomFieldNameTB.Text + " you still can't use it. Please select another word", "Ok");
                         return;
                     }
 
                     // Type stores the picker index, and the constructor feeds it straight back
                     // into ResultTypeCB.
-                    Parent.Add(new XElement(CutomFieldNameTB.Text.Replace(" ", "").Trim(), new XAttribute("Name", CutomFieldNameTB.Text.Trim()), new XAttribute("Type", ResultTypeCB.SelectedIndex)));
+                    Parent.Add(new XElement(CustomFieldNameTB.Text.Replace(" ", "").Trim(), new XAttribute("Name", CustomFieldNameTB.Text.Trim()), new XAttribute("Type", ResultTypeCB.SelectedIndex)));
 
                     if (AlwaysShownCheckBox.IsChecked)
                     {
-                        Parent.Element(CutomFieldNameTB.Text.Replace(" ", "").Trim()).Add(new XAttribute("Shown", ""));
+                        Parent.Element(CustomFieldNameTB.Text.Replace(" ", "").Trim()).Add(new XAttribute("Shown", ""));
                     }
 
                     if (ResultTypeCB.SelectedIndex == (int)XmlViewTypes.Picker)
                     {
                         // Single-field menu text is stored untrimmed, unlike sub-field menus.
-                        Parent.Element(CutomFieldNameTB.Text.Replace(" ", "").Trim()).SetValue(MenuItemsTB.Text);
+                        Parent.Element(CustomFieldNameTB.Text.Replace(" ", "").Trim()).SetValue(MenuItemsTB.Text);
                     }
 
                     db.ReservedCustomFields.Add(new ReservedCustomFields { Name = CustomFieldName });
@@ -476,7 +476,7 @@ namespace DrareTor.SettingsPages
                 db.SaveChanges();
             }
 
-            CutomFieldNameTB.Text = "";
+            CustomFieldNameTB.Text = "";
             ResultTypeCB.SelectedIndex = NoResultsCB.SelectedIndex = -1;
 
             AlwaysShownCheckBox.IsChecked = false;

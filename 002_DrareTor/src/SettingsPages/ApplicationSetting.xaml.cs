@@ -15,9 +15,9 @@ namespace DrareTor.SettingsPages
             // Only "yyyy/MM/dd" maps to the first picker entry; any other stored format, including
             // an unset one, shows as "day/month/year".
             DateFormatCB.SelectedItem = ApplicationProperties.DateFormat() == "yyyy/MM/dd" ? "year/month/day" : "day/month/year";      
-            NeedFullAgeCeckBox.IsChecked = ApplicationProperties.IsPropertyChecked("NeedFullAge");
+            NeedFullAgeCheckBox.IsChecked = ApplicationProperties.IsPropertyChecked("NeedFullAge");
             NeedOperationsCheckBox.IsChecked = ApplicationProperties.IsPropertyChecked("NeedOperations");
-            BrodcastPortTB.Text = ApplicationProperties.BroadcastPort().ToString();
+            BroadcastPortTB.Text = ApplicationProperties.BroadcastPort().ToString();
             ConnectionPortTB.Text = ApplicationProperties.ConnectionPort().ToString();
             ApplicationSettings.MainPage.IsPresented = false;
         }
@@ -43,14 +43,14 @@ namespace DrareTor.SettingsPages
             // "dd/MM/yyyy" is saved.
             Application.Current.Properties["DateFormat"] = DateFormatCB.SelectedIndex == 0 ? "yyyy/MM/dd" : "dd/MM/yyyy";
             Application.Current.Properties["NeedOperations"] = NeedOperationsCheckBox.IsChecked;
-            Application.Current.Properties["NeedFullAge"] = NeedFullAgeCeckBox.IsChecked;
+            Application.Current.Properties["NeedFullAge"] = NeedFullAgeCheckBox.IsChecked;
  
             
             // Text that is not an integer leaves the stored port unchanged; when it parses, the
             // text is stored, not the parsed number.
-            if (int.TryParse(BrodcastPortTB.Text , out _))
+            if (int.TryParse(BroadcastPortTB.Text , out _))
             {
-                Application.Current.Properties["BrodcastPort"] = BrodcastPortTB.Text;             
+                Application.Current.Properties["BrodcastPort"] = BroadcastPortTB.Text;             
             }
             
             if (int.TryParse(ConnectionPortTB.Text, out _))
